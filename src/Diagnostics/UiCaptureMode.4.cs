@@ -29,20 +29,6 @@ namespace MeltaVik.Diagnostics;
 
 internal static partial class UiCaptureMode
 {
-    /// <summary>
-    /// Read once from the process command line; the argument must match "--ui-capture" exactly.
-    /// </summary>
-    public static bool Active { get; } = Environment.GetCommandLineArgs().Contains("--ui-capture");
-    /// <summary>
-    /// The getter always returns this one instance, with update checks and hardware acceleration
-    /// turned off.
-    /// </summary>
-    public static AppSettings Settings { get; } = new() { AutoCheckUpdates = false, HardwareAcceleration = false };
-    /// <summary>
-    /// Every JSON path is built with Path.Combine on this field, so until it is set, files are
-    /// written relative to the working directory.
-    /// </summary>
-    private static string _output = "";
     private static readonly List<object> Files = [];
     private static readonly List<object> Skipped = [];
     private static readonly List<object> PopupLayers = [];

@@ -36,24 +36,14 @@ namespace MeltaVik.Diagnostics;
 internal static partial class UiCaptureMode
 {
     /// <summary>
-    /// Foreground window handle recorded by Configure when capture mode is active.
-    /// </summary>
-    private static nint _foreground;
-    /// <summary>
     /// Only CheckFocus sets this, and nothing here clears it, so one sample in which this process
     /// owns the foreground keeps it true for the rest of the run.
     /// </summary>
     private static bool _focusViolation;
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hwnd, out uint pid);
-    [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
     [DllImport("user32.dll")] private static extern nint GetWindowLongPtrW(nint hwnd, int index);
     [DllImport("user32.dll")] private static extern nint SetWindowLongPtrW(nint hwnd, int index, nint value);
     private static nint _hwnd;
-    /// <summary>
-    /// Absolute capture folder, which stays null until Configure runs; the writers rely on that
-    /// order through the null-forgiving operator.
-    /// </summary>
-    private static string? _output;
     public static bool VerifyPlayback => false;
 
     /// <summary>
@@ -225,27 +215,6 @@ internal static partial class UiCaptureMode
                        : !filters.HasEffectsToReset || overlay != null && !filters.TextOverlays.Contains(overlay))
                 throw new InvalidOperationException("Reset confirmation did not preserve or clear effects.");
         }
-    }
-
-    public static void Configure()
-    {
-        if (!Active) return;
-        _foreground = GetForegroundWindow();
-        // The output directory is the argument after --ui-capture; without it, ArgumentException
-        // is thrown.
-        _output = Path.GetFullPath(Option("--ui-capture") ?? throw new ArgumentException("Missing capture output directory."));
-        Directory.CreateDirectory(_output);
-        // Points QUATEFEN_DATA_ROOT at a data subfolder of the output directory.
-        Environment.SetEnvironmentVariable("QUATEFEN_DATA_ROOT", Path.Combine(_output, "data"));
-    }
-
-    private static string? Option(string name)
-    {
-        var args = Environment.GetCommandLineArgs();
-        int i = Array.IndexOf(args, name);
-        // Returns the token after name. For example, app --ui-capture out gives out, while app
-        // --ui-capture gives null, as does an absent flag.
-        return i < 0 || i + 1 >= args.Length ? null : args[i + 1];
     }
 
     /// <summary>
