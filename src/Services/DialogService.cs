@@ -3,7 +3,8 @@
  * public helper returns a default when PerfScenarioRunner.Active is set or XamlRoot is unset.
  * Otherwise it hands its dialog to ShowDialogAsync, which holds a single-slot gate while it runs
  * the PrepareToShowAsync hook and shows the dialog inside a DialogCoordinator scope. Confirmation
- * answers are read from the dialog's own flags after it closes.
+ * answers are read from the dialog's own flags after it closes. Message and confirm dialogs take
+ * the app palette through Theme (DialogService.2.cs).
  */
 using MeltaVik.Views;
 using Microsoft.UI.Xaml;
@@ -14,7 +15,7 @@ namespace MeltaVik.Services;
 /// <summary>
 /// Centralized ContentDialog helpers.
 /// </summary>
-public static class DialogService
+public static partial class DialogService
 {
     /// <summary>
     /// ContentDialog.ShowAsync throws if another dialog appears while a previous
@@ -46,9 +47,12 @@ public static class DialogService
     {
         // In a performance run nothing is shown and the answer counts as declined.
         if (PerfScenarioRunner.Active) return false;
+        // With no XamlRoot, nothing can be shown, so the answer defaults to "No" rather than a
+        // silent yes.
         if (XamlRoot is null) return false;
 
         var dialog = new MessageDialog(title, message, true, affirmativeText, negativeText);
+        Theme(dialog);
         await ShowDialogAsync(dialog);
         return dialog.Accepted;
     }
@@ -88,6 +92,7 @@ public static class DialogService
         if (XamlRoot is null) return;
 
         var dialog = new MessageDialog(title, message, false, null, null);
+        Theme(dialog);
         await ShowDialogAsync(dialog);
     }
 

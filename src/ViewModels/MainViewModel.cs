@@ -14,8 +14,6 @@ using StudioManifest = MeltaVik.Models.Manifest;
 
 namespace MeltaVik.ViewModels;
 
-public record PresetOption(string Display, string Value);
-
 public sealed class FeedbackViewModel : ObservableObject
 {
     private readonly FeedbackService _feedbackService;

@@ -25,7 +25,7 @@ using Windows.Foundation;
 namespace MeltaVik.Views;
 
 /// <summary>Floating Effects panel with Crop, Adjustments and Text sections.</summary>
-public sealed partial class FiltersPanel
+public sealed partial class FiltersPanel : UserControl
 {
     /// <summary>
     /// The bound view model, kept so its PropertyChanged subscription can be removed when the

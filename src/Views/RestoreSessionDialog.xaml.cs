@@ -19,6 +19,7 @@ public sealed partial class RestoreSessionDialog : HostedDialog
     public RestoreSessionDialog(string fileName, string? savedText = null, string? summaryText = null)
     {
         InitializeComponent();
+        // Also feeds the tooltip, which shows the untrimmed name.
         RecoveryFileNameText.Text = fileName;
         Show(RecoverySavedText, savedText);
         Show(RecoverySummaryText, summaryText);

@@ -1,0 +1,121 @@
+using System.Diagnostics;
+using MeltaVik.Services;
+using MeltaVik.ViewModels;
+using Xunit;
+
+namespace MeltaVik.Tests;
+
+public class FiltersTests
+{
+    private static FiltersViewModel Enabled(int w, int h)
+    {
+        var vm = new FiltersViewModel(new FilterService()) { IsEnabled = true };
+        vm.SetSourceSize(w, h);
+        return vm;
+    }
+
+    private static string Run(string exe, params string[] args)
+    {
+        var psi = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var stderr = p.StandardError.ReadToEndAsync();
+        var stdout = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, stderr.Result);
+        return stdout.Trim();
+    }
+
+    [Fact]
+    public void EffectsChain_IsAcceptedByFfmpeg_AndOutputsTheCropSize()
+    {
+        var vm = Enabled(320, 240);
+        vm.Preset.Brightness = 0.1;
+        vm.Preset.Saturation = 1.4;
+        vm.Crop.SetRect(0.1, 0.2, 0.5, 0.5);
+        vm.AddTextCommand.Execute(null);
+        var text = vm.SelectedText!;
+        text.Text = @"It's 50%: a, b [x]; c\d";
+        text.Color = "#FFFFD400";
+        text.HasBox = true;
+        text.End = 1;
+
+        var chain = vm.BuildVfChain();
+        Assert.Contains("fontcolor=0xFFD400FF", chain);
+
+        var dir = Directory.CreateTempSubdirectory("meltavik-fx-").FullName;
+        try
+        {
+            var clip = Path.Combine(dir, "clip.mp4");
+            var output = Path.Combine(dir, "out.mp4");
+            Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=10:duration=1",
+                "-pix_fmt", "yuv420p", clip);
+            Run("ffmpeg", "-v", "error", "-i", clip, "-vf", chain, output);
+            var size = Run("ffprobe", "-v", "error", "-select_streams", "v:0",
+                "-show_entries", "stream=width,height", "-of", "csv=p=0", output);
+            Assert.Equal("160,120", size);
+            Assert.Equal("160 × 120", vm.CropSizeLabel);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public async Task Resets_RestoreNeutralValues_AndStatusFollows()
+    {
+        var vm = Enabled(1920, 1080);
+        Assert.False(vm.HasFilters);
+        Assert.Equal("", vm.BuildVfChain());
+
+        vm.Preset.Saturation = 1.5;
+        vm.Preset.Gamma = 2;
+        vm.Crop.SetRect(0, 0, 0.5, 0.5);
+        Assert.True(vm.HasFilters && vm.HasEffectsToReset);
+
+        vm.ResetSaturationCommand.Execute(null);
+        Assert.Equal(1, vm.Preset.Saturation);
+        Assert.Equal(2, vm.Preset.Gamma);
+
+        // No window to ask in: the confirmation counts as declined and nothing is reset.
+        await vm.ResetAllAsync();
+        Assert.Equal(2, vm.Preset.Gamma);
+        Assert.False(vm.Crop.IsDefault);
+
+        vm.Preset.Reset();
+        vm.ResetCropCommand.Execute(null);
+        Assert.True(vm.Preset.IsDefault && vm.Crop.IsDefault);
+        Assert.False(vm.HasFilters || vm.HasEffectsToReset);
+
+        vm.AddTextCommand.Execute(null);
+        Assert.True(vm.HasFilters && vm.HasEffectsToReset);
+    }
+
+    [Fact]
+    public void Disabled_GivesEmptyChain_AndToggleDoesNothing()
+    {
+        var vm = Enabled(1920, 1080);
+        vm.Preset.Brightness = 0.2;
+        vm.Toggle();
+        Assert.True(vm.IsVisible);
+
+        vm.IsEnabled = false;
+        Assert.False(vm.IsVisible);
+        Assert.Equal("", vm.BuildVfChain());
+        Assert.False(vm.HasFilters);
+        Assert.True(vm.HasEffectsToReset);
+        vm.Toggle();
+        Assert.False(vm.IsVisible);
+    }
+
+    [Fact]
+    public void CropAspect_16x9_OnFullHdSource_LocksTheCrop()
+    {
+        var vm = Enabled(1920, 1080);
+        vm.CropAspectIndex = Array.IndexOf(vm.CropAspectOptions, "16:9");
+        vm.Crop.SetRect(0.1, 0.1, 0.5, 0.9);
+
+        Assert.Equal(1, vm.CropAspectIndex);
+        Assert.Equal(16.0 / 9, vm.Crop.W * 1920 / (vm.Crop.H * 1080), 6);
+        Assert.Equal("960 × 540", vm.CropSizeLabel);
+        Assert.StartsWith("crop=960:540:", vm.BuildVfChain());
+    }
+}
