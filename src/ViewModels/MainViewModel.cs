@@ -1,16 +1,24 @@
+/*
+ * The editor's root view model. It owns the timeline, export, effects and feedback view models and
+ * joins them to the services: opening a file probes it, puts one segment for the whole clip on
+ * the timeline and queues thumbnails, audio peaks and the frame-cache warm-up as background jobs;
+ * further clips are appended end to end. The account's Pro state is the effects licence gate.
+ * While media is loaded the edit is kept in a session file under AppPaths, so the next start can
+ * offer to restore it; an export or a discard removes that file. It also holds the preview
+ * overlay flags and the loading overlay the window binds to.
+ */
+using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json;
-using MeltaVik.Assets;
 using MeltaVik.Core;
-using MeltaVik.Downloads;
-using MeltaVik.Localization;
-using MeltaVik.Media;
+using MeltaVik.Diagnostics;
 using MeltaVik.Models;
-using MeltaVik.Persistence;
-using MeltaVik.Security;
 using MeltaVik.Services;
-using MeltaVik.Ui;
-using MeltaVik.Updating;
-using StudioManifest = MeltaVik.Models.Manifest;
+using MeltaVik.Theme;
+using MeltaVik.Views;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
+using Windows.Storage.Streams;
+using Windows.UI.ViewManagement;
 
 namespace MeltaVik.ViewModels;
 
@@ -138,5 +146,385 @@ public sealed class FeedbackViewModel : ObservableObject
     {
         if (ValidationMessage.Length > 0)
             ValidationMessage = "";
+    }
+}
+
+public sealed class MainViewModel : ObservableObject
+{
+    private const int ThumbnailCount = 60;
+    private const int ThumbnailWidth = 160;
+    /// <summary>Cached preview frames are at most this wide; the height keeps the clip's aspect.</summary>
+    private const int CacheFrameWidth = 640;
+    /// <summary>Edits within this window are written to the session file once.</summary>
+    private static readonly TimeSpan SessionSaveDelay = TimeSpan.FromMilliseconds(500);
+
+    private readonly FFmpegService _ffmpeg;
+    private readonly SettingsService _settingsService;
+    private readonly UpdateService _updateService;
+    /// <summary>Every clip on the timeline, in the order added; the first is Clip.</summary>
+    private readonly List<ClipProject> _sources = new();
+    private CancellationTokenSource _mediaJobs = new();
+    private CancellationTokenSource? _pendingSessionSave;
+    private bool _exported;
+    private ClipProject? _clip;
+    private bool _hasMedia;
+    private bool _isScrubbing;
+    private bool _showScrubCache;
+    private bool _showScrubFallbackFrame;
+    private ImageSource? _scrubFallbackFrame;
+    private bool _suppressVideoSurface;
+    private bool _showPausedPreviewFrame;
+    private bool _showGapPreview;
+    private string _loadingStatus = "";
+    private string _loadingDetail = "";
+    private double _loadingProgress;
+    private bool _isLoadingIndeterminate = true;
+    private bool _showLoadingOverlay;
+
+    public MainViewModel(FFmpegService ffmpeg, FilterService filterService, UploadService uploadService,
+        AccountService accountService, SettingsService settingsService, UpdateService updateService,
+        FeedbackService feedbackService, BackgroundJobService jobs, FrameCachePool frameCachePool)
+    {
+        _ffmpeg = ffmpeg;
+        _settingsService = settingsService;
+        _updateService = updateService;
+        Account = accountService;
+        UploadService = uploadService;
+        Jobs = jobs;
+        FrameCachePool = frameCachePool;
+        Filters = new FiltersViewModel(filterService);
+        Feedback = new FeedbackViewModel(feedbackService);
+        Timeline = new TimelineViewModel { FrameCachePool = frameCachePool };
+        Export = new ExportViewModel(ffmpeg, uploadService, accountService, Filters);
+        Export.GetExportContext = () => (TimeSpan.FromSeconds(Timeline.TrackDuration), Timeline.CurrentPosition, Clip,
+            Clip?.FilePath, Timeline.OutputFileName, Timeline.Segments, _sources.ToArray());
+        Export.ExportCompleted += () => { _exported = true; ClearSession(); };
+        SignInCommand = new AsyncRelayCommand(SignInAsync, () => !Account.IsSignedIn);
+
+        var settings = settingsService.Load();
+        frameCachePool.UpdateBudget(Math.Clamp(settings.CacheRamPercent, 10, 90));
+        if (settings.CacheWarmupMode is { } warmup) frameCachePool.ConfigureWarmupMode(warmup);
+        frameCachePool.ConfigureRollingCache(settings.RollingCache);
+
+        Account.Changed += OnAccountChanged;
+        Filters.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(FiltersViewModel.EffectsStatus)) OnPropertyChanged(nameof(EffectsButtonText));
+        };
+        Timeline.Segments.CollectionChanged += (_, _) => OnEdited();
+        Timeline.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is nameof(TimelineViewModel.TrackDuration) or nameof(TimelineViewModel.OutputFileName)) OnEdited();
+        };
+        OnAccountChanged();
+    }
+
+    public TimelineViewModel Timeline { get; }
+    public ExportViewModel Export { get; }
+    public FiltersViewModel Filters { get; }
+    public FeedbackViewModel Feedback { get; }
+    public AccountService Account { get; }
+    public UploadService UploadService { get; }
+    public FrameCachePool FrameCachePool { get; }
+    public BackgroundJobService Jobs { get; }
+    public AsyncRelayCommand SignInCommand { get; }
+
+    /// <summary>The first clip opened; Timeline.GetSource names the source of each segment.</summary>
+    public ClipProject? Clip
+    {
+        get => _clip;
+        private set { if (SetProperty(ref _clip, value)) Timeline.Clip = value; }
+    }
+
+    public bool HasMedia
+    {
+        get => _hasMedia;
+        set { if (SetProperty(ref _hasMedia, value)) Timeline.HasMedia = value; }
+    }
+
+    public bool IsPro => Account.IsPro;
+    /// <summary>The licence gate for the effects: only a Pro account can use them.</summary>
+    public bool CanUseEffects => Account.IsPro;
+    public string EffectsButtonText => Filters.EffectsStatus;
+
+    /// <summary>A loaded edit that has not been exported since its last change.</summary>
+    public bool ShouldConfirmClose => HasMedia && !_exported;
+
+    public bool IsScrubbing { get => _isScrubbing; set => SetProperty(ref _isScrubbing, value); }
+    public bool ShowScrubCache { get => _showScrubCache; set => SetProperty(ref _showScrubCache, value); }
+    public bool ShowScrubFallbackFrame { get => _showScrubFallbackFrame; set => SetProperty(ref _showScrubFallbackFrame, value); }
+    public ImageSource? ScrubFallbackFrame { get => _scrubFallbackFrame; set => SetProperty(ref _scrubFallbackFrame, value); }
+    public bool SuppressVideoSurface { get => _suppressVideoSurface; set => SetProperty(ref _suppressVideoSurface, value); }
+    public bool ShowPausedPreviewFrame { get => _showPausedPreviewFrame; set => SetProperty(ref _showPausedPreviewFrame, value); }
+    public bool ShowGapPreview { get => _showGapPreview; set => SetProperty(ref _showGapPreview, value); }
+
+    public string LoadingStatus { get => _loadingStatus; private set => SetProperty(ref _loadingStatus, value); }
+    public string LoadingDetail { get => _loadingDetail; private set => SetProperty(ref _loadingDetail, value); }
+    public double LoadingProgress { get => _loadingProgress; private set => SetProperty(ref _loadingProgress, value); }
+    public bool IsLoadingIndeterminate { get => _isLoadingIndeterminate; private set => SetProperty(ref _isLoadingIndeterminate, value); }
+    public bool ShowLoadingOverlay { get => _showLoadingOverlay; private set => SetProperty(ref _showLoadingOverlay, value); }
+
+    /// <summary>
+    /// Started by the window beside HandleStartupAsync; it only awaits this to observe it, so a
+    /// missing ffmpeg shows up when a file is opened and a failed refresh leaves the account not Pro.
+    /// </summary>
+    public async Task InitializeAsync()
+    {
+        Task ffmpeg = _ffmpeg.EnsureFfmpegAvailableAsync();
+        await Account.RefreshAsync();
+        await ffmpeg;
+    }
+
+    /// <summary>
+    /// Opens a file given on the command line, or else offers the unsaved session left on disk;
+    /// then checks for updates when the settings allow it.
+    /// </summary>
+    public async Task HandleStartupAsync()
+    {
+        string? openWith = Environment.GetCommandLineArgs().Skip(1).FirstOrDefault(File.Exists);
+        if (openWith is not null)
+            await LoadFileAsync(openWith);
+        else if (ReadSession() is { } session)
+        {
+            bool? restore = await DialogService.ConfirmRestoreSessionAsync(
+                Path.GetFileName(session.ClipPaths.FirstOrDefault() ?? ""),
+                RestoreSessionDialog.FormatSaved(session.SavedAt, DateTime.Now),
+                RestoreSessionDialog.FormatSummary(session.Segments, 0));
+            // Closing the prompt without a choice keeps the session for the next start.
+            if (restore == true) await RestoreSessionAsync(session);
+            else if (restore == false) ClearSession();
+        }
+
+        if (_settingsService.Load().AutoCheckUpdates)
+            await CheckForUpdatesAsync();
+    }
+
+    /// <summary>Replaces the timeline with this file as one segment; throws when it cannot be opened.</summary>
+    public async Task LoadFileAsync(string path)
+    {
+        PerfTrace.Mark("media_open_requested", new { path });
+        await OpenAsync(new[] { path }, null, Path.GetFileNameWithoutExtension(path));
+    }
+
+    /// <summary>Appends the file's whole clip after the last segment; the first clip opens as LoadFileAsync.</summary>
+    public async Task AddClipToTimelineAsync(string path)
+    {
+        if (!HasMedia)
+        {
+            await LoadFileAsync(path);
+            return;
+        }
+
+        var clip = (await ProbeAllAsync(new[] { path }))[0];
+        Timeline.AddSegment(clip, TimeSpan.Zero, clip.Duration, Timeline.TrackDuration);
+        AddSource(clip);
+        SaveSession();
+    }
+
+    public void SetTheme(string name)
+    {
+        var settings = _settingsService.Load();
+        settings.Theme = name;
+        _settingsService.Save(settings);
+        // A dark system background means the system theme is dark.
+        var background = new UISettings().GetColorValue(UIColorType.Background);
+        ThemePalettes.Apply(name, background.R + background.G + background.B < 384);
+    }
+
+    /// <summary>
+    /// Probes every path first, so a file that cannot be opened leaves the current edit as it was;
+    /// then the timeline gets the saved segments, or one segment per clip end to end.
+    /// </summary>
+    private async Task OpenAsync(IReadOnlyList<string> paths, IReadOnlyList<SegmentSnapshot>? segments, string outputFileName)
+    {
+        var clips = await ProbeAllAsync(paths);
+        PerfTrace.Mark("metadata_done", new { clips = clips.Count });
+
+        _mediaJobs.Cancel();
+        _mediaJobs = new CancellationTokenSource();
+        Timeline.StopPlayback();
+        Timeline.ClearMedia();
+        _sources.Clear();
+        Clip = clips[0];
+        Filters.SetSourceSize(clips[0].Width, clips[0].Height);
+        if (segments is null)
+            foreach (var clip in clips)
+                Timeline.AddSegment(clip, TimeSpan.Zero, clip.Duration, Timeline.TrackDuration);
+        else
+            foreach (var s in segments)
+                Timeline.AddSegment(clips.First(c => string.Equals(c.FilePath, s.SourcePath, StringComparison.OrdinalIgnoreCase)),
+                    TimeSpan.FromSeconds(s.SourceInSeconds), TimeSpan.FromSeconds(s.SourceOutSeconds), s.TrackPositionSeconds);
+        Timeline.OutputFileName = outputFileName;
+        FrameCachePool.Retain(paths);
+        foreach (var clip in clips) AddSource(clip);
+        HasMedia = true;
+        _exported = false;
+        SaveSession();
+    }
+
+    private async Task<List<ClipProject>> ProbeAllAsync(IReadOnlyList<string> paths)
+    {
+        var clips = new List<ClipProject>();
+        LoadingStatus = paths.Count == 1 ? "Opening " + Path.GetFileName(paths[0]) : "Restoring session";
+        IsLoadingIndeterminate = paths.Count == 1;
+        ShowLoadingOverlay = true;
+        try
+        {
+            foreach (string path in paths)
+            {
+                LoadingDetail = paths.Count == 1 ? "Reading media info" : Path.GetFileName(path);
+                LoadingProgress = 100.0 * clips.Count / paths.Count;
+                clips.Add(await _ffmpeg.ProbeAsync(path, CancellationToken.None));
+            }
+        }
+        finally
+        {
+            ShowLoadingOverlay = false;
+        }
+        return clips;
+    }
+
+    /// <summary>Queues the clip's background work, once per file.</summary>
+    private void AddSource(ClipProject clip)
+    {
+        if (_sources.Any(c => string.Equals(c.FilePath, clip.FilePath, StringComparison.OrdinalIgnoreCase))) return;
+        _sources.Add(clip);
+        _ = RunMediaJobsAsync(clip, _mediaJobs.Token);
+    }
+
+    /// <summary>
+    /// Runs on the caller's (UI) context, so the timeline is updated there; a job that fails only
+    /// leaves its part (filmstrip, waveform, cache) empty.
+    /// </summary>
+    private async Task RunMediaJobsAsync(ClipProject clip, CancellationToken ct)
+    {
+        string name = Path.GetFileName(clip.FilePath);
+        await RunJobAsync("Generating thumbnails", name, async () =>
+        {
+            var items = new List<ThumbnailItem>();
+            foreach (var t in await _ffmpeg.ExtractThumbnailsAsync(clip, ThumbnailCount, ThumbnailWidth, ct))
+                items.Add(new ThumbnailItem(t.Index, t.Ratio, await ToBitmapAsync(t.Bytes)));
+            Timeline.SetSourceThumbnails(clip.FilePath, items);
+            PerfTrace.Mark("thumbnails_done", new { count = items.Count });
+        }, ct);
+        await RunJobAsync("Reading audio", name, async () =>
+            Timeline.SetAudioPeaks(clip.FilePath, await _ffmpeg.ComputeAudioPeaksAsync(clip, ct)), ct);
+        await RunJobAsync("Preparing preview", name, async () =>
+        {
+            int width = Math.Min(CacheFrameWidth, clip.Width);
+            int height = Math.Max(2, (int)Math.Round(width * (double)clip.Height / Math.Max(1, clip.Width) / 2) * 2);
+            await FrameCachePool.ConfigureMedia(clip.FilePath, clip.Duration, clip.FrameRate, width, height).WarmupAsync(ct);
+            PerfTrace.Mark("framecache_done", new { width, height });
+        }, ct);
+    }
+
+    private async Task RunJobAsync(string title, string detail, Func<Task> work, CancellationToken ct)
+    {
+        try
+        {
+            using (await Jobs.EnqueueAsync(title, ct))
+            {
+                Jobs.Report(title, detail, 0, true);
+                await work();
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { PerfTrace.MarkError(title + ": " + ex.Message); }
+    }
+
+    private static async Task<BitmapImage> ToBitmapAsync(byte[] bytes)
+    {
+        var image = new BitmapImage();
+        using var stream = new InMemoryRandomAccessStream();
+        await stream.WriteAsync(bytes.AsBuffer());
+        stream.Seek(0);
+        await image.SetSourceAsync(stream);
+        return image;
+    }
+
+    private void OnAccountChanged()
+    {
+        Filters.IsEnabled = Account.IsPro;
+        OnPropertyChanged(nameof(IsPro));
+        OnPropertyChanged(nameof(CanUseEffects));
+        SignInCommand.RaiseCanExecuteChanged();
+    }
+
+    private async Task SignInAsync()
+    {
+        try { await Account.SignInAsync(); }
+        catch (Exception ex) { await DialogService.ShowErrorAsync("Sign-in failed", ex.Message); }
+    }
+
+    private async Task CheckForUpdatesAsync()
+    {
+        if (await _updateService.CheckForUpdateAsync() is not { } update) return;
+        if (await DialogService.ConfirmUpdateAsync(UpdateService.CurrentVersion, update.Version, update.Notes))
+            await _updateService.DownloadAndInstallAsync(update.Version);
+    }
+
+    // ---- Session recovery ----
+
+    /// <summary>The edit as saved on disk: clip paths in order, the segments and the output name.</summary>
+    internal sealed class SavedSession
+    {
+        public DateTime SavedAt { get; set; }
+        public List<string> ClipPaths { get; set; } = new();
+        public List<SegmentSnapshot> Segments { get; set; } = new();
+        public string OutputFileName { get; set; } = "";
+    }
+
+    private static string SessionPath => Path.Combine(AppPaths.LocalAppFolder, "session.json");
+
+    /// <summary>Null when no session was saved or the file cannot be read.</summary>
+    internal static SavedSession? ReadSession()
+    {
+        try
+        {
+            var session = JsonSerializer.Deserialize<SavedSession>(File.ReadAllText(SessionPath));
+            return session is { ClipPaths.Count: > 0 } ? session : null;
+        }
+        catch (Exception ex) when (ex is IOException or JsonException) { return null; }
+    }
+
+    internal Task RestoreSessionAsync(SavedSession session) =>
+        OpenAsync(session.ClipPaths, session.Segments, session.OutputFileName);
+
+    private async void OnEdited()
+    {
+        if (!HasMedia) return;
+        _exported = false;
+        _pendingSessionSave?.Cancel();
+        var pending = _pendingSessionSave = new CancellationTokenSource();
+        try { await Task.Delay(SessionSaveDelay, pending.Token); }
+        catch (OperationCanceledException) { return; }
+        SaveSession();
+    }
+
+    private void SaveSession()
+    {
+        // Capture runs, like their settings, leave nothing behind.
+        if (!HasMedia || UiCaptureMode.Active) return;
+        var session = new SavedSession
+        {
+            SavedAt = DateTime.Now,
+            ClipPaths = _sources.Select(c => c.FilePath).ToList(),
+            Segments = Timeline.Segments.Select(s => new SegmentSnapshot
+            {
+                SourcePath = (Timeline.GetSource(s) ?? Clip)!.FilePath,
+                TrackPositionSeconds = s.TrackPosition,
+                SourceInSeconds = s.SourceIn.TotalSeconds,
+                SourceOutSeconds = s.SourceOut.TotalSeconds,
+            }).ToList(),
+            OutputFileName = Timeline.OutputFileName,
+        };
+        Directory.CreateDirectory(AppPaths.LocalAppFolder);
+        File.WriteAllText(SessionPath, JsonSerializer.Serialize(session));
+    }
+
+    private void ClearSession()
+    {
+        _pendingSessionSave?.Cancel();
+        File.Delete(SessionPath);
     }
 }
