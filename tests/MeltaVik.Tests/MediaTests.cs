@@ -1,0 +1,163 @@
+using System.Diagnostics;
+using MeltaVik.Models;
+using MeltaVik.Services;
+using Xunit;
+
+namespace MeltaVik.Tests;
+
+public class MediaTests
+{
+    /// <summary>A 1 s, 320x240, 25 fps clip with a 440 Hz audio stream, plus a silent one when asked.</summary>
+    internal static string MakeClip(bool silentSecondStream = false)
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("meltavik-media-").FullName, "clip.mp4");
+        var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
+        foreach (var arg in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25",
+                     "-f", "lavfi", "-i", "sine=frequency=440", "-f", "lavfi", "-i", "anullsrc=r=44100:cl=mono",
+                     "-map", "0", "-map", "1" })
+            info.ArgumentList.Add(arg);
+        if (silentSecondStream) { info.ArgumentList.Add("-map"); info.ArgumentList.Add("2"); }
+        foreach (var arg in new[] { "-t", "1", "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", path })
+            info.ArgumentList.Add(arg);
+        using var process = Process.Start(info)!;
+        string errors = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, errors);
+        return path;
+    }
+
+    [Fact]
+    public async Task Probe_ReadsDurationSizeRateAndAudioTracks()
+    {
+        var clip = await new FFmpegService().ProbeAsync(MakeClip(silentSecondStream: true), CancellationToken.None);
+
+        Assert.Equal(1.0, clip.Duration.TotalSeconds, 1);
+        Assert.Equal((320, 240, 25.0, 2), (clip.Width, clip.Height, clip.FrameRate, clip.AudioTrackCount));
+        Assert.Equal(2, clip.AudioTrackNames.Length);
+    }
+
+    [Fact]
+    public async Task Probe_FailsForAFileThatIsNotMedia()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("meltavik-media-").FullName, "notes.mp4");
+        File.WriteAllText(path, "not a video");
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => new FFmpegService().ProbeAsync(path, CancellationToken.None));
+        Assert.StartsWith("ffprobe failed:", error.Message);
+    }
+
+    [Fact]
+    public async Task Thumbnails_ComeInOrderAndTheSecondRequestIsServedFromDisk()
+    {
+        var ffmpeg = new FFmpegService();
+        var clip = await ffmpeg.ProbeAsync(MakeClip(), CancellationToken.None);
+
+        var first = await ffmpeg.ExtractThumbnailsAsync(clip, 4, 160, CancellationToken.None);
+
+        Assert.Equal(new[] { 0, 1, 2, 3 }, first.Select(t => t.Index));
+        Assert.Equal(new[] { 0.125, 0.375, 0.625, 0.875 }, first.Select(t => t.Ratio));
+        Assert.All(first, t => Assert.Equal("BM"u8.ToArray(), t.Bytes[..2]));
+        // A cancelled token stops any ffmpeg run, so only the disk cache can answer.
+        var second = await ffmpeg.ExtractThumbnailsAsync(clip, 4, 160, new CancellationToken(canceled: true));
+        Assert.Equal(first.Select(t => t.Bytes), second.Select(t => t.Bytes));
+    }
+
+    [Fact]
+    public async Task AudioPeaks_OneArrayPerLaneAndSilentLaneIsFlat()
+    {
+        var ffmpeg = new FFmpegService();
+        var clip = await ffmpeg.ProbeAsync(MakeClip(silentSecondStream: true), CancellationToken.None);
+
+        var lanes = await ffmpeg.ComputeAudioPeaksAsync(clip, CancellationToken.None);
+
+        Assert.Equal(2, lanes.Length);
+        Assert.InRange(lanes[0].Length, 95, 105);
+        Assert.True(lanes[0].Max() > 0.05f);
+        Assert.NotEmpty(lanes[1]);
+        Assert.All(lanes[1], peak => Assert.Equal(0f, peak));
+    }
+
+    [Fact]
+    public async Task FrameCache_DecodedSpanIsReportedCopiedAndCleared()
+    {
+        string path = MakeClip();
+        var cache = new FrameCacheService(new FFmpegService());
+        cache.UpdateBudgetBytes(64L * 1024 * 1024);
+        cache.ConfigureMedia(path, TimeSpan.FromSeconds(1), 10, 64, 36, padToFit: true);
+        int inserted = 0;
+        cache.FrameInserted += () => inserted++;
+
+        await cache.DecodeAsync(TimeSpan.Zero, TimeSpan.FromSeconds(1), CancellationToken.None);
+
+        Assert.Equal(10, inserted);
+        Assert.True(cache.CanCacheWholeClip);
+        Assert.Equal(new[] { (TimeSpan.Zero, TimeSpan.FromSeconds(1)) }, cache.GetCachedRanges(TimeSpan.Zero, TimeSpan.FromSeconds(1)));
+        long epoch = cache.CaptureCacheEpoch();
+        Assert.Equal(64 * 36 * 4, cache.CopyThumbnailFrame(5, epoch)!.Length);
+
+        cache.Clear();
+
+        Assert.Empty(cache.GetCachedRanges(TimeSpan.Zero, TimeSpan.FromSeconds(1)));
+        Assert.Null(cache.CopyThumbnailFrame(5, epoch));
+    }
+
+    [Fact]
+    public async Task FrameCache_OverBudgetKeepsTheNewestFramesWithinTheBudget()
+    {
+        var cache = new FrameCacheService(new FFmpegService());
+        cache.ConfigureMedia(MakeClip(), TimeSpan.FromSeconds(1), 10, 64, 36, padToFit: false);
+        cache.UpdateBudgetBytes(3 * 64 * 36 * 4);
+
+        await cache.DecodeAsync(TimeSpan.Zero, TimeSpan.FromSeconds(1), CancellationToken.None);
+
+        Assert.False(cache.CanCacheWholeClip);
+        Assert.Equal(new[] { (TimeSpan.FromSeconds(0.7), TimeSpan.FromSeconds(1)) },
+            cache.GetCachedRanges(TimeSpan.Zero, TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
+    public void Budget_AllocateBudgetsSplitsByDemand()
+    {
+        Assert.Equal(new long[] { 60, 40 }, FrameCachePool.AllocateBudgets(100, new long[] { 30, 20 }));
+        Assert.Equal(new long[] { 75, 25 }, FrameCachePool.AllocateBudgets(100, new long[] { 300, 100 }));
+        Assert.Equal(new long[] { 1, 1, 1 }, FrameCachePool.AllocateBudgets(3, new long[] { 1000, 1, 1 }));
+    }
+
+    [Fact]
+    public void Budget_PoolGivesEachCacheItsShareOfThePercent()
+    {
+        var pool = new FrameCachePool(new FFmpegService());
+        pool.UpdateBudget(5);
+        var small = pool.ConfigureMedia("a.mp4", TimeSpan.FromSeconds(10), 30, 64, 36);
+        var large = pool.ConfigureMedia("b.mp4", TimeSpan.FromSeconds(30), 30, 64, 36);
+
+        Assert.Equal(FrameCacheService.TotalSystemRam * 10 / 100, pool.TotalBudgetBytes);
+        Assert.Equal(pool.TotalBudgetBytes, small.MaxCacheBytes + large.MaxCacheBytes);
+        Assert.Equal(3.0, large.MaxCacheBytes / (double)small.MaxCacheBytes, 2);
+    }
+}
+
+[CollectionDefinition(nameof(PathChanging), DisableParallelization = true)]
+public class PathChanging;
+
+[Collection(nameof(PathChanging))]
+public class MissingFfmpegTests
+{
+    [Fact]
+    public async Task EnsureFfmpegAvailable_FailsWithItsMessageWhenNeitherFolderNorPathHasIt()
+    {
+        string? path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Directory.CreateTempSubdirectory("meltavik-empty-").FullName);
+        try
+        {
+            var error = await Assert.ThrowsAsync<FileNotFoundException>(() => new FFmpegService().EnsureFfmpegAvailableAsync());
+            Assert.Contains("ffmpeg and ffprobe were not found", error.Message);
+            Assert.Contains(AppPaths.FfmpegFolder, error.Message);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+}
