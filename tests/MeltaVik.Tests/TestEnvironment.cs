@@ -2,11 +2,11 @@ using System.Runtime.CompilerServices;
 
 namespace MeltaVik.Tests;
 
-/// <summary>Points AppPaths at a fresh temp folder before any test touches it.</summary>
+/// <summary>Points AppPaths at a fresh temp data root before any test touches it.</summary>
 internal static class TestEnvironment
 {
     [ModuleInitializer]
-    internal static void Init() =>
+    internal static void Initialize() =>
         Environment.SetEnvironmentVariable("QUATEFEN_DATA_ROOT",
             Directory.CreateTempSubdirectory("meltavik-tests-").FullName);
 }
