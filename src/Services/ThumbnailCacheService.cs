@@ -104,11 +104,7 @@ public static class ThumbnailCacheService
         // frame count lands in a new directory and the old one is never read again.
         var key = $"{Path.GetFullPath(filePath)}|{info.Length}|{info.LastWriteTimeUtc.Ticks}|{count}|{CacheVersion}";
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))).ToLowerInvariant();
-        return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "MeltaVik",
-            "thumbnail-cache",
-            hash);
+        return Path.Combine(AppPaths.ThumbnailCacheFolder, hash);
     }
 
     public sealed record CachedThumbnail(int Index, double Ratio, byte[] Bytes);
