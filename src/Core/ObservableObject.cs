@@ -1,3 +1,7 @@
+/*
+ * Base for models and view models: raises PropertyChanged, and SetProperty stores a value and
+ * announces it only when it differs from the stored one.
+ */
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 

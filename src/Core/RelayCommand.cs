@@ -1,3 +1,8 @@
+/*
+ * ICommands over delegates for the view models: RelayCommand runs an action, AsyncRelayCommand a
+ * task and refuses to start again while one is running. Both ask an optional can-execute test and
+ * raise CanExecuteChanged on request.
+ */
 using System.Windows.Input;
 
 namespace MeltaVik.Core;
