@@ -1,4 +1,7 @@
-// PLACEHOLDER: replaced by the real ClipProject at merge.
+/*
+ * What FFmpegService.ProbeAsync read from one media file: its path, duration, frame size, frame
+ * rate and audio streams (one timeline audio lane per stream, named by the stream's title).
+ */
 namespace MeltaVik.Models;
 
 public sealed class ClipProject
@@ -9,4 +12,5 @@ public sealed class ClipProject
     public int Height { get; set; }
     public double FrameRate { get; set; }
     public int AudioTrackCount { get; set; }
+    public string[] AudioTrackNames { get; set; } = [];
 }
