@@ -503,6 +503,7 @@ public sealed class MainViewModel : ObservableObject
 
     private void SaveSession()
     {
+        _pendingSessionSave?.Cancel();
         // Capture runs, like their settings, leave nothing behind.
         if (!HasMedia || UiCaptureMode.Active) return;
         var session = new SavedSession

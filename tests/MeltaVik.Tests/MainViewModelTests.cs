@@ -1,0 +1,109 @@
+using MeltaVik.Models;
+using MeltaVik.Services;
+using MeltaVik.ViewModels;
+using Xunit;
+
+namespace MeltaVik.Tests;
+
+public class MainViewModelTests
+{
+    private static MainViewModel NewViewModel()
+    {
+        var ffmpeg = new FFmpegService();
+        var account = new AccountService();
+        return new MainViewModel(ffmpeg, new FilterService(), new UploadService(ffmpeg, account), account,
+            new SettingsService(), new UpdateService(), new FeedbackService(), new BackgroundJobService(),
+            new FrameCachePool(ffmpeg));
+    }
+
+    private static (double TrackPosition, double In, double Out, string Source)[] Layout(MainViewModel vm) =>
+        vm.Timeline.Segments.Select(s => (s.TrackPosition, s.SourceIn.TotalSeconds, s.SourceOut.TotalSeconds,
+            vm.Timeline.GetSource(s)!.FilePath)).ToArray();
+
+    [Fact]
+    public async Task OpenVideo_PutsOneSegmentOverTheWholeClip()
+    {
+        var vm = NewViewModel();
+        string path = MediaTests.MakeClip();
+
+        await vm.LoadFileAsync(path);
+
+        Assert.True(vm.HasMedia);
+        Assert.Equal(path, vm.Clip!.FilePath);
+        var segment = Assert.Single(vm.Timeline.Segments);
+        Assert.Equal((TimeSpan.Zero, vm.Clip.Duration), (segment.SourceIn, segment.SourceOut));
+        Assert.Equal(vm.Clip.Duration.TotalSeconds, vm.Timeline.TrackDuration, 3);
+        Assert.True(vm.ShouldConfirmClose);
+    }
+
+    [Fact]
+    public async Task AddSecondClip_AppendsItEndToEnd()
+    {
+        var vm = NewViewModel();
+        string first = MediaTests.MakeClip(), second = MediaTests.MakeClip();
+
+        await vm.AddClipToTimelineAsync(first);
+        await vm.AddClipToTimelineAsync(second);
+
+        var layout = Layout(vm);
+        Assert.Equal(2, layout.Length);
+        Assert.Equal((first, second), (layout[0].Source, layout[1].Source));
+        Assert.Equal(vm.Timeline.Segments[0].TrackEnd, layout[1].TrackPosition, 3);
+        Assert.Equal(first, vm.Clip!.FilePath);
+    }
+
+    [Fact]
+    public async Task OpenFileThatIsNotAVideo_Throws_AndLeavesNoMedia()
+    {
+        var vm = NewViewModel();
+        string path = Path.Combine(Directory.CreateTempSubdirectory("meltavik-main-").FullName, "notes.mp4");
+        File.WriteAllText(path, "not a video");
+
+        await Assert.ThrowsAnyAsync<Exception>(() => vm.LoadFileAsync(path));
+
+        Assert.False(vm.HasMedia);
+        Assert.Null(vm.Clip);
+        Assert.False(vm.ShowLoadingOverlay);
+    }
+
+    [Fact]
+    public async Task SavedSession_IsRestoredOnTheNextStart_AndDiscardRemovesIt()
+    {
+        var editor = NewViewModel();
+        await editor.LoadFileAsync(MediaTests.MakeClip());
+        editor.Timeline.OutputFileName = "my edit";
+        await editor.AddClipToTimelineAsync(MediaTests.MakeClip());
+
+        var session = MainViewModel.ReadSession();
+        Assert.NotNull(session);
+        var next = NewViewModel();
+        await next.RestoreSessionAsync(session!);
+
+        Assert.Equal(Layout(editor), Layout(next));
+        Assert.Equal("my edit", next.Timeline.OutputFileName);
+
+        // Off Windows the prompt cannot show, and DialogService answers as a discard.
+        await NewViewModel().HandleStartupAsync();
+        Assert.Null(MainViewModel.ReadSession());
+    }
+
+    [Fact]
+    public void SetTheme_SavesTheThemeName()
+    {
+        // Applying the palette needs WinUI, which is not here; the name is saved before that.
+        Record.Exception(() => NewViewModel().SetTheme("Discord"));
+
+        Assert.Equal("Discord", new SettingsService().Load().Theme);
+    }
+
+    [Fact]
+    public async Task SignedOut_EffectsStayLocked()
+    {
+        var vm = NewViewModel();
+        await vm.InitializeAsync();
+
+        Assert.False(vm.IsPro);
+        Assert.False(vm.CanUseEffects);
+        Assert.False(vm.Filters.IsEnabled);
+    }
+}
