@@ -1,14 +1,17 @@
 // PLACEHOLDER: replaced by the real ExportViewModel at merge.
-using System.Collections.ObjectModel;
 using MeltaVik.Core;
 using MeltaVik.Models;
 using MeltaVik.Services;
+using ExportContext = (System.TimeSpan Duration, System.TimeSpan Position, MeltaVik.Models.ClipProject? Project,
+    string? InputPath, string Suggested, System.Collections.Generic.IReadOnlyList<MeltaVik.Models.ClipSegment> Segments,
+    System.Func<MeltaVik.Models.ClipSegment, MeltaVik.Models.ClipProject?> SourceOf);
 
 namespace MeltaVik.ViewModels;
 
 public sealed class ExportViewModel : ObservableObject
 {
-    public ExportViewModel(FFmpegService ffmpeg, UploadService uploads, AccountService account, FiltersViewModel filters) { }
-    public event Action? ExportCompleted;
-    public Func<(TimeSpan Duration, TimeSpan Position, ClipProject? Project, string? InputPath, string Suggested, ObservableCollection<ClipSegment> Segments, IReadOnlyList<ClipProject> Sources)>? GetExportContext { get; set; }
+    public ExportViewModel(FFmpegService ffmpeg, FiltersViewModel filters, UploadService uploadService, AccountService account) { }
+    public Func<ExportContext>? GetExportContext { get; set; }
+    public bool IsExporting => false;
+    public double ExportProgress => 0;
 }

@@ -15,10 +15,10 @@ using MeltaVik.Models;
 using MeltaVik.Services;
 using MeltaVik.Theme;
 using MeltaVik.Views;
+using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Storage.Streams;
-using Windows.UI.ViewManagement;
 
 namespace MeltaVik.ViewModels;
 
@@ -195,10 +195,18 @@ public sealed class MainViewModel : ObservableObject
         Filters = new FiltersViewModel(filterService);
         Feedback = new FeedbackViewModel(feedbackService);
         Timeline = new TimelineViewModel { FrameCachePool = frameCachePool };
-        Export = new ExportViewModel(ffmpeg, uploadService, accountService, Filters);
-        Export.GetExportContext = () => (TimeSpan.FromSeconds(Timeline.TrackDuration), Timeline.CurrentPosition, Clip,
-            Clip?.FilePath, Timeline.OutputFileName, Timeline.Segments, _sources.ToArray());
-        Export.ExportCompleted += () => { _exported = true; ClearSession(); };
+        Export = new ExportViewModel(ffmpeg, Filters, uploadService, accountService)
+        {
+            GetExportContext = () => (TimeSpan.FromSeconds(Timeline.TrackDuration), Timeline.CurrentPosition, Clip,
+                Clip?.FilePath, Timeline.OutputFileName, Timeline.Segments, Timeline.GetSource),
+        };
+        // Only a finished export ends at 100 %; a cancelled or failed one stops short of it.
+        Export.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(ExportViewModel.IsExporting) || Export.IsExporting || Export.ExportProgress < 100) return;
+            _exported = true;
+            ClearSession();
+        };
         SignInCommand = new AsyncRelayCommand(SignInAsync, () => !Account.IsSignedIn);
 
         var settings = settingsService.Load();
@@ -326,9 +334,8 @@ public sealed class MainViewModel : ObservableObject
         var settings = _settingsService.Load();
         settings.Theme = name;
         _settingsService.Save(settings);
-        // A dark system background means the system theme is dark.
-        var background = new UISettings().GetColorValue(UIColorType.Background);
-        ThemePalettes.Apply(name, background.R + background.G + background.B < 384);
+        // App.xaml sets no theme, so RequestedTheme is the system's, as at start.
+        ThemePalettes.Apply(name, Application.Current.RequestedTheme == ApplicationTheme.Dark);
     }
 
     /// <summary>
