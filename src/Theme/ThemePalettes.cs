@@ -17,7 +17,7 @@ namespace MeltaVik.Theme;
 /// Static color palettes for each selectable theme.
 /// <see cref="Apply"/> overwrites the SolidColorBrush instances in Application.Resources at runtime.
 /// </summary>
-public static class ThemePalettes
+public static partial class ThemePalettes
 {
     // Brush keys, ORDER-SYNCED with each palette array below.
     private static readonly string[] Keys =
@@ -109,7 +109,7 @@ public static class ThemePalettes
           "#B15151","#5E2727","#F0F0F0","#5F0000",
           "#FFFFFF","#121212","#272727","#494949",
           "#33FF0000","#7C7C7C","#494949","#F1F1F1" },
-        ["Mivitia"] = new[]
+        ["Vepox"] = new[]
         { "#121212","#181818","#1C1C1C","#0A0A0A","#0C0C0C","#222222","#2C2C2C","#363636",
           "#9D3BFF","#8E36E7","#7C1FE6","#339D3BFF",
           "#F0F0F0","#A0A0A0","#555555","#FFFFFF","#444444","#242424","#2E2E2E","#E3687F","#4EC98C","#000000","#AF60FF","#727272","#727272","#FFFFFF",
@@ -120,83 +120,4 @@ public static class ThemePalettes
 
     /// <summary>Light when the resolved key is Light.</summary>
     public static bool IsLightPalette(string resolved) => resolved == "Light";
-
-    /// <summary>
-    /// Returns the palette name actually used, so a caller can pass it to IsLightPalette. This must
-    /// run on the UI thread after the application exists, because it reads Application.Current and
-    /// sets properties on brushes.
-    /// </summary>
-    public static string Apply(string themeOverride, bool systemIsDark)
-    {
-        // Matching is exact and case-sensitive. Any other value, including null, an empty string
-        // or a differently cased name like "dark", follows the system setting. For example,
-        // ("light", systemIsDark: true) resolves to "Dark".
-        var resolved = themeOverride switch
-        {
-            "Dark" or "OLED" or "Light" or
-            "Mivitia" or "MintDark" or "RedDark" or "Discord" or
-            "YouTube" or "Noodles" or "PremierePro" or "TwilightBlurple"
-             => themeOverride,
-            _ => systemIsDark ? "Dark" : "Light"
-        };
-
-        if (!Palettes.TryGetValue(resolved, out var hex))
-        {
-            // Unknown theme key falls back to Dark.
-            hex = Palettes["Dark"];
-        }
-
-        // Brushes are updated through their Color property rather than by swapping resource
-        // entries. Elements that already reference a brush instance therefore repaint without
-        // re-resolving the resource.
-        var res = Application.Current.Resources;
-        for (var i = 0; i < Keys.Length; i++)
-        {
-            // A key that is absent from the resources, or that holds something other than a
-            // SolidColorBrush, is skipped silently. Its palette entry is then simply unused.
-            if (res.TryGetValue(Keys[i], out var value) &&
-                value is SolidColorBrush brush)
-            {
-                brush.Color = ParseColor(hex[i]);
-            }
-        }
-
-        // Returns the resolved name, not the raw override. With an unrecognised override this is
-        // "Dark" or "Light" depending on systemIsDark.
-        return resolved;
-    }
-
-    /// <summary>
-    /// Accepts only six- or eight-digit hex. A length other than eight is read as RRGGBB, so fewer
-    /// than six digits makes Substring throw, and non-hex characters make byte.Parse throw a
-    /// FormatException.
-    /// </summary>
-    private static Color ParseColor(string hex)
-    {
-        // Removes every leading '#', so "##1A1A1A" parses the same as "#1A1A1A".
-        hex = hex.TrimStart('#');
-        // Opaque by default; only the eight-digit branch overrides it.
-        byte a = 255;
-        byte r, g, b;
-        if (hex.Length == 8)
-        {
-            // Eight digits carry the alpha first (AARRGGBB).
-            a = byte.Parse(hex.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-            // Worked example: "#3300C8D4" gives alpha 0x33 = 51, red 0x00 = 0, green 0xC8 = 200
-            // and blue 0xD4 = 212.
-            r = byte.Parse(hex.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
-            g = byte.Parse(hex.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
-            b = byte.Parse(hex.Substring(6, 2), System.Globalization.NumberStyles.HexNumber);
-        }
-        else
-        {
-            // Worked example: "#1A1A1A" gives 26, 26, 26 with the default alpha of 255.
-            r = byte.Parse(hex.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-            g = byte.Parse(hex.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
-            b = byte.Parse(hex.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
-        }
-
-        // Color.FromArgb takes alpha first, matching the AARRGGBB order used in the palettes.
-        return Color.FromArgb(a, r, g, b);
-    }
 }

@@ -13,6 +13,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using MeltaVik.Controls;
+using MeltaVik.Models;
 using MeltaVik.ViewModels;
 
 namespace MeltaVik.Views;
@@ -20,6 +21,9 @@ namespace MeltaVik.Views;
 public sealed partial class ExportDialog : ContentDialog
 {
     private XamlRoot? _subscribedRoot;
+
+    /// <summary>The quality mode choices the markup lists.</summary>
+    public BitrateMode[] BitrateModes { get; } = Enum.GetValues<BitrateMode>();
 
     public ExportDialog(ExportViewModel vm)
     {
@@ -137,7 +141,17 @@ public sealed partial class ExportDialog : ContentDialog
         // Commits typed values before running the command, so the export uses what was entered. A
         // failed commit cancels the export.
         if (!TryCommitNumericEntries()) return;
-        if (DataContext is ExportViewModel vm && vm.ExportCommand.CanExecute(null)) vm.ExportCommand.Execute(null);
+        if (DataContext is not ExportViewModel vm || !vm.ExportCommand.CanExecute(null)) return;
+        // Only one ContentDialog can be open at a time, so the export, which opens its progress
+        // dialog, starts once this dialog has closed.
+        Closed += RunExport;
+        Hide();
+
+        void RunExport(ContentDialog sender, ContentDialogClosedEventArgs args)
+        {
+            Closed -= RunExport;
+            vm.ExportCommand.Execute(null);
+        }
     }
 
     private void ExportName_FocusChanged(object sender, RoutedEventArgs e)

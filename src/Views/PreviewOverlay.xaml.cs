@@ -480,21 +480,21 @@ public sealed partial class PreviewOverlay : UserControl
     }
 
     /// <summary>
-    /// Accepts six hex digits with an optional leading '#', for example "#FF8000" gives R 255, G
-    /// 128, B 0 at full alpha; anything else gives white. The byte casts keep the low eight bits of
-    /// each shift.
+    /// Accepts six or eight hex digits with an optional leading '#', for example "#FF8000" gives R
+    /// 255, G 128, B 0 at full alpha and "#80FF8000" the same at alpha 128; anything else gives
+    /// white. The byte casts keep the low eight bits of each shift.
     /// </summary>
     private static Windows.UI.Color ParseColor(string hex)
     {
         if (!string.IsNullOrWhiteSpace(hex))
         {
             string text = hex.Trim().TrimStart('#');
-            if (text.Length == 6 && uint.TryParse(text,
+            if (text.Length is 6 or 8 && uint.TryParse(text,
                     System.Globalization.NumberStyles.HexNumber,
                     System.Globalization.CultureInfo.InvariantCulture,
                     out uint value))
             {
-                return ColorHelper.FromArgb(255,
+                return ColorHelper.FromArgb(text.Length == 8 ? (byte)(value >> 24) : (byte)255,
                     (byte)(value >> 16), (byte)(value >> 8), (byte)value);
             }
         }

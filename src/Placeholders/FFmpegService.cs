@@ -1,0 +1,4 @@
+// PLACEHOLDER: replaced by the real FFmpegService at merge.
+namespace MeltaVik.Services;
+
+public sealed class FFmpegService { }

@@ -1,0 +1,4 @@
+// PLACEHOLDER: replaced by the real FilterService at merge.
+namespace MeltaVik.Services;
+
+public sealed class FilterService { }

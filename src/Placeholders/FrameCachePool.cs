@@ -1,0 +1,7 @@
+// PLACEHOLDER: replaced by the real FrameCachePool at merge.
+namespace MeltaVik.Services;
+
+public sealed class FrameCachePool
+{
+    public FrameCachePool(FFmpegService ffmpeg) { }
+}

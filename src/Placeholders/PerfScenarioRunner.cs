@@ -1,0 +1,9 @@
+// PLACEHOLDER: replaced by the real PerfScenarioRunner at merge.
+using MeltaVik.ViewModels;
+
+namespace MeltaVik.Services;
+
+public static class PerfScenarioRunner
+{
+    public static void TryStart(MainWindow window, MainViewModel vm) { }
+}
