@@ -427,23 +427,23 @@ public sealed class AccountService
             .Cast<int?>().FirstOrDefault(port => !used.Contains(port!.Value));
     }
 
+    private static string BaseUrl => ApiUrl(ProductionBaseUrl);
+
     /// <summary>
     /// The environment override is used only when it parses as an absolute http or https URI. Any
-    /// path is dropped, keeping scheme, host and port; any other value falls back to the production
-    /// URL.
+    /// path is dropped, keeping scheme, host and port, and the default URL's path follows it; any
+    /// other value falls back to the default URL. Feedback, upload and update requests go through
+    /// this too, so one setting points every service at another server.
     /// </summary>
-    private static string BaseUrl
+    internal static string ApiUrl(string defaultUrl)
     {
-        get
-        {
-            var overrideUrl = Environment.GetEnvironmentVariable("QUATEFEN_API_BASE")
-                ?.TrimEnd('/');
-            return Uri.TryCreate(overrideUrl, UriKind.Absolute, out var uri) &&
-                (uri.Scheme == Uri.UriSchemeHttp ||
-                    uri.Scheme == Uri.UriSchemeHttps)
-                ? uri.GetLeftPart(UriPartial.Authority)
-                : ProductionBaseUrl;
-        }
+        var overrideUrl = Environment.GetEnvironmentVariable("QUATEFEN_API_BASE")
+            ?.TrimEnd('/');
+        return Uri.TryCreate(overrideUrl, UriKind.Absolute, out var uri) &&
+            (uri.Scheme == Uri.UriSchemeHttp ||
+                uri.Scheme == Uri.UriSchemeHttps)
+            ? uri.GetLeftPart(UriPartial.Authority) + new Uri(defaultUrl).AbsolutePath.TrimEnd('/')
+            : defaultUrl;
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 /*
- * Posts user feedback as JSON to a fixed endpoint and returns the server's reply as a
+ * Posts user feedback as JSON to a fixed endpoint (moved to the account API base when the
+ * environment sets one, see AccountService.ApiUrl) and returns the server's reply as a
  * FeedbackSubmissionResult, or throws an exception with a readable message. The constructor builds
  * one HttpClient per instance with a 15-second timeout, a version-tagged User-Agent and a JSON
  * Accept header, and SubmitAsync reuses that client for every post.
@@ -9,9 +10,7 @@ using System.Text.Json;
 
 namespace MeltaVik.Services;
 
-public sealed record FeedbackSubmissionResult(string? Id, string Message);
-
-public sealed class FeedbackService
+public sealed partial class FeedbackService
 {
     private const string FeedbackEndpoint = "https://feedback.example/api/feedback";
 
@@ -28,7 +27,8 @@ public sealed class FeedbackService
         var version = GetAppVersion();
 
         // While UiCaptureMode.Active is set, requests go through CaptureBlockedNetwork instead of
-        // a standard handler.
+        // a standard handler. The 15-second timeout covers every submission made through this
+        // client. When it expires, the call throws instead of hanging.
         _httpClient = new HttpClient(Diagnostics.UiCaptureMode.Active
             ? new Diagnostics.CaptureBlockedNetwork()
             : new HttpClientHandler())
@@ -53,10 +53,11 @@ public sealed class FeedbackService
             GetAppVersion(),
             "desktop-app");
 
-        using var response = await _httpClient.PostAsJsonAsync(FeedbackEndpoint, payload, JsonOptions, cancellationToken);
+        using var response = await _httpClient.PostAsJsonAsync(
+            AccountService.ApiUrl(FeedbackEndpoint), payload, JsonOptions, cancellationToken);
 
         // Checked before the general status test so that a 429 gets its own message instead of the
-        // generic one.
+        // generic one, so the user knows to wait.
         if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
             throw new InvalidOperationException("Too many submissions were sent recently. Please try again later.");
 
@@ -72,20 +73,4 @@ public sealed class FeedbackService
 
         return new FeedbackSubmissionResult(parsed?.Id, parsed?.Message ?? "Feedback received.");
     }
-
-    private static string GetAppVersion()
-    {
-        return System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "unknown";
-    }
-
-    private sealed record FeedbackSubmissionRequest(
-        string Category,
-        string Subject,
-        string Body,
-        string AppVersion,
-        string Source);
-
-    private sealed record FeedbackSubmissionResponse(
-        string? Id,
-        string? Message);
 }

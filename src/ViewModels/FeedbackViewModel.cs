@@ -149,7 +149,7 @@ public sealed class FeedbackViewModel : ObservableObject
         catch (Exception ex)
         {
             // Any exception from the service is caught here and its message shown, so a failure
-            // never closes the dialog.
+            // never closes the dialog, and the flag and reference keep their earlier values.
             ValidationMessage = $"Could not create feedback: {ex.Message}";
         }
     }
