@@ -174,14 +174,15 @@ public sealed class StubServer : IDisposable
 
     private async Task UploadAsync(HttpListenerRequest request, HttpListenerResponse response)
     {
+        // The body is read first so that a refusal reaches a client still sending it.
+        using var body = new MemoryStream();
+        await request.InputStream.CopyToAsync(body);
         if (Authorize(request) is not { } account) { Reply(response, 401, new { message = "sign in again" }); return; }
         var host = request.QueryString["host"];
         if (host is not ("catbox" or "quax")) { Reply(response, 400, new { message = "unknown host" }); return; }
         if (FailingHosts.Contains(host)) { Reply(response, 503, new { message = "uploads are temporarily unavailable" }); return; }
         if (!account.TryCountUpload(DailyUploadLimit)) { Reply(response, 429, new { message = "the daily upload limit is reached" }); return; }
 
-        using var body = new MemoryStream();
-        await request.InputStream.CopyToAsync(body);
         var name = Path.GetFileName(request.QueryString["name"] ?? "clip.mp4");
         var id = Convert.ToHexString(Guid.NewGuid().ToByteArray())[..10].ToLowerInvariant();
         _files[id] = (name, body.ToArray());
