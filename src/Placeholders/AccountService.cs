@@ -1,4 +1,0 @@
-// PLACEHOLDER: replaced by the real AccountService at merge.
-namespace MeltaVik.Services;
-
-public sealed class AccountService { }
