@@ -3,8 +3,9 @@ namespace MeltaVik.Models;
 
 public class ClipSegment
 {
-    public double TrackPosition { get; set; }
-    public double TrackEnd { get; set; }
-    public TimeSpan SourceIn { get; set; }
-    public TimeSpan SourceOut { get; set; }
+    public virtual double TrackPosition { get; set; }
+    public virtual TimeSpan SourceIn { get; set; }
+    public virtual TimeSpan SourceOut { get; set; }
+    public TimeSpan SourceDuration => SourceOut - SourceIn;
+    public double TrackEnd => TrackPosition + SourceDuration.TotalSeconds;
 }

@@ -6,20 +6,20 @@ using MeltaVik.Services;
 
 namespace MeltaVik.ViewModels;
 
-public class TimelineViewModel : ObservableObject
+public sealed class TimelineViewModel : ObservableObject
 {
     public ClipProject? Clip { get; set; }
-    public bool HasMedia { get; set; }
+    public bool HasMedia => Clip is not null;
     public ObservableCollection<ClipSegment> Segments { get; } = new();
     public ObservableCollection<ThumbnailItem> Thumbnails { get; } = new();
-    public double TrackDuration { get; set; }
+    public double TrackDuration => 0;
     public TimeSpan CurrentPosition { get; set; }
     public string OutputFileName { get; set; } = "";
     public FrameCachePool? FrameCachePool { get; set; }
     public ClipProject? GetSource(ClipSegment segment) => null;
     public void StopPlayback() { }
-    public ClipSegment AddSegment(ClipProject source, TimeSpan sourceIn, TimeSpan sourceOut, double trackPosition) => new();
-    public void ClearMedia() { }
-    public void SetSourceThumbnails(string path, IReadOnlyList<ThumbnailItem> items) { }
+    public ClipSegment AddClip(ClipProject source) => new();
+    public void SetSourceThumbnails(string path, IReadOnlyList<ThumbnailItem> thumbnails) { }
     public void SetAudioPeaks(string path, float[][] peaks) { }
+    public void NotifySegmentsChanged() { }
 }

@@ -22,133 +22,6 @@ using Windows.Storage.Streams;
 
 namespace MeltaVik.ViewModels;
 
-public sealed class FeedbackViewModel : ObservableObject
-{
-    private readonly FeedbackService _feedbackService;
-    private string _selectedCategory;
-    private string _subject = "";
-    private string _body = "";
-    private string _validationMessage = "";
-    private bool _wasSubmitted;
-    private string? _submissionReference;
-
-    public IReadOnlyList<string> Categories { get; } = new[]
-    {
-        "Bug / Issue",
-        "Feature Request",
-        "Usability / UX",
-        "Performance",
-        "Documentation",
-        "Other"
-    };
-
-    public FeedbackViewModel(FeedbackService feedbackService)
-    {
-        _feedbackService = feedbackService;
-        // The first category is the default, so Categories must not be empty.
-        _selectedCategory = Categories[0];
-        CreateCommand = new AsyncRelayCommand(CreateAsync, CanCreate);
-        CancelCommand = new RelayCommand(() => RequestClose?.Invoke());
-    }
-
-    public string SelectedCategory
-    {
-        get => _selectedCategory;
-        set { if (SetProperty(ref _selectedCategory, value)) ClearValidation(); }
-    }
-
-    public string Subject
-    {
-        get => _subject;
-        set
-        {
-            if (!SetProperty(ref _subject, value)) return;
-            ClearValidation();
-            // Create's enabled state depends only on Subject and Body, so only their setters
-            // re-query it, and the category setter does not.
-            CreateCommand.RaiseCanExecuteChanged();
-        }
-    }
-
-    public string Body
-    {
-        get => _body;
-        set
-        {
-            if (!SetProperty(ref _body, value)) return;
-            ClearValidation();
-            CreateCommand.RaiseCanExecuteChanged();
-        }
-    }
-
-    public string ValidationMessage
-    {
-        get => _validationMessage;
-        private set => SetProperty(ref _validationMessage, value);
-    }
-
-    public bool WasSubmitted
-    {
-        get => _wasSubmitted;
-        private set => SetProperty(ref _wasSubmitted, value);
-    }
-
-    public string? SubmissionReference
-    {
-        get => _submissionReference;
-        private set => SetProperty(ref _submissionReference, value);
-    }
-
-    public AsyncRelayCommand CreateCommand { get; }
-    public RelayCommand CancelCommand { get; }
-    public Action? RequestClose { get; set; }
-
-    /// <summary>
-    /// This goes through the public setters so that clearing Subject and Body also disables create.
-    /// </summary>
-    public void Reset()
-    {
-        SelectedCategory = Categories[0];
-        Subject = "";
-        Body = "";
-        ValidationMessage = "";
-        WasSubmitted = false;
-        SubmissionReference = null;
-    }
-
-    /// <summary>
-    /// Whitespace-only text counts as empty, so create stays disabled.
-    /// </summary>
-    private bool CanCreate() => !string.IsNullOrWhiteSpace(Subject) && !string.IsNullOrWhiteSpace(Body);
-
-    private async Task CreateAsync()
-    {
-        ValidationMessage = "";
-
-        try
-        {
-            var result = await _feedbackService.SubmitAsync(SelectedCategory, Subject, Body);
-            // The reference and flag are set before RequestClose so whoever closes the form can
-            // already read them.
-            SubmissionReference = result.Id;
-            WasSubmitted = true;
-            RequestClose?.Invoke();
-        }
-        catch (Exception ex)
-        {
-            // Any exception leaves the form open with the error shown, and the flag and reference
-            // keep their earlier values.
-            ValidationMessage = "Could not create feedback: " + ex.Message;
-        }
-    }
-
-    private void ClearValidation()
-    {
-        if (ValidationMessage.Length > 0)
-            ValidationMessage = "";
-    }
-}
-
 public sealed class MainViewModel : ObservableObject
 {
     private const int ThumbnailCount = 60;
@@ -237,18 +110,10 @@ public sealed class MainViewModel : ObservableObject
     public BackgroundJobService Jobs { get; }
     public AsyncRelayCommand SignInCommand { get; }
 
-    /// <summary>The first clip opened; Timeline.GetSource names the source of each segment.</summary>
-    public ClipProject? Clip
-    {
-        get => _clip;
-        private set { if (SetProperty(ref _clip, value)) Timeline.Clip = value; }
-    }
+    /// <summary>The project clip, the first one opened; Timeline.GetSource names each segment's source.</summary>
+    public ClipProject? Clip { get => _clip; private set => SetProperty(ref _clip, value); }
 
-    public bool HasMedia
-    {
-        get => _hasMedia;
-        set { if (SetProperty(ref _hasMedia, value)) Timeline.HasMedia = value; }
-    }
+    public bool HasMedia { get => _hasMedia; set => SetProperty(ref _hasMedia, value); }
 
     public bool IsPro => Account.IsPro;
     /// <summary>The licence gate for the effects: only a Pro account can use them.</summary>
@@ -324,7 +189,7 @@ public sealed class MainViewModel : ObservableObject
         }
 
         var clip = (await ProbeAllAsync(new[] { path }))[0];
-        Timeline.AddSegment(clip, TimeSpan.Zero, clip.Duration, Timeline.TrackDuration);
+        Timeline.AddClip(clip);
         AddSource(clip);
         SaveSession();
     }
@@ -334,6 +199,8 @@ public sealed class MainViewModel : ObservableObject
         var settings = _settingsService.Load();
         settings.Theme = name;
         _settingsService.Save(settings);
+        // Recolouring needs the running app; without its window (as in the tests) the choice is only saved.
+        if (App.MainWindowInstance is null) return;
         // App.xaml sets no theme, so RequestedTheme is the system's, as at start.
         ThemePalettes.Apply(name, Application.Current.RequestedTheme == ApplicationTheme.Dark);
     }
@@ -349,18 +216,26 @@ public sealed class MainViewModel : ObservableObject
 
         _mediaJobs.Cancel();
         _mediaJobs = new CancellationTokenSource();
-        Timeline.StopPlayback();
-        Timeline.ClearMedia();
         _sources.Clear();
-        Clip = clips[0];
+        Timeline.Thumbnails.Clear();
+        // A new project clip starts a new timeline holding that whole clip.
+        Timeline.Clip = Clip = clips[0];
         Filters.SetSourceSize(clips[0].Width, clips[0].Height);
         if (segments is null)
-            foreach (var clip in clips)
-                Timeline.AddSegment(clip, TimeSpan.Zero, clip.Duration, Timeline.TrackDuration);
+            foreach (var clip in clips.Skip(1)) Timeline.AddClip(clip);
         else
-            foreach (var s in segments)
-                Timeline.AddSegment(clips.First(c => string.Equals(c.FilePath, s.SourcePath, StringComparison.OrdinalIgnoreCase)),
-                    TimeSpan.FromSeconds(s.SourceInSeconds), TimeSpan.FromSeconds(s.SourceOutSeconds), s.TrackPositionSeconds);
+        {
+            var whole = Timeline.Segments[0];
+            foreach (var saved in segments)
+            {
+                var segment = Timeline.AddClip(clips.First(c => string.Equals(c.FilePath, saved.SourcePath, StringComparison.OrdinalIgnoreCase)));
+                segment.SourceIn = TimeSpan.FromSeconds(saved.SourceInSeconds);
+                segment.SourceOut = TimeSpan.FromSeconds(saved.SourceOutSeconds);
+                segment.TrackPosition = saved.TrackPositionSeconds;
+            }
+            Timeline.Segments.Remove(whole);
+            Timeline.NotifySegmentsChanged();
+        }
         Timeline.OutputFileName = outputFileName;
         FrameCachePool.Retain(paths);
         foreach (var clip in clips) AddSource(clip);
@@ -411,7 +286,11 @@ public sealed class MainViewModel : ObservableObject
             var items = new List<ThumbnailItem>();
             foreach (var t in await _ffmpeg.ExtractThumbnailsAsync(clip, ThumbnailCount, ThumbnailWidth, ct))
                 items.Add(new ThumbnailItem(t.Index, t.Ratio, await ToBitmapAsync(t.Bytes)));
-            Timeline.SetSourceThumbnails(clip.FilePath, items);
+            // The project clip's filmstrip is the timeline's own collection; other sources are kept by path.
+            if (ReferenceEquals(clip, Timeline.Clip))
+                foreach (var item in items) Timeline.Thumbnails.Add(item);
+            else
+                Timeline.SetSourceThumbnails(clip.FilePath, items);
             PerfTrace.Mark("thumbnails_done", new { count = items.Count });
         }, ct);
         await RunJobAsync("Reading audio", name, async () =>
@@ -465,9 +344,15 @@ public sealed class MainViewModel : ObservableObject
 
     private async Task CheckForUpdatesAsync()
     {
-        if (await _updateService.CheckForUpdateAsync() is not { } update) return;
-        if (await DialogService.ConfirmUpdateAsync(UpdateService.CurrentVersion, update.Version, update.Notes))
-            await _updateService.DownloadAndInstallAsync(update.Version);
+        UpdateInfo? update;
+        // The automatic check stays quiet when the update server cannot be reached.
+        try { update = await _updateService.CheckForUpdateAsync(); }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return; }
+        if (update is null || !await DialogService.ConfirmUpdateAsync(UpdateService.CurrentVersion, update.Version, update.Notes))
+            return;
+        await _updateService.DownloadAndStartInstallerAsync(update);
+        // The installer replaces the app, so the window closes without asking about unsaved work.
+        App.MainWindowInstance?.CloseForUpdate();
     }
 
     // ---- Session recovery ----

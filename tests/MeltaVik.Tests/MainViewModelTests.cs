@@ -5,15 +5,27 @@ using Xunit;
 
 namespace MeltaVik.Tests;
 
+/// <summary>
+/// Runs alone (the settings collection), as it saves settings and points the API base at its own
+/// stand-in server for the startup update check.
+/// </summary>
+[Collection("Settings file")]
 public class MainViewModelTests
 {
+    private static readonly StubServer.StubServer Server = StubServer.StubServer.Start();
+
+    public MainViewModelTests() => Environment.SetEnvironmentVariable("QUATEFEN_API_BASE", Server.BaseUrl);
+
     private static MainViewModel NewViewModel()
     {
         var ffmpeg = new FFmpegService();
         var account = new AccountService();
+        // The test holds the only job slot, so the background jobs stay queued: their thumbnails
+        // are WinUI bitmaps, which cannot be made off Windows.
+        var jobs = new BackgroundJobService();
+        jobs.EnqueueAsync("held by the test", CancellationToken.None).Wait();
         return new MainViewModel(ffmpeg, new FilterService(), new UploadService(ffmpeg, account), account,
-            new SettingsService(), new UpdateService(), new FeedbackService(), new BackgroundJobService(),
-            new FrameCachePool(ffmpeg));
+            new SettingsService(), new UpdateService(), new FeedbackService(), jobs, new FrameCachePool(ffmpeg));
     }
 
     private static (double TrackPosition, double In, double Out, string Source)[] Layout(MainViewModel vm) =>
@@ -90,8 +102,7 @@ public class MainViewModelTests
     [Fact]
     public void SetTheme_SavesTheThemeName()
     {
-        // Applying the palette needs WinUI, which is not here; the name is saved before that.
-        Record.Exception(() => NewViewModel().SetTheme("Discord"));
+        NewViewModel().SetTheme("Discord");
 
         Assert.Equal("Discord", new SettingsService().Load().Theme);
     }
