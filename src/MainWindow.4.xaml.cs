@@ -1,3 +1,8 @@
+/*
+ * The native shapes MainWindow's window hooks pass to and from user32 and comctl32: the callback
+ * delegates for child enumeration, subclassing and the replaced window procedure, and the
+ * sequential structs those messages carry.
+ */
 using System;
 using Microsoft.UI.Xaml;
 
@@ -5,45 +10,11 @@ namespace MeltaVik
 {
     public sealed partial class MainWindow : Window
     {
-        private partial class MainWindow_obj1_Bindings : global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainWindow_Bindings
-        {
-            private void Update_(global::MeltaVik.MainWindow obj, int phase)
-            {
-                if (obj != null && (phase & (NOT_PHASED | (1 << 0))) != 0)
-                {
-                    Update_DropZoneButton(obj.DropZoneButton, phase);
-                }
-            }
-            private void Update_DropZoneButton(global::Microsoft.UI.Xaml.Controls.Button obj, int phase)
-            {
-                if ((phase & (NOT_PHASED | (1 << 0))) != 0)
-                {
-                    XamlBindingSetters.Set_Microsoft_UI_Xaml_Input_KeyboardAccelerator_ScopeOwner(obj12, obj, null);
-                }
-            }
-        }
-
         private delegate bool EnumWindowsProc(IntPtr hwnd, IntPtr lParam);
 
         private delegate IntPtr SubclassProc(IntPtr hwnd, uint msg, UIntPtr wParam, IntPtr lParam, UIntPtr subclassId, UIntPtr refData);
 
         private delegate IntPtr WindowProc(IntPtr hwnd, uint msg, UIntPtr wParam, IntPtr lParam);
-
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private interface IMainWindow_Bindings
-        {
-            void Initialize();
-            void Update();
-            void StopTracking();
-            void DisconnectUnloadedObject(int connectionId);
-        }
-
-        private interface IMainWindow_BindingsScopeConnector
-        {
-            System.WeakReference Parent { get; set; }
-            bool ContainsElement(int connectionId);
-            void RegisterForElementConnection(int connectionId, global::Microsoft.UI.Xaml.Markup.IComponentConnector connector);
-        }
 
         private struct MonitorInfo
         {

@@ -29,6 +29,8 @@ using Windows.Graphics;
 using Windows.System;
 using Windows.UI;
 using MeltaVik.Diagnostics;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 namespace MeltaVik;
 public sealed partial class MainWindow : Window
 {
@@ -104,7 +106,9 @@ public sealed partial class MainWindow : Window
         RootLayout.DataContext = vm;
 
         Title = AppTitleText;
+        AppTitleTextBlock.Text = AppTitleText;
         ShellVersionText.Text = AppVersionText;
+        LoadPreferenceItems();
         // The icon is applied only when the file is present in the app's Assets folder; otherwise
         // the default icon stays.
         string iconPath = Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico");
@@ -133,47 +137,14 @@ public sealed partial class MainWindow : Window
             presenter.PreferredMinimumWidth = 960;
             presenter.PreferredMinimumHeight = 600;
         }
-        _vm.Export.SetOutputFileName = name => _vm.Timeline.OutputFileName = name;
+        _vm.Export.SetOutputFileName = SetOutputFileName;
         ApplyDwmWindowFrameAttributes();
         AppWindow.Changed += OnAppWindowChanged;
         // Taskbar progress is bound to the native handle, which already exists at this point.
         _taskbarProgress = new(WindowNative.GetWindowHandle(this));
         _vm.Export.PropertyChanged += ExportPropertyChanged;
 
-        RootLayout.Loaded += (_, _) =>
-        {
-            // The flag makes the setup run once even if Loaded is raised again, for example after
-            // the root is re-added to the tree.
-            if (_postShellStartupStarted) return;
-            _postShellStartupStarted = true;
-
-            // The dialog hooks are assigned here because they need a live XamlRoot, which is not
-            // available before Loaded.
-            DialogService.XamlRoot = RootLayout.XamlRoot;
-            DialogService.PrepareToShowAsync = PrepareForServiceDialogAsync;
-            _vm.Export.ShowUploadProgress = ShowUploadProgressAsync;
-            _vm.Export.ShowExportProgressAsync = ShowExportProgressAsync;
-            _vm.Export.CloseExportProgressAsync = CloseExportProgressAsync;
-            _vm.Export.ReopenExport = () => Export_Click(this, new());
-            // Sign-in runs only outside UI capture mode and only when the command reports it can
-            // execute.
-            _vm.Export.SignIn = () => { if (!UiCaptureMode.Active && _vm.SignInCommand.CanExecute(null)) _vm.SignInCommand.Execute(null); };
-
-            using (StartupProfiler.Measure("MainWindow loaded shell setup"))
-            {
-                // Saved bounds are restored first so the inset, cache sizing and non-client
-                // regions are computed for the final window size.
-                if (!UiCaptureMode.Active) RestoreWindowBounds();
-                UpdateMaximizedContentInset();
-                UpdatePreviewViewportCacheSizing();
-                UpdateNonClientRegions();
-            }
-            QueueInitialWindowReveal();
-            // Completing this is what lets WaitForFirstPaintAsync move on to waiting for a
-            // rendered frame.
-            _loadedCompletion.TrySetResult(null);
-            if (!UiCaptureMode.Active) RunPostShellStartupAsync();
-        };
+        RootLayout.Loaded += RootLayout_Loaded;
         RootLayout.KeyDown += OnKeyDown;
 
         // Pressing space while a Button is focused triggers that button's Click twice in WinUI 3
@@ -183,38 +154,28 @@ public sealed partial class MainWindow : Window
         var playPause = new KeyboardAccelerator { Key = VirtualKey.Space };
         // Hidden placement stops the accelerator from showing a "Space" tooltip on elements.
         RootLayout.KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
-        playPause.Invoked += (_, args) =>
-        {
-            // Returning without setting Handled lets the space reach the text box as a typed
-            // character.
-            if (FocusManager.GetFocusedElement(RootLayout.XamlRoot) is TextBox) return;
-            args.Handled = true;
-            // Moving focus from a button to FocusSink stops a later space press from reaching that
-            // button.
-            if (FocusManager.GetFocusedElement(RootLayout.XamlRoot) is ButtonBase) FocusSink.Focus(FocusState.Programmatic);
-            _vm.Timeline.TogglePlayback();
-        };
+        playPause.Invoked += SpaceAccelerator_Invoked;
         RootLayout.KeyboardAccelerators.Add(playPause);
 
         // Right after a menu item is clicked, focus returns to the menu button and the highlight lingers.
-        ((MenuFlyout)FileMenuButton.Flyout).Closed += ClearButtonFocus;
-        ((MenuFlyout)SettingsMenuButton.Flyout).Closed += ClearButtonFocus;
+        ((MenuFlyout)FileMenuButton.Flyout).Closed += FocusEditorSink;
+        ((MenuFlyout)SettingsMenuButton.Flyout).Closed += FocusEditorSink;
 
         // A preview area resize only affects cache sizing; a window resize also changes the
         // maximized inset and the title bar regions.
-        PreviewArea.SizeChanged += (_, _) => UpdatePreviewViewportCacheSizing();
-        SizeChanged += (_, _) => { UpdateMaximizedContentInset(); UpdatePreviewViewportCacheSizing(); UpdateNonClientRegions(); };
-        MenuButtonsPanel.SizeChanged += (_, _) => UpdateNonClientRegions();
-        WindowControlsPanel.SizeChanged += (_, _) => UpdateNonClientRegions();
+        PreviewArea.SizeChanged += PreviewViewport_SizeChanged;
+        SizeChanged += Window_SizeChanged;
+        MenuButtonsPanel.SizeChanged += TitleBar_SizeChanged;
+        WindowControlsPanel.SizeChanged += CaptionButtons_SizeChanged;
         // This runs after every layout pass, so title bar regions follow any control that moves
         // without its own size changing.
-        RootLayout.LayoutUpdated += (_, _) => UpdateNonClientRegions();
+        RootLayout.LayoutUpdated += TitleBar_LayoutUpdated;
         AppWindow.Closing += OnAppWindowClosing;
         Closed += OnClosed;
 
         // LibVLC native libraries must be loaded before any player or media object is created.
         using (StartupProfiler.Measure("LibVLC Core.Initialize"))
-            Core.Initialize();
+            LibVLCSharp.Shared.Core.Initialize();
         // 16ms ≈ 60Hz, in step with a typical display refresh.
         _positionTimer = new() { Interval = TimeSpan.FromMilliseconds(16) };
         _positionTimer.Tick += OnPositionTimerTick;
@@ -222,93 +183,21 @@ public sealed partial class MainWindow : Window
         // most one seek, so many pointer moves between ticks collapse into a single seek to the
         // latest target.
         _scrubSeekTimer = new() { Interval = TimeSpan.FromMilliseconds(33) };
-        _scrubSeekTimer.Tick += (_, _) =>
-        {
-            if (!_scrubbing || !_scrubSeekDirty || !ActivePlayerHasMedia) return;
-            SetActivePlayerTime(_scrubTargetMs);
-            // A seek invalidates the remembered native paused position.
-            _nativePausedSourceMs = -1;
-            _scrubSeekDirty = false;
-        };
+        _scrubSeekTimer.Tick += ScrubSeekTimer_Tick;
         // A one-shot delay: the tick stops the timer and ends scrub mode only if scrubbing is
         // still active.
         _scrubEndTimer = new() { Interval = TimeSpan.FromMilliseconds(80) };
-        _scrubEndTimer.Tick += (_, _) =>
-        {
-            _scrubEndTimer.Stop();
-            if (_scrubbing) EndScrubMode();
-        };
+        _scrubEndTimer.Tick += ScrubEndTimer_Tick;
         _scrubOverlayHideTimer = new() { Interval = TimeSpan.FromMilliseconds(60) };
-        _scrubOverlayHideTimer.Tick += (_, _) => {
-            // While scrubbing continues, the overlay stays up and this timer simply stops.
-            if (_scrubbing)
-            {
-                _scrubOverlayHideTimer.Stop();
-                return;
-            }
-
-            // With filters active the overlays are dropped at once instead of waiting for the
-            // native frame to catch up.
-            if (_vm.Filters.HasFilters)
-            {
-                _scrubOverlayHideTimer.Stop();
-                _vm.IsScrubbing = false;
-                _vm.ShowScrubCache = false;
-                _vm.ShowScrubFallbackFrame = false;
-                return;
-            }
-
-            // Until the deadline, the reveal waits for the displayed-picture count to exceed its
-            // baseline and then hold the same value on two consecutive ticks, meaning a new
-            // picture has been shown and presentation has settled.
-            if (_pendingNativeRevealMs >= 0 && Environment.TickCount64 < _pendingNativeRevealDeadline)
-            {
-                long pictures = GetDisplayedPictureCount();
-                bool presentationWasSampled = pictures > _pendingNativeRevealPictures
-                    && pictures == _lastRevealPictureSample;
-                _lastRevealPictureSample = pictures;
-                if (!presentationWasSampled)
-                    return;
-
-                // The tolerance is one and a half frames, at least 24ms: at 30fps, 33.33 × 1.5 =
-                // 50ms; at 120fps, 8.33 × 1.5 rounds to 12, so 24 applies.
-                long close = Math.Max(24, (long)Math.Round(GetFrameDurationMs() * 1.5));
-                if (Math.Abs(GetActivePlayerTimeMs() - _pendingNativeRevealMs) > close)
-                    return;
-            }
-            // This point is reached when the frame matched or the deadline passed, so the overlay
-            // never stays up longer than the deadline.
-            _scrubOverlayHideTimer.Stop();
-            _pendingNativeRevealMs = -1;
-            _vm.IsScrubbing = false;
-            RevealNativePausedFrame();
-        };
+        _scrubOverlayHideTimer.Tick += ScrubOverlayHideTimer_Tick;
         _smoothScrubTimer = new() { Interval = TimeSpan.FromMilliseconds(16) };
-        _smoothScrubTimer.Tick += (_, _) => OnSmoothScrubTick();
+        _smoothScrubTimer.Tick += SmoothScrubTimer_Tick;
         vm.PropertyChanged += VmPropertyChanged;
         vm.Timeline.PropertyChanged += TimelinePropertyChanged;
         vm.FrameCachePool.CacheChanged += OnPreviewCacheChanged;
         vm.Timeline.SegmentAudioChanged += UpdateMediaVolume;
-        TimelineControl.AddMediaRequested += async () =>
-        {
-            try
-            {
-                // A null or whitespace path means the picker was cancelled and nothing is added.
-                string? path = await PickerService.PickVideoFileAsync();
-                if (!string.IsNullOrWhiteSpace(path)) await _vm.AddClipToTimelineAsync(path);
-            }
-            catch (Exception ex) { await DialogService.ShowErrorAsync("Couldn't open file", ex.Message); }
-        };
-        TimelineControl.MediaFilesDropped += async paths =>
-        {
-            try
-            {
-                // Dropped files are added one at a time in order; the first failure skips the
-                // remaining files and shows one error.
-                foreach (string path in paths) await _vm.AddClipToTimelineAsync(path);
-            }
-            catch (Exception ex) { await DialogService.ShowErrorAsync("Couldn't open file", ex.Message); }
-        };
+        TimelineControl.AddMediaRequested += OpenMedia;
+        TimelineControl.MediaFilesDropped += AddClipsToTimeline;
     }
 
     private DispatcherQueue Ui => DispatcherQueue;
@@ -803,6 +692,6 @@ public sealed partial class MainWindow : Window
         // The flag keeps the Rendering handler from being attached more than once.
         if (!PerfTrace.Enabled || _perfMainVisibleArmed) return;
         _perfMainVisibleArmed = true;
-        CompositionTarget.Rendering += PerfMarkMainVisiblePresented;
+        CompositionTarget.Rendering += OnFirstFrameRendered;
     }
 }

@@ -1,0 +1,23 @@
+// PLACEHOLDER: replaced by the real ExportViewModel at merge.
+using MeltaVik.Core;
+using MeltaVik.Models;
+
+namespace MeltaVik.ViewModels;
+
+public class ExportViewModel : ObservableObject
+{
+    public ExportSettings Settings { get; } = null!;
+    public bool IsExporting { get; }
+    /// <summary>0..100.</summary>
+    public double ExportProgress { get; }
+    public Action<string>? SetOutputFileName { get; set; }
+    /// <summary>Completes once the upload dialog is open (the upload runs on).</summary>
+    public Func<UploadProgressViewModel, Task>? ShowUploadProgress { get; set; }
+    /// <summary>Closes the export dialog, then completes once the progress dialog is open.</summary>
+    public Func<Task>? ShowExportProgressAsync { get; set; }
+    /// <summary>Completes once the progress dialog has closed.</summary>
+    public Func<Task>? CloseExportProgressAsync { get; set; }
+    public Action? ReopenExport { get; set; }
+    public Action? SignIn { get; set; }
+    public Task RunExportForScenarioAsync(string folder) => throw new NotImplementedException();
+}

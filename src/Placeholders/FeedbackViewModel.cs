@@ -1,0 +1,6 @@
+// PLACEHOLDER: replaced by the real FeedbackViewModel at merge.
+namespace MeltaVik.ViewModels;
+
+public class FeedbackViewModel
+{
+}
