@@ -31,6 +31,7 @@ public sealed partial class MainWindow : Window
     private bool _resumePlaybackAfterOpen;
     private long _initialFramePauseMs;
     private long _firstFrameFence = -1;
+    private long _firstFrameDeadline;
     private bool _syncingFromMedia;
 
     private readonly DispatcherTimer _positionTimer;
@@ -84,7 +85,8 @@ public sealed partial class MainWindow : Window
     private WriteableBitmap? _scrubCacheBitmap;
     private int _cacheFrameWidth;
     private int _cacheFrameHeight;
-    private (int Width, int Height) _previewCacheViewport;
+    /// <summary>Cached-frame size last given to each source's frame cache.</summary>
+    private readonly Dictionary<string, (int Width, int Height)> _previewCacheSizes = new(StringComparer.OrdinalIgnoreCase);
 
     private readonly string _previewMixFolder;
     /// <summary>Preview mix file per segment audio state (see PreviewMixKey).</summary>
@@ -139,6 +141,7 @@ public sealed partial class MainWindow : Window
         _player.Play(media);
         // Armed after Play so the fence counts the new media's pictures.
         ArmFirstFrameWatcher();
+        UpdatePreviewViewportCacheSizing();
     }
 
     private ClipProject? SourceOf(ClipSegment? segment) =>
@@ -146,21 +149,24 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// Watches for the next picture the player presents: marks the first video frame and, when
-    /// the open was not meant to play, holds that frame paused.
+    /// the open was not meant to play, holds that frame paused. Media that shows no picture
+    /// within two seconds (no video track) is held all the same.
     /// </summary>
     private void ArmFirstFrameWatcher()
     {
         if (_firstFrameFence < 0)
             CompositionTarget.Rendering += OnFirstFrameWatch;
         _firstFrameFence = GetDisplayedPictureCount();
+        _firstFrameDeadline = Environment.TickCount64 + 2000L;
     }
 
     private void OnFirstFrameWatch(object? sender, object e)
     {
-        if (_openingMedia || GetDisplayedPictureCount() <= _firstFrameFence) return;
+        bool presented = !_openingMedia && GetDisplayedPictureCount() > _firstFrameFence;
+        if (!presented && Environment.TickCount64 < _firstFrameDeadline) return;
         CompositionTarget.Rendering -= OnFirstFrameWatch;
         _firstFrameFence = -1;
-        PerfTrace.Mark("first_video_frame", new { sourceMs = GetActivePlayerTimeMs() });
+        if (presented) PerfTrace.Mark("first_video_frame", new { sourceMs = GetActivePlayerTimeMs() });
         if (_initialFramePauseMs < 0 || _vm.Timeline.IsPlaying) return;
         long heldMs = _initialFramePauseMs;
         _initialFramePauseMs = -1;
@@ -249,7 +255,7 @@ public sealed partial class MainWindow : Window
         if (_playbackTransitionBridgeActive)
         {
             bool presented = GetDisplayedPictureCount() > _playbackTransitionBridgePictures
-                && actualMs >= _playbackTransitionBridgeSourceMs;
+                && actualMs + (long)Math.Round(GetFrameDurationMs()) >= _playbackTransitionBridgeSourceMs;
             if (presented || Environment.TickCount64 >= _playbackTransitionBridgeDeadline)
                 EndPlaybackTransitionBridge();
         }
@@ -434,7 +440,7 @@ public sealed partial class MainWindow : Window
             LoadPlaybackMedia(mediaPath, sourceMs, autoplay: false);
             return;
         }
-        if (_initialFramePauseMs >= 0 || _firstFrameFence >= 0)
+        if (_initialFramePauseMs >= 0)
         {
             // The opened media has not shown its first frame yet; the watcher seeks there.
             _pendingQuickScrubSeekMs = sourceMs;
@@ -722,13 +728,18 @@ public sealed partial class MainWindow : Window
                 LoadingPanel.Visibility = _vm.ShowLoadingOverlay ? Visibility.Visible : Visibility.Collapsed;
                 break;
             case nameof(MainViewModel.HasMedia):
-                DropZoneButton.Visibility = _vm.HasMedia ? Visibility.Collapsed : Visibility.Visible;
-                if (!_vm.HasMedia) ClearPlaybackMedia();
-                break;
             case nameof(MainViewModel.Clip):
+                DropZoneButton.Visibility = _vm.HasMedia ? Visibility.Collapsed : Visibility.Visible;
+                if (!_vm.HasMedia)
+                {
+                    ClearPlaybackMedia();
+                    break;
+                }
+                // A new clip may come with a cleared pool, so every source is sized again.
+                if (e.PropertyName == nameof(MainViewModel.Clip)) _previewCacheSizes.Clear();
                 UpdatePreviewViewportCacheSizing();
                 // A newly loaded clip shows its frame at the playhead.
-                if (_vm.Clip is not null && _vm.HasMedia && !_vm.Timeline.IsPlaying) SeekPaused();
+                if (_vm.Clip is not null && !_vm.Timeline.IsPlaying) SeekPaused();
                 break;
         }
     }
@@ -773,8 +784,7 @@ public sealed partial class MainWindow : Window
         double scale = RootLayout.XamlRoot?.RasterizationScale ?? 0;
         if (scale <= 0 || _vm.Clip is null) return;
         var viewport = ((int)Math.Ceiling(PreviewArea.ActualWidth * scale), (int)Math.Ceiling(PreviewArea.ActualHeight * scale));
-        if (viewport.Item1 <= 0 || viewport.Item2 <= 0 || viewport == _previewCacheViewport) return;
-        _previewCacheViewport = viewport;
+        if (viewport.Item1 <= 0 || viewport.Item2 <= 0) return;
 
         var sources = _vm.Timeline.Segments.Select(s => SourceOf(s)).Append(_vm.Clip)
             .OfType<ClipProject>().Where(s => s.Width > 0 && s.Height > 0)
@@ -785,6 +795,8 @@ public sealed partial class MainWindow : Window
             // Even sizes keep the decoder's scaler happy.
             int width = Math.Max(2, (int)Math.Round(source.Width * fit / 2) * 2);
             int height = Math.Max(2, (int)Math.Round(source.Height * fit / 2) * 2);
+            if (_previewCacheSizes.TryGetValue(source.FilePath, out var applied) && applied == (width, height)) continue;
+            _previewCacheSizes[source.FilePath] = (width, height);
             _vm.FrameCachePool.ConfigureMedia(source.FilePath, source.Duration, source.FrameRate, width, height);
         }
     }
