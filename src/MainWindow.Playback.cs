@@ -162,7 +162,13 @@ public sealed partial class MainWindow : Window
 
     private void OnFirstFrameWatch(object? sender, object e)
     {
-        bool presented = !_openingMedia && GetDisplayedPictureCount() > _firstFrameFence;
+        if (_openingMedia)
+        {
+            // The two seconds run from the end of the open.
+            _firstFrameDeadline = Environment.TickCount64 + 2000L;
+            return;
+        }
+        bool presented = GetDisplayedPictureCount() > _firstFrameFence;
         if (!presented && Environment.TickCount64 < _firstFrameDeadline) return;
         CompositionTarget.Rendering -= OnFirstFrameWatch;
         _firstFrameFence = -1;
@@ -269,8 +275,11 @@ public sealed partial class MainWindow : Window
         }
         RefreshPlaybackAnchor(actualMs);
 
+        // Right after a seek or resume the player may still report where it was, so the native
+        // boundary counts only once the resume grace is over.
         long outMs = (long)Math.Round(_playbackSegment.SourceOut.TotalMilliseconds);
-        if (actualMs >= outMs || _player!.State == VLCState.Ended)
+        if (_playbackClock.ElapsedMilliseconds >= _playbackResumeGraceUntilMs
+            && (actualMs >= outMs || _player!.State == VLCState.Ended))
         {
             AdvanceToNextSegment();
             return;
@@ -376,6 +385,8 @@ public sealed partial class MainWindow : Window
     private void StopPlaybackAtPause()
     {
         _positionTimer.Stop();
+        // A load still opening holds its first frame instead of playing on.
+        _resumePlaybackAfterOpen = false;
         if (_playingThroughGap)
         {
             ClearGapPlaybackState();
@@ -388,7 +399,9 @@ public sealed partial class MainWindow : Window
             ResetPlaybackClock();
             return;
         }
-        long displayMs = GetPauseDisplaySourceMs();
+        long displayMs = NormalizePausedSourceMs(
+            _openingMedia && _pendingInitialSourceMs >= 0 ? _pendingInitialSourceMs : GetPauseDisplaySourceMs(),
+            _playbackSegment);
         _normalPausePending = true;
         _normalPauseSegment = _playbackSegment;
         _normalPauseDisplaySourceMs = displayMs;
@@ -429,6 +442,7 @@ public sealed partial class MainWindow : Window
         if (mediaPath is null) return;
         if (_openingMedia && MediaPathEquals(mediaPath, _currentMediaPath))
         {
+            _playbackSegment = segment;
             _pendingInitialSourceMs = sourceMs;
             ShowCachedFrameOrFallback(segment, sourceMs);
             return;

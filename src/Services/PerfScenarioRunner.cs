@@ -36,7 +36,7 @@ namespace MeltaVik.Services
         private static readonly TimeSpan MarkerTimeout = TimeSpan.FromSeconds(300);
         private static readonly TimeSpan SkimTimeout = TimeSpan.FromSeconds(900);
 
-        private static readonly string? Scenario = null;
+        private static readonly string? Scenario = Normalize(Environment.GetEnvironmentVariable(ScenarioVariable));
         /// <summary>
         /// Read once when the type is initialized, so the variable must be set before the process
         /// starts. Normalize turns a blank value into null and strips whitespace and surrounding
