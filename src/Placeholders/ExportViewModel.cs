@@ -1,14 +1,25 @@
 // PLACEHOLDER: replaced by the real ExportViewModel at merge.
 using MeltaVik.Core;
+using MeltaVik.Models;
 
 namespace MeltaVik.ViewModels;
 
-public sealed class ExportViewModel : ObservableObject
+public class ExportViewModel : ObservableObject
 {
-    // Bound by ExportDialog.xaml: Settings.(VideoCodec, Container, BitrateMode, Crf, Bitrate, MaxHeight,
-    // EmbedUpload, DiscordOptimized), OutputFileName, OutputDuration, PlanLimitText, CanUpload,
-    // ShowsDiscordPreset, DiscordPresetFormat, DiscordPresetQuality, ExportActionText, SignInCommand.
-    public object Settings { get; } = new();
+    public ExportSettings Settings { get; } = null!;
+    public bool IsExporting { get; }
+    /// <summary>0..100.</summary>
+    public double ExportProgress { get; }
+    public Action<string>? SetOutputFileName { get; set; }
+    /// <summary>Completes once the upload dialog is open (the upload runs on).</summary>
+    public Func<UploadProgressViewModel, Task>? ShowUploadProgress { get; set; }
+    /// <summary>Closes the export dialog, then completes once the progress dialog is open.</summary>
+    public Func<Task>? ShowExportProgressAsync { get; set; }
+    /// <summary>Completes once the progress dialog has closed.</summary>
+    public Func<Task>? CloseExportProgressAsync { get; set; }
+    public Action? ReopenExport { get; set; }
+    public Action? SignIn { get; set; }
+    public Task RunExportForScenarioAsync(string folder) => throw new NotImplementedException();
     public string OutputFileName { get; set; } = "";
     public string OutputDuration => "";
     public string PlanLimitText => "";
@@ -20,8 +31,6 @@ public sealed class ExportViewModel : ObservableObject
     public RelayCommand SignInCommand { get; } = new(() => { });
     public RelayCommand ExportCommand { get; } = new(() => { });
     public RelayCommand CancelExportCommand { get; } = new(() => { });
-    public bool IsExporting => false;
-    public double ExportProgress => 0;
     public string ExportStatus => "";
     public string EstimatedSize => "";
     public void UpdateEstimatedSize() { }

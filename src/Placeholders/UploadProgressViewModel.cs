@@ -3,17 +3,17 @@ using MeltaVik.Core;
 
 namespace MeltaVik.ViewModels;
 
-public sealed class UploadProgressViewModel : ObservableObject
+public class UploadProgressViewModel : ObservableObject
 {
+    public double ProgressPercent { get; }
+    public bool IsDone { get; }
+    public bool IsError { get; }
     public Action? CloseRequested { get; set; }
     public Action? ReopenExport { get; set; }
     public RelayCommand CopyUrlCommand { get; } = new(() => { });
     public RelayCommand CancelCommand { get; } = new(() => { });
     public RelayCommand RetryCommand { get; } = new(() => { });
     public RelayCommand OpenFolderCommand { get; } = new(() => { });
-    public bool IsDone => false;
-    public bool IsError => false;
-    public double ProgressPercent => 0;
     public string EmbedUrl => "";
     public string StatusMessage => "";
     public string FallbackNotice => "";

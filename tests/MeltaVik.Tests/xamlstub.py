@@ -34,7 +34,7 @@ def clr_type(tag):
 def handlers_of(el):
     """Attribute values that name a method: plain identifiers on event-like attributes."""
     for key, value in el.attrib.items():
-        if "{" in key or "." in key or not NAME.match(value):
+        if "{" in key or "." in key or not NAME.match(value) or value in ("True", "False"):
             continue
         if re.search(r"(Click|Changed|Changing|Loaded|Unloaded|Opened|Closed|Closing|Tapped|Pressed|"
                      r"Released|Moved|Entered|Exited|Down|Up|Over|Drop|Invoked|Checked|Focus|Toggled|"
