@@ -326,6 +326,7 @@ public sealed partial class TimelineView : UserControl
             // DataContextChanged does not reliably re-fire after navigation; re-subscribe
             // to whatever TimelineViewModel the DataContext carries now.
             DetachViewModelEvents(_vm);
+            _vm = DataContext as TimelineViewModel;
             AttachViewModelEvents(_vm);
             RefreshLayout();
         };
@@ -1250,8 +1251,8 @@ public sealed partial class TimelineView : UserControl
 
     /// <summary>
     /// When no candidate is wide enough, falls back to the largest candidate above the previous
-    /// step. The 1e-6 margin keeps a candidate equal to minExclusive from being taken again through
-    /// rounding.
+    /// step, or to twice the previous step when none is above it. The 1e-6 margin keeps a candidate
+    /// equal to minExclusive from being taken again through rounding.
     /// </summary>
     private static double PickRulerStep(
         IEnumerable<double> candidates,
@@ -1268,7 +1269,7 @@ public sealed partial class TimelineView : UserControl
                 return candidate;
         }
 
-        return candidates.Last(step => step > minExclusive + 0.000001);
+        return candidates.LastOrDefault(step => step > minExclusive + 0.000001, minExclusive * 2);
     }
 
     /// <summary>
