@@ -297,10 +297,17 @@ public sealed class MainViewModel : ObservableObject
             Timeline.SetAudioPeaks(clip.FilePath, await _ffmpeg.ComputeAudioPeaksAsync(clip, ct)), ct);
         await RunJobAsync("Preparing preview", name, async () =>
         {
-            int width = Math.Min(CacheFrameWidth, clip.Width);
-            int height = Math.Max(2, (int)Math.Round(width * (double)clip.Height / Math.Max(1, clip.Width) / 2) * 2);
-            await FrameCachePool.ConfigureMedia(clip.FilePath, clip.Duration, clip.FrameRate, width, height).WarmupAsync(ct);
-            PerfTrace.Mark("framecache_done", new { width, height });
+            // The window sizes each source's cache to the preview area; one it has not sized yet
+            // is cached at most CacheFrameWidth wide until it does.
+            var cache = FrameCachePool.TryGet(clip.FilePath);
+            if (cache is not { FrameWidth: > 0 })
+            {
+                int width = Math.Min(CacheFrameWidth, clip.Width);
+                int height = Math.Max(2, (int)Math.Round(width * (double)clip.Height / Math.Max(1, clip.Width) / 2) * 2);
+                cache = FrameCachePool.ConfigureMedia(clip.FilePath, clip.Duration, clip.FrameRate, width, height);
+            }
+            await cache.WarmupAsync(ct);
+            PerfTrace.Mark("framecache_done", new { cache.FrameWidth, cache.FrameHeight });
         }, ct);
     }
 

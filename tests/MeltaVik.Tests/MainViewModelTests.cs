@@ -83,6 +83,7 @@ public class MainViewModelTests
     {
         var editor = NewViewModel();
         await editor.LoadFileAsync(MediaTests.MakeClip());
+        editor.Timeline.Segments[0].SourceIn = TimeSpan.FromSeconds(0.25);
         editor.Timeline.OutputFileName = "my edit";
         await editor.AddClipToTimelineAsync(MediaTests.MakeClip());
 
