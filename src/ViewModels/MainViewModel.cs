@@ -160,7 +160,7 @@ public sealed class MainViewModel : ObservableObject
         else if (ReadSession() is { } session)
         {
             bool? restore = await DialogService.ConfirmRestoreSessionAsync(
-                Path.GetFileName(session.ClipPaths.FirstOrDefault() ?? ""),
+                Path.GetFileName(session.ClipPaths[0]),
                 RestoreSessionDialog.FormatSaved(session.SavedAt, DateTime.Now),
                 RestoreSessionDialog.FormatSummary(session.Segments, 0));
             // Closing the prompt without a choice keeps the session for the next start.
@@ -418,8 +418,13 @@ public sealed class MainViewModel : ObservableObject
             }).ToList(),
             OutputFileName = Timeline.OutputFileName,
         };
-        Directory.CreateDirectory(AppPaths.LocalAppFolder);
-        File.WriteAllText(SessionPath, JsonSerializer.Serialize(session));
+        // Recovery is best effort: a write that fails leaves the last saved state for the next one.
+        try
+        {
+            Directory.CreateDirectory(AppPaths.LocalAppFolder);
+            File.WriteAllText(SessionPath, JsonSerializer.Serialize(session));
+        }
+        catch (IOException) { }
     }
 
     private void ClearSession()
