@@ -156,3 +156,19 @@ public class TimelineTests
         Assert.Equal(1, vm.ZoomLevel);
     }
 }
+
+public class TimelineRulerTests
+{
+    [Fact]
+    public void RulerStepsForTwoHoursInANarrowTimelineRise()
+    {
+        var build = typeof(MeltaVik.Views.TimelineView).GetMethod("BuildRulerScale",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+        object scale = build.Invoke(null, [200 / 7200.0, 30.0, 78.0])!;
+        double Step(string name) => (double)scale.GetType().GetProperty(name)!.GetValue(scale)!;
+
+        Assert.True(Step("MinorStep") < Step("MediumStep") && Step("MediumStep") < Step("MajorStep")
+            && Step("MajorStep") < Step("LabelStep"));
+    }
+}
