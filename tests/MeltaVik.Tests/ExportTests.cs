@@ -1,0 +1,197 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Reflection;
+using System.Text.Json;
+using MeltaVik.Models;
+using MeltaVik.Services;
+using MeltaVik.ViewModels;
+using Xunit;
+
+namespace MeltaVik.Tests;
+
+public class ExportTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("meltavik-export-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static string Run(string exe, params string[] args)
+    {
+        var psi = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var stderr = p.StandardError.ReadToEndAsync();
+        var stdout = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, stderr.Result);
+        return stdout.Trim();
+    }
+
+    /// <summary>An MPEG-4 Part 2 clip with AAC audio, so a re-encode (H.264) is told apart from a copy.</summary>
+    private string MakeClip(int seconds)
+    {
+        var clip = Path.Combine(_dir, "clip.mkv");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"testsrc=size=640x480:rate=25:duration={seconds}",
+            "-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}", "-c:v", "mpeg4", "-c:a", "aac", clip);
+        return clip;
+    }
+
+    private static string Probe(string file, string stream, string entries) =>
+        Run("ffprobe", "-v", "error", "-select_streams", stream, "-show_entries", entries, "-of", "csv=p=0", file);
+
+    private static double Seconds(string file) =>
+        double.Parse(Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", file), CultureInfo.InvariantCulture);
+
+    private static ClipSegment Segment(double start, double end) =>
+        new() { SourceIn = TimeSpan.FromSeconds(start), SourceOut = TimeSpan.FromSeconds(end) };
+
+    private static (ExportViewModel Vm, FiltersViewModel Filters) Create(string input, int seconds, params ClipSegment[] segments)
+    {
+        var ffmpeg = new FFmpegService();
+        var account = new AccountService();
+        var filters = new FiltersViewModel(new FilterService());
+        filters.SetSourceSize(640, 480);
+        var project = new ClipProject { FilePath = input, Duration = TimeSpan.FromSeconds(seconds), Width = 640, Height = 480, FrameRate = 25 };
+        var vm = new ExportViewModel(ffmpeg, filters, new UploadService(ffmpeg, account), account)
+        {
+            GetExportContext = () => (project.Duration, TimeSpan.Zero, project, input, "out", segments, _ => null),
+        };
+        return (vm, filters);
+    }
+
+    private string[] Outputs() => Directory.GetFiles(_dir, "out*");
+
+    [Fact]
+    public async Task TwoTrimmedSegments_WithCrf_JoinToTheirSpans_UnderMaxHeight()
+    {
+        var (vm, _) = Create(MakeClip(6), 6, Segment(1, 2.5), Segment(3, 5));
+        vm.Settings.BitrateMode = BitrateMode.Crf;
+        vm.Settings.Crf = 30;
+        vm.Settings.MaxHeight = 240;
+        var shown = 0;
+        vm.ShowExportProgressAsync = () => { shown++; Assert.True(vm.IsExporting); return Task.CompletedTask; };
+        vm.CloseExportProgressAsync = () => { shown++; Assert.False(vm.IsExporting); return Task.CompletedTask; };
+
+        await vm.ExportCommand.ExecuteAsync();
+
+        var output = Assert.Single(Outputs());
+        Assert.Equal(".mp4", Path.GetExtension(output));
+        Assert.Equal(3.5, Seconds(output), 1);
+        Assert.Equal("320,240,h264", Probe(output, "v:0", "stream=width,height,codec_name"));
+        Assert.Equal(2, shown);
+        Assert.Equal(100, vm.ExportProgress);
+    }
+
+    [Fact]
+    public async Task EffectsCrop_GivesTheCropSize()
+    {
+        var (vm, filters) = Create(MakeClip(2), 2, Segment(0, 1));
+        filters.IsEnabled = true;
+        filters.Crop.SetRect(0.25, 0.25, 0.5, 0.5);
+
+        await vm.ExportCommand.ExecuteAsync();
+
+        Assert.Equal("320,240", Probe(Assert.Single(Outputs()), "v:0", "stream=width,height"));
+    }
+
+    [Fact]
+    public async Task Remux_CopiesTheStreams()
+    {
+        var (vm, _) = Create(MakeClip(4), 4, Segment(0, 4));
+        vm.Settings.VideoCodec = "Match Source (Remux)";
+
+        await vm.ExportCommand.ExecuteAsync();
+
+        var output = Assert.Single(Outputs());
+        Assert.Equal("mpeg4", Probe(output, "v:0", "stream=codec_name"));
+        Assert.Equal("aac", Probe(output, "a:0", "stream=codec_name"));
+    }
+
+    [Fact]
+    public async Task Cancel_MidExport_StopsAndLeavesNoFile()
+    {
+        var (vm, _) = Create(MakeClip(20), 20, Segment(0, 20));
+        vm.Settings.Crf = 10;
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(vm.ExportProgress) && vm.ExportProgress > 0) vm.CancelExportCommand.Execute(null);
+        };
+
+        await vm.ExportCommand.ExecuteAsync();
+
+        Assert.False(vm.IsExporting);
+        Assert.Empty(Outputs());
+        Assert.Equal("Export cancelled", vm.ExportStatus);
+    }
+
+    [Fact]
+    public async Task UnreadableInput_EndsWithTheFailureText()
+    {
+        var bad = Path.Combine(_dir, "bad.mp4");
+        File.WriteAllText(bad, "not a video");
+        var (vm, _) = Create(bad, 5, Segment(0, 1));
+
+        await vm.ExportCommand.ExecuteAsync();
+
+        Assert.False(vm.IsExporting);
+        Assert.StartsWith("The video could not be", vm.ExportStatus);
+        Assert.Empty(Outputs());
+    }
+
+    [Fact]
+    public void EstimatedSize_IsBitrateTimesOutputDuration_ForCbr()
+    {
+        var (vm, _) = Create("clip.mp4", 30, Segment(0, 4), Segment(10, 16));
+        vm.Settings.BitrateMode = BitrateMode.Cbr;
+        vm.Settings.Bitrate = 4000;
+        vm.Settings.IncludeAudio = false;
+
+        Assert.Equal("0:10", vm.OutputDuration);
+        Assert.Equal("~5.0 MB", vm.EstimatedSize); // 4000 kbps × 10 s
+
+        vm.Settings.IncludeAudio = true;
+        Assert.Equal("~5.2 MB", vm.EstimatedSize); // plus 192 kbps of AAC
+    }
+
+    [Fact]
+    public void DiscordPreset_AppliesOnlyWhileUploading_AndMatchesItsTexts()
+    {
+        var (vm, _) = Create("clip.mp4", 60, Segment(0, 60));
+        var manual = JsonSerializer.Serialize(vm.Settings);
+        ExportSettings Preset() => (ExportSettings)typeof(ExportViewModel)
+            .GetMethod("CreateDiscordOptimizedSettings", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(vm, null)!;
+
+        vm.Settings.DiscordOptimized = true;
+        Assert.False(vm.ShowsDiscordPreset);
+        Assert.Equal("Export", vm.ExportActionText);
+
+        vm.Settings.EmbedUpload = true;
+        Assert.True(vm.ShowsDiscordPreset);
+        Assert.Equal("Export and upload", vm.ExportActionText);
+        var preset = Preset();
+        Assert.Contains(preset.Container.ToUpperInvariant(), vm.DiscordPresetFormat);
+        Assert.Contains("7.5 Mbps CBR", vm.DiscordPresetQuality);
+        Assert.Contains($"{preset.MaxHeight}p", vm.DiscordPresetQuality);
+        Assert.True(vm.DiscordPresetQuality.Split(' ').Length <= 8);
+
+        // 10 MB over 60 s leaves 1333 kbps, less 192 kbps of audio.
+        vm.Settings.SizeTarget = true;
+        Assert.Equal(1141, Preset().Bitrate);
+        Assert.Contains("1.14 Mbps CBR", vm.DiscordPresetQuality);
+
+        vm.Settings.SizeTarget = false;
+        vm.Settings.EmbedUpload = false;
+        vm.Settings.DiscordOptimized = false;
+        Assert.Equal(manual, JsonSerializer.Serialize(vm.Settings));
+    }
+
+    [Fact]
+    public void UploadFailures_AreCompactLinesPerHost()
+    {
+        Assert.Equal("Catbox: Failed\nqu.ax: Failed", UploadProgressViewModel.FormatFailure("Catbox: Failed.\nqu.ax: Failed."));
+        Assert.Equal("Catbox: uploads are temporarily unavailable\nqu.ax: the request timed out",
+            UploadProgressViewModel.FormatFailure("Catbox: uploads are temporarily unavailable; qu.ax: the request timed out."));
+        Assert.Equal("Catbox: one two three four five six seven",
+            UploadProgressViewModel.FormatFailure("Catbox: one two three four five six seven eight nine"));
+    }
+}
