@@ -77,7 +77,7 @@ public class ExportTests : IDisposable
         var output = Assert.Single(Outputs());
         Assert.Equal(".mp4", Path.GetExtension(output));
         Assert.Equal(3.5, Seconds(output), 1);
-        Assert.Equal("320,240,h264", Probe(output, "v:0", "stream=width,height,codec_name"));
+        Assert.Equal("h264,320,240", Probe(output, "v:0", "stream=width,height,codec_name"));
         Assert.Equal(2, shown);
         Assert.Equal(100, vm.ExportProgress);
     }
