@@ -3,8 +3,10 @@ namespace MeltaVik.Models;
 
 public class ClipSegment
 {
-    public double TrackPosition { get; set; }
-    public TimeSpan SourceIn { get; set; }
-    public TimeSpan SourceOut { get; set; }
-    public double EffectiveAudioGain { get; set; } = 1;
+    public virtual double TrackPosition { get; set; }
+    public virtual TimeSpan SourceIn { get; set; }
+    public virtual TimeSpan SourceOut { get; set; }
+    public double AudioOffset { get; set; }
+    public double EffectiveAudioGain => 1;
+    public Dictionary<int, ClipSegment> AudioTracks { get; } = new();
 }

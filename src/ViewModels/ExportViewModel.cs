@@ -9,6 +9,7 @@
  * follow the account's entitlements.
  */
 using System.Globalization;
+using System.Runtime.ExceptionServices;
 using MeltaVik.Core;
 using MeltaVik.Models;
 using MeltaVik.Services;
@@ -39,6 +40,7 @@ public sealed class ExportViewModel : ObservableObject
     private string _exportStatus = string.Empty;
     private string _estimatedSize = string.Empty;
     private string _outputDuration = "0:00";
+    private string _selectedUploadHost = nameof(UploadHost.Catbox);
 
     public ExportViewModel(FFmpegService ffmpeg, FiltersViewModel filters, UploadService uploadService, AccountService account)
     {
@@ -63,6 +65,12 @@ public sealed class ExportViewModel : ObservableObject
     }
 
     public ExportSettings Settings { get; } = new();
+
+    public IReadOnlyList<UploadHostOption> UploadHostOptions { get; } =
+        Enum.GetValues<UploadHost>().Select(h => new UploadHostOption(UploadProgressViewModel.HostName(h), h.ToString())).ToList();
+
+    /// <summary>The Value of the chosen UploadHostOption; it is tried first, the other host is the fallback.</summary>
+    public string SelectedUploadHost { get => _selectedUploadHost; set => SetProperty(ref _selectedUploadHost, value); }
 
     public AsyncRelayCommand ExportCommand { get; }
     public RelayCommand CancelExportCommand { get; }
@@ -240,7 +248,7 @@ public sealed class ExportViewModel : ObservableObject
         var filter = _filters.BuildVfChain();
         if (settings.VideoCodec == RemuxCodec &&
             (parts.Select(p => p.Item1).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1 ||
-             filter.Length > 0 || ordered.Any(s => s.EffectiveAudioGain != 1)))
+             filter.Length > 0 || ordered.Any(HasAudioEdits)))
         {
             // Copied streams cannot carry effects, gain changes or a second source's format.
             if (!await DialogService.ConfirmAsync("Remux unavailable",
@@ -283,18 +291,21 @@ public sealed class ExportViewModel : ObservableObject
 
         if (failure is not null)
         {
-            if (scenarioFolder is not null) throw failure;
+            if (scenarioFolder is not null) ExceptionDispatchInfo.Throw(failure);
             if (await DialogService.ConfirmAsync("Export failed", ExportStatus, "Back to export", "Close"))
                 ReopenExport?.Invoke();
             return;
         }
         if (!File.Exists(output) || !Settings.EmbedUpload) return;
 
-        var upload = new UploadProgressViewModel(_uploadService, UploadHost.Catbox) { ReopenExport = ReopenExport };
+        var upload = new UploadProgressViewModel(_uploadService, Enum.Parse<UploadHost>(SelectedUploadHost)) { ReopenExport = ReopenExport };
         var run = upload.StartAsync(output);
         if (ShowUploadProgress is not null) await ShowUploadProgress(upload);
         await run;
     }
+
+    private static bool HasAudioEdits(ClipSegment s) =>
+        s.EffectiveAudioGain != 1 || s.AudioOffset != 0 || s.AudioTracks.Values.Any(t => t.EffectiveAudioGain != 1 || t.AudioOffset != 0);
 
     private static ExportSettings CopyWithCodec(ExportSettings s, string codec) => new()
     {

@@ -126,15 +126,15 @@ public sealed class UploadProgressViewModel : ObservableObject
         _cts = new CancellationTokenSource();
         try
         {
-            var progress = new Progress<(UploadStage Stage, double Percent)>(p =>
+            var progress = new Progress<UploadProgress>(p =>
             {
                 Stage = p.Stage;
                 ProgressPercent = p.Percent;
-                if (p.Stage == UploadStage.Uploading) StatusMessage = $"Uploading to {HostName(_host)}…";
+                if (p.Stage == UploadStage.Uploading) StatusMessage = $"Uploading to {HostName(p.Host)}…";
             });
-            var (url, host) = await _uploads.UploadAsync(filePath, _host, progress, _cts.Token);
-            EmbedUrl = url;
-            if (host != _host) FallbackNotice = $"{HostName(host)} (fallback)";
+            var result = await _uploads.UploadAsync(filePath, _host, progress, _cts.Token);
+            EmbedUrl = result.Url;
+            if (result.UsedFallback) FallbackNotice = $"{HostName(result.Host)} (fallback)";
             ProgressPercent = 100;
             StatusMessage = "Link ready";
             IsDone = true;
@@ -147,8 +147,9 @@ public sealed class UploadProgressViewModel : ObservableObject
         {
             IsError = true;
             StatusMessage = ex.Message;
-            // Sign-in and allowance problems are not the host's fault.
-            ShowHostSwitchHint = ex is not UnauthorizedAccessException;
+            // Only a failure line per host means the hosts failed; sign-in and the daily limit are
+            // not the host's fault.
+            ShowHostSwitchHint = FailureLines.Length > 1;
         }
         finally
         {
@@ -157,7 +158,7 @@ public sealed class UploadProgressViewModel : ObservableObject
         }
     }
 
-    private static string HostName(UploadHost host) => host == UploadHost.Catbox ? "Catbox" : "qu.ax";
+    internal static string HostName(UploadHost host) => host == UploadHost.Quax ? "qu.ax" : host.ToString();
 
     /// <summary>
     /// One line per failure (split at line breaks and semicolons), each cut to eight words and
