@@ -302,6 +302,8 @@ public sealed class ExportViewModel : ObservableObject
         var run = upload.StartAsync(output);
         if (ShowUploadProgress is not null) await ShowUploadProgress(upload);
         await run;
+        // The upload used one of today's allowance.
+        RefreshEntitlements();
     }
 
     private static bool HasAudioEdits(ClipSegment s) =>
