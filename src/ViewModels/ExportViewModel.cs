@@ -40,7 +40,6 @@ public sealed class ExportViewModel : ObservableObject
     private string _exportStatus = string.Empty;
     private string _estimatedSize = string.Empty;
     private string _outputDuration = "0:00";
-    private string _selectedUploadHost = nameof(UploadHost.Catbox);
 
     public ExportViewModel(FFmpegService ffmpeg, FiltersViewModel filters, UploadService uploadService, AccountService account)
     {
@@ -65,12 +64,6 @@ public sealed class ExportViewModel : ObservableObject
     }
 
     public ExportSettings Settings { get; } = new();
-
-    public IReadOnlyList<UploadHostOption> UploadHostOptions { get; } =
-        Enum.GetValues<UploadHost>().Select(h => new UploadHostOption(UploadProgressViewModel.HostName(h), h.ToString())).ToList();
-
-    /// <summary>The Value of the chosen UploadHostOption; it is tried first, the other host is the fallback.</summary>
-    public string SelectedUploadHost { get => _selectedUploadHost; set => SetProperty(ref _selectedUploadHost, value); }
 
     public AsyncRelayCommand ExportCommand { get; }
     public RelayCommand CancelExportCommand { get; }
@@ -298,7 +291,7 @@ public sealed class ExportViewModel : ObservableObject
         }
         if (!File.Exists(output) || !Settings.EmbedUpload) return;
 
-        var upload = new UploadProgressViewModel(_uploadService, Enum.Parse<UploadHost>(SelectedUploadHost)) { ReopenExport = ReopenExport };
+        var upload = new UploadProgressViewModel(_uploadService, UploadHost.Catbox) { ReopenExport = ReopenExport };
         var run = upload.StartAsync(output);
         if (ShowUploadProgress is not null) await ShowUploadProgress(upload);
         await run;

@@ -73,11 +73,8 @@ public sealed class UploadProgressViewModel : ObservableObject
     public string StatusMessage
     {
         get => _statusMessage;
-        private set { if (SetProperty(ref _statusMessage, IsError ? FormatFailure(value) : value)) OnPropertyChanged(nameof(FailureLines)); }
+        private set => SetProperty(ref _statusMessage, IsError ? FormatFailure(value) : value);
     }
-
-    /// <summary>The failure's lines for the dialog's rows, one per host.</summary>
-    public string[] FailureLines => IsError ? StatusMessage.Split('\n') : [];
 
     /// <summary>Names the host that took the file when the chosen one failed; empty otherwise.</summary>
     public string FallbackNotice { get => _fallbackNotice; private set => SetProperty(ref _fallbackNotice, value); }
@@ -105,7 +102,6 @@ public sealed class UploadProgressViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowFooterClose));
         OnPropertyChanged(nameof(ShowProgressBar));
         OnPropertyChanged(nameof(ShowPercent));
-        OnPropertyChanged(nameof(FailureLines));
         CopyUrlCommand.RaiseCanExecuteChanged();
         RetryCommand.RaiseCanExecuteChanged();
         OpenFolderCommand.RaiseCanExecuteChanged();
@@ -149,7 +145,7 @@ public sealed class UploadProgressViewModel : ObservableObject
             StatusMessage = ex.Message;
             // Only a failure line per host means the hosts failed; sign-in and the daily limit are
             // not the host's fault.
-            ShowHostSwitchHint = FailureLines.Length > 1;
+            ShowHostSwitchHint = StatusMessage.Contains('\n');
         }
         finally
         {
@@ -158,7 +154,7 @@ public sealed class UploadProgressViewModel : ObservableObject
         }
     }
 
-    internal static string HostName(UploadHost host) => host == UploadHost.Quax ? "qu.ax" : host.ToString();
+    private static string HostName(UploadHost host) => host == UploadHost.Quax ? "qu.ax" : host.ToString();
 
     /// <summary>
     /// One line per failure (split at line breaks and semicolons), each cut to eight words and

@@ -9,6 +9,11 @@ using Xunit;
 
 namespace MeltaVik.Tests;
 
+/// <summary>The upload test points the API base (an environment variable) at its own stand-in server.</summary>
+[CollectionDefinition(nameof(ExportTests), DisableParallelization = true)]
+public class ExportCollection;
+
+[Collection(nameof(ExportTests))]
 public class ExportTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("meltavik-export-").FullName;
@@ -45,10 +50,12 @@ public class ExportTests : IDisposable
     private static ClipSegment Segment(double start, double end) =>
         new() { SourceIn = TimeSpan.FromSeconds(start), SourceOut = TimeSpan.FromSeconds(end) };
 
-    private static (ExportViewModel Vm, FiltersViewModel Filters) Create(string input, int seconds, params ClipSegment[] segments)
+    private static (ExportViewModel Vm, FiltersViewModel Filters) Create(string input, int seconds, params ClipSegment[] segments) =>
+        Create(new AccountService(), input, seconds, segments);
+
+    private static (ExportViewModel Vm, FiltersViewModel Filters) Create(AccountService account, string input, int seconds, params ClipSegment[] segments)
     {
         var ffmpeg = new FFmpegService();
-        var account = new AccountService();
         var filters = new FiltersViewModel(new FilterService());
         filters.SetSourceSize(640, 480);
         var project = new ClipProject { FilePath = input, Duration = TimeSpan.FromSeconds(seconds), Width = 640, Height = 480, FrameRate = 25 };
@@ -193,5 +200,55 @@ public class ExportTests : IDisposable
             UploadProgressViewModel.FormatFailure("Catbox: uploads are temporarily unavailable; qu.ax: the request timed out."));
         Assert.Equal("Catbox: one two three four five six seven",
             UploadProgressViewModel.FormatFailure("Catbox: one two three four five six seven eight nine"));
+    }
+
+    [Fact]
+    public async Task ExportAndUpload_EndsWithTheLink_OrTheSignInMessageWhenSignedOut()
+    {
+        using var server = StubServer.StubServer.Start();
+        var previous = Environment.GetEnvironmentVariable("QUATEFEN_API_BASE");
+        Environment.SetEnvironmentVariable("QUATEFEN_API_BASE", server.BaseUrl);
+        try
+        {
+            var clip = MakeClip(2);
+            async Task<(ExportViewModel, UploadProgressViewModel)> ExportAndUpload(AccountService account)
+            {
+                var (vm, _) = Create(account, clip, 2, Segment(0, 2));
+                vm.Settings.EmbedUpload = true;
+                UploadProgressViewModel? shown = null;
+                vm.ShowUploadProgress = upload => { shown = upload; return Task.CompletedTask; };
+                await vm.ExportCommand.ExecuteAsync();
+                return (vm, shown!);
+            }
+
+            var (signedIn, done) = await ExportAndUpload(SignedIn(server));
+            Assert.True(done.IsDone && !done.IsError);
+            using var http = new HttpClient();
+            Assert.Equal(File.ReadAllBytes(done.LocalFilePath), await http.GetByteArrayAsync(done.EmbedUrl));
+            Assert.True(signedIn.CanUpload);
+            for (var i = 0; i < 100 && signedIn.PlanLimitText != "9 of 10 uploads left today"; i++) await Task.Delay(50);
+            Assert.Equal("9 of 10 uploads left today", signedIn.PlanLimitText);
+
+            var (signedOut, failed) = await ExportAndUpload(new AccountService());
+            Assert.False(signedOut.CanUpload);
+            Assert.True(failed.IsError && !failed.IsDone);
+            Assert.Equal("Sign in with Discord to upload clips", failed.StatusMessage);
+            Assert.False(failed.ShowHostSwitchHint);
+            Assert.True(failed.CanRetry);
+        }
+        finally { Environment.SetEnvironmentVariable("QUATEFEN_API_BASE", previous); }
+    }
+
+    /// <summary>As in OnlineTests: a token the stand-in knows, put straight into the account record.</summary>
+    private static AccountService SignedIn(StubServer.StubServer server)
+    {
+        var token = Guid.NewGuid().ToString("N");
+        server.AddToken(token);
+        var account = new AccountService();
+        var storedType = typeof(AccountService).GetNestedType("StoredAuth", BindingFlags.NonPublic)!;
+        var stored = Activator.CreateInstance(storedType)!;
+        storedType.GetProperty("Token")!.SetValue(stored, token);
+        typeof(AccountService).GetField("_stored", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(account, stored);
+        return account;
     }
 }
