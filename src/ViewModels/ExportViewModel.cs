@@ -56,7 +56,6 @@ public sealed class ExportViewModel : ObservableObject
             UpdateEstimatedSize();
             OnPropertyChanged(nameof(ShowsDiscordPreset));
             OnPropertyChanged(nameof(DiscordPresetFormat));
-            OnPropertyChanged(nameof(DiscordPresetQuality));
             OnPropertyChanged(nameof(ExportActionText));
         };
         _account.Changed += RefreshEntitlements;
@@ -132,8 +131,7 @@ public sealed class ExportViewModel : ObservableObject
         get
         {
             var preset = CreateDiscordOptimizedSettings();
-            return string.Create(CultureInfo.InvariantCulture,
-                $"{preset.Bitrate / 1000.0:0.##} Mbps {preset.BitrateMode.ToString().ToUpperInvariant()} · up to {preset.MaxHeight}p");
+            return $"{preset.Bitrate / 1000.0:0.##} Mbps {preset.BitrateMode.ToString().ToUpperInvariant()} · up to {preset.MaxHeight}p";
         }
     }
 
@@ -207,6 +205,8 @@ public sealed class ExportViewModel : ObservableObject
             bytes = kbps * 1000 / 8 * span.TotalSeconds;
         }
         EstimatedSize = "~" + FormatSize(bytes);
+        // With SizeTarget the preset's bitrate follows the duration.
+        OnPropertyChanged(nameof(DiscordPresetQuality));
     }
 
     private static string FormatSize(double bytes) => bytes >= 1e9
