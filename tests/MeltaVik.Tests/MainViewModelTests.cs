@@ -101,6 +101,19 @@ public class MainViewModelTests
     }
 
     [Fact]
+    public async Task FinishedExport_RemovesTheSessionAndTheCloseWarning()
+    {
+        var vm = NewViewModel();
+        await vm.LoadFileAsync(MediaTests.MakeClip());
+        Assert.NotNull(MainViewModel.ReadSession());
+
+        await vm.Export.RunExportForScenarioAsync(Directory.CreateTempSubdirectory("meltavik-main-").FullName);
+
+        Assert.False(vm.ShouldConfirmClose);
+        Assert.Null(MainViewModel.ReadSession());
+    }
+
+    [Fact]
     public void SetTheme_SavesTheThemeName()
     {
         NewViewModel().SetTheme("Discord");
