@@ -236,7 +236,7 @@ public sealed class ExportViewModel : ObservableObject
         }
 
         var ordered = c.Segments.OrderBy(s => s.TrackPosition).ToList();
-        var parts = ordered.Select(s => (c.SourceOf(s)?.FilePath ?? input, s.SourceIn, s.SourceOut)).ToList();
+        var parts = ordered.Select(s => (c.SourceOf(s)?.FilePath ?? input, s)).ToList();
         var settings = EffectiveSettings;
         var filter = _filters.BuildVfChain();
         if (settings.VideoCodec == RemuxCodec &&

@@ -69,9 +69,11 @@ public class ExportTests : IDisposable
     private string[] Outputs() => Directory.GetFiles(_dir, "out*");
 
     [Fact]
-    public async Task TwoTrimmedSegments_WithCrf_JoinToTheirSpans_UnderMaxHeight()
+    public async Task TwoTrimmedSegments_WithCrf_JoinToTheirSpans_UnderMaxHeight_MutedAudioSilent()
     {
-        var (vm, _) = Create(MakeClip(6), 6, Segment(1, 2.5), Segment(3, 5));
+        var muted = Segment(3, 5);
+        muted.GetAudioTrack(0).AudioMuted = true;
+        var (vm, _) = Create(MakeClip(6), 6, Segment(1, 2.5), muted);
         vm.Settings.BitrateMode = BitrateMode.Crf;
         vm.Settings.Crf = 30;
         vm.Settings.MaxHeight = 240;
@@ -87,6 +89,8 @@ public class ExportTests : IDisposable
         Assert.Equal("h264,320,240", Probe(output, "v:0", "stream=width,height,codec_name"));
         Assert.Equal(2, shown);
         Assert.Equal(100, vm.ExportProgress);
+        Assert.True(MediaTests.MaxVolume(output, 0, 1.2) > -40);
+        Assert.True(MediaTests.MaxVolume(output, 1.8) < -80);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using MeltaVik.Models;
 using MeltaVik.Services;
 using Xunit;
@@ -24,6 +26,21 @@ public class MediaTests
         process.WaitForExit();
         Assert.True(process.ExitCode == 0, errors);
         return path;
+    }
+
+    /// <summary>Loudest sample of the file's audio from start for length seconds, in dB (-91 is silence).</summary>
+    internal static double MaxVolume(string path, double start = 0, double length = 3600)
+    {
+        var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
+        foreach (var arg in new[] { "-hide_banner", "-nostats", "-ss", start.ToString(CultureInfo.InvariantCulture), "-t",
+                     length.ToString(CultureInfo.InvariantCulture), "-i", path, "-map", "0:a:0", "-af", "volumedetect", "-f", "null", "-" })
+            info.ArgumentList.Add(arg);
+        using var process = Process.Start(info)!;
+        string log = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        var match = Regex.Match(log, @"max_volume: (\S+) dB");
+        Assert.True(match.Success, log);
+        return double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
     }
 
     [Fact]
@@ -76,6 +93,19 @@ public class MediaTests
         Assert.True(lanes[0].Max() > 0.05f);
         Assert.NotEmpty(lanes[1]);
         Assert.All(lanes[1], peak => Assert.Equal(0f, peak));
+    }
+
+    [Fact]
+    public async Task PreviewMix_MutedLaneIsSilentInTheMix()
+    {
+        string path = MakeClip(silentSecondStream: true), mix = Path.ChangeExtension(path, ".wav");
+        var segment = new ClipSegment { SourceOut = TimeSpan.FromSeconds(1) };
+        segment.GetAudioTrack(0).AudioMuted = true;
+
+        await new FFmpegService().RenderPreviewMixAsync(path, segment, 2, mix);
+
+        Assert.True(MaxVolume(path) > -40);
+        Assert.True(MaxVolume(mix) < -80);
     }
 
     [Fact]
