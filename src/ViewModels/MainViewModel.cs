@@ -11,6 +11,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json;
 using MeltaVik.Core;
 using MeltaVik.Diagnostics;
+using MeltaVik.Helpers;
 using MeltaVik.Models;
 using MeltaVik.Services;
 using MeltaVik.Theme;
@@ -281,17 +282,15 @@ public sealed class MainViewModel : ObservableObject
     private async Task RunMediaJobsAsync(ClipProject clip, CancellationToken ct)
     {
         string name = Path.GetFileName(clip.FilePath);
+        // A set on disk is the skimmed one of an earlier open (or the quick one of a clip that could
+        // not be skimmed), so it is shown as it is and no skim pass runs.
+        bool onDisk = false;
         await RunJobAsync("Generating thumbnails", name, async () =>
         {
-            var items = new List<ThumbnailItem>();
-            foreach (var t in await _ffmpeg.ExtractThumbnailsAsync(clip, ThumbnailCount, ThumbnailWidth, ct))
-                items.Add(new ThumbnailItem(t.Index, t.Ratio, await ToBitmapAsync(t.Bytes)));
-            // The project clip's filmstrip is the timeline's own collection; other sources are kept by path.
-            if (ReferenceEquals(clip, Timeline.Clip))
-                foreach (var item in items) Timeline.Thumbnails.Add(item);
-            else
-                Timeline.SetSourceThumbnails(clip.FilePath, items);
-            PerfTrace.Mark("thumbnails_done", new { count = items.Count });
+            onDisk = ThumbnailCacheService.TryRead(clip.FilePath, ThumbnailCount, out var thumbnails);
+            if (!onDisk) thumbnails = await _ffmpeg.ExtractThumbnailsAsync(clip, ThumbnailCount, ThumbnailWidth, ct);
+            await ShowThumbnailsAsync(clip, thumbnails);
+            PerfTrace.Mark("thumbnails_done", new { count = thumbnails.Count });
         }, ct);
         await RunJobAsync("Reading audio", name, async () =>
             Timeline.SetAudioPeaks(clip.FilePath, await _ffmpeg.ComputeAudioPeaksAsync(clip, ct)), ct);
@@ -306,9 +305,49 @@ public sealed class MainViewModel : ObservableObject
                 int height = Math.Max(2, (int)Math.Round(width * (double)clip.Height / Math.Max(1, clip.Width) / 2) * 2);
                 cache = FrameCachePool.ConfigureMedia(clip.FilePath, clip.Duration, clip.FrameRate, width, height);
             }
-            await cache.WarmupAsync(ct);
+            Task warmup = cache.WarmupAsync(ct);
+            Task skim = onDisk ? Task.CompletedTask : SkimThumbnailsAsync(clip, cache, warmup, ct);
+            await warmup;
             PerfTrace.Mark("framecache_done", new { cache.FrameWidth, cache.FrameHeight });
+            await skim;
+            PerfTrace.Mark("skim_done");
         }, ct);
+    }
+
+    /// <summary>
+    /// The skim pass: the filmstrip's positions taken again from the frames the warm-up decodes, at
+    /// the size the preview shows them while scrubbing past the cache, then saved to the disk cache
+    /// and shown in place of the quick ffmpeg set. A clip the cache cannot hold whole, or a pass
+    /// that misses a frame, keeps the quick set.
+    /// </summary>
+    private async Task SkimThumbnailsAsync(ClipProject clip, FrameCacheService cache, Task warmup, CancellationToken ct)
+    {
+        var bytes = new byte[ThumbnailCount][];
+        double Ratio(int i) => ThumbnailCount <= 1 ? 0.5 : (i + 0.5) / ThumbnailCount;
+        var targets = Enumerable.Range(0, ThumbnailCount)
+            .GroupBy(i => (long)Math.Floor(clip.Duration.TotalSeconds * Ratio(i) * clip.FrameRate))
+            .Select(g => (g.Key, g.ToArray())).ToList();
+        await CachedThumbnails.GenerateAsync(cache, warmup, targets, false, (pos, bmp) => bytes[pos] = bmp, ct);
+        if (bytes.Any(b => b is null)) return;
+        var skimmed = bytes.Select((b, i) => new ThumbnailCacheService.CachedThumbnail(i, Ratio(i), b)).ToList();
+        ThumbnailCacheService.Save(clip.FilePath, ThumbnailCount, skimmed.Select(t => (t.Index, t.Ratio, t.Bytes)).ToList());
+        await ShowThumbnailsAsync(clip, skimmed);
+    }
+
+    /// <summary>Replaces the clip's filmstrip; runs on the UI context, as the timeline is bound there.</summary>
+    private async Task ShowThumbnailsAsync(ClipProject clip, IReadOnlyList<ThumbnailCacheService.CachedThumbnail> thumbnails)
+    {
+        var items = new List<ThumbnailItem>();
+        foreach (var t in thumbnails)
+            items.Add(new ThumbnailItem(t.Index, t.Ratio, await ToBitmapAsync(t.Bytes)));
+        // The project clip's filmstrip is the timeline's own collection; other sources are kept by path.
+        if (ReferenceEquals(clip, Timeline.Clip))
+        {
+            Timeline.Thumbnails.Clear();
+            foreach (var item in items) Timeline.Thumbnails.Add(item);
+        }
+        else
+            Timeline.SetSourceThumbnails(clip.FilePath, items);
     }
 
     private async Task RunJobAsync(string title, string detail, Func<Task> work, CancellationToken ct)

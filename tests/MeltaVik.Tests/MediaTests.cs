@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using MeltaVik.Helpers;
 using MeltaVik.Models;
 using MeltaVik.Services;
 using Xunit;
@@ -130,6 +131,22 @@ public class MediaTests
 
         Assert.Empty(cache.GetCachedRanges(TimeSpan.Zero, TimeSpan.FromSeconds(1)));
         Assert.Null(cache.CopyThumbnailFrame(5, epoch));
+    }
+
+    [Fact]
+    public async Task CachedThumbnails_WarmupFramesBecomeOneBmpPerPosition()
+    {
+        var cache = new FrameCacheService(new FFmpegService());
+        cache.UpdateBudgetBytes(64L * 1024 * 1024);
+        cache.ConfigureMedia(MakeClip(), TimeSpan.FromSeconds(1), 10, 64, 36, padToFit: false);
+        var published = new System.Collections.Concurrent.ConcurrentDictionary<int, byte[]>();
+
+        await CachedThumbnails.GenerateAsync(cache, cache.WarmupAsync(CancellationToken.None),
+            new[] { (2L, new[] { 0, 1 }), (7L, new[] { 2 }) }, false, (pos, bmp) => published[pos] = bmp, CancellationToken.None);
+
+        Assert.Equal(new[] { 0, 1, 2 }, published.Keys.Order());
+        Assert.All(published.Values, bmp => Assert.Equal((0x4D42, 640, 360),
+            (BitConverter.ToUInt16(bmp, 0), BitConverter.ToInt32(bmp, 18), BitConverter.ToInt32(bmp, 22))));
     }
 
     [Fact]
