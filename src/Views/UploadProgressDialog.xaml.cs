@@ -54,6 +54,11 @@ public sealed partial class UploadProgressDialog : ContentDialog
 
     private void OnCloseClicked(object sender, RoutedEventArgs args) => Hide();
 
+    // A failure shows its lines in FailureRows instead of the status sentence.
+    private Visibility StatusVisibility(bool isError) => isError ? Visibility.Collapsed : Visibility.Visible;
+
+    private string[] FailureLines(string message, bool isError) => isError ? message.Split('\n') : [];
+
     // Shared by every dismissal path: cancels the upload unless it has
     // already finished or failed.
     private void CancelIfRunning()
