@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
@@ -20,32 +19,20 @@ public class ExportTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static string Run(string exe, params string[] args)
-    {
-        var psi = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var stderr = p.StandardError.ReadToEndAsync();
-        var stdout = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, stderr.Result);
-        return stdout.Trim();
-    }
-
     /// <summary>An MPEG-4 Part 2 clip with AAC audio, so a re-encode (H.264) is told apart from a copy.</summary>
     private string MakeClip(int seconds)
     {
         var clip = Path.Combine(_dir, "clip.mkv");
-        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"testsrc=size=640x480:rate=25:duration={seconds}",
+        TestEnvironment.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"testsrc=size=640x480:rate=25:duration={seconds}",
             "-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}", "-c:v", "mpeg4", "-c:a", "aac", clip);
         return clip;
     }
 
     private static string Probe(string file, string stream, string entries) =>
-        Run("ffprobe", "-v", "error", "-select_streams", stream, "-show_entries", entries, "-of", "csv=p=0", file);
+        TestEnvironment.Run("ffprobe", "-v", "error", "-select_streams", stream, "-show_entries", entries, "-of", "csv=p=0", file);
 
     private static double Seconds(string file) =>
-        double.Parse(Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", file), CultureInfo.InvariantCulture);
+        double.Parse(TestEnvironment.Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", file), CultureInfo.InvariantCulture);
 
     private static ClipSegment Segment(double start, double end) =>
         new() { SourceIn = TimeSpan.FromSeconds(start), SourceOut = TimeSpan.FromSeconds(end) };

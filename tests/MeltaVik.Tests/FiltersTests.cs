@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using MeltaVik.Services;
 using MeltaVik.ViewModels;
 using Xunit;
@@ -12,18 +11,6 @@ public class FiltersTests
         var vm = new FiltersViewModel(new FilterService()) { IsEnabled = true };
         vm.SetSourceSize(w, h);
         return vm;
-    }
-
-    private static string Run(string exe, params string[] args)
-    {
-        var psi = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var stderr = p.StandardError.ReadToEndAsync();
-        var stdout = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, stderr.Result);
-        return stdout.Trim();
     }
 
     [Fact]
@@ -48,10 +35,10 @@ public class FiltersTests
         {
             var clip = Path.Combine(dir, "clip.mp4");
             var output = Path.Combine(dir, "out.mp4");
-            Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=10:duration=1",
+            TestEnvironment.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=10:duration=1",
                 "-pix_fmt", "yuv420p", clip);
-            Run("ffmpeg", "-v", "error", "-i", clip, "-vf", chain, output);
-            var size = Run("ffprobe", "-v", "error", "-select_streams", "v:0",
+            TestEnvironment.Run("ffmpeg", "-v", "error", "-i", clip, "-vf", chain, output);
+            var size = TestEnvironment.Run("ffprobe", "-v", "error", "-select_streams", "v:0",
                 "-show_entries", "stream=width,height", "-of", "csv=p=0", output);
             Assert.Equal("160,120", size);
             Assert.Equal("160 × 120", vm.CropSizeLabel);
