@@ -10,6 +10,7 @@
  */
 using System.Globalization;
 using System.Runtime.ExceptionServices;
+using System.Text.Json;
 using MeltaVik.Core;
 using MeltaVik.Models;
 using MeltaVik.Services;
@@ -247,7 +248,9 @@ public sealed class ExportViewModel : ObservableObject
             if (!await DialogService.ConfirmAsync("Remux unavailable",
                     "Remux only works on a single clip with no effects or audio edits.\n\nRe-encode instead?", "Re-encode", "Cancel"))
                 return;
-            settings = CopyWithCodec(settings, "libx264");
+            // A copy, so the dialog keeps the user's choice.
+            settings = JsonSerializer.Deserialize<ExportSettings>(JsonSerializer.Serialize(settings))!;
+            settings.VideoCodec = "libx264";
         }
 
         var folder = scenarioFolder ?? Path.GetDirectoryName(Path.GetFullPath(input))!;
@@ -264,6 +267,7 @@ public sealed class ExportViewModel : ObservableObject
             await _ffmpeg.ExportAsync(parts, filter, settings, output, new Progress<double>(p => ExportProgress = p), _exportCts.Token);
             ExportProgress = 100;
             ExportStatus = "Saved " + Path.GetFileName(output);
+            PerfTrace.Mark("export_done", new { output });
         }
         catch (OperationCanceledException)
         {
@@ -301,20 +305,6 @@ public sealed class ExportViewModel : ObservableObject
 
     private static bool HasAudioEdits(ClipSegment s) =>
         s.EffectiveAudioGain != 1 || s.AudioOffset != 0 || s.AudioTracks.Values.Any(t => t.EffectiveAudioGain != 1 || t.AudioOffset != 0);
-
-    private static ExportSettings CopyWithCodec(ExportSettings s, string codec) => new()
-    {
-        Container = s.Container,
-        VideoCodec = codec,
-        BitrateMode = s.BitrateMode,
-        Crf = s.Crf,
-        Bitrate = s.Bitrate,
-        MaxHeight = s.MaxHeight,
-        IncludeAudio = s.IncludeAudio,
-        DiscordOptimized = s.DiscordOptimized,
-        SizeTarget = s.SizeTarget,
-        EmbedUpload = s.EmbedUpload,
-    };
 
     /// <summary>
     /// name.container in folder, numbered " (2)", " (3)"... past existing files, so neither an

@@ -84,7 +84,7 @@ public sealed class MainViewModel : ObservableObject
         SignInCommand = new AsyncRelayCommand(SignInAsync, () => !Account.IsSignedIn);
 
         var settings = settingsService.Load();
-        frameCachePool.UpdateBudget(Math.Clamp(settings.CacheRamPercent, 10, 90));
+        frameCachePool.UpdateBudget(settings.CacheRamPercent);
         if (settings.CacheWarmupMode is { } warmup) frameCachePool.ConfigureWarmupMode(warmup);
         frameCachePool.ConfigureRollingCache(settings.RollingCache);
 
@@ -114,7 +114,7 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>The project clip, the first one opened; Timeline.GetSource names each segment's source.</summary>
     public ClipProject? Clip { get => _clip; private set => SetProperty(ref _clip, value); }
 
-    public bool HasMedia { get => _hasMedia; set => SetProperty(ref _hasMedia, value); }
+    public bool HasMedia { get => _hasMedia; private set => SetProperty(ref _hasMedia, value); }
 
     public bool IsPro => Account.IsPro;
     /// <summary>The licence gate for the effects: only a Pro account can use them.</summary>
