@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using MeltaVik.Controls;
 using MeltaVik.Models;
@@ -31,7 +30,6 @@ public sealed partial class ExportDialog : ContentDialog
         InitializeComponent();
         BitrateValue.DisplayScale = 0.001;
         DataContext = vm;
-        CrfQualitySlider.Value = 51 - vm.Settings.Crf;
         // Computes the estimate before the dialog shows, so the size text is filled on first
         // display.
         vm.UpdateEstimatedSize();
@@ -166,12 +164,6 @@ public sealed partial class ExportDialog : ContentDialog
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Hide();
-
-    // The quality slider mirrors the CRF slider as 51 - CRF; setting an equal value raises no
-    // further change, so the pair settles.
-    private void CrfSlider_ValueChanged(object sender, RangeBaseValueChangedEventArgs e) => CrfQualitySlider.Value = 51 - e.NewValue;
-
-    private void CrfQualitySlider_ValueChanged(object sender, RangeBaseValueChangedEventArgs e) => CrfSlider.Value = 51 - e.NewValue;
 
     private Visibility CrfVisibility(BitrateMode mode) => mode == BitrateMode.Crf ? Visibility.Visible : Visibility.Collapsed;
 
