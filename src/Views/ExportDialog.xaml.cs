@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using MeltaVik.Controls;
 using MeltaVik.Models;
@@ -30,6 +31,7 @@ public sealed partial class ExportDialog : ContentDialog
         InitializeComponent();
         BitrateValue.DisplayScale = 0.001;
         DataContext = vm;
+        CrfQualitySlider.Value = 51 - vm.Settings.Crf;
         // Computes the estimate before the dialog shows, so the size text is filled on first
         // display.
         vm.UpdateEstimatedSize();
@@ -141,17 +143,8 @@ public sealed partial class ExportDialog : ContentDialog
         // Commits typed values before running the command, so the export uses what was entered. A
         // failed commit cancels the export.
         if (!TryCommitNumericEntries()) return;
-        if (DataContext is not ExportViewModel vm || !vm.ExportCommand.CanExecute(null)) return;
-        // Only one ContentDialog can be open at a time, so the export, which opens its progress
-        // dialog, starts once this dialog has closed.
-        Closed += RunExport;
-        Hide();
-
-        void RunExport(ContentDialog sender, ContentDialogClosedEventArgs args)
-        {
-            Closed -= RunExport;
-            vm.ExportCommand.Execute(null);
-        }
+        // The window closes this dialog before the export opens its progress dialog.
+        if (DataContext is ExportViewModel vm && vm.ExportCommand.CanExecute(null)) vm.ExportCommand.Execute(null);
     }
 
     private void ExportName_FocusChanged(object sender, RoutedEventArgs e)
@@ -164,6 +157,12 @@ public sealed partial class ExportDialog : ContentDialog
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Hide();
+
+    // The quality slider mirrors the CRF slider as 51 - CRF; setting an equal value raises no
+    // further change, so the pair settles.
+    private void CrfSlider_ValueChanged(object sender, RangeBaseValueChangedEventArgs e) => CrfQualitySlider.Value = 51 - e.NewValue;
+
+    private void CrfQualitySlider_ValueChanged(object sender, RangeBaseValueChangedEventArgs e) => CrfSlider.Value = 51 - e.NewValue;
 
     private Visibility CrfVisibility(BitrateMode mode) => mode == BitrateMode.Crf ? Visibility.Visible : Visibility.Collapsed;
 
