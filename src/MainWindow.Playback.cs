@@ -124,7 +124,13 @@ public sealed partial class MainWindow : Window
             VideoView.MediaPlayer = _player;
         }
 
-        if (!MediaPathEquals(path, _currentMediaPath)) _appliedPreviewMix = null;
+        if (!MediaPathEquals(path, _currentMediaPath))
+        {
+            // Another file: the segment opened on it takes its own mix if one is ready (else it renders).
+            _appliedPreviewMix = null;
+            if (_playbackSegment is { } segment && MediaPathEquals(GetSegmentMediaPath(segment), path))
+                _appliedPreviewMix = GetPreviewMix(segment);
+        }
         _currentMediaPath = path;
         _openingMedia = true;
         _pendingInitialSourceMs = Math.Max(0, startMs);
@@ -173,9 +179,11 @@ public sealed partial class MainWindow : Window
         CompositionTarget.Rendering -= OnFirstFrameWatch;
         _firstFrameFence = -1;
         if (presented) PerfTrace.Mark("first_video_frame", new { sourceMs = GetActivePlayerTimeMs() });
-        if (_initialFramePauseMs < 0 || _vm.Timeline.IsPlaying) return;
+        if (_initialFramePauseMs < 0) return;
         long heldMs = _initialFramePauseMs;
+        // Cleared even when playback started meanwhile, or later paused seeks would wait for it.
         _initialFramePauseMs = -1;
+        if (_vm.Timeline.IsPlaying) return;
         _player?.SetPause(true);
         _nativePausedSourceMs = heldMs;
         _latestPausedSeekMs = heldMs;
