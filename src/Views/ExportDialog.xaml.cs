@@ -143,17 +143,8 @@ public sealed partial class ExportDialog : ContentDialog
         // Commits typed values before running the command, so the export uses what was entered. A
         // failed commit cancels the export.
         if (!TryCommitNumericEntries()) return;
-        if (DataContext is not ExportViewModel vm || !vm.ExportCommand.CanExecute(null)) return;
-        // Only one ContentDialog can be open at a time, so the export, which opens its progress
-        // dialog, starts once this dialog has closed.
-        Closed += RunExport;
-        Hide();
-
-        void RunExport(ContentDialog sender, ContentDialogClosedEventArgs args)
-        {
-            Closed -= RunExport;
-            vm.ExportCommand.Execute(null);
-        }
+        // The window closes this dialog before the export opens its progress dialog.
+        if (DataContext is ExportViewModel vm && vm.ExportCommand.CanExecute(null)) vm.ExportCommand.Execute(null);
     }
 
     private void ExportName_FocusChanged(object sender, RoutedEventArgs e)
