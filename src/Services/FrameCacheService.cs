@@ -4,8 +4,9 @@
  * through one decode stream at a time (a new stream or StopScrubStream stops the running one); when
  * the budget is exceeded the oldest frames go first. Frame buffers are rented from and returned to
  * ExactFrameBufferPool. The epoch changes on every Clear or reconfiguration, so readers holding an
- * old epoch get nothing. FrameInserted fires per frame; CacheChanged at most every 200 ms while
- * decoding and once when a stream ends or the cache changes otherwise.
+ * old epoch get nothing; a cache that was warmed up warms up again at its new size. FrameInserted
+ * fires per frame; CacheChanged at most every 200 ms while decoding and once when a stream ends or
+ * the cache changes otherwise.
  */
 namespace MeltaVik.Services;
 
@@ -27,6 +28,7 @@ public sealed class FrameCacheService
     private long _usedBytes;
     private long _epoch;
     private string? _warmupMode;
+    private CancellationToken? _warmup;
     private bool _rolling;
     private CancellationTokenSource? _stream;
     private long _lastChangedTick;
@@ -75,12 +77,16 @@ public sealed class FrameCacheService
                 return;
         }
         StopScrubStream();
+        CancellationToken? warmup;
         lock (_gate)
         {
             (_path, _duration, _frameRate, _width, _height, _padToFit) = (path, duration, frameRate, width, height, padToFit);
             DropFramesLocked();
+            warmup = _warmup;
         }
         CacheChanged?.Invoke(this, EventArgs.Empty);
+        // The preview resized the cache after its warm-up: the dropped frames are decoded again.
+        if (warmup is { IsCancellationRequested: false } token) _ = WarmupAsync(token);
     }
 
     public void UpdateBudgetBytes(long bytes)
@@ -101,6 +107,7 @@ public sealed class FrameCacheService
         lock (_gate)
         {
             if (string.Equals(_warmupMode, "Off", StringComparison.OrdinalIgnoreCase)) return Task.CompletedTask;
+            _warmup = ct;
             duration = _duration;
         }
         return DecodeAsync(TimeSpan.Zero, duration, ct);

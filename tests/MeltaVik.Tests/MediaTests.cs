@@ -134,6 +134,21 @@ public class MediaTests
     }
 
     [Fact]
+    public async Task FrameCache_WarmedUpCacheRefillsAtItsNewSize()
+    {
+        string path = MakeClip();
+        var cache = new FrameCacheService(new FFmpegService());
+        cache.UpdateBudgetBytes(64L * 1024 * 1024);
+        cache.ConfigureMedia(path, TimeSpan.FromSeconds(1), 10, 64, 36, padToFit: false);
+        await cache.WarmupAsync(CancellationToken.None);
+
+        cache.ConfigureMedia(path, TimeSpan.FromSeconds(1), 10, 32, 18, padToFit: false);
+
+        for (int i = 0; i < 100 && cache.CopyThumbnailFrame(9, cache.CaptureCacheEpoch()) is null; i++) await Task.Delay(100);
+        Assert.Equal(32 * 18 * 4, cache.CopyThumbnailFrame(9, cache.CaptureCacheEpoch())?.Length);
+    }
+
+    [Fact]
     public async Task CachedThumbnails_WarmupFramesBecomeOneBmpPerPosition()
     {
         var cache = new FrameCacheService(new FFmpegService());
