@@ -14,18 +14,10 @@ public class MediaTests
     internal static string MakeClip(bool silentSecondStream = false)
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory("meltavik-media-").FullName, "clip.mp4");
-        var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var arg in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25",
-                     "-f", "lavfi", "-i", "sine=frequency=440", "-f", "lavfi", "-i", "anullsrc=r=44100:cl=mono",
-                     "-map", "0", "-map", "1" })
-            info.ArgumentList.Add(arg);
-        if (silentSecondStream) { info.ArgumentList.Add("-map"); info.ArgumentList.Add("2"); }
-        foreach (var arg in new[] { "-t", "1", "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", path })
-            info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
-        string errors = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, errors);
+        TestEnvironment.Run("ffmpeg", ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25",
+            "-f", "lavfi", "-i", "sine=frequency=440", "-f", "lavfi", "-i", "anullsrc=r=44100:cl=mono", "-map", "0", "-map", "1",
+            .. silentSecondStream ? new[] { "-map", "2" } : [],
+            "-t", "1", "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", path]);
         return path;
     }
 

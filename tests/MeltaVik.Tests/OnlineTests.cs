@@ -87,7 +87,7 @@ public class OnlineTests
     {
         var path = TempClip(300_000);
         var seen = new Recorder();
-        var result = await new UploadService(new FFmpegService(), SignedIn()).UploadAsync(path, UploadHost.Catbox, seen);
+        var result = await new UploadService(new FFmpegService(), SignedIn(Server)).UploadAsync(path, UploadHost.Catbox, seen);
 
         using var http = new HttpClient();
         Assert.Equal(File.ReadAllBytes(path), await http.GetByteArrayAsync(result.Url));
@@ -98,7 +98,7 @@ public class OnlineTests
     [Fact]
     public async Task Upload_FallsBackToTheOtherHost_NamesBothFailures_HonoursDailyLimit()
     {
-        var uploads = new UploadService(new FFmpegService(), SignedIn());
+        var uploads = new UploadService(new FFmpegService(), SignedIn(Server));
         var path = TempClip(1000);
         Server.FailingHosts.Add("catbox");
         try
@@ -142,12 +142,12 @@ public class OnlineTests
         await signedOut.RefreshAsync();
         Assert.False(signedOut.IsPro);
 
-        var account = SignedIn();
+        var account = SignedIn(Server);
         await account.RefreshAsync();
         Assert.True(account.IsSignedIn);
         Assert.False(account.IsPro);
 
-        var stale = SignedIn(register: false);
+        var stale = SignedIn(Server, register: false);
         await stale.RefreshAsync();
         Assert.False(stale.IsSignedIn);
     }
@@ -156,10 +156,10 @@ public class OnlineTests
     /// The token store uses ProtectedData and sign-in opens a browser, neither of which runs here,
     /// so the account gets a token the stand-in knows put straight into its record.
     /// </summary>
-    private static AccountService SignedIn(bool register = true)
+    internal static AccountService SignedIn(StubServer.StubServer server, bool register = true)
     {
         var token = Guid.NewGuid().ToString("N");
-        if (register) Server.AddToken(token);
+        if (register) server.AddToken(token);
         var account = new AccountService();
         var storedType = typeof(AccountService).GetNestedType("StoredAuth", BindingFlags.NonPublic)!;
         var stored = Activator.CreateInstance(storedType)!;
