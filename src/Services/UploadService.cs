@@ -104,7 +104,7 @@ public sealed class UploadService
         return reply?.Url ?? throw new InvalidOperationException("the server returned no link.");
     }
 
-    private static string HostName(UploadHost host) => host switch
+    internal static string HostName(UploadHost host) => host switch
     {
         UploadHost.Quax => "qu.ax",
         _ => host.ToString(),
