@@ -43,8 +43,12 @@ public sealed class UploadService
         _account = account;
     }
 
-    public Task RemuxForUploadOnlyAsync(string sourcePath, string destinationPath, CancellationToken ct) =>
-        _ffmpeg.RemuxAsync(sourcePath, destinationPath, ct);
+    public async Task RemuxForUploadOnlyAsync(string sourcePath, string destinationPath, CancellationToken ct)
+    {
+        await _ffmpeg.RemuxAsync(sourcePath, destinationPath, ct);
+        // PerfScenarioRunner's upload-prep scenario waits for this marker.
+        PerfTrace.Mark("upload_remux_done");
+    }
 
     public async Task<UploadResult> UploadAsync(
         string filePath,
