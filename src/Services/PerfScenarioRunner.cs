@@ -228,11 +228,11 @@ namespace MeltaVik.Services
             else if (Scenario == "export-filtered")
             {
                 // Swaps only the remux codec for libx264; any other configured codec is kept.
-                // Filters are then enabled with brightness set to 0.1.
+                // Brightness is then set to 0.1; it applies only where the account's plan enables
+                // the effects, as the scenario grants nothing.
                 if (vm.Export.Settings.VideoCodec == "Match Source (Remux)")
                     vm.Export.Settings.VideoCodec = "libx264";
 
-                vm.Filters.IsEnabled = true;
                 vm.Filters.Preset.Brightness = 0.1;
             }
 
