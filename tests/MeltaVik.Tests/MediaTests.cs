@@ -14,18 +14,10 @@ public class MediaTests
     internal static string MakeClip(bool silentSecondStream = false)
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory("meltavik-media-").FullName, "clip.mp4");
-        var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var arg in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25",
-                     "-f", "lavfi", "-i", "sine=frequency=440", "-f", "lavfi", "-i", "anullsrc=r=44100:cl=mono",
-                     "-map", "0", "-map", "1" })
-            info.ArgumentList.Add(arg);
-        if (silentSecondStream) { info.ArgumentList.Add("-map"); info.ArgumentList.Add("2"); }
-        foreach (var arg in new[] { "-t", "1", "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", path })
-            info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
-        string errors = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, errors);
+        TestEnvironment.Run("ffmpeg", ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25",
+            "-f", "lavfi", "-i", "sine=frequency=440", "-f", "lavfi", "-i", "anullsrc=r=44100:cl=mono", "-map", "0", "-map", "1",
+            .. silentSecondStream ? new[] { "-map", "2" } : [],
+            "-t", "1", "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", path]);
         return path;
     }
 
@@ -131,6 +123,21 @@ public class MediaTests
 
         Assert.Empty(cache.GetCachedRanges(TimeSpan.Zero, TimeSpan.FromSeconds(1)));
         Assert.Null(cache.CopyThumbnailFrame(5, epoch));
+    }
+
+    [Fact]
+    public async Task FrameCache_WarmedUpCacheRefillsAtItsNewSize()
+    {
+        string path = MakeClip();
+        var cache = new FrameCacheService(new FFmpegService());
+        cache.UpdateBudgetBytes(64L * 1024 * 1024);
+        cache.ConfigureMedia(path, TimeSpan.FromSeconds(1), 10, 64, 36, padToFit: false);
+        await cache.WarmupAsync(CancellationToken.None);
+
+        cache.ConfigureMedia(path, TimeSpan.FromSeconds(1), 10, 32, 18, padToFit: false);
+
+        for (int i = 0; i < 100 && cache.CopyThumbnailFrame(9, cache.CaptureCacheEpoch()) is null; i++) await Task.Delay(100);
+        Assert.Equal(32 * 18 * 4, cache.CopyThumbnailFrame(9, cache.CaptureCacheEpoch())?.Length);
     }
 
     [Fact]
