@@ -126,11 +126,11 @@ public sealed class UploadProgressViewModel : ObservableObject
             {
                 Stage = p.Stage;
                 ProgressPercent = p.Percent;
-                if (p.Stage == UploadStage.Uploading) StatusMessage = $"Uploading to {HostName(p.Host)}…";
+                if (p.Stage == UploadStage.Uploading) StatusMessage = $"Uploading to {UploadService.HostName(p.Host)}…";
             });
             var result = await _uploads.UploadAsync(filePath, _host, progress, _cts.Token);
             EmbedUrl = result.Url;
-            if (result.UsedFallback) FallbackNotice = $"{HostName(result.Host)} (fallback)";
+            if (result.UsedFallback) FallbackNotice = $"{UploadService.HostName(result.Host)} (fallback)";
             ProgressPercent = 100;
             StatusMessage = "Link ready";
             IsDone = true;
@@ -153,8 +153,6 @@ public sealed class UploadProgressViewModel : ObservableObject
             _cts = null;
         }
     }
-
-    private static string HostName(UploadHost host) => host == UploadHost.Quax ? "qu.ax" : host.ToString();
 
     /// <summary>
     /// One line per failure (split at line breaks and semicolons), each cut to eight words and

@@ -212,7 +212,7 @@ public class ExportTests : IDisposable
                 return (vm, shown!);
             }
 
-            var (signedIn, done) = await ExportAndUpload(SignedIn(server));
+            var (signedIn, done) = await ExportAndUpload(OnlineTests.SignedIn(server));
             Assert.True(done.IsDone && !done.IsError);
             using var http = new HttpClient();
             Assert.Equal(File.ReadAllBytes(done.LocalFilePath), await http.GetByteArrayAsync(done.EmbedUrl));
@@ -230,16 +230,4 @@ public class ExportTests : IDisposable
         finally { Environment.SetEnvironmentVariable("QUATEFEN_API_BASE", previous); }
     }
 
-    /// <summary>As in OnlineTests: a token the stand-in knows, put straight into the account record.</summary>
-    private static AccountService SignedIn(StubServer.StubServer server)
-    {
-        var token = Guid.NewGuid().ToString("N");
-        server.AddToken(token);
-        var account = new AccountService();
-        var storedType = typeof(AccountService).GetNestedType("StoredAuth", BindingFlags.NonPublic)!;
-        var stored = Activator.CreateInstance(storedType)!;
-        storedType.GetProperty("Token")!.SetValue(stored, token);
-        typeof(AccountService).GetField("_stored", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(account, stored);
-        return account;
-    }
 }
