@@ -229,5 +229,4 @@ public class ExportTests : IDisposable
         }
         finally { Environment.SetEnvironmentVariable("QUATEFEN_API_BASE", previous); }
     }
-
 }
