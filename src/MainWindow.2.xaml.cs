@@ -813,6 +813,14 @@ public sealed partial class MainWindow : Window
             LoadPlaybackMedia(mediaPath, normalizedSourceMs, autoplay: true);
             return;
         }
+        // Audio edited while paused: the mix it needs reopens the media here, playing, covered
+        // like a load (a mix still rendering goes in when ready).
+        if (TryApplyPreviewMix(normalizedSourceMs, playing: true))
+        {
+            CancelNormalPauseCapture();
+            BeginPlaybackTransitionBridge(segment, normalizedSourceMs);
+            return;
+        }
 
         if (_normalPausePending && ReferenceEquals(_normalPauseSegment, segment))
         {

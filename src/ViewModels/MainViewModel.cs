@@ -5,7 +5,8 @@
  * further clips are appended end to end. The account's Pro state is the effects licence gate.
  * While media is loaded the edit is kept in a session file under AppPaths, so the next start can
  * offer to restore it; an export or a discard removes that file. It also holds the preview
- * overlay flags and the loading overlay the window binds to.
+ * overlay flags and the loading overlay the window binds to; while paused with effects applied,
+ * the preview shows the playhead's frame as ffmpeg renders it through the preview chain.
  */
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json;
@@ -39,6 +40,8 @@ public sealed class MainViewModel : ObservableObject
     private readonly List<ClipProject> _sources = new();
     private CancellationTokenSource _mediaJobs = new();
     private CancellationTokenSource? _pendingSessionSave;
+    /// <summary>The paused-preview render in flight; a newer request cancels it.</summary>
+    private CancellationTokenSource? _previewRender;
     private bool _exported;
     private ClipProject? _clip;
     private bool _hasMedia;
@@ -97,6 +100,12 @@ public sealed class MainViewModel : ObservableObject
         Timeline.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName is nameof(TimelineViewModel.TrackDuration) or nameof(TimelineViewModel.OutputFileName)) OnEdited();
+            if (e.PropertyName is nameof(TimelineViewModel.CurrentPosition) or nameof(TimelineViewModel.IsPlaying)) RenderPausedPreview();
+        };
+        Filters.FiltersChanged += RenderPausedPreview;
+        PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is nameof(IsScrubbing) or nameof(HasMedia)) RenderPausedPreview();
         };
         OnAccountChanged();
     }
@@ -362,6 +371,47 @@ public sealed class MainViewModel : ObservableObject
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { PerfTrace.MarkError(title + ": " + ex.Message); }
+    }
+
+    /// <summary>
+    /// While paused (not scrubbing) with a preview chain, renders the playhead's frame through it
+    /// into Filters.PreviewFrame and shows it; playing, or an empty chain, hides it. In a gap the
+    /// gap preview covers it. The newest request wins.
+    /// </summary>
+    private async void RenderPausedPreview()
+    {
+        _previewRender?.Cancel();
+        string chain = HasMedia && !Timeline.IsPlaying && Timeline.Segments.Count > 0 ? Filters.BuildVfChain(forPreview: true) : "";
+        if (chain.Length == 0)
+        {
+            ShowPausedPreviewFrame = false;
+            return;
+        }
+        var (segment, sourceTime) = Timeline.MapTrackToSource(Timeline.CurrentPosition);
+        double trackSec = Timeline.CurrentPosition.TotalSeconds;
+        if (IsScrubbing || trackSec < segment.TrackPosition || trackSec >= segment.TrackEnd) return;
+        var source = Timeline.GetSource(segment) ?? Clip!;
+        // No later than the segment's last frame, as the window holds a paused frame.
+        var lastFrame = segment.SourceOut - TimeSpan.FromSeconds(1 / source.FrameRate);
+        if (sourceTime > lastFrame) sourceTime = lastFrame;
+        // Other sources are fitted to the project clip's size, as the export does; the chain's time
+        // (timed text) is the playhead's track time.
+        string fit = ReferenceEquals(source, Clip) ? "" : $"scale={Clip!.Width}:{Clip.Height}:force_original_aspect_ratio=decrease,pad={Clip.Width}:{Clip.Height}:-1:-1,setsar=1,";
+        string vf = fit + $"setpts=PTS+{trackSec.ToString(System.Globalization.CultureInfo.InvariantCulture)}/TB," + chain;
+        var render = _previewRender = new CancellationTokenSource();
+        try
+        {
+            var frame = await ToBitmapAsync(await _ffmpeg.ExtractFrameAsync(source.FilePath, sourceTime, source.Width, render.Token, vf));
+            if (render.IsCancellationRequested) return;
+            Filters.PreviewFrame = frame;
+            ShowPausedPreviewFrame = true;
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex)
+        {
+            if (!render.IsCancellationRequested) ShowPausedPreviewFrame = false;
+            PerfTrace.MarkError("Preview frame: " + ex.Message);
+        }
     }
 
     private static async Task<BitmapImage> ToBitmapAsync(byte[] bytes)
