@@ -3,9 +3,10 @@
  * swap-chain options the VideoView hands over, whose events come back through the dispatcher to
  * the OnPlayer* handlers. The position timer moves the playhead from the anchored playback clock
  * across segments and gaps; timeline seeks while paused run as a scrub (cached frames from the
- * frame cache shown at once, at most one native seek per 33 ms, the native frame revealed once it
- * has settled). Segments whose audio was edited play a preview mix that FFmpegService renders
- * into this window's session folder; the player takes it as an extra audio track.
+ * frame cache shown at once, a decode stream filling the cache around the scrub position until
+ * the scrub ends, at most one native seek per 33 ms, the native frame revealed once it has
+ * settled). Segments whose audio was edited play a preview mix that FFmpegService renders into
+ * this window's session folder; the player takes it as an extra audio track.
  */
 using System.ComponentModel;
 using LibVLCSharp.Platforms.Windows;
@@ -73,6 +74,7 @@ public sealed partial class MainWindow : Window
 
     private bool _scrubbing;
     private bool _scrubSeekDirty;
+    private bool _scrubStreaming;
     private long _scrubTargetMs;
     private long _pendingQuickScrubSeekMs;
     private long _pendingNativeRevealMs;
@@ -474,6 +476,8 @@ public sealed partial class MainWindow : Window
         if (!_scrubbing) BeginScrubMode();
         _scrubTargetMs = sourceMs;
         _scrubSeekDirty = true;
+        if (_vm.FrameCachePool.TryGet(mediaPath)?.DecodeAroundAsync(TimeSpan.FromMilliseconds(sourceMs), CancellationToken.None) is { IsCompleted: false })
+            _scrubStreaming = true;
         _smoothScrubTargetMs = sourceMs;
         if (!_smoothScrubTimer.IsEnabled) OnSmoothScrubTick();
         _scrubEndTimer.Stop();
@@ -501,6 +505,9 @@ public sealed partial class MainWindow : Window
     {
         _scrubbing = false;
         _scrubSeekTimer.Stop();
+        // Only a scrub that started a stream stops them, so a running warm-up is left alone.
+        if (_scrubStreaming) _vm.FrameCachePool.StopAllScrubStreams();
+        _scrubStreaming = false;
         if (_scrubTargetMs >= 0 && ActivePlayerHasMedia)
         {
             if (_scrubSeekDirty) SetActivePlayerTime(_scrubTargetMs);

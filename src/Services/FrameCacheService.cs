@@ -2,8 +2,9 @@
  * Holds decoded BGRA frames of one media file in RAM, keyed by frame index (time x frame rate),
  * within a byte budget that FrameCachePool assigns. Frames come from FFmpegService.DecodeFramesAsync
  * through one decode stream at a time (a new stream or StopScrubStream stops the running one); when
- * the budget is exceeded the oldest frames go first. Frame buffers are rented from and returned to
- * ExactFrameBufferPool. The epoch changes on every Clear or reconfiguration, so readers holding an
+ * the budget is exceeded the oldest frames go first (in rolling mode those farthest from the latest
+ * stream's window, so the window around the scrub position stays). Frame buffers are rented from
+ * and returned to ExactFrameBufferPool. The epoch changes on every Clear or reconfiguration, so readers holding an
  * old epoch get nothing; a cache that was warmed up warms up again at its new size. FrameInserted
  * fires per frame; CacheChanged at most every 200 ms while decoding and once when a stream ends or
  * the cache changes otherwise.
@@ -31,6 +32,8 @@ public sealed class FrameCacheService
     private CancellationToken? _warmup;
     private bool _rolling;
     private CancellationTokenSource? _stream;
+    private long _streamFirst;
+    private long _streamLast;
     private long _lastChangedTick;
 
     public FrameCacheService(FFmpegService ffmpeg)
@@ -65,7 +68,16 @@ public sealed class FrameCacheService
 
     public void ConfigureRollingCache(bool enabled)
     {
-        lock (_gate) _rolling = enabled;
+        lock (_gate)
+        {
+            // Rolling eviction keeps no insert order, so leaving it starts one from the frames held.
+            if (_rolling && !enabled)
+            {
+                _insertOrder.Clear();
+                foreach (var index in _frames.Keys.Order()) _insertOrder.Enqueue(index);
+            }
+            _rolling = enabled;
+        }
     }
 
     public void ConfigureMedia(string path, TimeSpan duration, double frameRate, int width, int height, bool padToFit)
@@ -131,7 +143,8 @@ public sealed class FrameCacheService
             _stream?.Cancel();
             stream = _stream = CancellationTokenSource.CreateLinkedTokenSource(ct);
             (path, frameRate, width, height, padToFit, epoch) = (_path, _frameRate, _width, _height, _padToFit, _epoch);
-            next = (long)Math.Floor(start.TotalSeconds * frameRate);
+            next = _streamFirst = (long)Math.Floor(start.TotalSeconds * frameRate);
+            _streamLast = (long)Math.Ceiling(end.TotalSeconds * frameRate);
         }
         try
         {
@@ -152,6 +165,28 @@ public sealed class FrameCacheService
         }
     }
 
+    /// <summary>
+    /// The scrub stream: unless the frame at position is cached, the warm-up decodes the whole clip
+    /// or the running stream's window holds position, decodes a budget's worth of frames centred on it.
+    /// </summary>
+    public Task DecodeAroundAsync(TimeSpan position, CancellationToken ct)
+    {
+        TimeSpan start, end;
+        lock (_gate)
+        {
+            if (_path is null || _width <= 0 || _height <= 0 || _frameRate <= 0) return Task.CompletedTask;
+            long index = (long)Math.Floor(position.TotalSeconds * _frameRate);
+            if (_frames.ContainsKey(index)
+                || (CanCacheWholeClip && !string.Equals(_warmupMode, "Off", StringComparison.OrdinalIgnoreCase))
+                || (_stream is { IsCancellationRequested: false } && index >= _streamFirst && index < _streamLast))
+                return Task.CompletedTask;
+            long half = _budgetBytes / (_width * _height * 4L) / 2;
+            start = TimeSpan.FromSeconds(Math.Max(0, index - half) / _frameRate);
+            end = TimeSpan.FromSeconds((index + half + 1) / _frameRate);
+        }
+        return DecodeAsync(start, end, ct);
+    }
+
     private void Insert(long index, byte[] frame, long epoch)
     {
         bool raiseChanged;
@@ -163,7 +198,7 @@ public sealed class FrameCacheService
                 return;
             }
             _frames[index] = frame;
-            _insertOrder.Enqueue(index);
+            if (!_rolling) _insertOrder.Enqueue(index);
             _usedBytes += frame.Length;
             EvictLocked();
             long now = Environment.TickCount64;
@@ -252,7 +287,14 @@ public sealed class FrameCacheService
     private bool EvictLocked()
     {
         bool evicted = false;
-        while (_usedBytes > _budgetBytes && _insertOrder.TryDequeue(out var index))
+        long centre = (_streamFirst + _streamLast) / 2;
+        bool Next(out long index)
+        {
+            if (!_rolling) return _insertOrder.TryDequeue(out index);
+            index = _frames.Count > 0 ? _frames.Keys.MaxBy(i => Math.Abs(i - centre)) : 0;
+            return _frames.Count > 0;
+        }
+        while (_usedBytes > _budgetBytes && Next(out var index))
         {
             if (!_frames.Remove(index, out var frame)) continue;
             _usedBytes -= frame.Length;

@@ -191,6 +191,26 @@ public class MediaTests
     }
 
     [Fact]
+    public async Task FrameCache_ScrubStreamDecodesAroundThePositionAndRollingKeepsItsWindow()
+    {
+        var cache = new FrameCacheService(new FFmpegService());
+        cache.ConfigureMedia(MakeClip(), TimeSpan.FromSeconds(1), 10, 64, 36, padToFit: false);
+        cache.UpdateBudgetBytes(3 * 64 * 36 * 4);
+        cache.ConfigureRollingCache(true);
+
+        await cache.DecodeAroundAsync(TimeSpan.FromSeconds(0.25), CancellationToken.None);
+
+        Assert.Equal(new[] { (TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(0.4)) },
+            cache.GetCachedRanges(TimeSpan.Zero, TimeSpan.FromSeconds(1)));
+        Assert.True(cache.DecodeAroundAsync(TimeSpan.FromSeconds(0.3), CancellationToken.None).IsCompleted);
+
+        await cache.DecodeAsync(TimeSpan.Zero, TimeSpan.FromSeconds(1), CancellationToken.None);
+
+        Assert.Equal(new[] { (TimeSpan.FromSeconds(0.4), TimeSpan.FromSeconds(0.7)) },
+            cache.GetCachedRanges(TimeSpan.Zero, TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
     public void Budget_AllocateBudgetsSplitsByDemand()
     {
         Assert.Equal(new long[] { 60, 40 }, FrameCachePool.AllocateBudgets(100, new long[] { 30, 20 }));
