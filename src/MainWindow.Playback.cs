@@ -685,7 +685,7 @@ public sealed partial class MainWindow : Window
     {
         ClipProject? source = SourceOf(segment);
         if (source is null || source.AudioTrackCount == 0) return null;
-        bool edited = segment.AudioDetached || segment.AudioTracks.Count > 0;
+        bool edited = segment.HasAudioEdits;
         // Player volume covers a whole-segment gain; only lanes, offsets and a second track need a mix.
         if (!edited && source.AudioTrackCount < 2) return null;
 
@@ -721,7 +721,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            StartupProfiler.Mark($"Preview mix failed: {ex.Message}");
+            PerfTrace.MarkError("Preview mix failed: " + ex.Message);
             return;
         }
         // Back on the UI thread: the mix goes in at once if its segment is still the one playing.

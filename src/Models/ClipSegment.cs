@@ -28,6 +28,9 @@ public class ClipSegment
     public double AudioTrackPosition => TrackPosition + AudioOffset;
     public double AudioTrackEnd => AudioTrackPosition + SourceDuration.TotalSeconds;
     public double EffectiveAudioGain => AudioMuted || AudioRemoved ? 0 : Volume;
+    /// <summary>A lane's gain or offset, or the detached audio's offset, differs from the file's own audio.</summary>
+    public bool HasAudioEdits => (AudioDetached && AudioOffset != 0) ||
+        AudioTracks.Values.Any(t => t.EffectiveAudioGain != 1 || t.AudioOffset != 0);
 
     /// <summary>Per-lane audio state by lane index; a lane not in here plays at full volume.</summary>
     public Dictionary<int, ClipSegment> AudioTracks { get; } = new();

@@ -229,7 +229,7 @@ public sealed class ExportViewModel : ObservableObject
     private async Task RunAsync(string? scenarioFolder)
     {
         var context = GetExportContext?.Invoke();
-        if (context is not { InputPath: { } input } c || c.Segments.Count == 0)
+        if (context is not { InputPath: { } input, Project: { } project } c || c.Segments.Count == 0)
         {
             if (scenarioFolder is not null) throw new InvalidOperationException("No media loaded.");
             await DialogService.ShowWarningAsync("Nothing to export", "No media loaded. Open a video, then export again.");
@@ -242,7 +242,7 @@ public sealed class ExportViewModel : ObservableObject
         var filter = _filters.BuildVfChain();
         if (settings.VideoCodec == RemuxCodec &&
             (parts.Select(p => p.Item1).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1 ||
-             filter.Length > 0 || ordered.Any(HasAudioEdits)))
+             filter.Length > 0 || ordered.Any(s => s.EffectiveAudioGain != 1 || s.HasAudioEdits)))
         {
             // Copied streams cannot carry effects, gain changes or a second source's format.
             if (!await DialogService.ConfirmAsync("Remux unavailable",
@@ -264,7 +264,7 @@ public sealed class ExportViewModel : ObservableObject
         try
         {
             if (ShowExportProgressAsync is not null) await ShowExportProgressAsync();
-            await _ffmpeg.ExportAsync(parts, filter, settings, output, new Progress<double>(p => ExportProgress = p), _exportCts.Token);
+            await _ffmpeg.ExportAsync(parts, project, filter, settings, output, new Progress<double>(p => ExportProgress = p), _exportCts.Token);
             ExportProgress = 100;
             ExportStatus = "Saved " + Path.GetFileName(output);
             PerfTrace.Mark("export_done", new { output });
@@ -302,9 +302,6 @@ public sealed class ExportViewModel : ObservableObject
         // The upload used one of today's allowance.
         RefreshEntitlements();
     }
-
-    private static bool HasAudioEdits(ClipSegment s) =>
-        s.EffectiveAudioGain != 1 || s.AudioOffset != 0 || s.AudioTracks.Values.Any(t => t.EffectiveAudioGain != 1 || t.AudioOffset != 0);
 
     /// <summary>
     /// name.container in folder, numbered " (2)", " (3)"... past existing files, so neither an

@@ -125,7 +125,7 @@ public sealed class UploadProgressViewModel : ObservableObject
             var progress = new Progress<UploadProgress>(p =>
             {
                 Stage = p.Stage;
-                ProgressPercent = p.Percent;
+                ProgressPercent = Math.Round(p.Percent);
                 if (p.Stage == UploadStage.Uploading) StatusMessage = $"Uploading to {UploadService.HostName(p.Host)}…";
             });
             var result = await _uploads.UploadAsync(filePath, _host, progress, _cts.Token);

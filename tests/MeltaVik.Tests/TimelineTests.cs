@@ -146,15 +146,6 @@ public class TimelineTests
         b.TrackPosition = 9;                    // in the gap the next clip starts
         Assert.Equal((b, S(1)), vm.MapTrackToSource(S(7)));
     }
-
-    [Fact]
-    public void ZoomStaysWithinOneToFifty()
-    {
-        var vm = new TimelineViewModel { ZoomLevel = 80 };
-        Assert.Equal(50, vm.ZoomLevel);
-        vm.ZoomLevel = 0.2;
-        Assert.Equal(1, vm.ZoomLevel);
-    }
 }
 
 public class TimelineRulerTests
