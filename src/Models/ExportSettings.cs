@@ -1,7 +1,7 @@
 /*
  * The export dialog's choices: container, video codec ("Match Source (Remux)" copies the streams),
  * CRF or constant bitrate (kbps), an optional height limit, whether audio is kept, and the upload
- * presets. One instance lives across reopenings of the dialog; it raises PropertyChanged for the
+ * presets and host. One instance lives across reopenings of the dialog; it raises PropertyChanged for the
  * dialog's bindings and round-trips through System.Text.Json.
  */
 using MeltaVik.Core;
@@ -26,6 +26,7 @@ public class ExportSettings : ObservableObject
     private bool _discordOptimized;
     private bool _sizeTarget;
     private bool _embedUpload;
+    private string _uploadHost = "Catbox";
 
     public string Container { get => _container; set => SetProperty(ref _container, value); }
     public string VideoCodec { get => _videoCodec; set => SetProperty(ref _videoCodec, value); }
@@ -44,4 +45,7 @@ public class ExportSettings : ObservableObject
     public bool DiscordOptimized { get => _discordOptimized; set => SetProperty(ref _discordOptimized, value); }
     public bool SizeTarget { get => _sizeTarget; set => SetProperty(ref _sizeTarget, value); }
     public bool EmbedUpload { get => _embedUpload; set => SetProperty(ref _embedUpload, value); }
+
+    /// <summary>The UploadHost name tried first; the other host is the fallback.</summary>
+    public string UploadHost { get => _uploadHost; set => SetProperty(ref _uploadHost, value); }
 }

@@ -65,6 +65,10 @@ public sealed class ExportViewModel : ObservableObject
 
     public ExportSettings Settings { get; } = new();
 
+    /// <summary>The upload provider choices, by the name each host's messages use.</summary>
+    public UploadHostOption[] UploadHosts { get; } =
+        Enum.GetValues<UploadHost>().Select(h => new UploadHostOption(UploadService.HostName(h), h.ToString())).ToArray();
+
     public AsyncRelayCommand ExportCommand { get; }
     public RelayCommand CancelExportCommand { get; }
     public RelayCommand SignInCommand { get; }
@@ -295,7 +299,7 @@ public sealed class ExportViewModel : ObservableObject
         }
         if (!File.Exists(output) || !Settings.EmbedUpload) return;
 
-        var upload = new UploadProgressViewModel(_uploadService, UploadHost.Catbox) { ReopenExport = ReopenExport };
+        var upload = new UploadProgressViewModel(_uploadService, Enum.Parse<UploadHost>(Settings.UploadHost)) { ReopenExport = ReopenExport };
         var run = upload.StartAsync(output);
         if (ShowUploadProgress is not null) await ShowUploadProgress(upload);
         await run;

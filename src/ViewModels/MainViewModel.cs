@@ -85,6 +85,7 @@ public sealed class MainViewModel : ObservableObject
             ClearSession();
         };
         SignInCommand = new AsyncRelayCommand(SignInAsync, () => !Account.IsSignedIn);
+        CheckForUpdatesCommand = new AsyncRelayCommand(() => CheckForUpdatesAsync(true));
 
         var settings = settingsService.Load();
         frameCachePool.UpdateBudget(settings.CacheRamPercent);
@@ -119,6 +120,8 @@ public sealed class MainViewModel : ObservableObject
     public FrameCachePool FrameCachePool { get; }
     public BackgroundJobService Jobs { get; }
     public AsyncRelayCommand SignInCommand { get; }
+    /// <summary>The Settings menu's manual check: it also answers when there is no update or the check fails.</summary>
+    public AsyncRelayCommand CheckForUpdatesCommand { get; }
 
     /// <summary>The project clip, the first one opened; Timeline.GetSource names each segment's source.</summary>
     public ClipProject? Clip { get => _clip; private set => SetProperty(ref _clip, value); }
@@ -179,7 +182,7 @@ public sealed class MainViewModel : ObservableObject
         }
 
         if (_settingsService.Load().AutoCheckUpdates)
-            await CheckForUpdatesAsync();
+            await CheckForUpdatesAsync(false);
     }
 
     /// <summary>Replaces the timeline with this file as one segment; throws when it cannot be opened.</summary>
@@ -438,12 +441,18 @@ public sealed class MainViewModel : ObservableObject
         catch (Exception ex) { await DialogService.ShowErrorAsync("Sign-in failed", ex.Message); }
     }
 
-    private async Task CheckForUpdatesAsync()
+    private async Task CheckForUpdatesAsync(bool manual)
     {
         UpdateInfo? update;
-        // The automatic check stays quiet when the update server cannot be reached.
+        // The automatic check stays quiet when the update server cannot be reached; the manual one warns.
         try { update = await _updateService.CheckForUpdateAsync(); }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return; }
+        catch (Exception ex) when (manual || ex is HttpRequestException or TaskCanceledException)
+        {
+            if (manual) await DialogService.ShowWarningAsync("Update check failed", "Couldn't check for updates. Try again later.");
+            return;
+        }
+        if (update is null && manual)
+            await DialogService.ShowInfoAsync("No updates", $"You're on the latest version (v{UpdateService.CurrentVersion}).");
         if (update is null || !await DialogService.ConfirmUpdateAsync(UpdateService.CurrentVersion, update.Version, update.Notes))
             return;
         await _updateService.DownloadAndStartInstallerAsync(update);

@@ -206,14 +206,17 @@ public class ExportTests : IDisposable
             {
                 var (vm, _) = Create(account, clip, 2, Segment(0, 2));
                 vm.Settings.EmbedUpload = true;
+                vm.Settings.UploadHost = vm.UploadHosts.Single(h => h.Display == "qu.ax").Value;
                 UploadProgressViewModel? shown = null;
                 vm.ShowUploadProgress = upload => { shown = upload; return Task.CompletedTask; };
                 await vm.ExportCommand.ExecuteAsync();
                 return (vm, shown!);
             }
 
+            // Catbox is down: the chosen qu.ax takes the file without a fallback.
+            server.FailingHosts.Add("catbox");
             var (signedIn, done) = await ExportAndUpload(OnlineTests.SignedIn(server));
-            Assert.True(done.IsDone && !done.IsError);
+            Assert.True(done.IsDone && !done.IsError && done.FallbackNotice == "");
             using var http = new HttpClient();
             Assert.Equal(File.ReadAllBytes(done.LocalFilePath), await http.GetByteArrayAsync(done.EmbedUrl));
             Assert.True(signedIn.CanUpload);
