@@ -22,7 +22,6 @@ namespace MeltaVik.ViewModels;
 
 public sealed class ExportViewModel : ObservableObject
 {
-    private const string RemuxCodec = "Match Source (Remux)";
     /// <summary>The AAC rate FFmpegService encodes audio at, used by the size estimate.</summary>
     private const int AudioKbps = 192;
     private const int DiscordBitrate = 7500;
@@ -180,7 +179,7 @@ public sealed class ExportViewModel : ObservableObject
         OutputDuration = $"{(int)span.TotalMinutes}:{span.Seconds:00}";
         var settings = EffectiveSettings;
         double bytes;
-        if (settings.VideoCodec == RemuxCodec)
+        if (settings.VideoCodec == FFmpegService.RemuxCodec)
         {
             // Copied streams keep the source's rate, so the size scales with the kept share.
             var input = context?.InputPath;
@@ -244,7 +243,7 @@ public sealed class ExportViewModel : ObservableObject
         var parts = ordered.Select(s => (c.SourceOf(s)?.FilePath ?? input, s)).ToList();
         var settings = EffectiveSettings;
         var filter = _filters.BuildVfChain();
-        if (settings.VideoCodec == RemuxCodec &&
+        if (settings.VideoCodec == FFmpegService.RemuxCodec &&
             (parts.Select(p => p.Item1).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1 ||
              filter.Length > 0 || ordered.Any(s => s.EffectiveAudioGain != 1 || s.HasAudioEdits)))
         {
@@ -263,7 +262,7 @@ public sealed class ExportViewModel : ObservableObject
         _exportCts = new CancellationTokenSource();
         Exception? failure = null;
         ExportProgress = 0;
-        ExportStatus = settings.VideoCodec == RemuxCodec ? "Copying streams…" : "Encoding…";
+        ExportStatus = settings.VideoCodec == FFmpegService.RemuxCodec ? "Copying streams…" : "Encoding…";
         IsExporting = true;
         try
         {
