@@ -1,5 +1,5 @@
 /*
- * MeltaVik.StubServer: a small stand-in for the Quatefen online services MeltaVik calls, for runs
+ * MeltaVik.StubServer: a small stand-in for the online services MeltaVik calls, for runs
  * and tests on a machine that cannot reach them. It listens on a loopback port with HttpListener
  * and keeps everything in memory:
  *   GET  /auth/discord/desktop?port&state  issues a token and redirects to the app's loopback callback
