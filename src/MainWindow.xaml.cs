@@ -200,7 +200,8 @@ public sealed partial class MainWindow : Window
         TimelineControl.MediaFilesDropped += AddClipsToTimeline;
     }
 
-    private DispatcherQueue Ui => DispatcherQueue;
+    // Captured on the UI thread: LibVLC and frame-cache events fire on their own threads and post through it.
+    private readonly DispatcherQueue Ui = DispatcherQueue.GetForCurrentThread();
 
     private bool ActivePlayerExists => _player is not null;
 
