@@ -200,8 +200,7 @@ public sealed partial class MainWindow : Window
         TimelineControl.MediaFilesDropped += AddClipsToTimeline;
     }
 
-    // Captured on the UI thread: LibVLC and frame-cache events fire on their own threads and post through it.
-    private readonly DispatcherQueue Ui = DispatcherQueue.GetForCurrentThread();
+    private DispatcherQueue Ui => DispatcherQueue;
 
     private bool ActivePlayerExists => _player is not null;
 
