@@ -399,7 +399,7 @@ public sealed class MainViewModel : ObservableObject
         if (sourceTime > lastFrame) sourceTime = lastFrame;
         // Other sources are fitted to the project clip's size, as the export does; the chain's time
         // (timed text) is the playhead's track time.
-        string fit = ReferenceEquals(source, Clip) ? "" : $"scale={Clip!.Width}:{Clip.Height}:force_original_aspect_ratio=decrease,pad={Clip.Width}:{Clip.Height}:-1:-1,setsar=1,";
+        string fit = ReferenceEquals(source, Clip) ? "" : FFmpegService.Fit(Clip!.Width, Clip.Height) + ",setsar=1,";
         string vf = fit + $"setpts=PTS+{trackSec.ToString(System.Globalization.CultureInfo.InvariantCulture)}/TB," + chain;
         var render = _previewRender = new CancellationTokenSource();
         try
