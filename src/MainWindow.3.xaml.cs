@@ -264,7 +264,7 @@ public sealed partial class MainWindow : Window
         _ = DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, delegate { PerfTrace.Mark("shell_idle", new { priority = "low" }); });
     }
 
-    private static bool CursorIsOverElement(FrameworkElement? element, ref ScrubOwnerShortcutCursorContext context)
+    private static bool CursorIsOverElement(FrameworkElement? element, ref TitleBarHitTestContext context)
     {
         if (element == null || element.ActualWidth <= 0 || element.ActualHeight <= 0)
             return false;
@@ -280,7 +280,7 @@ public sealed partial class MainWindow : Window
         return context.xPhys >= left && context.xPhys < right && context.yPhys >= top && context.yPhys < bottom;
     }
 
-    private static void CollectPreviewInteriorRect(FrameworkElement? element, ref PreviewInteriorProbeContext context)
+    private static void CollectPreviewInteriorRect(FrameworkElement? element, ref TitleBarPassthroughContext context)
     {
         if (element == null || element.ActualWidth <= 0 || element.ActualHeight <= 0) return;
         var origin = element.TransformToVisual(null)

@@ -23,7 +23,7 @@ namespace MeltaVik.Services;
 
 public sealed class AccountService
 {
-    private const string ProductionBaseUrl = "https://quatefen.dev";
+    internal const string ProductionBaseUrl = "https://quatefen.dev";
 
     /// <summary>
     /// Sign-in tries only these 20 ports, 53680 through 53699 inclusive, and the web page must call

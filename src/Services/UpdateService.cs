@@ -16,7 +16,7 @@ public sealed record UpdateInfo(Version Version, string? Notes, string Installer
 
 public sealed class UpdateService
 {
-    private const string LatestEndpoint = "https://quatefen.dev/api/meltavik/latest";
+    private const string LatestEndpoint = AccountService.ProductionBaseUrl + "/api/meltavik/latest";
 
     /// <summary>
     /// The timeout also covers the installer download. In capture mode requests go through

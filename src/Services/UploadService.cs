@@ -21,7 +21,7 @@ public sealed record UploadResult(string Url, UploadHost Host, bool UsedFallback
 
 public sealed class UploadService
 {
-    private const string UploadEndpoint = "https://quatefen.dev/api/clip/upload";
+    private const string UploadEndpoint = AccountService.ProductionBaseUrl + "/api/clip/upload";
 
     /// <summary>
     /// Shared by every upload. The timeout covers a whole file, so it is long; the caller's token

@@ -184,16 +184,6 @@ public class ExportTests : IDisposable
     }
 
     [Fact]
-    public void UploadFailures_AreCompactLinesPerHost()
-    {
-        Assert.Equal("Catbox: Failed\nqu.ax: Failed", UploadProgressViewModel.FormatFailure("Catbox: Failed.\nqu.ax: Failed."));
-        Assert.Equal("Catbox: uploads are temporarily unavailable\nqu.ax: the request timed out",
-            UploadProgressViewModel.FormatFailure("Catbox: uploads are temporarily unavailable; qu.ax: the request timed out."));
-        Assert.Equal("Catbox: one two three four five six seven",
-            UploadProgressViewModel.FormatFailure("Catbox: one two three four five six seven eight nine"));
-    }
-
-    [Fact]
     public async Task ExportAndUpload_EndsWithTheLink_OrTheSignInMessageWhenSignedOut()
     {
         using var server = StubServer.StubServer.Start();

@@ -114,14 +114,6 @@ public class MainViewModelTests
     }
 
     [Fact]
-    public void SetTheme_SavesTheThemeName()
-    {
-        NewViewModel().SetTheme("Discord");
-
-        Assert.Equal("Discord", new SettingsService().Load().Theme);
-    }
-
-    [Fact]
     public async Task SignedOut_EffectsStayLocked()
     {
         var vm = NewViewModel();

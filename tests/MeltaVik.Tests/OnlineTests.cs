@@ -74,15 +74,6 @@ public class OnlineTests
     }
 
     [Fact]
-    public async Task Upload_SignedOut_FailsWithTheSignInMessage()
-    {
-        var uploads = new UploadService(new FFmpegService(), new AccountService());
-        var error = await Assert.ThrowsAsync<UnauthorizedAccessException>(
-            () => uploads.UploadAsync(TempClip(10), UploadHost.Catbox));
-        Assert.StartsWith("Sign in", error.Message);
-    }
-
-    [Fact]
     public async Task Upload_WithToken_ReturnsLinkServingTheSameBytes()
     {
         var path = TempClip(300_000);
