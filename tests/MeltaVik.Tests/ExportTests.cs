@@ -20,10 +20,10 @@ public class ExportTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>An MPEG-4 Part 2 clip with AAC audio, so a re-encode (H.264) is told apart from a copy.</summary>
-    private string MakeClip(int seconds)
+    private string MakeClip(int seconds, string video = "testsrc=size=640x480:rate=25", string name = "clip.mkv")
     {
-        var clip = Path.Combine(_dir, "clip.mkv");
-        TestEnvironment.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"testsrc=size=640x480:rate=25:duration={seconds}",
+        var clip = Path.Combine(_dir, name);
+        TestEnvironment.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"{video}:duration={seconds}",
             "-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}", "-c:v", "mpeg4", "-c:a", "aac", clip);
         return clip;
     }
@@ -55,6 +55,15 @@ public class ExportTests : IDisposable
 
     private string[] Outputs() => Directory.GetFiles(_dir, "out*");
 
+    /// <summary>The brightest pixel of the frame at the time, as 8-bit grey.</summary>
+    private int MaxGrey(string file, double at)
+    {
+        var frame = Path.Combine(_dir, "frame.gray");
+        TestEnvironment.Run("ffmpeg", "-v", "error", "-y", "-ss", at.ToString(CultureInfo.InvariantCulture), "-i", file,
+            "-frames:v", "1", "-pix_fmt", "gray", "-f", "rawvideo", frame);
+        return File.ReadAllBytes(frame).Max();
+    }
+
     [Fact]
     public async Task TwoTrimmedSegments_WithCrf_JoinToTheirSpans_UnderMaxHeight_MutedAudioSilent()
     {
@@ -78,6 +87,43 @@ public class ExportTests : IDisposable
         Assert.Equal(100, vm.ExportProgress);
         Assert.True(MediaTests.MaxVolume(output, 0, 1.2) > -40);
         Assert.True(MediaTests.MaxVolume(output, 1.8) < -80);
+    }
+
+    [Fact]
+    public async Task SourcesOfTwoFrameRates_Finish_AtTheProjectClipsRate()
+    {
+        var second = Segment(0, 2);
+        var (vm, _) = Create(MakeClip(2), 2, Segment(0, 2), second);
+        var wide = new ClipProject { FilePath = MakeClip(2, "testsrc=size=640x360:rate=30", "wide.mkv") };
+        var context = vm.GetExportContext!();
+        vm.GetExportContext = () => context with { SourceOf = s => s == second ? wide : null };
+
+        var run = vm.ExportCommand.ExecuteAsync();
+        if (await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(60))) != run) vm.CancelExportCommand.Execute(null);
+        await run;
+
+        var output = Assert.Single(Outputs());
+        Assert.Equal("25/1", Probe(output, "v:0", "stream=r_frame_rate"));
+        Assert.Equal(4, Seconds(output), 1);
+    }
+
+    [Fact]
+    public async Task TimedText_ShowsAtTrackTime_AsInThePreview()
+    {
+        // The clip starts at 1 s on the track, so the caption's 1-2 s is the export's first second.
+        var segment = Segment(0, 2);
+        segment.TrackPosition = 1;
+        var (vm, filters) = Create(MakeClip(2, "color=black:size=640x480:rate=25"), 2, segment);
+        filters.IsEnabled = true;
+        filters.AddTextCommand.Execute(null);
+        filters.SelectedText!.Start = 1;
+        filters.SelectedText.End = 2;
+
+        await vm.ExportCommand.ExecuteAsync();
+
+        var output = Assert.Single(Outputs());
+        Assert.True(MaxGrey(output, 0.5) > 200);
+        Assert.True(MaxGrey(output, 1.5) < 60);
     }
 
     [Fact]
