@@ -96,6 +96,8 @@ public sealed class ExportViewModel : ObservableObject
     /// <summary>0-100.</summary>
     public double ExportProgress { get => _exportProgress; private set => SetProperty(ref _exportProgress, value); }
     public string ExportStatus { get => _exportStatus; private set => SetProperty(ref _exportStatus, value); }
+    /// <summary>The file the last export wrote; null while exporting and after a failed or cancelled export.</summary>
+    public string? SavedPath { get; private set; }
     public string EstimatedSize { get => _estimatedSize; private set => SetProperty(ref _estimatedSize, value); }
     /// <summary>Length of the exported clip as m:ss, the sum of the segment spans.</summary>
     public string OutputDuration { get => _outputDuration; private set => SetProperty(ref _outputDuration, value); }
@@ -262,6 +264,7 @@ public sealed class ExportViewModel : ObservableObject
         _exportCts = new CancellationTokenSource();
         Exception? failure = null;
         ExportProgress = 0;
+        SavedPath = null;
         ExportStatus = settings.VideoCodec == FFmpegService.RemuxCodec ? "Copying streams…" : "Encoding…";
         IsExporting = true;
         try
@@ -269,6 +272,7 @@ public sealed class ExportViewModel : ObservableObject
             if (ShowExportProgressAsync is not null) await ShowExportProgressAsync();
             await _ffmpeg.ExportAsync(parts, project, filter, settings, output, new Progress<double>(p => ExportProgress = p), _exportCts.Token);
             ExportProgress = 100;
+            SavedPath = output;
             ExportStatus = "Saved " + Path.GetFileName(output);
             PerfTrace.Mark("export_done", new { output });
         }

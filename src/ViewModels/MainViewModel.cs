@@ -77,10 +77,10 @@ public sealed class MainViewModel : ObservableObject
             GetExportContext = () => (TimeSpan.FromSeconds(Timeline.TrackDuration), Timeline.CurrentPosition, Clip,
                 Clip?.FilePath, Timeline.OutputFileName, Timeline.Segments, Timeline.GetSource),
         };
-        // Only a finished export ends at 100 %; a cancelled or failed one stops short of it.
+        // Only a finished export names the file it wrote; a cancelled or failed one leaves SavedPath null.
         Export.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName != nameof(ExportViewModel.IsExporting) || Export.IsExporting || Export.ExportProgress < 100) return;
+            if (e.PropertyName != nameof(ExportViewModel.IsExporting) || Export.IsExporting || Export.SavedPath is null) return;
             _exported = true;
             ClearSession();
         };
