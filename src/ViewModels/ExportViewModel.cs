@@ -40,6 +40,7 @@ public sealed class ExportViewModel : ObservableObject
     private string _exportStatus = string.Empty;
     private string _estimatedSize = string.Empty;
     private string _outputDuration = "0:00";
+    private string? _outputFolder;
 
     public ExportViewModel(FFmpegService ffmpeg, FiltersViewModel filters, UploadService uploadService, AccountService account)
     {
@@ -111,6 +112,14 @@ public sealed class ExportViewModel : ObservableObject
             SetOutputFileName?.Invoke(value);
             OnPropertyChanged();
         }
+    }
+
+    /// <summary>The folder the export writes into: the one picked in the dialog, else the first source's.</summary>
+    public string OutputFolder
+    {
+        get => _outputFolder ?? (GetExportContext?.Invoke().InputPath is { } input
+            ? Path.GetDirectoryName(Path.GetFullPath(input))! : "");
+        set => SetProperty(ref _outputFolder, value);
     }
 
     public bool CanUpload => _account.IsSignedIn && _entitlements?.UploadsRemaining is not 0;
@@ -258,7 +267,7 @@ public sealed class ExportViewModel : ObservableObject
             settings.VideoCodec = "libx264";
         }
 
-        var folder = scenarioFolder ?? Path.GetDirectoryName(Path.GetFullPath(input))!;
+        var folder = scenarioFolder ?? OutputFolder;
         var output = UniquePath(folder, OutputFileName, settings.Container, input);
 
         _exportCts = new CancellationTokenSource();

@@ -15,6 +15,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using MeltaVik.Controls;
 using MeltaVik.Models;
+using MeltaVik.Services;
 using MeltaVik.ViewModels;
 
 namespace MeltaVik.Views;
@@ -157,6 +158,12 @@ public sealed partial class ExportDialog : ContentDialog
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Hide();
+
+    // A cancelled pick returns null and keeps the folder.
+    private async void PickFolder_Click(object sender, RoutedEventArgs e)
+    {
+        if (await PickerService.PickFolderAsync() is { } folder && DataContext is ExportViewModel vm) vm.OutputFolder = folder;
+    }
 
     // The quality slider mirrors the CRF slider as 51 - CRF; setting an equal value raises no
     // further change, so the pair settles.
