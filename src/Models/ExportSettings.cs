@@ -1,7 +1,6 @@
 /*
  * The export dialog's choices: container, video codec ("Match Source (Remux)" copies the streams),
- * CRF or constant bitrate (kbps), an optional height limit, whether audio is kept, and the upload
- * presets and host. One instance lives across reopenings of the dialog; it raises PropertyChanged for the
+ * CRF or constant bitrate (kbps), an optional height limit, and the upload presets and host. One instance lives across reopenings of the dialog; it raises PropertyChanged for the
  * dialog's bindings and round-trips through System.Text.Json.
  */
 using MeltaVik.Core;
@@ -22,7 +21,6 @@ public class ExportSettings : ObservableObject
     private int _crf = 23;
     private int _bitrate = 8000;
     private int? _maxHeight;
-    private bool _includeAudio = true;
     private bool _discordOptimized;
     private bool _sizeTarget;
     private bool _embedUpload;
@@ -41,7 +39,6 @@ public class ExportSettings : ObservableObject
     /// <summary>Output height limit in pixels; null keeps the source height.</summary>
     public int? MaxHeight { get => _maxHeight; set => SetProperty(ref _maxHeight, value); }
 
-    public bool IncludeAudio { get => _includeAudio; set => SetProperty(ref _includeAudio, value); }
     public bool DiscordOptimized { get => _discordOptimized; set => SetProperty(ref _discordOptimized, value); }
     public bool SizeTarget { get => _sizeTarget; set => SetProperty(ref _sizeTarget, value); }
     public bool EmbedUpload { get => _embedUpload; set => SetProperty(ref _embedUpload, value); }

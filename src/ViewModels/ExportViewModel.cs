@@ -160,7 +160,7 @@ public sealed class ExportViewModel : ObservableObject
         var seconds = OutputSpan(GetExportContext?.Invoke()).TotalSeconds;
         if (Settings.SizeTarget && seconds > 0)
         {
-            var fit = (int)(DiscordSizeLimitBytes * 8 / 1000 / seconds) - (Settings.IncludeAudio ? AudioKbps : 0);
+            var fit = (int)(DiscordSizeLimitBytes * 8 / 1000 / seconds) - AudioKbps;
             bitrate = Math.Clamp(fit, 100, DiscordBitrate);
         }
         return new ExportSettings
@@ -170,7 +170,6 @@ public sealed class ExportViewModel : ObservableObject
             BitrateMode = BitrateMode.Cbr,
             Bitrate = bitrate,
             MaxHeight = DiscordMaxHeight,
-            IncludeAudio = Settings.IncludeAudio,
             DiscordOptimized = true,
             SizeTarget = Settings.SizeTarget,
             EmbedUpload = true,
@@ -216,8 +215,7 @@ public sealed class ExportViewModel : ObservableObject
                 var fps = project is { FrameRate: > 0 } ? project.FrameRate : 30;
                 kbps = width * height * fps * 0.1 * Math.Pow(2, (23 - settings.Crf) / 6.0) / 1000;
             }
-            if (settings.IncludeAudio) kbps += AudioKbps;
-            bytes = kbps * 1000 / 8 * span.TotalSeconds;
+            bytes = (kbps + AudioKbps) * 1000 / 8 * span.TotalSeconds;
         }
         EstimatedSize = "~" + FormatSize(bytes);
         // With SizeTarget the preset's bitrate follows the duration.

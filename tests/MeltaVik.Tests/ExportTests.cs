@@ -188,13 +188,9 @@ public class ExportTests : IDisposable
         var (vm, _) = Create("clip.mp4", 30, Segment(0, 4), Segment(10, 16));
         vm.Settings.BitrateMode = BitrateMode.Cbr;
         vm.Settings.Bitrate = 4000;
-        vm.Settings.IncludeAudio = false;
 
         Assert.Equal("0:10", vm.OutputDuration);
-        Assert.Equal("~5.0 MB", vm.EstimatedSize); // 4000 kbps × 10 s
-
-        vm.Settings.IncludeAudio = true;
-        Assert.Equal("~5.2 MB", vm.EstimatedSize); // plus 192 kbps of AAC
+        Assert.Equal("~5.2 MB", vm.EstimatedSize); // 4000 kbps of video and 192 kbps of AAC × 10 s
     }
 
     [Fact]
