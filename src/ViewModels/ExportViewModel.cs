@@ -40,6 +40,7 @@ public sealed class ExportViewModel : ObservableObject
     private string _exportStatus = string.Empty;
     private string _estimatedSize = string.Empty;
     private string _outputDuration = "0:00";
+    private string? _outputFolder;
 
     public ExportViewModel(FFmpegService ffmpeg, FiltersViewModel filters, UploadService uploadService, AccountService account)
     {
@@ -96,6 +97,8 @@ public sealed class ExportViewModel : ObservableObject
     /// <summary>0-100.</summary>
     public double ExportProgress { get => _exportProgress; private set => SetProperty(ref _exportProgress, value); }
     public string ExportStatus { get => _exportStatus; private set => SetProperty(ref _exportStatus, value); }
+    /// <summary>The file the last export wrote; null while exporting and after a failed or cancelled export.</summary>
+    public string? SavedPath { get; private set; }
     public string EstimatedSize { get => _estimatedSize; private set => SetProperty(ref _estimatedSize, value); }
     /// <summary>Length of the exported clip as m:ss, the sum of the segment spans.</summary>
     public string OutputDuration { get => _outputDuration; private set => SetProperty(ref _outputDuration, value); }
@@ -109,6 +112,14 @@ public sealed class ExportViewModel : ObservableObject
             SetOutputFileName?.Invoke(value);
             OnPropertyChanged();
         }
+    }
+
+    /// <summary>The folder the export writes into: the one picked in the dialog, else the first source's.</summary>
+    public string OutputFolder
+    {
+        get => _outputFolder ?? (GetExportContext?.Invoke().InputPath is { } input
+            ? Path.GetDirectoryName(Path.GetFullPath(input))! : "");
+        set => SetProperty(ref _outputFolder, value);
     }
 
     public bool CanUpload => _account.IsSignedIn && _entitlements?.UploadsRemaining is not 0;
@@ -149,7 +160,7 @@ public sealed class ExportViewModel : ObservableObject
         var seconds = OutputSpan(GetExportContext?.Invoke()).TotalSeconds;
         if (Settings.SizeTarget && seconds > 0)
         {
-            var fit = (int)(DiscordSizeLimitBytes * 8 / 1000 / seconds) - (Settings.IncludeAudio ? AudioKbps : 0);
+            var fit = (int)(DiscordSizeLimitBytes * 8 / 1000 / seconds) - AudioKbps;
             bitrate = Math.Clamp(fit, 100, DiscordBitrate);
         }
         return new ExportSettings
@@ -159,7 +170,6 @@ public sealed class ExportViewModel : ObservableObject
             BitrateMode = BitrateMode.Cbr,
             Bitrate = bitrate,
             MaxHeight = DiscordMaxHeight,
-            IncludeAudio = Settings.IncludeAudio,
             DiscordOptimized = true,
             SizeTarget = Settings.SizeTarget,
             EmbedUpload = true,
@@ -205,8 +215,7 @@ public sealed class ExportViewModel : ObservableObject
                 var fps = project is { FrameRate: > 0 } ? project.FrameRate : 30;
                 kbps = width * height * fps * 0.1 * Math.Pow(2, (23 - settings.Crf) / 6.0) / 1000;
             }
-            if (settings.IncludeAudio) kbps += AudioKbps;
-            bytes = kbps * 1000 / 8 * span.TotalSeconds;
+            bytes = (kbps + AudioKbps) * 1000 / 8 * span.TotalSeconds;
         }
         EstimatedSize = "~" + FormatSize(bytes);
         // With SizeTarget the preset's bitrate follows the duration.
@@ -256,12 +265,13 @@ public sealed class ExportViewModel : ObservableObject
             settings.VideoCodec = "libx264";
         }
 
-        var folder = scenarioFolder ?? Path.GetDirectoryName(Path.GetFullPath(input))!;
+        var folder = scenarioFolder ?? OutputFolder;
         var output = UniquePath(folder, OutputFileName, settings.Container, input);
 
         _exportCts = new CancellationTokenSource();
         Exception? failure = null;
         ExportProgress = 0;
+        SavedPath = null;
         ExportStatus = settings.VideoCodec == FFmpegService.RemuxCodec ? "Copying streams…" : "Encoding…";
         IsExporting = true;
         try
@@ -269,6 +279,7 @@ public sealed class ExportViewModel : ObservableObject
             if (ShowExportProgressAsync is not null) await ShowExportProgressAsync();
             await _ffmpeg.ExportAsync(parts, project, filter, settings, output, new Progress<double>(p => ExportProgress = p), _exportCts.Token);
             ExportProgress = 100;
+            SavedPath = output;
             ExportStatus = "Saved " + Path.GetFileName(output);
             PerfTrace.Mark("export_done", new { output });
         }
