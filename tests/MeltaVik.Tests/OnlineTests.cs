@@ -39,7 +39,7 @@ public class OnlineTests
     }
 
     [Fact]
-    public async Task SendFeedback_StoresItAndKeepsTheServersId()
+    public async Task SendFeedback_StoresItAndKeepsTheServersId_ThenResetsForTheNextOpen()
     {
         var closed = false;
         var vm = new FeedbackViewModel(new FeedbackService())
@@ -54,6 +54,11 @@ public class OnlineTests
         Assert.True(vm.WasSubmitted && closed);
         Assert.Equal(stored.Id, vm.SubmissionReference);
         Assert.Equal(("Timeline", "Snapping would help."), (stored.Subject, stored.Body));
+
+        // The window resets the form after telling the user, so the next open starts empty.
+        vm.Reset();
+        Assert.Equal(("", "", null), (vm.Subject, vm.Body, vm.SubmissionReference));
+        Assert.False(vm.CreateCommand.CanExecute(null));
     }
 
     [Fact]
