@@ -135,14 +135,15 @@ public sealed class UploadProgressViewModel : ObservableObject
             StatusMessage = "Link ready";
             IsDone = true;
         }
-        catch (OperationCanceledException)
+        // Only the user's cancel closes the dialog; a request cancelled by its timeout is a failure.
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested)
         {
             CloseRequested?.Invoke();
         }
         catch (Exception ex)
         {
             IsError = true;
-            StatusMessage = ex.Message;
+            StatusMessage = ex is OperationCanceledException ? "The account server timed out. Try again." : ex.Message;
             // Only a failure line per host means the hosts failed; sign-in and the daily limit are
             // not the host's fault.
             ShowHostSwitchHint = StatusMessage.Contains('\n');

@@ -128,6 +128,31 @@ public class OnlineTests
     }
 
     [Fact]
+    public async Task Upload_AccountServerTimeout_ShowsAFailureWithRetry_NotAClose()
+    {
+        // A port that takes the entitlements request and never answers; cancelling the account
+        // client's pending request stands in for its 15 s timeout, a cancel that is not the user's.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var port = ((IPEndPoint)silent.LocalEndpoint).Port;
+        Environment.SetEnvironmentVariable("QUATEFEN_API_BASE", $"http://127.0.0.1:{port}");
+        var closed = false;
+        var vm = new UploadProgressViewModel(new UploadService(new(), SignedIn(Server)), UploadHost.Catbox)
+        {
+            CloseRequested = () => closed = true,
+        };
+        var upload = vm.StartAsync(TempClip(10));
+        var http = typeof(AccountService).GetField("Http", BindingFlags.NonPublic | BindingFlags.Static)!;
+        ((HttpClient)http.GetValue(null)!).CancelPendingRequests();
+        await upload;
+        silent.Stop();
+
+        Assert.False(closed);
+        Assert.True(vm.IsError && vm.CanRetry);
+        Assert.Equal("The account server timed out. Try again", vm.StatusMessage);
+    }
+
+    [Fact]
     public async Task CheckForUpdates_ReportsANewerVersionWithNotes_NotAnEqualOne()
     {
         var current = UpdateService.CurrentVersion;
