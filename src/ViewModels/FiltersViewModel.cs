@@ -247,6 +247,7 @@ public class FiltersViewModel : ObservableObject
             return;
         Preset.Reset();
         Crop.Reset();
+        OnPropertyChanged(nameof(CropAspectIndex));
         // Clear fires CollectionChanged, and OnTextOverlaysChanged then detaches every layer.
         TextOverlays.Clear();
         SelectedText = null;

@@ -94,6 +94,20 @@ public class FiltersTests
     }
 
     [Fact]
+    public async Task ResetAll_MovesTheAspectSelectorBackToFree()
+    {
+        var vm = Enabled(1920, 1080);
+        vm.CropAspectIndex = Array.IndexOf(vm.CropAspectOptions, "16:9");
+        var announced = new List<string?>();
+        vm.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
+
+        await vm.ResetAllAsync();
+
+        Assert.Equal(0, vm.CropAspectIndex);
+        Assert.Contains(nameof(FiltersViewModel.CropAspectIndex), announced);
+    }
+
+    [Fact]
     public void CropAspect_16x9_OnFullHdSource_LocksTheCrop()
     {
         var vm = Enabled(1920, 1080);
