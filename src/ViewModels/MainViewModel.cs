@@ -202,6 +202,8 @@ public sealed class MainViewModel : ObservableObject
         }
 
         var clip = (await ProbeAllAsync(new[] { path }))[0];
+        // Adding a clip is one undo step, as the other edits are.
+        Timeline.SaveUndoState();
         Timeline.AddClip(clip);
         AddSource(clip);
         SaveSession();

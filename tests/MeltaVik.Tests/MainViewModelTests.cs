@@ -65,6 +65,19 @@ public class MainViewModelTests
     }
 
     [Fact]
+    public async Task UndoAfterAddingAClip_RemovesTheClipAndKeepsTheEarlierTrim()
+    {
+        var vm = NewViewModel();
+        await vm.LoadFileAsync(MediaTests.MakeClip());
+        vm.Timeline.SaveUndoState();
+        vm.Timeline.Segments[0].SourceOut = TimeSpan.FromSeconds(0.5);
+        await vm.AddClipToTimelineAsync(MediaTests.MakeClip());
+
+        Assert.True(vm.Timeline.Undo());
+        Assert.Equal(0.5, Assert.Single(vm.Timeline.Segments).SourceOut.TotalSeconds);
+    }
+
+    [Fact]
     public async Task OpenFileThatIsNotAVideo_Throws_AndLeavesNoMedia()
     {
         var vm = NewViewModel();
