@@ -446,9 +446,9 @@ public sealed class MainViewModel : ObservableObject
     private async Task CheckForUpdatesAsync(bool manual)
     {
         UpdateInfo? update;
-        // The automatic check stays quiet when the update server cannot be reached; the manual one warns.
+        // The automatic check stays quiet whatever makes it fail; the manual one warns.
         try { update = await _updateService.CheckForUpdateAsync(); }
-        catch (Exception ex) when (manual || ex is HttpRequestException or TaskCanceledException)
+        catch (Exception)
         {
             if (manual) await DialogService.ShowWarningAsync("Update check failed", "Couldn't check for updates. Try again later.");
             return;
@@ -457,7 +457,13 @@ public sealed class MainViewModel : ObservableObject
             await DialogService.ShowInfoAsync("No updates", $"You're on the latest version (v{UpdateService.CurrentVersion}).");
         if (update is null || !await DialogService.ConfirmUpdateAsync(UpdateService.CurrentVersion, update.Version, update.Notes))
             return;
-        await _updateService.DownloadAndStartInstallerAsync(update);
+        // A failed download or a declined elevation prompt keeps the app running.
+        try { await _updateService.DownloadAndStartInstallerAsync(update); }
+        catch (Exception)
+        {
+            await DialogService.ShowWarningAsync("Update failed", "Couldn't install the update. Try again later.");
+            return;
+        }
         // The installer replaces the app, so the window closes without asking about unsaved work.
         App.MainWindowInstance?.CloseForUpdate();
     }

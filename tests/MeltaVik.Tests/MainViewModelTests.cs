@@ -135,6 +135,14 @@ public class MainViewModelTests
     }
 
     [Fact]
+    public async Task StartupUpdateCheck_MalformedReply_StaysQuiet()
+    {
+        Server.LatestVersion = "not a version";
+        try { await NewViewModel().HandleStartupAsync(); }
+        finally { Server.LatestVersion = "1.0.0"; }
+    }
+
+    [Fact]
     public async Task SignedOut_EffectsStayLocked()
     {
         var vm = NewViewModel();
