@@ -85,6 +85,7 @@ public sealed class MainViewModel : ObservableObject
             ClearSession();
         };
         SignInCommand = new AsyncRelayCommand(SignInAsync, () => !Account.IsSignedIn);
+        SignOutCommand = new AsyncRelayCommand(() => Account.SignOutAsync(), () => Account.IsSignedIn);
         CheckForUpdatesCommand = new AsyncRelayCommand(() => CheckForUpdatesAsync(true));
 
         var settings = settingsService.Load();
@@ -120,6 +121,7 @@ public sealed class MainViewModel : ObservableObject
     public FrameCachePool FrameCachePool { get; }
     public BackgroundJobService Jobs { get; }
     public AsyncRelayCommand SignInCommand { get; }
+    public AsyncRelayCommand SignOutCommand { get; }
     /// <summary>The Settings menu's manual check: it also answers when there is no update or the check fails.</summary>
     public AsyncRelayCommand CheckForUpdatesCommand { get; }
 
@@ -129,6 +131,7 @@ public sealed class MainViewModel : ObservableObject
     public bool HasMedia { get => _hasMedia; private set => SetProperty(ref _hasMedia, value); }
 
     public bool IsPro => Account.IsPro;
+    public bool IsSignedIn => Account.IsSignedIn;
     /// <summary>The licence gate for the effects: only a Pro account can use them.</summary>
     public bool CanUseEffects => Account.IsPro;
     public string EffectsButtonText => Filters.EffectsStatus;
@@ -433,8 +436,10 @@ public sealed class MainViewModel : ObservableObject
     {
         Filters.IsEnabled = Account.IsPro;
         OnPropertyChanged(nameof(IsPro));
+        OnPropertyChanged(nameof(IsSignedIn));
         OnPropertyChanged(nameof(CanUseEffects));
         SignInCommand.RaiseCanExecuteChanged();
+        SignOutCommand.RaiseCanExecuteChanged();
     }
 
     private async Task SignInAsync()

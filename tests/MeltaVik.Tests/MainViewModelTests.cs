@@ -16,10 +16,10 @@ public class MainViewModelTests
 
     public MainViewModelTests() => Environment.SetEnvironmentVariable("QUATEFEN_API_BASE", Server.BaseUrl);
 
-    private static MainViewModel NewViewModel()
+    private static MainViewModel NewViewModel(AccountService? account = null)
     {
         var ffmpeg = new FFmpegService();
-        var account = new AccountService();
+        account ??= new AccountService();
         // The test holds the only job slot, so the background jobs stay queued: their thumbnails
         // are WinUI bitmaps, which cannot be made off Windows.
         var jobs = new BackgroundJobService();
@@ -140,6 +140,18 @@ public class MainViewModelTests
         Server.LatestVersion = "not a version";
         try { await NewViewModel().HandleStartupAsync(); }
         finally { Server.LatestVersion = "1.0.0"; }
+    }
+
+    [Fact]
+    public async Task SignOut_IsOfferedOnlyWhileSignedIn_AndSignsOut()
+    {
+        var vm = NewViewModel(OnlineTests.SignedIn(Server));
+        Assert.True(vm.IsSignedIn && vm.SignOutCommand.CanExecute(null));
+
+        await vm.SignOutCommand.ExecuteAsync();
+
+        Assert.False(vm.IsSignedIn || vm.SignOutCommand.CanExecute(null));
+        Assert.True(vm.SignInCommand.CanExecute(null));
     }
 
     [Fact]
