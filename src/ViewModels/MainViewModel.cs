@@ -85,6 +85,7 @@ public sealed class MainViewModel : ObservableObject
             ClearSession();
         };
         SignInCommand = new AsyncRelayCommand(SignInAsync, () => !Account.IsSignedIn);
+        SignOutCommand = new AsyncRelayCommand(() => Account.SignOutAsync(), () => Account.IsSignedIn);
         CheckForUpdatesCommand = new AsyncRelayCommand(() => CheckForUpdatesAsync(true));
 
         var settings = settingsService.Load();
@@ -120,6 +121,7 @@ public sealed class MainViewModel : ObservableObject
     public FrameCachePool FrameCachePool { get; }
     public BackgroundJobService Jobs { get; }
     public AsyncRelayCommand SignInCommand { get; }
+    public AsyncRelayCommand SignOutCommand { get; }
     /// <summary>The Settings menu's manual check: it also answers when there is no update or the check fails.</summary>
     public AsyncRelayCommand CheckForUpdatesCommand { get; }
 
@@ -129,6 +131,7 @@ public sealed class MainViewModel : ObservableObject
     public bool HasMedia { get => _hasMedia; private set => SetProperty(ref _hasMedia, value); }
 
     public bool IsPro => Account.IsPro;
+    public bool IsSignedIn => Account.IsSignedIn;
     /// <summary>The licence gate for the effects: only a Pro account can use them.</summary>
     public bool CanUseEffects => Account.IsPro;
     public string EffectsButtonText => Filters.EffectsStatus;
@@ -202,6 +205,8 @@ public sealed class MainViewModel : ObservableObject
         }
 
         var clip = (await ProbeAllAsync(new[] { path }))[0];
+        // Adding a clip is one undo step, as the other edits are.
+        Timeline.SaveUndoState();
         Timeline.AddClip(clip);
         AddSource(clip);
         SaveSession();
@@ -431,8 +436,10 @@ public sealed class MainViewModel : ObservableObject
     {
         Filters.IsEnabled = Account.IsPro;
         OnPropertyChanged(nameof(IsPro));
+        OnPropertyChanged(nameof(IsSignedIn));
         OnPropertyChanged(nameof(CanUseEffects));
         SignInCommand.RaiseCanExecuteChanged();
+        SignOutCommand.RaiseCanExecuteChanged();
     }
 
     private async Task SignInAsync()
@@ -444,9 +451,9 @@ public sealed class MainViewModel : ObservableObject
     private async Task CheckForUpdatesAsync(bool manual)
     {
         UpdateInfo? update;
-        // The automatic check stays quiet when the update server cannot be reached; the manual one warns.
+        // The automatic check stays quiet whatever makes it fail; the manual one warns.
         try { update = await _updateService.CheckForUpdateAsync(); }
-        catch (Exception ex) when (manual || ex is HttpRequestException or TaskCanceledException)
+        catch (Exception)
         {
             if (manual) await DialogService.ShowWarningAsync("Update check failed", "Couldn't check for updates. Try again later.");
             return;
@@ -455,7 +462,13 @@ public sealed class MainViewModel : ObservableObject
             await DialogService.ShowInfoAsync("No updates", $"You're on the latest version (v{UpdateService.CurrentVersion}).");
         if (update is null || !await DialogService.ConfirmUpdateAsync(UpdateService.CurrentVersion, update.Version, update.Notes))
             return;
-        await _updateService.DownloadAndStartInstallerAsync(update);
+        // A failed download or a declined elevation prompt keeps the app running.
+        try { await _updateService.DownloadAndStartInstallerAsync(update); }
+        catch (Exception)
+        {
+            await DialogService.ShowWarningAsync("Update failed", "Couldn't install the update. Try again later.");
+            return;
+        }
         // The installer replaces the app, so the window closes without asking about unsaved work.
         App.MainWindowInstance?.CloseForUpdate();
     }

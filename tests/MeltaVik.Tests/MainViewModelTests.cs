@@ -16,10 +16,10 @@ public class MainViewModelTests
 
     public MainViewModelTests() => Environment.SetEnvironmentVariable("QUATEFEN_API_BASE", Server.BaseUrl);
 
-    private static MainViewModel NewViewModel()
+    private static MainViewModel NewViewModel(AccountService? account = null)
     {
         var ffmpeg = new FFmpegService();
-        var account = new AccountService();
+        account ??= new AccountService();
         // The test holds the only job slot, so the background jobs stay queued: their thumbnails
         // are WinUI bitmaps, which cannot be made off Windows.
         var jobs = new BackgroundJobService();
@@ -62,6 +62,19 @@ public class MainViewModelTests
         Assert.Equal((first, second), (layout[0].Source, layout[1].Source));
         Assert.Equal(vm.Timeline.Segments[0].TrackEnd, layout[1].TrackPosition, 3);
         Assert.Equal(first, vm.Clip!.FilePath);
+    }
+
+    [Fact]
+    public async Task UndoAfterAddingAClip_RemovesTheClipAndKeepsTheEarlierTrim()
+    {
+        var vm = NewViewModel();
+        await vm.LoadFileAsync(MediaTests.MakeClip());
+        vm.Timeline.SaveUndoState();
+        vm.Timeline.Segments[0].SourceOut = TimeSpan.FromSeconds(0.5);
+        await vm.AddClipToTimelineAsync(MediaTests.MakeClip());
+
+        Assert.True(vm.Timeline.Undo());
+        Assert.Equal(0.5, Assert.Single(vm.Timeline.Segments).SourceOut.TotalSeconds);
     }
 
     [Fact]
@@ -111,6 +124,26 @@ public class MainViewModelTests
 
         Assert.False(vm.ShouldConfirmClose);
         Assert.Null(MainViewModel.ReadSession());
+    }
+
+    [Fact]
+    public async Task StartupUpdateCheck_MalformedReply_StaysQuiet()
+    {
+        Server.LatestVersion = "not a version";
+        try { await NewViewModel().HandleStartupAsync(); }
+        finally { Server.LatestVersion = "1.0.0"; }
+    }
+
+    [Fact]
+    public async Task SignOut_IsOfferedOnlyWhileSignedIn_AndSignsOut()
+    {
+        var vm = NewViewModel(OnlineTests.SignedIn(Server));
+        Assert.True(vm.IsSignedIn && vm.SignOutCommand.CanExecute(null));
+
+        await vm.SignOutCommand.ExecuteAsync();
+
+        Assert.False(vm.IsSignedIn || vm.SignOutCommand.CanExecute(null));
+        Assert.True(vm.SignInCommand.CanExecute(null));
     }
 
     [Fact]

@@ -39,7 +39,7 @@ public class OnlineTests
     }
 
     [Fact]
-    public async Task SendFeedback_StoresItAndKeepsTheServersId()
+    public async Task SendFeedback_StoresItAndKeepsTheServersId_ThenResetsForTheNextOpen()
     {
         var closed = false;
         var vm = new FeedbackViewModel(new FeedbackService())
@@ -54,6 +54,11 @@ public class OnlineTests
         Assert.True(vm.WasSubmitted && closed);
         Assert.Equal(stored.Id, vm.SubmissionReference);
         Assert.Equal(("Timeline", "Snapping would help."), (stored.Subject, stored.Body));
+
+        // The window resets the form after telling the user, so the next open starts empty.
+        vm.Reset();
+        Assert.Equal(("", "", null), (vm.Subject, vm.Body, vm.SubmissionReference));
+        Assert.False(vm.CreateCommand.CanExecute(null));
     }
 
     [Fact]
@@ -111,6 +116,31 @@ public class OnlineTests
             Assert.StartsWith("You have used all 2 uploads for today", limit.Message);
         }
         finally { Server.DailyUploadLimit = 10; }
+    }
+
+    [Fact]
+    public async Task Upload_AccountServerTimeout_ShowsAFailureWithRetry_NotAClose()
+    {
+        // A port that takes the entitlements request and never answers; cancelling the account
+        // client's pending request stands in for its 15 s timeout, a cancel that is not the user's.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var port = ((IPEndPoint)silent.LocalEndpoint).Port;
+        Environment.SetEnvironmentVariable("QUATEFEN_API_BASE", $"http://127.0.0.1:{port}");
+        var closed = false;
+        var vm = new UploadProgressViewModel(new UploadService(new(), SignedIn(Server)), UploadHost.Catbox)
+        {
+            CloseRequested = () => closed = true,
+        };
+        var upload = vm.StartAsync(TempClip(10));
+        var http = typeof(AccountService).GetField("Http", BindingFlags.NonPublic | BindingFlags.Static)!;
+        ((HttpClient)http.GetValue(null)!).CancelPendingRequests();
+        await upload;
+        silent.Stop();
+
+        Assert.False(closed);
+        Assert.True(vm.IsError && vm.CanRetry);
+        Assert.Equal("The account server timed out. Try again", vm.StatusMessage);
     }
 
     [Fact]
