@@ -392,7 +392,8 @@ public sealed class MainViewModel : ObservableObject
         }
         var (segment, sourceTime) = Timeline.MapTrackToSource(Timeline.CurrentPosition);
         double trackSec = Timeline.CurrentPosition.TotalSeconds;
-        if (IsScrubbing || trackSec < segment.TrackPosition || trackSec >= segment.TrackEnd) return;
+        // Half a millisecond before a clip is in it, as MapTrackToSource counts it.
+        if (IsScrubbing || trackSec < segment.TrackPosition - 0.0005 || trackSec >= segment.TrackEnd) return;
         var source = Timeline.GetSource(segment) ?? Clip!;
         // No later than the segment's last frame, as the window holds a paused frame.
         var lastFrame = segment.SourceOut - TimeSpan.FromSeconds(1 / source.FrameRate);

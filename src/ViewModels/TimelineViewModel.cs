@@ -226,7 +226,9 @@ public sealed class TimelineViewModel : ObservableObject
 
     /// <summary>
     /// The clip under a track time and the source time there. In a gap it gives the next clip at
-    /// its SourceIn; past the end, the last clip at its SourceOut.
+    /// its SourceIn; past the end, the last clip at its SourceOut. A clip's last half millisecond
+    /// goes to what follows: the window writes the playhead from whole milliseconds, so a clip
+    /// entered at its in-point can put it up to that much before the clip.
     /// </summary>
     public (ClipSegment Segment, TimeSpan SourceTime) MapTrackToSource(TimeSpan trackTime)
     {
@@ -236,7 +238,7 @@ public sealed class TimelineViewModel : ObservableObject
         {
             if (seconds < segment.TrackPosition)
                 return (segment, segment.SourceIn);
-            if (seconds < segment.TrackEnd)
+            if (seconds < segment.TrackEnd - 0.0005)
                 return (segment, segment.SourceIn + TimeSpan.FromSeconds(seconds - segment.TrackPosition));
         }
         return order.Count > 0 ? (order[^1], order[^1].SourceOut) : (null!, trackTime);

@@ -146,6 +146,19 @@ public class TimelineTests
         b.TrackPosition = 9;                    // in the gap the next clip starts
         Assert.Equal((b, S(1)), vm.MapTrackToSource(S(7)));
     }
+
+    [Fact]
+    public void PlayheadAtTheRoundedInPointOfAnAbuttingClipMapsToThatClip()
+    {
+        var vm = Track(10, 8);
+        var b = vm.Segments[1];
+        b.SourceIn = S(1 / 30.0);               // track 10 on, right after the first clip
+
+        // Playback writes the playhead from whole milliseconds: 33 ms puts it at 9.99967 s.
+        var playhead = vm.MapSourceToTrack(TimeSpan.FromMilliseconds(Math.Round(b.SourceIn.TotalMilliseconds)), b);
+
+        Assert.Equal((b, b.SourceIn), vm.MapTrackToSource(playhead));
+    }
 }
 
 public class TimelineRulerTests
