@@ -217,8 +217,11 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// The null-forgiving access is reached only after media was found, which requires a player.
+    /// An ended player counts too: LibVLC 3 neither plays nor seeks its ended input again, so the
+    /// callers load the media afresh (which releases that input) instead of playing or seeking it.
     /// </summary>
-    private bool ActivePlayerIsUnavailable => !ActivePlayerHasMedia || _player!.State == VLCState.Error;
+    private bool ActivePlayerIsUnavailable =>
+        !ActivePlayerHasMedia || _player!.State is VLCState.Error or VLCState.Ended;
 
     /// <summary>
     /// A missing player and any negative reported time both read as 0.
@@ -254,9 +257,9 @@ public sealed partial class MainWindow : Window
     {
         if (_player is null)
             return;
-        // From idle, stopped or ended states the player needs Play; otherwise unpausing continues
-        // from the current position.
-        if (_player.State is VLCState.NothingSpecial or VLCState.Stopped or VLCState.Ended)
+        // From idle or stopped states the player needs Play; otherwise unpausing continues from the
+        // current position. An ended player never gets here: it counts as unavailable and reloads.
+        if (_player.State is VLCState.NothingSpecial or VLCState.Stopped)
             _player.Play();
         else
             _player.SetPause(false);
