@@ -180,10 +180,12 @@ public sealed partial class MainWindow : Window
             return;
         }
         // With filters active, the flags are cleared at once, and the display-sample wait and
-        // RevealNativePausedFrame are both skipped.
+        // RevealNativePausedFrame are both skipped. The easing stops too, or its next tick would
+        // show the cached frame (without effects) over the effects preview again.
         if (_vm.Filters.HasFilters)
         {
             _scrubOverlayHideTimer.Stop();
+            _smoothScrubTimer.Stop();
             _vm.IsScrubbing = false;
             _vm.ShowScrubCache = false;
             _vm.ShowScrubFallbackFrame = false;
