@@ -304,6 +304,8 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void OnAppWindowChanged(AppWindow sender, AppWindowChangedEventArgs args)
     {
+        // The caption button shows Restore while maximized, as the system's does.
+        MaximizeGlyph.Glyph = IsWindowMaximized() ? "\uE923" : "\uE922";
         UpdateMaximizedContentInset();
         UpdateNonClientRegions();
     }

@@ -215,7 +215,8 @@ public sealed class MainViewModel : ObservableObject
         // Recolouring needs the running app; without its window (as in the tests) the choice is only saved.
         if (App.MainWindowInstance is null) return;
         // App.xaml sets no theme, so RequestedTheme is the system's, as at start.
-        ThemePalettes.Apply(name, Application.Current.RequestedTheme == ApplicationTheme.Dark);
+        App.MainWindowInstance.ApplyPaletteTheme(
+            ThemePalettes.Apply(name, Application.Current.RequestedTheme == ApplicationTheme.Dark));
     }
 
     /// <summary>
