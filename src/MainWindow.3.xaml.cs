@@ -80,8 +80,6 @@ public sealed partial class MainWindow : Window
             UpdateNonClientRegions();
         }
 
-        QueueInitialWindowReveal();
-
         // Signal that the shell has loaded.
         _loadedCompletion.TrySetResult(null);
 
