@@ -2982,18 +2982,26 @@ public sealed partial class TimelineView : UserControl
         menu.Items.Add(new MenuFlyoutSeparator());
         // Disabled with a single segment, so this menu never removes the last clip.
         var deleteItem = new MenuFlyoutItem { Text = "Delete clip", KeyboardAcceleratorTextOverride = "Delete", IsEnabled = _vm.Segments.Count > 1 };
-        deleteItem.Click += (_, _) =>
-        {
-            // With detached audio and a lane picked, only that lane's audio is removed and the
-            // picture stays.
-            if (segment.AudioDetached && _vm.SelectedAudioTrack >= 0)
-                _vm.EditSegmentAudio(segment, s => Audio(s).AudioRemoved = true);
-            else
-                _vm.DeleteSegment(segment);
-        };
+        deleteItem.Click += (_, _) => DeleteClip(segment);
         menu.Items.Add(deleteItem);
 
         return menu;
+    }
+
+    /// <summary>
+    /// The menu's Delete clip, which the window's Delete key runs on the selected clip too; like
+    /// the disabled menu item, it leaves the last clip alone.
+    /// </summary>
+    internal void DeleteClip(ClipSegment segment)
+    {
+        if (_vm is null || _vm.Segments.Count <= 1)
+            return;
+        // With detached audio and a lane picked, only that lane's audio is removed and the
+        // picture stays.
+        if (segment.AudioDetached && _vm.SelectedAudioTrack >= 0)
+            _vm.EditSegmentAudio(segment, s => Audio(s).AudioRemoved = true);
+        else
+            _vm.DeleteSegment(segment);
     }
 
     /// <summary>
