@@ -755,6 +755,8 @@ public sealed partial class MainWindow : Window
                 break;
             case nameof(MainViewModel.ShowLoadingOverlay):
                 LoadingPanel.Visibility = _vm.ShowLoadingOverlay ? Visibility.Visible : Visibility.Collapsed;
+                // The drop zone makes way for the loading progress, and comes back if nothing loaded.
+                DropZoneButton.Visibility = _vm.HasMedia || _vm.ShowLoadingOverlay ? Visibility.Collapsed : Visibility.Visible;
                 break;
             case nameof(MainViewModel.HasMedia):
             case nameof(MainViewModel.Clip):
