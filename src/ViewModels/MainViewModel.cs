@@ -220,7 +220,8 @@ public sealed class MainViewModel : ObservableObject
         // Recolouring needs the running app; without its window (as in the tests) the choice is only saved.
         if (App.MainWindowInstance is null) return;
         // App.xaml sets no theme, so RequestedTheme is the system's, as at start.
-        ThemePalettes.Apply(name, Application.Current.RequestedTheme == ApplicationTheme.Dark);
+        App.MainWindowInstance.ApplyPaletteTheme(
+            ThemePalettes.Apply(name, Application.Current.RequestedTheme == ApplicationTheme.Dark));
     }
 
     /// <summary>
@@ -397,7 +398,8 @@ public sealed class MainViewModel : ObservableObject
         }
         var (segment, sourceTime) = Timeline.MapTrackToSource(Timeline.CurrentPosition);
         double trackSec = Timeline.CurrentPosition.TotalSeconds;
-        if (IsScrubbing || trackSec < segment.TrackPosition || trackSec >= segment.TrackEnd) return;
+        // Half a millisecond before a clip is in it, as MapTrackToSource counts it.
+        if (IsScrubbing || trackSec < segment.TrackPosition - 0.0005 || trackSec >= segment.TrackEnd) return;
         var source = Timeline.GetSource(segment) ?? Clip!;
         // No later than the segment's last frame, as the window holds a paused frame.
         var lastFrame = segment.SourceOut - TimeSpan.FromSeconds(1 / source.FrameRate);
