@@ -1,7 +1,9 @@
 /*
  * The export dialog's choices: container, video codec ("Match Source (Remux)" copies the streams),
- * CRF or constant bitrate (kbps), an optional height limit, and the upload presets and host. One instance lives across reopenings of the dialog; it raises PropertyChanged for the
- * dialog's bindings and round-trips through System.Text.Json.
+ * CRF or constant bitrate (kbps), an optional height limit, and the upload presets and host. One
+ * instance lives across reopenings of the dialog; it raises PropertyChanged for the dialog's
+ * bindings and round-trips through System.Text.Json. SizeTarget has no control: only the perf
+ * scenarios set it (off).
  */
 using MeltaVik.Core;
 

@@ -26,8 +26,6 @@ public sealed class ExportViewModel : ObservableObject
     private const int AudioKbps = 192;
     private const int DiscordBitrate = 7500;
     private const int DiscordMaxHeight = 720;
-    /// <summary>Discord's upload limit for accounts without Nitro; SizeTarget keeps the preset under it.</summary>
-    private const long DiscordSizeLimitBytes = 10_000_000;
 
     private readonly FFmpegService _ffmpeg;
     private readonly FiltersViewModel _filters;
@@ -152,26 +150,18 @@ public sealed class ExportViewModel : ObservableObject
 
     /// <summary>
     /// The encode used when uploading with the Discord preset: H.264 in MP4 at 720p and constant
-    /// bitrate; with SizeTarget the bitrate drops so the clip fits Discord's upload limit.
+    /// bitrate.
     /// </summary>
     private ExportSettings CreateDiscordOptimizedSettings()
     {
-        var bitrate = DiscordBitrate;
-        var seconds = OutputSpan(GetExportContext?.Invoke()).TotalSeconds;
-        if (Settings.SizeTarget && seconds > 0)
-        {
-            var fit = (int)(DiscordSizeLimitBytes * 8 / 1000 / seconds) - AudioKbps;
-            bitrate = Math.Clamp(fit, 100, DiscordBitrate);
-        }
         return new ExportSettings
         {
             Container = "mp4",
             VideoCodec = "libx264",
             BitrateMode = BitrateMode.Cbr,
-            Bitrate = bitrate,
+            Bitrate = DiscordBitrate,
             MaxHeight = DiscordMaxHeight,
             DiscordOptimized = true,
-            SizeTarget = Settings.SizeTarget,
             EmbedUpload = true,
         };
     }
@@ -218,8 +208,6 @@ public sealed class ExportViewModel : ObservableObject
             bytes = (kbps + AudioKbps) * 1000 / 8 * span.TotalSeconds;
         }
         EstimatedSize = "~" + FormatSize(bytes);
-        // With SizeTarget the preset's bitrate follows the duration.
-        OnPropertyChanged(nameof(DiscordPresetQuality));
     }
 
     private static string FormatSize(double bytes) => bytes >= 1e9

@@ -214,12 +214,6 @@ public class ExportTests : IDisposable
         Assert.Contains($"{preset.MaxHeight}p", vm.DiscordPresetQuality);
         Assert.True(vm.DiscordPresetQuality.Split(' ').Length <= 8);
 
-        // 10 MB over 60 s leaves 1333 kbps, less 192 kbps of audio.
-        vm.Settings.SizeTarget = true;
-        Assert.Equal(1141, Preset().Bitrate);
-        Assert.Contains("1.14 Mbps CBR", vm.DiscordPresetQuality);
-
-        vm.Settings.SizeTarget = false;
         vm.Settings.EmbedUpload = false;
         vm.Settings.DiscordOptimized = false;
         Assert.Equal(manual, JsonSerializer.Serialize(vm.Settings));
