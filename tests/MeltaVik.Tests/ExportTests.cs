@@ -108,34 +108,24 @@ public class ExportTests : IDisposable
     }
 
     [Fact]
-    public async Task TimedText_ShowsAtTrackTime_AsInThePreview()
+    public async Task EffectsChain_CropsAndShowsTimedTextAtTrackTime_AsInThePreview()
     {
-        // The clip starts at 1 s on the track, so the caption's 1-2 s is the export's first second.
+        // Effects stay locked without a Pro account, so the chain comes from FilterService. The clip
+        // starts at 1 s on the track, so the caption's 1-2 s is the export's first second.
         var segment = Segment(0, 2);
         segment.TrackPosition = 1;
-        var (vm, filters) = Create(MakeClip(2, "color=black:size=640x480:rate=25"), 2, segment);
-        filters.IsEnabled = true;
-        filters.AddTextCommand.Execute(null);
-        filters.SelectedText!.Start = 1;
-        filters.SelectedText.End = 2;
+        var clip = MakeClip(2, "color=black:size=640x480:rate=25");
+        var crop = new CropSettings();
+        crop.SetRect(0.25, 0.25, 0.5, 0.5);
+        var chain = new FilterService().BuildVfChain(new FilterPreset(), crop, [new TextOverlay { Start = 1, End = 2 }], 640, 480);
+        var project = new ClipProject { FilePath = clip, Duration = TimeSpan.FromSeconds(2), Width = 640, Height = 480, FrameRate = 25 };
+        var output = Path.Combine(_dir, "out.mp4");
 
-        await vm.ExportCommand.ExecuteAsync();
+        await new FFmpegService().ExportAsync([(clip, segment)], project, chain, new ExportSettings(), output, null, CancellationToken.None);
 
-        var output = Assert.Single(Outputs());
+        Assert.Equal("320,240", Probe(output, "v:0", "stream=width,height"));
         Assert.True(MaxGrey(output, 0.5) > 200);
         Assert.True(MaxGrey(output, 1.5) < 60);
-    }
-
-    [Fact]
-    public async Task EffectsCrop_GivesTheCropSize()
-    {
-        var (vm, filters) = Create(MakeClip(2), 2, Segment(0, 1));
-        filters.IsEnabled = true;
-        filters.Crop.SetRect(0.25, 0.25, 0.5, 0.5);
-
-        await vm.ExportCommand.ExecuteAsync();
-
-        Assert.Equal("320,240", Probe(Assert.Single(Outputs()), "v:0", "stream=width,height"));
     }
 
     [Fact]

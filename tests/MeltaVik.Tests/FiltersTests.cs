@@ -6,9 +6,13 @@ namespace MeltaVik.Tests;
 
 public class FiltersTests
 {
-    private static FiltersViewModel Enabled(int w, int h)
+    /// <summary>
+    /// Effects stay locked without a Pro account, so these view models keep IsEnabled off; the
+    /// chain an unlocked export would use is built by FilterService from the same objects.
+    /// </summary>
+    private static FiltersViewModel Source(int w, int h)
     {
-        var vm = new FiltersViewModel(new FilterService()) { IsEnabled = true };
+        var vm = new FiltersViewModel(new FilterService());
         vm.SetSourceSize(w, h);
         return vm;
     }
@@ -16,7 +20,7 @@ public class FiltersTests
     [Fact]
     public void EffectsChain_IsAcceptedByFfmpeg_AndOutputsTheCropSize()
     {
-        var vm = Enabled(320, 240);
+        var vm = Source(320, 240);
         vm.Preset.Brightness = 0.1;
         vm.Preset.Saturation = 1.4;
         vm.Crop.SetRect(0.1, 0.2, 0.5, 0.5);
@@ -27,7 +31,7 @@ public class FiltersTests
         text.HasBox = true;
         text.End = 1;
 
-        var chain = vm.BuildVfChain();
+        var chain = new FilterService().BuildVfChain(vm.Preset, vm.Crop, vm.TextOverlays, 320, 240);
         Assert.Contains("fontcolor=0xFFD400FF", chain);
 
         var dir = Directory.CreateTempSubdirectory("meltavik-fx-").FullName;
@@ -47,16 +51,15 @@ public class FiltersTests
     }
 
     [Fact]
-    public async Task Resets_RestoreNeutralValues_AndStatusFollows()
+    public async Task Resets_RestoreNeutralValues()
     {
-        var vm = Enabled(1920, 1080);
-        Assert.False(vm.HasFilters);
-        Assert.Equal("", vm.BuildVfChain());
+        var vm = Source(1920, 1080);
+        Assert.False(vm.HasEffectsToReset);
 
         vm.Preset.Saturation = 1.5;
         vm.Preset.Gamma = 2;
         vm.Crop.SetRect(0, 0, 0.5, 0.5);
-        Assert.True(vm.HasFilters && vm.HasEffectsToReset);
+        Assert.True(vm.HasEffectsToReset);
 
         vm.ResetSaturationCommand.Execute(null);
         Assert.Equal(1, vm.Preset.Saturation);
@@ -70,33 +73,29 @@ public class FiltersTests
         vm.Preset.Reset();
         vm.ResetCropCommand.Execute(null);
         Assert.True(vm.Preset.IsDefault && vm.Crop.IsDefault);
-        Assert.False(vm.HasFilters || vm.HasEffectsToReset);
+        Assert.False(vm.HasEffectsToReset);
 
         vm.AddTextCommand.Execute(null);
-        Assert.True(vm.HasFilters && vm.HasEffectsToReset);
+        Assert.True(vm.HasEffectsToReset);
     }
 
     [Fact]
-    public void Disabled_GivesEmptyChain_AndToggleDoesNothing()
+    public void Locked_GivesEmptyChain_AndToggleDoesNothing()
     {
-        var vm = Enabled(1920, 1080);
+        var vm = Source(1920, 1080);
         vm.Preset.Brightness = 0.2;
         vm.Toggle();
-        Assert.True(vm.IsVisible);
 
-        vm.IsEnabled = false;
         Assert.False(vm.IsVisible);
         Assert.Equal("", vm.BuildVfChain());
         Assert.False(vm.HasFilters);
         Assert.True(vm.HasEffectsToReset);
-        vm.Toggle();
-        Assert.False(vm.IsVisible);
     }
 
     [Fact]
     public async Task ResetAll_MovesTheAspectSelectorBackToFree()
     {
-        var vm = Enabled(1920, 1080);
+        var vm = Source(1920, 1080);
         vm.CropAspectIndex = Array.IndexOf(vm.CropAspectOptions, "16:9");
         var announced = new List<string?>();
         vm.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
@@ -110,13 +109,13 @@ public class FiltersTests
     [Fact]
     public void CropAspect_16x9_OnFullHdSource_LocksTheCrop()
     {
-        var vm = Enabled(1920, 1080);
+        var vm = Source(1920, 1080);
         vm.CropAspectIndex = Array.IndexOf(vm.CropAspectOptions, "16:9");
         vm.Crop.SetRect(0.1, 0.1, 0.5, 0.9);
 
         Assert.Equal(1, vm.CropAspectIndex);
         Assert.Equal(16.0 / 9, vm.Crop.W * 1920 / (vm.Crop.H * 1080), 6);
         Assert.Equal("960 × 540", vm.CropSizeLabel);
-        Assert.StartsWith("crop=960:540:", vm.BuildVfChain());
+        Assert.StartsWith("crop=960:540:", new FilterService().BuildVfChain(vm.Preset, vm.Crop, [], 1920, 1080));
     }
 }

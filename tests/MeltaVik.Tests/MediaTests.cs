@@ -74,23 +74,20 @@ public class MediaTests
     }
 
     [Fact]
-    public async Task PreviewFrame_IsRenderedThroughThePreviewChain_WhichLeavesOutACropBeingEdited()
+    public async Task PreviewFrame_IsRenderedThroughTheEffectsChain()
     {
         var ffmpeg = new FFmpegService();
         string path = MakeClip();
-        var filters = new MeltaVik.ViewModels.FiltersViewModel(new FilterService()) { IsEnabled = true };
-        filters.SetSourceSize(320, 240);
-        filters.Crop.SetRect(0, 0, 0.5, 1);
+        var crop = new CropSettings();
+        crop.SetRect(0, 0, 0.5, 1);
         async Task<(int, int)> Size(string chain)
         {
             var bmp = await ffmpeg.ExtractFrameAsync(path, TimeSpan.FromSeconds(0.5), 160, CancellationToken.None, chain);
             return (BitConverter.ToInt32(bmp, 18), Math.Abs(BitConverter.ToInt32(bmp, 22)));
         }
 
-        Assert.Equal((160, 240), await Size(filters.BuildVfChain(forPreview: true)));
-        filters.Crop.IsEditing = true;
-        Assert.Equal("", filters.BuildVfChain(forPreview: true));
-        Assert.Equal((160, 120), await Size(filters.BuildVfChain(forPreview: true)));
+        Assert.Equal((160, 240), await Size(new FilterService().BuildVfChain(new FilterPreset(), crop, [], 320, 240)));
+        Assert.Equal((160, 120), await Size(""));
     }
 
     [Fact]
