@@ -88,7 +88,8 @@ public sealed partial class MainWindow : Window
     private int _cacheFrameWidth;
     private int _cacheFrameHeight;
     /// <summary>Cached-frame size last given to each source's frame cache.</summary>
-    private readonly Dictionary<string, (int Width, int Height)> _previewCacheSizes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (int Width, int Height)> _previewCacheSizes =
+        new(StringComparer.OrdinalIgnoreCase);
 
     private readonly string _previewMixFolder;
     /// <summary>Preview mix file per segment audio state (see PreviewMixKey).</summary>
@@ -177,15 +178,19 @@ public sealed partial class MainWindow : Window
             return;
         }
         bool presented = GetDisplayedPictureCount() > _firstFrameFence;
-        if (!presented && Environment.TickCount64 < _firstFrameDeadline) return;
+        if (!presented && Environment.TickCount64 < _firstFrameDeadline)
+            return;
         CompositionTarget.Rendering -= OnFirstFrameWatch;
         _firstFrameFence = -1;
-        if (presented) PerfTrace.Mark("first_video_frame", new { sourceMs = GetActivePlayerTimeMs() });
-        if (_initialFramePauseMs < 0) return;
+        if (presented)
+            PerfTrace.Mark("first_video_frame", new { sourceMs = GetActivePlayerTimeMs() });
+        if (_initialFramePauseMs < 0)
+            return;
         long heldMs = _initialFramePauseMs;
         // Cleared even when playback started meanwhile, or later paused seeks would wait for it.
         _initialFramePauseMs = -1;
-        if (_vm.Timeline.IsPlaying) return;
+        if (_vm.Timeline.IsPlaying)
+            return;
         _player?.SetPause(true);
         _nativePausedSourceMs = heldMs;
         _latestPausedSeekMs = heldMs;
@@ -303,7 +308,8 @@ public sealed partial class MainWindow : Window
         UpdatePlaybackTransitionBridge(displayMs);
 
         _syncingFromMedia = true;
-        _vm.Timeline.CurrentPosition = _vm.Timeline.MapSourceToTrack(TimeSpan.FromMilliseconds(displayMs), _playbackSegment);
+        _vm.Timeline.CurrentPosition =
+            _vm.Timeline.MapSourceToTrack(TimeSpan.FromMilliseconds(displayMs), _playbackSegment);
         _syncingFromMedia = false;
     }
 
@@ -339,17 +345,23 @@ public sealed partial class MainWindow : Window
         switch (e.PropertyName)
         {
             case nameof(TimelineViewModel.IsPlaying):
-                if (_vm.Timeline.IsPlaying) StartPlayback();
-                else StopPlaybackAtPause();
+                if (_vm.Timeline.IsPlaying)
+                    StartPlayback();
+                else
+                    StopPlaybackAtPause();
                 break;
             case nameof(TimelineViewModel.CurrentPosition):
-                if (_syncingFromMedia || !_vm.HasMedia) return;
-                if (_vm.Timeline.IsPlaying) StartPlayback();
-                else SeekPaused();
+                if (_syncingFromMedia || !_vm.HasMedia)
+                    return;
+                if (_vm.Timeline.IsPlaying)
+                    StartPlayback();
+                else
+                    SeekPaused();
                 break;
             case nameof(TimelineViewModel.Volume):
             case nameof(TimelineViewModel.IsMuted):
-                if (!_scrubbing && !_playbackTransitionBridgeActive) UpdateMediaVolume();
+                if (!_scrubbing && !_playbackTransitionBridgeActive)
+                    UpdateMediaVolume();
                 break;
         }
     }
@@ -419,7 +431,8 @@ public sealed partial class MainWindow : Window
         PauseActivePlayer();
         UpdateMediaVolume();
         _syncingFromMedia = true;
-        _vm.Timeline.CurrentPosition = _vm.Timeline.MapSourceToTrack(TimeSpan.FromMilliseconds(displayMs), _playbackSegment);
+        _vm.Timeline.CurrentPosition =
+            _vm.Timeline.MapSourceToTrack(TimeSpan.FromMilliseconds(displayMs), _playbackSegment);
         _syncingFromMedia = false;
     }
 
@@ -429,7 +442,8 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void SeekPaused()
     {
-        if (_vm.Timeline.Segments.Count == 0) return;
+        if (_vm.Timeline.Segments.Count == 0)
+            return;
         CancelNormalPauseCapture();
         var mapped = _vm.Timeline.MapTrackToSource(_vm.Timeline.CurrentPosition);
         ClipSegment segment = mapped.Segment;
@@ -449,7 +463,8 @@ public sealed partial class MainWindow : Window
         long sourceMs = NormalizePausedSourceMs(mapped.SourceTime, segment);
         _latestPausedSeekMs = sourceMs;
         string? mediaPath = GetSegmentMediaPath(segment);
-        if (mediaPath is null) return;
+        if (mediaPath is null)
+            return;
         if (_openingMedia && MediaPathEquals(mediaPath, _currentMediaPath))
         {
             _playbackSegment = segment;
@@ -473,13 +488,16 @@ public sealed partial class MainWindow : Window
         }
 
         _playbackSegment = segment;
-        if (!_scrubbing) BeginScrubMode();
+        if (!_scrubbing)
+            BeginScrubMode();
         _scrubTargetMs = sourceMs;
         _scrubSeekDirty = true;
-        if (_vm.FrameCachePool.TryGet(mediaPath)?.DecodeAroundAsync(TimeSpan.FromMilliseconds(sourceMs), CancellationToken.None) is { IsCompleted: false })
+        if (_vm.FrameCachePool.TryGet(mediaPath)
+            ?.DecodeAroundAsync(TimeSpan.FromMilliseconds(sourceMs), CancellationToken.None) is { IsCompleted: false })
             _scrubStreaming = true;
         _smoothScrubTargetMs = sourceMs;
-        if (!_smoothScrubTimer.IsEnabled) OnSmoothScrubTick();
+        if (!_smoothScrubTimer.IsEnabled)
+            OnSmoothScrubTick();
         _scrubEndTimer.Stop();
         _scrubEndTimer.Start();
     }
@@ -506,11 +524,13 @@ public sealed partial class MainWindow : Window
         _scrubbing = false;
         _scrubSeekTimer.Stop();
         // Only a scrub that started a stream stops them, so a running warm-up is left alone.
-        if (_scrubStreaming) _vm.FrameCachePool.StopAllScrubStreams();
+        if (_scrubStreaming)
+            _vm.FrameCachePool.StopAllScrubStreams();
         _scrubStreaming = false;
         if (_scrubTargetMs >= 0 && ActivePlayerHasMedia)
         {
-            if (_scrubSeekDirty) SetActivePlayerTime(_scrubTargetMs);
+            if (_scrubSeekDirty)
+                SetActivePlayerTime(_scrubTargetMs);
             _scrubSeekDirty = false;
             _pendingNativeRevealMs = _scrubTargetMs;
             _pendingNativeRevealDeadline = Environment.TickCount64 + 700L;
@@ -556,7 +576,8 @@ public sealed partial class MainWindow : Window
             shown += Math.Sign(target - shown) * Math.Max(frame, Math.Abs(target - shown) / 2);
         if (shown == _smoothScrubDisplayedMs)
         {
-            if (!_scrubbing) _smoothScrubTimer.Stop();
+            if (!_scrubbing)
+                _smoothScrubTimer.Stop();
             return;
         }
         _smoothScrubDisplayedMs = shown;
@@ -595,12 +616,15 @@ public sealed partial class MainWindow : Window
     {
         if (_cacheFrameWidth <= 0 || _cacheFrameHeight <= 0 || frame.Length < _cacheFrameWidth * _cacheFrameHeight * 4)
             return;
-        if (_scrubCacheBitmap is null || _scrubCacheBitmap.PixelWidth != _cacheFrameWidth || _scrubCacheBitmap.PixelHeight != _cacheFrameHeight)
+        if (_scrubCacheBitmap is null
+            || _scrubCacheBitmap.PixelWidth != _cacheFrameWidth
+            || _scrubCacheBitmap.PixelHeight != _cacheFrameHeight)
         {
             _scrubCacheBitmap = new WriteableBitmap(_cacheFrameWidth, _cacheFrameHeight);
             ScrubCacheImage.Source = _scrubCacheBitmap;
         }
-        using (Stream pixels = System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsStream(_scrubCacheBitmap.PixelBuffer))
+        using (Stream pixels = System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions
+            .AsStream(_scrubCacheBitmap.PixelBuffer))
             pixels.Write(frame, 0, _cacheFrameWidth * _cacheFrameHeight * 4);
         _scrubCacheBitmap.Invalidate();
         _vm.ShowScrubCache = true;
@@ -633,7 +657,8 @@ public sealed partial class MainWindow : Window
         _vm.ShowScrubCache = false;
         _vm.ShowScrubFallbackFrame = false;
         _vm.ShowGapPreview = true;
-        if (ActivePlayerExists) SetActivePlayerVolume(0.0);
+        if (ActivePlayerExists)
+            SetActivePlayerVolume(0.0);
     }
 
     private void OnPreviewCacheChanged(object? sender, EventArgs e)
@@ -641,7 +666,8 @@ public sealed partial class MainWindow : Window
         Ui.TryEnqueue(() =>
         {
             // A frame cached while a fallback thumbnail shows replaces it.
-            if (_scrubbing && _vm.ShowScrubFallbackFrame && _playbackSegment is not null && _smoothScrubDisplayedMs >= 0)
+            if (_scrubbing && _vm.ShowScrubFallbackFrame && _playbackSegment is not null
+                && _smoothScrubDisplayedMs >= 0)
                 ShowCachedFrameOrFallback(_playbackSegment, _smoothScrubDisplayedMs);
         });
     }
@@ -653,7 +679,8 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void UpdateMediaVolume()
     {
-        if (!ActivePlayerExists) return;
+        if (!ActivePlayerExists)
+            return;
         double volume = _vm.Timeline.IsMuted || !_vm.Timeline.IsPlaying || _playingThroughGap
             ? 0.0
             : _vm.Timeline.Volume * (_appliedPreviewMix is null ? _playbackSegment?.EffectiveAudioGain ?? 1.0 : 1.0);
@@ -667,7 +694,8 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private bool TryApplyPreviewMix(long sourceMs, bool playing)
     {
-        if (_playbackSegment is null || _currentMediaPath is null || _openingMedia || !IsSegmentOnLoadedMedia(_playbackSegment))
+        if (_playbackSegment is null || _currentMediaPath is null || _openingMedia
+            || !IsSegmentOnLoadedMedia(_playbackSegment))
             return false;
         string? wanted = GetPreviewMix(_playbackSegment);
         if (string.Equals(wanted, _appliedPreviewMix, StringComparison.Ordinal))
@@ -684,10 +712,12 @@ public sealed partial class MainWindow : Window
     private string? GetPreviewMix(ClipSegment segment)
     {
         ClipProject? source = SourceOf(segment);
-        if (source is null || source.AudioTrackCount == 0) return null;
+        if (source is null || source.AudioTrackCount == 0)
+            return null;
         bool edited = segment.HasAudioEdits;
         // Player volume covers a whole-segment gain; only lanes, offsets and a second track need a mix.
-        if (!edited && source.AudioTrackCount < 2) return null;
+        if (!edited && source.AudioTrackCount < 2)
+            return null;
 
         string key = PreviewMixKey(segment, source);
         if (_previewMixes.TryGetValue(key, out string? path))
@@ -701,11 +731,13 @@ public sealed partial class MainWindow : Window
     private static string PreviewMixKey(ClipSegment segment, ClipProject source)
     {
         var key = new System.Text.StringBuilder(source.FilePath);
-        key.Append('|').Append(segment.AudioDetached).Append('|').Append(segment.AudioOffset.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+        key.Append('|').Append(segment.AudioDetached)
+            .Append('|').Append(segment.AudioOffset.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         for (int lane = 0; lane < source.AudioTrackCount; lane++)
         {
             ClipSegment track = segment.GetAudioTrack(lane);
-            key.Append('|').Append(track.EffectiveAudioGain.ToString("R", System.Globalization.CultureInfo.InvariantCulture))
+            key.Append('|')
+                .Append(track.EffectiveAudioGain.ToString("R", System.Globalization.CultureInfo.InvariantCulture))
                 .Append(':').Append(track.AudioOffset.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         }
         return key.ToString();
@@ -713,7 +745,14 @@ public sealed partial class MainWindow : Window
 
     private async Task RenderPreviewMixAsync(Task previous, ClipProject source, ClipSegment segment, string path)
     {
-        try { await previous; } catch { }
+        try
+        {
+            await previous;
+        }
+        catch
+        {
+            // Waits only for the earlier mix to finish; its failure is not this one's.
+        }
         try
         {
             Directory.CreateDirectory(_previewMixFolder);
@@ -756,7 +795,9 @@ public sealed partial class MainWindow : Window
             case nameof(MainViewModel.ShowLoadingOverlay):
                 LoadingPanel.Visibility = _vm.ShowLoadingOverlay ? Visibility.Visible : Visibility.Collapsed;
                 // The drop zone makes way for the loading progress, and comes back if nothing loaded.
-                DropZoneButton.Visibility = _vm.HasMedia || _vm.ShowLoadingOverlay ? Visibility.Collapsed : Visibility.Visible;
+                DropZoneButton.Visibility = _vm.HasMedia || _vm.ShowLoadingOverlay
+                    ? Visibility.Collapsed
+                    : Visibility.Visible;
                 break;
             case nameof(MainViewModel.HasMedia):
             case nameof(MainViewModel.Clip):
@@ -767,10 +808,12 @@ public sealed partial class MainWindow : Window
                     break;
                 }
                 // A new clip may come with a cleared pool, so every source is sized again.
-                if (e.PropertyName == nameof(MainViewModel.Clip)) _previewCacheSizes.Clear();
+                if (e.PropertyName == nameof(MainViewModel.Clip))
+                    _previewCacheSizes.Clear();
                 UpdatePreviewViewportCacheSizing();
                 // A newly loaded clip shows its frame at the playhead.
-                if (_vm.Clip is not null && !_vm.Timeline.IsPlaying) SeekPaused();
+                if (_vm.Clip is not null && !_vm.Timeline.IsPlaying)
+                    SeekPaused();
                 break;
         }
     }
@@ -813,20 +856,25 @@ public sealed partial class MainWindow : Window
     {
         UpdateVideoViewSize();
         double scale = RootLayout.XamlRoot?.RasterizationScale ?? 0;
-        if (scale <= 0 || _vm.Clip is null) return;
-        var viewport = ((int)Math.Ceiling(PreviewArea.ActualWidth * scale), (int)Math.Ceiling(PreviewArea.ActualHeight * scale));
-        if (viewport.Item1 <= 0 || viewport.Item2 <= 0) return;
+        if (scale <= 0 || _vm.Clip is null)
+            return;
+        var viewport = ((int)Math.Ceiling(PreviewArea.ActualWidth * scale),
+            (int)Math.Ceiling(PreviewArea.ActualHeight * scale));
+        if (viewport.Item1 <= 0 || viewport.Item2 <= 0)
+            return;
 
         var sources = _vm.Timeline.Segments.Select(s => SourceOf(s)).Append(_vm.Clip)
             .OfType<ClipProject>().Where(s => s.Width > 0 && s.Height > 0)
             .DistinctBy(s => s.FilePath, StringComparer.OrdinalIgnoreCase);
         foreach (ClipProject source in sources)
         {
-            double fit = Math.Min(1.0, Math.Min((double)viewport.Item1 / source.Width, (double)viewport.Item2 / source.Height));
+            double fit = Math.Min(1.0,
+                Math.Min((double)viewport.Item1 / source.Width, (double)viewport.Item2 / source.Height));
             // Even sizes keep the decoder's scaler happy.
             int width = Math.Max(2, (int)Math.Round(source.Width * fit / 2) * 2);
             int height = Math.Max(2, (int)Math.Round(source.Height * fit / 2) * 2);
-            if (_previewCacheSizes.TryGetValue(source.FilePath, out var applied) && applied == (width, height)) continue;
+            if (_previewCacheSizes.TryGetValue(source.FilePath, out var applied) && applied == (width, height))
+                continue;
             _previewCacheSizes[source.FilePath] = (width, height);
             _vm.FrameCachePool.ConfigureMedia(source.FilePath, source.Duration, source.FrameRate, width, height);
         }
