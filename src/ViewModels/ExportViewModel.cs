@@ -15,7 +15,8 @@ using MeltaVik.Core;
 using MeltaVik.Models;
 using MeltaVik.Services;
 using ExportContext = (System.TimeSpan Duration, System.TimeSpan Position, MeltaVik.Models.ClipProject? Project,
-    string? InputPath, string Suggested, System.Collections.Generic.IReadOnlyList<MeltaVik.Models.ClipSegment> Segments,
+    string? InputPath, string Suggested,
+    System.Collections.Generic.IReadOnlyList<MeltaVik.Models.ClipSegment> Segments,
     System.Func<MeltaVik.Models.ClipSegment, MeltaVik.Models.ClipProject?> SourceOf);
 
 namespace MeltaVik.ViewModels;
@@ -40,7 +41,8 @@ public sealed class ExportViewModel : ObservableObject
     private string _outputDuration = "0:00";
     private string? _outputFolder;
 
-    public ExportViewModel(FFmpegService ffmpeg, FiltersViewModel filters, UploadService uploadService, AccountService account)
+    public ExportViewModel(FFmpegService ffmpeg, FiltersViewModel filters, UploadService uploadService,
+        AccountService account)
     {
         _ffmpeg = ffmpeg;
         _filters = filters;
@@ -65,7 +67,8 @@ public sealed class ExportViewModel : ObservableObject
 
     /// <summary>The upload provider choices, by the name each host's messages use.</summary>
     public UploadHostOption[] UploadHosts { get; } =
-        Enum.GetValues<UploadHost>().Select(h => new UploadHostOption(UploadService.HostName(h), h.ToString())).ToArray();
+        Enum.GetValues<UploadHost>()
+            .Select(h => new UploadHostOption(UploadService.HostName(h), h.ToString())).ToArray();
 
     public AsyncRelayCommand ExportCommand { get; }
     public RelayCommand CancelExportCommand { get; }
@@ -86,7 +89,8 @@ public sealed class ExportViewModel : ObservableObject
         get => _isExporting;
         private set
         {
-            if (!SetProperty(ref _isExporting, value)) return;
+            if (!SetProperty(ref _isExporting, value))
+                return;
             ExportCommand.RaiseCanExecuteChanged();
             CancelExportCommand.RaiseCanExecuteChanged();
         }
@@ -95,13 +99,17 @@ public sealed class ExportViewModel : ObservableObject
     /// <summary>0-100.</summary>
     public double ExportProgress { get => _exportProgress; private set => SetProperty(ref _exportProgress, value); }
     public string ExportStatus { get => _exportStatus; private set => SetProperty(ref _exportStatus, value); }
-    /// <summary>The file the last export wrote; null while exporting and after a failed or cancelled export.</summary>
+    /// <summary>
+    /// The file the last export wrote; null while exporting and after a failed or cancelled export.
+    /// </summary>
     public string? SavedPath { get; private set; }
     public string EstimatedSize { get => _estimatedSize; private set => SetProperty(ref _estimatedSize, value); }
     /// <summary>Length of the exported clip as m:ss, the sum of the segment spans.</summary>
     public string OutputDuration { get => _outputDuration; private set => SetProperty(ref _outputDuration, value); }
 
-    /// <summary>The file name without extension; kept on the timeline so it survives a session restore.</summary>
+    /// <summary>
+    /// The file name without extension; kept on the timeline so it survives a session restore.
+    /// </summary>
     public string OutputFileName
     {
         get => GetExportContext?.Invoke().Suggested ?? string.Empty;
@@ -112,7 +120,9 @@ public sealed class ExportViewModel : ObservableObject
         }
     }
 
-    /// <summary>The folder the export writes into: the one picked in the dialog, else the first source's.</summary>
+    /// <summary>
+    /// The folder the export writes into: the one picked in the dialog, else the first source's.
+    /// </summary>
     public string OutputFolder
     {
         get => _outputFolder ?? (GetExportContext?.Invoke().InputPath is { } input
@@ -169,7 +179,9 @@ public sealed class ExportViewModel : ObservableObject
     private ExportSettings EffectiveSettings => ShowsDiscordPreset ? CreateDiscordOptimizedSettings() : Settings;
 
     private static TimeSpan OutputSpan(ExportContext? context) => context is { } c
-        ? c.Segments.Count == 0 ? c.Duration : c.Segments.Aggregate(TimeSpan.Zero, (sum, s) => sum + (s.SourceOut - s.SourceIn))
+        ? c.Segments.Count == 0
+            ? c.Duration
+            : c.Segments.Aggregate(TimeSpan.Zero, (sum, s) => sum + (s.SourceOut - s.SourceIn))
         : TimeSpan.Zero;
 
     public void UpdateEstimatedSize()
@@ -201,7 +213,11 @@ public sealed class ExportViewModel : ObservableObject
                 var project = context?.Project;
                 double height = project is { Height: > 0 } ? project.Height : 1080;
                 double width = project is { Width: > 0 } ? project.Width : 1920;
-                if (settings.MaxHeight is int max && height > max) { width = width * max / height; height = max; }
+                if (settings.MaxHeight is int max && height > max)
+                {
+                    width = width * max / height;
+                    height = max;
+                }
                 var fps = project is { FrameRate: > 0 } ? project.FrameRate : 30;
                 kbps = width * height * fps * 0.1 * Math.Pow(2, (23 - settings.Crf) / 6.0) / 1000;
             }
@@ -231,8 +247,10 @@ public sealed class ExportViewModel : ObservableObject
         var context = GetExportContext?.Invoke();
         if (context is not { InputPath: { } input, Project: { } project } c || c.Segments.Count == 0)
         {
-            if (scenarioFolder is not null) throw new InvalidOperationException("No media loaded.");
-            await DialogService.ShowWarningAsync("Nothing to export", "No media loaded. Open a video, then export again.");
+            if (scenarioFolder is not null)
+                throw new InvalidOperationException("No media loaded.");
+            await DialogService.ShowWarningAsync("Nothing to export",
+                "No media loaded. Open a video, then export again.");
             return;
         }
 
@@ -246,7 +264,8 @@ public sealed class ExportViewModel : ObservableObject
         {
             // Copied streams cannot carry effects, gain changes or a second source's format.
             if (!await DialogService.ConfirmAsync("Remux unavailable",
-                    "Remux only works on a single clip with no effects or audio edits.\n\nRe-encode instead?", "Re-encode", "Cancel"))
+                    "Remux only works on a single clip with no effects or audio edits.\n\nRe-encode instead?",
+                    "Re-encode", "Cancel"))
                 return;
             // A copy, so the dialog keeps the user's choice.
             settings = JsonSerializer.Deserialize<ExportSettings>(JsonSerializer.Serialize(settings))!;
@@ -264,8 +283,10 @@ public sealed class ExportViewModel : ObservableObject
         IsExporting = true;
         try
         {
-            if (ShowExportProgressAsync is not null) await ShowExportProgressAsync();
-            await _ffmpeg.ExportAsync(parts, project, filter, settings, output, new Progress<double>(p => ExportProgress = p), _exportCts.Token);
+            if (ShowExportProgressAsync is not null)
+                await ShowExportProgressAsync();
+            await _ffmpeg.ExportAsync(parts, project, filter, settings, output,
+                new Progress<double>(p => ExportProgress = p), _exportCts.Token);
             ExportProgress = 100;
             SavedPath = output;
             ExportStatus = "Saved " + Path.GetFileName(output);
@@ -285,21 +306,28 @@ public sealed class ExportViewModel : ObservableObject
             IsExporting = false;
             _exportCts.Dispose();
             _exportCts = null;
-            if (CloseExportProgressAsync is not null) await CloseExportProgressAsync();
+            if (CloseExportProgressAsync is not null)
+                await CloseExportProgressAsync();
         }
 
         if (failure is not null)
         {
-            if (scenarioFolder is not null) ExceptionDispatchInfo.Throw(failure);
+            if (scenarioFolder is not null)
+                ExceptionDispatchInfo.Throw(failure);
             if (await DialogService.ConfirmAsync("Export failed", ExportStatus, "Back to export", "Close"))
                 ReopenExport?.Invoke();
             return;
         }
-        if (!File.Exists(output) || !Settings.EmbedUpload) return;
+        if (!File.Exists(output) || !Settings.EmbedUpload)
+            return;
 
-        var upload = new UploadProgressViewModel(_uploadService, Enum.Parse<UploadHost>(Settings.UploadHost)) { ReopenExport = ReopenExport };
+        var upload = new UploadProgressViewModel(_uploadService, Enum.Parse<UploadHost>(Settings.UploadHost))
+        {
+            ReopenExport = ReopenExport
+        };
         var run = upload.StartAsync(output);
-        if (ShowUploadProgress is not null) await ShowUploadProgress(upload);
+        if (ShowUploadProgress is not null)
+            await ShowUploadProgress(upload);
         await run;
         // The upload used one of today's allowance.
         RefreshEntitlements();
@@ -311,11 +339,15 @@ public sealed class ExportViewModel : ObservableObject
     /// </summary>
     private static string UniquePath(string folder, string name, string container, string input)
     {
-        var stem = string.Concat((string.IsNullOrWhiteSpace(name) ? Path.GetFileNameWithoutExtension(input) + " export" : name.Trim())
+        var stem = string.Concat((string.IsNullOrWhiteSpace(name)
+                ? Path.GetFileNameWithoutExtension(input) + " export"
+                : name.Trim())
             .Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch));
-        if (stem.EndsWith("." + container, StringComparison.OrdinalIgnoreCase)) stem = stem[..^(container.Length + 1)];
+        if (stem.EndsWith("." + container, StringComparison.OrdinalIgnoreCase))
+            stem = stem[..^(container.Length + 1)];
         var path = Path.Combine(folder, $"{stem}.{container}");
-        for (var n = 2; File.Exists(path); n++) path = Path.Combine(folder, $"{stem} ({n}).{container}");
+        for (var n = 2; File.Exists(path); n++)
+            path = Path.Combine(folder, $"{stem} ({n}).{container}");
         return path;
     }
 
@@ -325,9 +357,17 @@ public sealed class ExportViewModel : ObservableObject
         OnPropertyChanged(nameof(CanUpload));
         OnPropertyChanged(nameof(PlanLimitText));
         SignInCommand.RaiseCanExecuteChanged();
-        if (!_account.IsSignedIn) return;
-        try { _entitlements = await _account.GetEntitlementsAsync(); }
-        catch { return; } // without an answer the plan line stays empty and the upload itself reports the problem
+        if (!_account.IsSignedIn)
+            return;
+        try
+        {
+            _entitlements = await _account.GetEntitlementsAsync();
+        }
+        catch
+        {
+            // without an answer the plan line stays empty and the upload itself reports the problem
+            return;
+        }
         OnPropertyChanged(nameof(CanUpload));
         OnPropertyChanged(nameof(PlanLimitText));
     }

@@ -74,13 +74,15 @@ public sealed class MainViewModel : ObservableObject
         Timeline = new TimelineViewModel { FrameCachePool = frameCachePool };
         Export = new ExportViewModel(ffmpeg, Filters, uploadService, accountService)
         {
-            GetExportContext = () => (TimeSpan.FromSeconds(Timeline.TrackDuration), Timeline.CurrentPosition, Clip,
-                Clip?.FilePath, Timeline.OutputFileName, Timeline.Segments, Timeline.GetSource),
+            GetExportContext = () => (TimeSpan.FromSeconds(Timeline.TrackDuration), Timeline.CurrentPosition,
+                Clip, Clip?.FilePath, Timeline.OutputFileName, Timeline.Segments, Timeline.GetSource),
         };
         // Only a finished export names the file it wrote; a cancelled or failed one leaves SavedPath null.
         Export.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName != nameof(ExportViewModel.IsExporting) || Export.IsExporting || Export.SavedPath is null) return;
+            if (e.PropertyName != nameof(ExportViewModel.IsExporting) || Export.IsExporting
+                || Export.SavedPath is null)
+                return;
             _exported = true;
             ClearSession();
         };
@@ -90,24 +92,29 @@ public sealed class MainViewModel : ObservableObject
 
         var settings = settingsService.Load();
         frameCachePool.UpdateBudget(settings.CacheRamPercent);
-        if (settings.CacheWarmupMode is { } warmup) frameCachePool.ConfigureWarmupMode(warmup);
+        if (settings.CacheWarmupMode is { } warmup)
+            frameCachePool.ConfigureWarmupMode(warmup);
         frameCachePool.ConfigureRollingCache(settings.RollingCache);
 
         Account.Changed += OnAccountChanged;
         Filters.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(FiltersViewModel.EffectsStatus)) OnPropertyChanged(nameof(EffectsButtonText));
+            if (e.PropertyName == nameof(FiltersViewModel.EffectsStatus))
+                OnPropertyChanged(nameof(EffectsButtonText));
         };
         Timeline.Segments.CollectionChanged += (_, _) => OnEdited();
         Timeline.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName is nameof(TimelineViewModel.TrackDuration) or nameof(TimelineViewModel.OutputFileName)) OnEdited();
-            if (e.PropertyName is nameof(TimelineViewModel.CurrentPosition) or nameof(TimelineViewModel.IsPlaying)) RenderPausedPreview();
+            if (e.PropertyName is nameof(TimelineViewModel.TrackDuration) or nameof(TimelineViewModel.OutputFileName))
+                OnEdited();
+            if (e.PropertyName is nameof(TimelineViewModel.CurrentPosition) or nameof(TimelineViewModel.IsPlaying))
+                RenderPausedPreview();
         };
         Filters.FiltersChanged += RenderPausedPreview;
         PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName is nameof(IsScrubbing) or nameof(HasMedia)) RenderPausedPreview();
+            if (e.PropertyName is nameof(IsScrubbing) or nameof(HasMedia))
+                RenderPausedPreview();
         };
         OnAccountChanged();
     }
@@ -141,17 +148,41 @@ public sealed class MainViewModel : ObservableObject
 
     public bool IsScrubbing { get => _isScrubbing; set => SetProperty(ref _isScrubbing, value); }
     public bool ShowScrubCache { get => _showScrubCache; set => SetProperty(ref _showScrubCache, value); }
-    public bool ShowScrubFallbackFrame { get => _showScrubFallbackFrame; set => SetProperty(ref _showScrubFallbackFrame, value); }
-    public ImageSource? ScrubFallbackFrame { get => _scrubFallbackFrame; set => SetProperty(ref _scrubFallbackFrame, value); }
-    public bool SuppressVideoSurface { get => _suppressVideoSurface; set => SetProperty(ref _suppressVideoSurface, value); }
-    public bool ShowPausedPreviewFrame { get => _showPausedPreviewFrame; set => SetProperty(ref _showPausedPreviewFrame, value); }
+    public bool ShowScrubFallbackFrame
+    {
+        get => _showScrubFallbackFrame;
+        set => SetProperty(ref _showScrubFallbackFrame, value);
+    }
+    public ImageSource? ScrubFallbackFrame
+    {
+        get => _scrubFallbackFrame;
+        set => SetProperty(ref _scrubFallbackFrame, value);
+    }
+    public bool SuppressVideoSurface
+    {
+        get => _suppressVideoSurface;
+        set => SetProperty(ref _suppressVideoSurface, value);
+    }
+    public bool ShowPausedPreviewFrame
+    {
+        get => _showPausedPreviewFrame;
+        set => SetProperty(ref _showPausedPreviewFrame, value);
+    }
     public bool ShowGapPreview { get => _showGapPreview; set => SetProperty(ref _showGapPreview, value); }
 
     public string LoadingStatus { get => _loadingStatus; private set => SetProperty(ref _loadingStatus, value); }
     public string LoadingDetail { get => _loadingDetail; private set => SetProperty(ref _loadingDetail, value); }
     public double LoadingProgress { get => _loadingProgress; private set => SetProperty(ref _loadingProgress, value); }
-    public bool IsLoadingIndeterminate { get => _isLoadingIndeterminate; private set => SetProperty(ref _isLoadingIndeterminate, value); }
-    public bool ShowLoadingOverlay { get => _showLoadingOverlay; private set => SetProperty(ref _showLoadingOverlay, value); }
+    public bool IsLoadingIndeterminate
+    {
+        get => _isLoadingIndeterminate;
+        private set => SetProperty(ref _isLoadingIndeterminate, value);
+    }
+    public bool ShowLoadingOverlay
+    {
+        get => _showLoadingOverlay;
+        private set => SetProperty(ref _showLoadingOverlay, value);
+    }
 
     /// <summary>
     /// Started by the window beside HandleStartupAsync; it only awaits this to observe it, so a
@@ -180,8 +211,10 @@ public sealed class MainViewModel : ObservableObject
                 RestoreSessionDialog.FormatSaved(session.SavedAt, DateTime.Now),
                 RestoreSessionDialog.FormatSummary(session.Segments, 0));
             // Closing the prompt without a choice keeps the session for the next start.
-            if (restore == true) await RestoreSessionAsync(session);
-            else if (restore == false) ClearSession();
+            if (restore == true)
+                await RestoreSessionAsync(session);
+            else if (restore == false)
+                ClearSession();
         }
 
         if (_settingsService.Load().AutoCheckUpdates)
@@ -195,7 +228,9 @@ public sealed class MainViewModel : ObservableObject
         await OpenAsync(new[] { path }, null, Path.GetFileNameWithoutExtension(path));
     }
 
-    /// <summary>Appends the file's whole clip after the last segment; the first clip opens as LoadFileAsync.</summary>
+    /// <summary>
+    /// Appends the file's whole clip after the last segment; the first clip opens as LoadFileAsync.
+    /// </summary>
     public async Task AddClipToTimelineAsync(string path)
     {
         if (!HasMedia)
@@ -217,8 +252,10 @@ public sealed class MainViewModel : ObservableObject
         var settings = _settingsService.Load();
         settings.Theme = name;
         _settingsService.Save(settings);
-        // Recolouring needs the running app; without its window (as in the tests) the choice is only saved.
-        if (App.MainWindowInstance is null) return;
+        // Recolouring needs the running app; without its window (as in the tests) the choice is only
+        // saved.
+        if (App.MainWindowInstance is null)
+            return;
         // App.xaml sets no theme, so RequestedTheme is the system's, as at start.
         App.MainWindowInstance.ApplyPaletteTheme(
             ThemePalettes.Apply(name, Application.Current.RequestedTheme == ApplicationTheme.Dark));
@@ -228,7 +265,8 @@ public sealed class MainViewModel : ObservableObject
     /// Probes every path first, so a file that cannot be opened leaves the current edit as it was;
     /// then the timeline gets the saved segments, or one segment per clip end to end.
     /// </summary>
-    private async Task OpenAsync(IReadOnlyList<string> paths, IReadOnlyList<SegmentSnapshot>? segments, string outputFileName)
+    private async Task OpenAsync(IReadOnlyList<string> paths, IReadOnlyList<SegmentSnapshot>? segments,
+        string outputFileName)
     {
         var clips = await ProbeAllAsync(paths);
         PerfTrace.Mark("metadata_done", new { clips = clips.Count });
@@ -241,13 +279,15 @@ public sealed class MainViewModel : ObservableObject
         Timeline.Clip = Clip = clips[0];
         Filters.SetSourceSize(clips[0].Width, clips[0].Height);
         if (segments is null)
-            foreach (var clip in clips.Skip(1)) Timeline.AddClip(clip);
+            foreach (var clip in clips.Skip(1))
+                Timeline.AddClip(clip);
         else
         {
             var whole = Timeline.Segments[0];
             foreach (var saved in segments)
             {
-                var segment = Timeline.AddClip(clips.First(c => string.Equals(c.FilePath, saved.SourcePath, StringComparison.OrdinalIgnoreCase)));
+                var segment = Timeline.AddClip(clips.First(c =>
+                    string.Equals(c.FilePath, saved.SourcePath, StringComparison.OrdinalIgnoreCase)));
                 segment.SourceIn = TimeSpan.FromSeconds(saved.SourceInSeconds);
                 segment.SourceOut = TimeSpan.FromSeconds(saved.SourceOutSeconds);
                 segment.TrackPosition = saved.TrackPositionSeconds;
@@ -257,7 +297,8 @@ public sealed class MainViewModel : ObservableObject
         }
         Timeline.OutputFileName = outputFileName;
         FrameCachePool.Retain(paths);
-        foreach (var clip in clips) AddSource(clip);
+        foreach (var clip in clips)
+            AddSource(clip);
         HasMedia = true;
         _exported = false;
         SaveSession();
@@ -288,7 +329,8 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>Queues the clip's background work, once per file.</summary>
     private void AddSource(ClipProject clip)
     {
-        if (_sources.Any(c => string.Equals(c.FilePath, clip.FilePath, StringComparison.OrdinalIgnoreCase))) return;
+        if (_sources.Any(c => string.Equals(c.FilePath, clip.FilePath, StringComparison.OrdinalIgnoreCase)))
+            return;
         _sources.Add(clip);
         _ = RunMediaJobsAsync(clip, _mediaJobs.Token);
     }
@@ -306,7 +348,8 @@ public sealed class MainViewModel : ObservableObject
         await RunJobAsync("Generating thumbnails", name, async () =>
         {
             onDisk = ThumbnailCacheService.TryRead(clip.FilePath, ThumbnailCount, out var thumbnails);
-            if (!onDisk) thumbnails = await _ffmpeg.ExtractThumbnailsAsync(clip, ThumbnailCount, ThumbnailWidth, ct);
+            if (!onDisk)
+                thumbnails = await _ffmpeg.ExtractThumbnailsAsync(clip, ThumbnailCount, ThumbnailWidth, ct);
             await ShowThumbnailsAsync(clip, thumbnails);
             PerfTrace.Mark("thumbnails_done", new { count = thumbnails.Count });
         }, ct);
@@ -320,7 +363,8 @@ public sealed class MainViewModel : ObservableObject
             if (cache is not { FrameWidth: > 0 })
             {
                 int width = Math.Min(CacheFrameWidth, clip.Width);
-                int height = Math.Max(2, (int)Math.Round(width * (double)clip.Height / Math.Max(1, clip.Width) / 2) * 2);
+                int height = Math.Max(2,
+                    (int)Math.Round(width * (double)clip.Height / Math.Max(1, clip.Width) / 2) * 2);
                 cache = FrameCachePool.ConfigureMedia(clip.FilePath, clip.Duration, clip.FrameRate, width, height);
             }
             Task warmup = cache.WarmupAsync(ct);
@@ -338,7 +382,8 @@ public sealed class MainViewModel : ObservableObject
     /// and shown in place of the quick ffmpeg set. A clip the cache cannot hold whole, or a pass
     /// that misses a frame, keeps the quick set.
     /// </summary>
-    private async Task SkimThumbnailsAsync(ClipProject clip, FrameCacheService cache, Task warmup, CancellationToken ct)
+    private async Task SkimThumbnailsAsync(ClipProject clip, FrameCacheService cache, Task warmup,
+        CancellationToken ct)
     {
         var bytes = new byte[ThumbnailCount][];
         double Ratio(int i) => ThumbnailCount <= 1 ? 0.5 : (i + 0.5) / ThumbnailCount;
@@ -346,14 +391,17 @@ public sealed class MainViewModel : ObservableObject
             .GroupBy(i => (long)Math.Floor(clip.Duration.TotalSeconds * Ratio(i) * clip.FrameRate))
             .Select(g => (g.Key, g.ToArray())).ToList();
         await CachedThumbnails.GenerateAsync(cache, warmup, targets, false, (pos, bmp) => bytes[pos] = bmp, ct);
-        if (bytes.Any(b => b is null)) return;
+        if (bytes.Any(b => b is null))
+            return;
         var skimmed = bytes.Select((b, i) => new ThumbnailCacheService.CachedThumbnail(i, Ratio(i), b)).ToList();
-        ThumbnailCacheService.Save(clip.FilePath, ThumbnailCount, skimmed.Select(t => (t.Index, t.Ratio, t.Bytes)).ToList());
+        ThumbnailCacheService.Save(clip.FilePath, ThumbnailCount,
+            skimmed.Select(t => (t.Index, t.Ratio, t.Bytes)).ToList());
         await ShowThumbnailsAsync(clip, skimmed);
     }
 
     /// <summary>Replaces the clip's filmstrip; runs on the UI context, as the timeline is bound there.</summary>
-    private async Task ShowThumbnailsAsync(ClipProject clip, IReadOnlyList<ThumbnailCacheService.CachedThumbnail> thumbnails)
+    private async Task ShowThumbnailsAsync(ClipProject clip,
+        IReadOnlyList<ThumbnailCacheService.CachedThumbnail> thumbnails)
     {
         var items = new List<ThumbnailItem>();
         foreach (var t in thumbnails)
@@ -362,7 +410,8 @@ public sealed class MainViewModel : ObservableObject
         if (ReferenceEquals(clip, Timeline.Clip))
         {
             Timeline.Thumbnails.Clear();
-            foreach (var item in items) Timeline.Thumbnails.Add(item);
+            foreach (var item in items)
+                Timeline.Thumbnails.Add(item);
         }
         else
             Timeline.SetSourceThumbnails(clip.FilePath, items);
@@ -378,8 +427,13 @@ public sealed class MainViewModel : ObservableObject
                 await work();
             }
         }
-        catch (OperationCanceledException) { }
-        catch (Exception ex) { PerfTrace.MarkError(title + ": " + ex.Message); }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            PerfTrace.MarkError(title + ": " + ex.Message);
+        }
     }
 
     /// <summary>
@@ -390,7 +444,9 @@ public sealed class MainViewModel : ObservableObject
     private async void RenderPausedPreview()
     {
         _previewRender?.Cancel();
-        string chain = HasMedia && !Timeline.IsPlaying && Timeline.Segments.Count > 0 ? Filters.BuildVfChain(forPreview: true) : "";
+        string chain = HasMedia && !Timeline.IsPlaying && Timeline.Segments.Count > 0
+            ? Filters.BuildVfChain(forPreview: true)
+            : "";
         if (chain.Length == 0)
         {
             ShowPausedPreviewFrame = false;
@@ -399,27 +455,37 @@ public sealed class MainViewModel : ObservableObject
         var (segment, sourceTime) = Timeline.MapTrackToSource(Timeline.CurrentPosition);
         double trackSec = Timeline.CurrentPosition.TotalSeconds;
         // Half a millisecond before a clip is in it, as MapTrackToSource counts it.
-        if (IsScrubbing || trackSec < segment.TrackPosition - 0.0005 || trackSec >= segment.TrackEnd) return;
+        if (IsScrubbing || trackSec < segment.TrackPosition - 0.0005 || trackSec >= segment.TrackEnd)
+            return;
         var source = Timeline.GetSource(segment) ?? Clip!;
         // No later than the segment's last frame, as the window holds a paused frame.
         var lastFrame = segment.SourceOut - TimeSpan.FromSeconds(1 / source.FrameRate);
-        if (sourceTime > lastFrame) sourceTime = lastFrame;
+        if (sourceTime > lastFrame)
+            sourceTime = lastFrame;
         // Other sources are fitted to the project clip's size, as the export does; the chain's time
         // (timed text) is the playhead's track time.
-        string fit = ReferenceEquals(source, Clip) ? "" : FFmpegService.Fit(Clip!.Width, Clip.Height) + ",setsar=1,";
-        string vf = fit + $"setpts=PTS+{trackSec.ToString(System.Globalization.CultureInfo.InvariantCulture)}/TB," + chain;
+        string fit = ReferenceEquals(source, Clip)
+            ? ""
+            : FFmpegService.Fit(Clip!.Width, Clip.Height) + ",setsar=1,";
+        string vf = fit + $"setpts=PTS+{trackSec.ToString(System.Globalization.CultureInfo.InvariantCulture)}/TB,"
+            + chain;
         var render = _previewRender = new CancellationTokenSource();
         try
         {
-            var frame = await ToBitmapAsync(await _ffmpeg.ExtractFrameAsync(source.FilePath, sourceTime, source.Width, render.Token, vf));
-            if (render.IsCancellationRequested) return;
+            var frame = await ToBitmapAsync(
+                await _ffmpeg.ExtractFrameAsync(source.FilePath, sourceTime, source.Width, render.Token, vf));
+            if (render.IsCancellationRequested)
+                return;
             Filters.PreviewFrame = frame;
             ShowPausedPreviewFrame = true;
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException)
+        {
+        }
         catch (Exception ex)
         {
-            if (!render.IsCancellationRequested) ShowPausedPreviewFrame = false;
+            if (!render.IsCancellationRequested)
+                ShowPausedPreviewFrame = false;
             PerfTrace.MarkError("Preview frame: " + ex.Message);
         }
     }
@@ -446,26 +512,42 @@ public sealed class MainViewModel : ObservableObject
 
     private async Task SignInAsync()
     {
-        try { await Account.SignInAsync(); }
-        catch (Exception ex) { await DialogService.ShowErrorAsync("Sign-in failed", ex.Message); }
+        try
+        {
+            await Account.SignInAsync();
+        }
+        catch (Exception ex)
+        {
+            await DialogService.ShowErrorAsync("Sign-in failed", ex.Message);
+        }
     }
 
     private async Task CheckForUpdatesAsync(bool manual)
     {
         UpdateInfo? update;
         // The automatic check stays quiet whatever makes it fail; the manual one warns.
-        try { update = await _updateService.CheckForUpdateAsync(); }
+        try
+        {
+            update = await _updateService.CheckForUpdateAsync();
+        }
         catch (Exception)
         {
-            if (manual) await DialogService.ShowWarningAsync("Update check failed", "Couldn't check for updates. Try again later.");
+            if (manual)
+                await DialogService.ShowWarningAsync("Update check failed",
+                    "Couldn't check for updates. Try again later.");
             return;
         }
         if (update is null && manual)
-            await DialogService.ShowInfoAsync("No updates", $"You're on the latest version (v{UpdateService.CurrentVersion}).");
-        if (update is null || !await DialogService.ConfirmUpdateAsync(UpdateService.CurrentVersion, update.Version, update.Notes))
+            await DialogService.ShowInfoAsync("No updates",
+                $"You're on the latest version (v{UpdateService.CurrentVersion}).");
+        if (update is null
+            || !await DialogService.ConfirmUpdateAsync(UpdateService.CurrentVersion, update.Version, update.Notes))
             return;
         // A failed download or a declined elevation prompt keeps the app running.
-        try { await _updateService.DownloadAndStartInstallerAsync(update); }
+        try
+        {
+            await _updateService.DownloadAndStartInstallerAsync(update);
+        }
         catch (Exception)
         {
             await DialogService.ShowWarningAsync("Update failed", "Couldn't install the update. Try again later.");
@@ -496,7 +578,10 @@ public sealed class MainViewModel : ObservableObject
             var session = JsonSerializer.Deserialize<SavedSession>(File.ReadAllText(SessionPath));
             return session is { ClipPaths.Count: > 0 } ? session : null;
         }
-        catch (Exception ex) when (ex is IOException or JsonException) { return null; }
+        catch (Exception ex) when (ex is IOException or JsonException)
+        {
+            return null;
+        }
     }
 
     internal Task RestoreSessionAsync(SavedSession session) =>
@@ -504,12 +589,19 @@ public sealed class MainViewModel : ObservableObject
 
     private async void OnEdited()
     {
-        if (!HasMedia) return;
+        if (!HasMedia)
+            return;
         _exported = false;
         _pendingSessionSave?.Cancel();
         var pending = _pendingSessionSave = new CancellationTokenSource();
-        try { await Task.Delay(SessionSaveDelay, pending.Token); }
-        catch (OperationCanceledException) { return; }
+        try
+        {
+            await Task.Delay(SessionSaveDelay, pending.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
         SaveSession();
     }
 
@@ -517,7 +609,8 @@ public sealed class MainViewModel : ObservableObject
     {
         _pendingSessionSave?.Cancel();
         // Capture runs, like their settings, leave nothing behind.
-        if (!HasMedia || UiCaptureMode.Active) return;
+        if (!HasMedia || UiCaptureMode.Active)
+            return;
         var session = new SavedSession
         {
             SavedAt = DateTime.Now,
@@ -537,7 +630,9 @@ public sealed class MainViewModel : ObservableObject
             Directory.CreateDirectory(AppPaths.LocalAppFolder);
             File.WriteAllText(SessionPath, JsonSerializer.Serialize(session));
         }
-        catch (IOException) { }
+        catch (IOException)
+        {
+        }
     }
 
     private void ClearSession()
