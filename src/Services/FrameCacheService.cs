@@ -4,10 +4,10 @@
  * through one decode stream at a time (a new stream or StopScrubStream stops the running one); when
  * the budget is exceeded the oldest frames go first (in rolling mode those farthest from the latest
  * stream's window, so the window around the scrub position stays). Frame buffers are rented from
- * and returned to ExactFrameBufferPool. The epoch changes on every Clear or reconfiguration, so readers holding an
- * old epoch get nothing; a cache that was warmed up warms up again at its new size. FrameInserted
- * fires per frame; CacheChanged at most every 200 ms while decoding and once when a stream ends or
- * the cache changes otherwise.
+ * and returned to ExactFrameBufferPool. The epoch changes on every Clear or reconfiguration, so
+ * readers holding an old epoch get nothing; a cache that was warmed up warms up again at its new
+ * size. FrameInserted fires per frame; CacheChanged at most every 200 ms while decoding and once
+ * when a stream ends or the cache changes otherwise.
  */
 namespace MeltaVik.Services;
 
@@ -46,15 +46,61 @@ public sealed class FrameCacheService
 
     public static long TotalSystemRam => GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
 
-    public int FrameWidth { get { lock (_gate) return _width; } }
-    public int FrameHeight { get { lock (_gate) return _height; } }
-    public long MaxCacheBytes { get { lock (_gate) return _budgetBytes; } }
-    public long DesiredWholeClipBudgetBytes { get { lock (_gate) return WholeClipBytesLocked(); } }
+    public int FrameWidth
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return _width;
+            }
+        }
+    }
+
+    public int FrameHeight
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return _height;
+            }
+        }
+    }
+
+    public long MaxCacheBytes
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return _budgetBytes;
+            }
+        }
+    }
+
+    public long DesiredWholeClipBudgetBytes
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return WholeClipBytesLocked();
+            }
+        }
+    }
 
     /// <summary>True when the whole clip fits the budget and the cache is not in rolling mode.</summary>
     public bool CanCacheWholeClip
     {
-        get { lock (_gate) return !_rolling && _path is not null && WholeClipBytesLocked() is > 0 and var bytes && bytes <= _budgetBytes; }
+        get
+        {
+            lock (_gate)
+            {
+                return !_rolling && _path is not null && WholeClipBytesLocked() is > 0 and var bytes
+                    && bytes <= _budgetBytes;
+            }
+        }
     }
 
     private long WholeClipBytesLocked() =>
@@ -63,7 +109,10 @@ public sealed class FrameCacheService
     /// <summary>"Off" turns the warm-up decode of WarmupAsync off; any other value leaves it on.</summary>
     public void ConfigureWarmupMode(string? mode)
     {
-        lock (_gate) _warmupMode = mode;
+        lock (_gate)
+        {
+            _warmupMode = mode;
+        }
     }
 
     public void ConfigureRollingCache(bool enabled)
@@ -74,13 +123,15 @@ public sealed class FrameCacheService
             if (_rolling && !enabled)
             {
                 _insertOrder.Clear();
-                foreach (var index in _frames.Keys.Order()) _insertOrder.Enqueue(index);
+                foreach (var index in _frames.Keys.Order())
+                    _insertOrder.Enqueue(index);
             }
             _rolling = enabled;
         }
     }
 
-    public void ConfigureMedia(string path, TimeSpan duration, double frameRate, int width, int height, bool padToFit)
+    public void ConfigureMedia(string path, TimeSpan duration, double frameRate, int width, int height,
+        bool padToFit)
     {
         lock (_gate)
         {
@@ -92,13 +143,15 @@ public sealed class FrameCacheService
         CancellationToken? warmup;
         lock (_gate)
         {
-            (_path, _duration, _frameRate, _width, _height, _padToFit) = (path, duration, frameRate, width, height, padToFit);
+            (_path, _duration, _frameRate, _width, _height, _padToFit) =
+                (path, duration, frameRate, width, height, padToFit);
             DropFramesLocked();
             warmup = _warmup;
         }
         CacheChanged?.Invoke(this, EventArgs.Empty);
         // The preview resized the cache after its warm-up: the dropped frames are decoded again.
-        if (warmup is { IsCancellationRequested: false } token) _ = WarmupAsync(token);
+        if (warmup is { IsCancellationRequested: false } token)
+            _ = WarmupAsync(token);
     }
 
     public void UpdateBudgetBytes(long bytes)
@@ -109,7 +162,8 @@ public sealed class FrameCacheService
             _budgetBytes = bytes;
             evicted = EvictLocked();
         }
-        if (evicted) CacheChanged?.Invoke(this, EventArgs.Empty);
+        if (evicted)
+            CacheChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Decodes the whole clip into the cache unless the warm-up mode is "Off".</summary>
@@ -118,7 +172,8 @@ public sealed class FrameCacheService
         TimeSpan duration;
         lock (_gate)
         {
-            if (string.Equals(_warmupMode, "Off", StringComparison.OrdinalIgnoreCase)) return Task.CompletedTask;
+            if (string.Equals(_warmupMode, "Off", StringComparison.OrdinalIgnoreCase))
+                return Task.CompletedTask;
             _warmup = ct;
             duration = _duration;
         }
@@ -139,10 +194,12 @@ public sealed class FrameCacheService
         long epoch, next;
         lock (_gate)
         {
-            if (_path is null || _width <= 0 || _height <= 0 || _frameRate <= 0) return;
+            if (_path is null || _width <= 0 || _height <= 0 || _frameRate <= 0)
+                return;
             _stream?.Cancel();
             stream = _stream = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            (path, frameRate, width, height, padToFit, epoch) = (_path, _frameRate, _width, _height, _padToFit, _epoch);
+            (path, frameRate, width, height, padToFit, epoch) =
+                (_path, _frameRate, _width, _height, _padToFit, _epoch);
             next = _streamFirst = (long)Math.Floor(start.TotalSeconds * frameRate);
             _streamLast = (long)Math.Ceiling(end.TotalSeconds * frameRate);
         }
@@ -158,7 +215,8 @@ public sealed class FrameCacheService
         {
             lock (_gate)
             {
-                if (_stream == stream) _stream = null;
+                if (_stream == stream)
+                    _stream = null;
             }
             stream.Dispose();
             CacheChanged?.Invoke(this, EventArgs.Empty);
@@ -167,14 +225,16 @@ public sealed class FrameCacheService
 
     /// <summary>
     /// The scrub stream: unless the frame at position is cached, the warm-up decodes the whole clip
-    /// or the running stream's window holds position, decodes a budget's worth of frames centred on it.
+    /// or the running stream's window holds position, decodes a budget's worth of frames centred on
+    /// it.
     /// </summary>
     public Task DecodeAroundAsync(TimeSpan position, CancellationToken ct)
     {
         TimeSpan start, end;
         lock (_gate)
         {
-            if (_path is null || _width <= 0 || _height <= 0 || _frameRate <= 0) return Task.CompletedTask;
+            if (_path is null || _width <= 0 || _height <= 0 || _frameRate <= 0)
+                return Task.CompletedTask;
             long index = (long)Math.Floor(position.TotalSeconds * _frameRate);
             if (_frames.ContainsKey(index)
                 || (CanCacheWholeClip && !string.Equals(_warmupMode, "Off", StringComparison.OrdinalIgnoreCase))
@@ -198,15 +258,18 @@ public sealed class FrameCacheService
                 return;
             }
             _frames[index] = frame;
-            if (!_rolling) _insertOrder.Enqueue(index);
+            if (!_rolling)
+                _insertOrder.Enqueue(index);
             _usedBytes += frame.Length;
             EvictLocked();
             long now = Environment.TickCount64;
             raiseChanged = now - _lastChangedTick >= ChangedIntervalMs;
-            if (raiseChanged) _lastChangedTick = now;
+            if (raiseChanged)
+                _lastChangedTick = now;
         }
         FrameInserted?.Invoke();
-        if (raiseChanged) CacheChanged?.Invoke(this, EventArgs.Empty);
+        if (raiseChanged)
+            CacheChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Cached spans within start..end, merged over consecutive frames, in order.</summary>
@@ -216,16 +279,19 @@ public sealed class FrameCacheService
         double frameRate;
         lock (_gate)
         {
-            if (_frameRate <= 0 || _frames.Count == 0) return Array.Empty<(TimeSpan, TimeSpan)>();
+            if (_frameRate <= 0 || _frames.Count == 0)
+                return Array.Empty<(TimeSpan, TimeSpan)>();
             frameRate = _frameRate;
-            long first = (long)Math.Floor(start.TotalSeconds * frameRate), last = (long)Math.Ceiling(end.TotalSeconds * frameRate);
+            long first = (long)Math.Floor(start.TotalSeconds * frameRate),
+                last = (long)Math.Ceiling(end.TotalSeconds * frameRate);
             indices = _frames.Keys.Where(i => i >= first && i < last).Order().ToArray();
         }
         var ranges = new List<(TimeSpan Start, TimeSpan End)>();
         for (int i = 0; i < indices.Length;)
         {
             int j = i;
-            while (j + 1 < indices.Length && indices[j + 1] == indices[j] + 1) j++;
+            while (j + 1 < indices.Length && indices[j + 1] == indices[j] + 1)
+                j++;
             var from = TimeSpan.FromSeconds(indices[i] / frameRate);
             var to = TimeSpan.FromSeconds((indices[j] + 1) / frameRate);
             ranges.Add((from < start ? start : from, to > end ? end : to));
@@ -236,7 +302,10 @@ public sealed class FrameCacheService
 
     public long CaptureCacheEpoch()
     {
-        lock (_gate) return _epoch;
+        lock (_gate)
+        {
+            return _epoch;
+        }
     }
 
     /// <summary>A copy of the frame at index, or null when it is not cached or the epoch moved on.</summary>
@@ -256,8 +325,10 @@ public sealed class FrameCacheService
     {
         lock (_gate)
         {
-            if (!_frames.TryGetValue((long)Math.Floor(position.TotalSeconds * _frameRate), out var frame)) return null;
-            if (buffer?.Length != frame.Length) buffer = new byte[frame.Length];
+            if (!_frames.TryGetValue((long)Math.Floor(position.TotalSeconds * _frameRate), out var frame))
+                return null;
+            if (buffer?.Length != frame.Length)
+                buffer = new byte[frame.Length];
             Buffer.BlockCopy(frame, 0, buffer, 0, frame.Length);
             return buffer;
         }
@@ -265,19 +336,26 @@ public sealed class FrameCacheService
 
     public void StopScrubStream()
     {
-        lock (_gate) _stream?.Cancel();
+        lock (_gate)
+        {
+            _stream?.Cancel();
+        }
     }
 
     public void Clear()
     {
         StopScrubStream();
-        lock (_gate) DropFramesLocked();
+        lock (_gate)
+        {
+            DropFramesLocked();
+        }
         CacheChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private void DropFramesLocked()
     {
-        foreach (var frame in _frames.Values) ExactFrameBufferPool.Return(frame);
+        foreach (var frame in _frames.Values)
+            ExactFrameBufferPool.Return(frame);
         _frames.Clear();
         _insertOrder.Clear();
         _usedBytes = 0;
@@ -290,13 +368,15 @@ public sealed class FrameCacheService
         long centre = (_streamFirst + _streamLast) / 2;
         bool Next(out long index)
         {
-            if (!_rolling) return _insertOrder.TryDequeue(out index);
+            if (!_rolling)
+                return _insertOrder.TryDequeue(out index);
             index = _frames.Count > 0 ? _frames.Keys.MaxBy(i => Math.Abs(i - centre)) : 0;
             return _frames.Count > 0;
         }
         while (_usedBytes > _budgetBytes && Next(out var index))
         {
-            if (!_frames.Remove(index, out var frame)) continue;
+            if (!_frames.Remove(index, out var frame))
+                continue;
             _usedBytes -= frame.Length;
             ExactFrameBufferPool.Return(frame);
             evicted = true;
