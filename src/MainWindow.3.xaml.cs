@@ -80,6 +80,8 @@ public sealed partial class MainWindow : Window
             UpdateNonClientRegions();
         }
 
+        QueueInitialWindowReveal();
+
         // Signal that the shell has loaded.
         _loadedCompletion.TrySetResult(null);
 

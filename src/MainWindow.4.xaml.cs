@@ -32,6 +32,17 @@ namespace MeltaVik
             public IntPtr WindowPos;
         }
 
+        private struct WindowPos
+        {
+            public IntPtr Hwnd;
+            public IntPtr HwndInsertAfter;
+            public int X;
+            public int Y;
+            public int Cx;
+            public int Cy;
+            public uint Flags;
+        }
+
         private struct WindowRect
         {
             public int Left;

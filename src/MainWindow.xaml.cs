@@ -30,6 +30,7 @@ using Windows.System;
 using Windows.UI;
 using MeltaVik.Diagnostics;
 using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 namespace MeltaVik;
 public sealed partial class MainWindow : Window
 {
@@ -529,6 +530,20 @@ public sealed partial class MainWindow : Window
 
     private IntPtr OnWindowMessage(IntPtr hwnd, uint msg, nuint wParam, nint lParam)
     {
+        // The first show of the window is intercepted: SWP_SHOWWINDOW is removed from the
+        // structure written back to lParam, and the reveal is queued to show the window later.
+        if (msg == WmWindowPosChanging && _suppressInitialShow && lParam != IntPtr.Zero)
+        {
+            WindowPos pos = Marshal.PtrToStructure<WindowPos>(lParam);
+            if ((pos.Flags & SwpShowWindow) != 0)
+            {
+                pos.Flags &= ~SwpShowWindow;
+                Marshal.StructureToPtr(pos, lParam, false);
+                _suppressInitialShow = false;
+                _pendingInitialShow = true;
+                QueueInitialWindowReveal();
+            }
+        }
         if (msg == WmNcCalcSize)
         {
             // Only the rectangle form (nonzero wParam) is adjusted, and never while maximized.
@@ -569,6 +584,24 @@ public sealed partial class MainWindow : Window
         return CallWindowProc(_originalWndProc, hwnd, msg, wParam, lParam);
     }
 
+    private void QueueInitialWindowReveal()
+    {
+        // A one-shot flag; low priority lets higher-priority dispatcher work run before the window
+        // appears.
+        if (!_pendingInitialShow)
+            return;
+
+        _pendingInitialShow = false;
+        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+        {
+            if (_windowHwnd == IntPtr.Zero)
+                return;
+
+            ShowWindow(_windowHwnd, 5); // SW_SHOW
+            SetForegroundWindow(_windowHwnd);
+        });
+    }
+
     /// <summary>
     /// Cloaks the window through DWM and activates it, so WinUI can build its content
     /// before the window becomes visible.
@@ -583,7 +616,8 @@ public sealed partial class MainWindow : Window
         {
             _startupCloaked = true;
             // The procedure is installed before Activate so the first show passes through
-            // OnWindowMessage.
+            // OnWindowMessage, which holds that show back until the dispatcher's low-priority work.
+            _suppressInitialShow = true;
             InstallResizeHitTest();
             Activate();
             return true;
