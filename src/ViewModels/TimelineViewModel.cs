@@ -23,7 +23,8 @@ public sealed class TimelineViewModel : ObservableObject
     private const double MinSegmentSeconds = 0.1;
 
     private readonly Dictionary<ClipSegment, ClipProject> _sources = new();
-    private readonly Dictionary<string, IReadOnlyList<ThumbnailItem>> _sourceThumbnails = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, IReadOnlyList<ThumbnailItem>> _sourceThumbnails =
+        new(StringComparer.OrdinalIgnoreCase);
     private readonly Stack<List<SegmentUndoState>> _undo = new();
     private readonly Stack<List<SegmentUndoState>> _redo = new();
 
@@ -64,7 +65,8 @@ public sealed class TimelineViewModel : ObservableObject
         get => _clip;
         set
         {
-            if (!SetProperty(ref _clip, value)) return;
+            if (!SetProperty(ref _clip, value))
+                return;
             StopPlayback();
             SelectedSegment = null;
             SelectedAudioTrack = -1;
@@ -88,8 +90,10 @@ public sealed class TimelineViewModel : ObservableObject
         get => _selectedSegment;
         set
         {
-            if (_selectedSegment is not null) _selectedSegment.IsSelected = false;
-            if (value is not null) value.IsSelected = true;
+            if (_selectedSegment is not null)
+                _selectedSegment.IsSelected = false;
+            if (value is not null)
+                value.IsSelected = true;
             SetProperty(ref _selectedSegment, value);
         }
     }
@@ -114,7 +118,8 @@ public sealed class TimelineViewModel : ObservableObject
         get => _currentPosition;
         set
         {
-            if (value < TimeSpan.Zero) value = TimeSpan.Zero;
+            if (value < TimeSpan.Zero)
+                value = TimeSpan.Zero;
             if (SetProperty(ref _currentPosition, value))
                 OnPropertyChanged(nameof(Timecode));
         }
@@ -166,7 +171,8 @@ public sealed class TimelineViewModel : ObservableObject
         get => _activeTool;
         set
         {
-            if (!SetProperty(ref _activeTool, value)) return;
+            if (!SetProperty(ref _activeTool, value))
+                return;
             OnPropertyChanged(nameof(IsSelectionTool));
             OnPropertyChanged(nameof(IsRazorTool));
         }
@@ -195,7 +201,8 @@ public sealed class TimelineViewModel : ObservableObject
 
     public void TogglePlayback()
     {
-        if (HasMedia) IsPlaying = !IsPlaying;
+        if (HasMedia)
+            IsPlaying = !IsPlaying;
     }
 
     public void StopPlayback() => IsPlaying = false;
@@ -250,7 +257,8 @@ public sealed class TimelineViewModel : ObservableObject
     public IReadOnlyList<ThumbnailItem>? GetSegmentThumbnailList(ClipSegment segment)
     {
         var path = GetSource(segment)?.FilePath;
-        if (path is null) return null;
+        if (path is null)
+            return null;
         if (string.Equals(path, _clip?.FilePath, StringComparison.OrdinalIgnoreCase))
             return Thumbnails;
         return _sourceThumbnails.GetValueOrDefault(path);
@@ -287,7 +295,8 @@ public sealed class TimelineViewModel : ObservableObject
         var targets = new List<double> { _currentPosition.TotalSeconds };
         foreach (var segment in TrackOrder())
         {
-            if (ReferenceEquals(segment, exclude)) continue;
+            if (ReferenceEquals(segment, exclude))
+                continue;
             targets.Add(segment.TrackPosition);
             targets.Add(segment.TrackEnd);
         }
@@ -301,7 +310,8 @@ public sealed class TimelineViewModel : ObservableObject
         var fps = GetSource(segment)?.FrameRate is > 0 and var rate ? rate : 30;
         var sourceSeconds = segment.SourceIn.TotalSeconds + trackTime - segment.TrackPosition;
         var aligned = Math.Round(sourceSeconds * fps) / fps;
-        return Math.Clamp(segment.TrackPosition + aligned - segment.SourceIn.TotalSeconds, segment.TrackPosition, segment.TrackEnd);
+        return Math.Clamp(segment.TrackPosition + aligned - segment.SourceIn.TotalSeconds, segment.TrackPosition,
+            segment.TrackEnd);
     }
 
     /// <summary>
@@ -314,14 +324,18 @@ public sealed class TimelineViewModel : ObservableObject
         if (index < 0
             || (sourceTime - segment.SourceIn).TotalSeconds < MinSegmentSeconds
             || (segment.SourceOut - sourceTime).TotalSeconds < MinSegmentSeconds)
+        {
             return null;
+        }
 
-        if (saveUndo) SaveUndoState();
+        if (saveUndo)
+            SaveUndoState();
         var right = segment.Clone();
         right.SourceIn = sourceTime;
         right.TrackPosition = segment.TrackPosition + (sourceTime - segment.SourceIn).TotalSeconds;
         segment.SourceOut = sourceTime;
-        if (GetSource(segment) is { } source) _sources[right] = source;
+        if (GetSource(segment) is { } source)
+            _sources[right] = source;
         Segments.Insert(index + 1, right);
         NotifySegmentsChanged();
         RefreshFrameAtPlayhead();
@@ -355,13 +369,17 @@ public sealed class TimelineViewModel : ObservableObject
     /// time, and the clip's start once ReorderSegment has laid the clips end to end. -1 when the
     /// clip is not on the track.
     /// </summary>
-    public (int Index, double MarkerPosition, double SegmentPosition) GetReorderTarget(ClipSegment segment, double trackTime)
+    public (int Index, double MarkerPosition, double SegmentPosition) GetReorderTarget(ClipSegment segment,
+        double trackTime)
     {
-        if (!Segments.Contains(segment)) return (-1, 0, 0);
+        if (!Segments.Contains(segment))
+            return (-1, 0, 0);
         var others = TrackOrder().Where(s => !ReferenceEquals(s, segment)).ToList();
         var index = others.Count(s => (s.TrackPosition + s.TrackEnd) / 2 < trackTime);
         var marker = index == 0
-            ? others.Count > 0 ? others[0].TrackPosition : 0
+            ? others.Count > 0
+                ? others[0].TrackPosition
+                : 0
             : others[index - 1].TrackEnd;
         var position = others.Take(index).Sum(s => s.SourceDuration.TotalSeconds);
         return (index, marker, position);
@@ -376,7 +394,8 @@ public sealed class TimelineViewModel : ObservableObject
     {
         var order = TrackOrder();
         var from = order.IndexOf(segment);
-        if (from < 0 || index < 0 || index >= order.Count || index == from) return false;
+        if (from < 0 || index < 0 || index >= order.Count || index == from)
+            return false;
 
         order.RemoveAt(from);
         order.Insert(index, segment);
@@ -393,9 +412,11 @@ public sealed class TimelineViewModel : ObservableObject
 
     public void DeleteSegment(ClipSegment segment)
     {
-        if (!Segments.Contains(segment)) return;
+        if (!Segments.Contains(segment))
+            return;
         SaveUndoState();
-        if (ReferenceEquals(_selectedSegment, segment)) SelectedSegment = null;
+        if (ReferenceEquals(_selectedSegment, segment))
+            SelectedSegment = null;
         Segments.Remove(segment);
         NotifySegmentsChanged();
         RefreshFrameAtPlayhead();
@@ -416,7 +437,8 @@ public sealed class TimelineViewModel : ObservableObject
     public void PushUndoState(List<SegmentUndoState> state, bool clearRedo)
     {
         _undo.Push(state);
-        if (clearRedo) _redo.Clear();
+        if (clearRedo)
+            _redo.Clear();
     }
 
     public void SaveUndoState() => PushUndoState(CaptureUndoState(), true);
@@ -452,7 +474,8 @@ public sealed class TimelineViewModel : ObservableObject
 
     private bool Restore(Stack<List<SegmentUndoState>> from, Stack<List<SegmentUndoState>> to)
     {
-        if (from.Count == 0) return false;
+        if (from.Count == 0)
+            return false;
         to.Push(CaptureUndoState());
         var state = from.Pop();
         if (_selectedSegment is not null && !state.Any(s => ReferenceEquals(s.Segment, _selectedSegment)))
@@ -485,5 +508,6 @@ public sealed class TimelineViewModel : ObservableObject
         => segment.AudioTracks.Values.Where(t => !t.AudioRemoved).Select(t => t.AudioTrackEnd)
             .Append(segment.AudioTrackEnd).Max();
 
-    private static string Format(TimeSpan t) => $"{(int)t.TotalHours:D2}:{t.Minutes:D2}:{t.Seconds:D2}.{t.Milliseconds:D3}";
+    private static string Format(TimeSpan t) =>
+        $"{(int)t.TotalHours:D2}:{t.Minutes:D2}:{t.Seconds:D2}.{t.Milliseconds:D3}";
 }
