@@ -154,7 +154,8 @@ public sealed class ExportViewModel : ObservableObject
         get
         {
             var preset = CreateDiscordOptimizedSettings();
-            return $"{preset.Bitrate / 1000.0:0.##} Mbps {preset.BitrateMode.ToString().ToUpperInvariant()} · up to {preset.MaxHeight}p";
+            return $"{preset.Bitrate / 1000.0:0.##} Mbps {preset.BitrateMode.ToString().ToUpperInvariant()}" +
+                $" · up to {preset.MaxHeight}p";
         }
     }
 
