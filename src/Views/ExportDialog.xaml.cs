@@ -162,7 +162,8 @@ public sealed partial class ExportDialog : ContentDialog
     // A cancelled pick returns null and keeps the folder.
     private async void PickFolder_Click(object sender, RoutedEventArgs e)
     {
-        if (await PickerService.PickFolderAsync() is { } folder && DataContext is ExportViewModel vm) vm.OutputFolder = folder;
+        if (await PickerService.PickFolderAsync() is { } folder && DataContext is ExportViewModel vm)
+            vm.OutputFolder = folder;
     }
 
     // The quality slider mirrors the CRF slider as 51 - CRF; setting an equal value raises no
