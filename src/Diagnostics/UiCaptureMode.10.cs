@@ -570,7 +570,8 @@ internal static partial class UiCaptureMode
                     timeline.CaptureTrimReadout(null, false);
                     await DialogAsync(root, new UpdateAvailableDialog(UpdateService.CurrentVersion, new Version(1, 1), "Capture fixture release notes."), palette + "-08-update");
                     foreach (var discard in new[] { false, true })
-                        await DialogAsync(root, new RestoreSessionDialog("sample.mp4", "Saved 14:32", "2 segments, 0:20"), palette + "-09-restore" + (discard ? "-discard" : ""));
+                        await DialogAsync(root, new RestoreSessionDialog("sample.mp4", "Saved 14:32", "2 segments, 0:20"), palette + "-09-restore" + (discard ? "-discard" : ""),
+                            dialog => DismissRestoreAsync(root, palette, discard, dialog));
                     // Fixture values named IsExporting, ExportProgress and ExportStatus prepare
                     // the export view model for the progress dialog capture. IsExporting is
                     // cleared right after.

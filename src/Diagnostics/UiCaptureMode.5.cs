@@ -108,6 +108,7 @@ internal static partial class UiCaptureMode
         Descendants(numeric).OfType<TextBox>().Single().Text = "999";
         if (numeric.Finish(true))
             throw new InvalidOperationException("CRF accepted invalid input.");
+        await SettleAsync();
         await SaveAsync(root, palette + "-04a-export-small-invalid", 1);
         AssertNumericError(numeric, root, palette + "-crf-small");
         Button primary = Descendants(d).OfType<Button>().Single(b => b.Name == "ExportPrimaryButton");

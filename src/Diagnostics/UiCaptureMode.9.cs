@@ -55,7 +55,7 @@ internal static partial class UiCaptureMode
         // five names are present.
         var colors = root.Descendants().OfType<Button>().Where(b => b.Tag is string s && s.StartsWith('#')).ToArray();
         var names = new[] { "White", "Black", "Yellow", "Red", "Cyan" };
-        if (colors.Length != names.Length || colors.Where((b, i) => b.AccessKey != names[i] || (bool)b.Tag != (i == 0)).Any())
+        if (colors.Length != names.Length || colors.Where((b, i) => b.AccessKey != names[i] || Microsoft.UI.Xaml.Automation.AutomationProperties.GetItemStatus(b) != (i == 0 ? "Selected" : "")).Any())
             throw new InvalidOperationException("Color swatch names or selected status are incorrect.");
         foreach (var rate in new[] { 1.25, 1.5 })
             await SaveAsync(root, $"{palette}-04-export-render-{rate * 100:0}", rate);

@@ -103,9 +103,10 @@ public class CropSettings : MeltaVik.Core.ObservableObject
 
     public void Reset()
     {
-        // Writing the field skips the Aspect setter, so only IsFreeAspect is announced here;
-        // SetRect then runs in freeform mode and restores the full frame.
+        // Writing the field skips the Aspect setter, so Aspect and IsFreeAspect are announced
+        // here; SetRect then runs in freeform mode and restores the full frame.
         _aspect = 0.0;
+        OnPropertyChanged(nameof(Aspect));
         OnPropertyChanged(nameof(IsFreeAspect));
         SetRect(0.0, 0.0, 1.0, 1.0);
     }

@@ -67,13 +67,13 @@ public class TextOverlay : MeltaVik.Core.ObservableObject
     public double Start
     {
         get => _start;
-        set => SetProperty(ref _start, Math.Max(0.0, value));
+        set { if (SetProperty(ref _start, Math.Max(0.0, value))) OnPropertyChanged(nameof(IsTimed)); }
     }
 
     public double End
     {
         get => _end;
-        set => SetProperty(ref _end, Math.Max(0.0, value));
+        set { if (SetProperty(ref _end, Math.Max(0.0, value))) OnPropertyChanged(nameof(IsTimed)); }
     }
 
     /// <summary>

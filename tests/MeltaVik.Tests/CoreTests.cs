@@ -69,8 +69,11 @@ public class CoreTests
         crop.SetRect(0, 0, 1, 1);
         Assert.Equal((0.0, 0.0, 0.5625, 1.0), Rect(crop));
 
+        var announced = new List<string?>();
+        crop.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
         crop.Reset();
         Assert.True(crop.IsDefault && crop.IsFreeAspect);
+        Assert.Contains(nameof(CropSettings.Aspect), announced);
         Assert.Equal(1.0, crop.W);
     }
 
@@ -81,6 +84,12 @@ public class CoreTests
         Assert.Equal((0.0, 1.0, 0.5, 0.0), (text.X, text.Y, text.Size, text.Start));
         text.Size = 0;
         Assert.Equal(0.01, text.Size);
+
+        var announced = new List<string?>();
+        text.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
+        text.End = 2;
+        Assert.True(text.IsTimed);
+        Assert.Contains(nameof(TextOverlay.IsTimed), announced);
     }
 
     [Fact]
