@@ -159,12 +159,12 @@ public sealed partial class FiltersPanel : UserControl
             // Clears any pin so the tabs follow the scroll again, then jumps to the top at once.
             _pinnedSection = -1;
             EffectsScroller.ChangeView(null, 0, null, disableAnimation: true);
-            // Each opening starts at the Crop section, or at Text while a text overlay is selected.
+            // Each opening starts at the Crop section unless a text overlay is selected.
             DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
             {
                 // Low priority lets the newly shown panel lay out first; it is skipped if the
-                // panel was closed again. A text reveal asked for while closed is made here.
-                if (_viewModel?.IsVisible == true) ScrollToSection(_viewModel.IsTextSelected ? 2 : 0);
+                // panel was closed again or a text selection is taking the panel to Text.
+                if (_viewModel?.IsVisible == true && !_viewModel.IsTextSelected) ScrollToSection(0);
             });
         }
         else if (!animate || Visibility != Visibility.Visible)
@@ -348,8 +348,8 @@ public sealed partial class FiltersPanel : UserControl
             // The heading row is the first atomic row at or below the section's top.
             double top = section.TransformToVisual(EffectsScroller).TransformPoint(new Point(0, 0)).Y + current;
             // AtomicGroups joins each heading to its first row, so this row starts at the heading.
-            // A closed or never laid out panel has no rows; the pin is dropped and the opening
-            // then makes the jump.
+            // A closed or never laid out panel has no rows; the pin is dropped, and the scroller's
+            // SizeChanged reveals the selected text once the panel opens.
             var header = atomicRows.FirstOrDefault(row => row.Top >= top - 0.5);
             if (header.Height <= 0) { _pinnedSection = -1; return; }
             double headerBottom = header.Top + header.Height;
