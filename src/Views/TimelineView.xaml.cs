@@ -234,7 +234,7 @@ public sealed partial class TimelineView : UserControl
     private const string CacheTag = "cache";
     private const double AudioLaneHeight = 30;
     private const double AudioLaneGap = 3;
-    private const double AudioTop = 20 + ClipHeight + AudioLaneGap;   // 116: first audio lane
+    private const double AudioTop = ClipTop + ClipHeight + AudioLaneGap;   // 116: first audio lane
     private const double TransportHeight = 46;
 
     private int LaneCount => _vm?.AudioLaneCount ?? 0;
@@ -1159,7 +1159,6 @@ public sealed partial class TimelineView : UserControl
             label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // The character estimate guards against a measured width that comes back too small.
             var labelWidth = Math.Max(label.DesiredSize.Width, label.FontSize * label.Text.Length * 0.55);
-            var minGap = 12d;
             var labelX = x + 4;
             var viewStart = TimelineScroller.HorizontalOffset;
             var viewEnd = viewStart + TimelineScroller.ViewportWidth;
@@ -1181,7 +1180,7 @@ public sealed partial class TimelineView : UserControl
             // A label is added only when it lies wholly inside the viewport, clear of the chip and
             // at least 12 px after the previous one; labels outside the view are not created and
             // appear on a later redraw.
-            if (labelX >= viewStart && labelRight <= viewEnd && !overlapsOffscreen && labelX >= lastLabelRight + minGap)
+            if (labelX >= viewStart && labelRight <= viewEnd && !overlapsOffscreen && labelX >= lastLabelRight + RulerLabelGap)
             {
                 Canvas.SetLeft(label, labelX);
                 Canvas.SetTop(label, 1);
@@ -2130,7 +2129,7 @@ public sealed partial class TimelineView : UserControl
         // Asks the host for media only on empty ground: always when no clip is loaded, otherwise
         // only below the ruler, off every clip and away from every trim zone. Being X-only, the
         // clip test also rejects the lane area beneath a clip.
-        if (_vm.Clip is not null && (position.Y < 20 || HitTestSegment(position.X) is not null
+        if (_vm.Clip is not null && (position.Y < ClipTop || HitTestSegment(position.X) is not null
             || HitTestTrimHandle(position.X).segment is not null)) return;
 
         e.Handled = true;
