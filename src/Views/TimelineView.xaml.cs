@@ -986,17 +986,17 @@ public sealed partial class TimelineView : UserControl
             {
                 // Names sit right of the 30 px lane label and are trimmed with an ellipsis to the
                 // 100 px column; the full name is the tooltip.
-                var detail = names[i];
+                var trackName = names[i];
                 var nameLabel = new TextBlock
                 {
-                    Text = detail,
+                    Text = trackName,
                     FontSize = 12,
                     Foreground = Res("TextSecondary"),
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     MaxLines = 1,
                     Width = AudioHeaderWidth - 34
                 };
-                ToolTipService.SetToolTip(nameLabel, detail);
+                ToolTipService.SetToolTip(nameLabel, trackName);
                 // Measured first so its height can center it in the lane.
                 nameLabel.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                 Canvas.SetLeft(nameLabel, 32);
@@ -1104,7 +1104,7 @@ public sealed partial class TimelineView : UserControl
         var tickCount = (int)Math.Ceiling(visibleDuration / minorStep) + 1;
         // Labels only appear at whole-second multiples of the label step rounded up: a 0.5 s label
         // step labels every 1 s, a 5 s step every 5 s.
-        var minLabelPixel = Math.Max(1, Math.Ceiling(labelStep));
+        var labelInterval = Math.Max(1, Math.Ceiling(labelStep));
         var lastLabelRight = double.NegativeInfinity;
         var lastTickX = double.NegativeInfinity;
 
@@ -1146,7 +1146,7 @@ public sealed partial class TimelineView : UserControl
             RulerCanvas.Children.Add(tick);
 
             // A tolerance of at most 1 ms keeps text to ticks that lie on the label grid.
-            if (!IsRulerBoundary(seconds, minLabelPixel, Math.Min(boundaryEpsilon, 0.001)))
+            if (!IsRulerBoundary(seconds, labelInterval, Math.Min(boundaryEpsilon, 0.001)))
                 continue;
 
             var label = new TextBlock
@@ -1369,8 +1369,8 @@ public sealed partial class TimelineView : UserControl
             var source = _vm.GetSource(segment) ?? _vm.Clip;
             var sourceDuration = source.Duration.TotalSeconds;
             var segLeft = TrackTimeToX(segment.TrackPosition);
-            var segConsumed = TrackTimeToX(segment.TrackEnd);
-            var segWidth = segConsumed - segLeft;
+            var segRight = TrackTimeToX(segment.TrackEnd);
+            var segWidth = segRight - segLeft;
             // Clips narrower than a pixel at the current zoom are skipped, their audio lanes
             // included.
             if (segWidth < 1) continue;
@@ -1605,7 +1605,7 @@ public sealed partial class TimelineView : UserControl
             // has no track for still get a dimmed placeholder.
             if (hostsSource && laneAudio.AudioRemoved) continue;
 
-            var aeX = TrackTimeToX(laneAudio.AudioTrackPosition);
+            var laneX = TrackTimeToX(laneAudio.AudioTrackPosition);
             var laneCanvas = new Canvas
             {
                 Width = segWidth,
@@ -1614,7 +1614,7 @@ public sealed partial class TimelineView : UserControl
                 Tag = DynTag,
                 IsHitTestVisible = false
             };
-            Canvas.SetLeft(laneCanvas, aeX);
+            Canvas.SetLeft(laneCanvas, laneX);
             Canvas.SetTop(laneCanvas, AudioLaneTop(lane));
             Canvas.SetZIndex(laneCanvas, 0);
             TimelineCanvas.Children.Add(laneCanvas);
@@ -1948,7 +1948,7 @@ public sealed partial class TimelineView : UserControl
         if (OffscreenPlayheadButton is null) return;
         // Old visibility, side and text length are recorded so the ruler is redrawn only when the
         // chip's footprint may have changed.
-        var hadButton = OffscreenPlayheadButton.Visibility;
+        var hadVisibility = OffscreenPlayheadButton.Visibility;
         var hadAlignment = OffscreenPlayheadButton.HorizontalAlignment;
         var hadChipTextLength = OffscreenPlayheadTime.Text.Length;
 
@@ -1970,7 +1970,7 @@ public sealed partial class TimelineView : UserControl
             OffscreenPlayheadTime.Text = FormatTimecode(_vm!.CurrentPosition);
         }
 
-        if (redrawRuler && (hadButton != OffscreenPlayheadButton.Visibility
+        if (redrawRuler && (hadVisibility != OffscreenPlayheadButton.Visibility
             || hadAlignment != OffscreenPlayheadButton.HorizontalAlignment
             || hadChipTextLength != OffscreenPlayheadTime.Text.Length))
             DrawRuler();
@@ -3154,7 +3154,7 @@ public sealed partial class TimelineView : UserControl
 
         // Scrolling right past the end grows the area past the track end instead of
         // stopping there, capped so the ruler stays usable.
-        const double maxLeadLeadFactor = 3; // max headroom = 3x the track
+        const double maxHeadroomFactor = 3; // max headroom = 3x the track
         const double wheelDownEpsilon = 1;
         // Scrolling right when the next step would reach the end adds one viewport's worth of
         // seconds of headroom, capped at three track durations, and lays out again so the new
@@ -3165,7 +3165,7 @@ public sealed partial class TimelineView : UserControl
             var panSeconds = Math.Max(200, TimelineScroller.ViewportWidth)
                              * EffectiveTrackDuration / Math.Max(_canvasWidth, 1);
             _extraTimelineSeconds = Math.Min(_extraTimelineSeconds + panSeconds,
-                EffectiveTrackDuration * maxLeadLeadFactor);
+                EffectiveTrackDuration * maxHeadroomFactor);
             UpdateCanvasWidth();
             DrawRuler();
             TimelineScroller.UpdateLayout();
