@@ -1484,19 +1484,17 @@ public sealed partial class TimelineView : UserControl
                 var sampledCount = selectedThumbs.Count;
                 if (sampledCount > 0)
                 {
-                    var cellWidth = thumbWidth;
                     for (var i = 0; i < sampledCount; i++)
                     {
                         var thumb = selectedThumbs[i];
                         if (thumb?.Image is null) continue;
-                        var imgX = i * cellWidth;
-                        var baseThumbWidth = cellWidth;
+                        var imgX = i * thumbWidth;
                         // Each image is one pixel wider than its cell, so neighboring cells
                         // overlap and leave no hairline gap.
                         var img = new Microsoft.UI.Xaml.Controls.Image
                         {
                             Source = thumb.Image,
-                            Width = baseThumbWidth + 1,
+                            Width = thumbWidth + 1,
                             Height = ThumbHeight,
                             Stretch = Stretch.UniformToFill
                         };
@@ -2534,8 +2532,6 @@ public sealed partial class TimelineView : UserControl
             var deltaSec = EffectiveTrackDuration > 0
                 ? deltaX / _canvasWidth * EffectiveTrackDuration
                 : 0;
-            var newStart = _dragStartSourceIn + TimeSpan.FromSeconds(deltaSec);
-            
             // The new start is worked out in track time from the press position, then snapped and
             // clamped, and SourceIn is derived from the final movement so the picture under the
             // clip's right edge stays put.
@@ -2562,7 +2558,7 @@ public sealed partial class TimelineView : UserControl
             intendedTrackPos = Math.Clamp(intendedTrackPos, minDesiredBoundary, limitRight);
 
             var newTrackDelta = intendedTrackPos - _dragStartTrackPosition;
-            newStart = _dragStartSourceIn + TimeSpan.FromSeconds(newTrackDelta);
+            var newStart = _dragStartSourceIn + TimeSpan.FromSeconds(newTrackDelta);
 
             _dragSegment.SourceIn = newStart;
             _dragSegment.TrackPosition = intendedTrackPos;
