@@ -84,7 +84,7 @@ public sealed partial class TimelineView : UserControl
     /// Clip start at the press of a body move; _dragStartTrackPosition below serves the left-trim
     /// drag instead. A reordered clip is put back here before ReorderSegment runs.
     /// </summary>
-    private double _dragStartTrackPos;
+    private double _moveStartTrackPosition;
     private TimeSpan _dragStartSourceIn;
     private TimeSpan _dragStartSourceOut;
     private double _dragStartTrackPosition;
@@ -2383,7 +2383,7 @@ public sealed partial class TimelineView : UserControl
             _draggingSegment = true;
             _dragSegment = hit;
             _dragStartMouseX = x;
-            _dragStartTrackPos = hit.TrackPosition;
+            _moveStartTrackPosition = hit.TrackPosition;
 
             // Limits come from the neighbors at the press. In the rank below, clips at equal track
             // positions are ordered by collection index, so each clip has a stable place.
@@ -2491,7 +2491,7 @@ public sealed partial class TimelineView : UserControl
                 ? deltaX / _canvasWidth * EffectiveTrackDuration
                 : 0;
             // The clip cannot move before track time 0.
-            var newTrack = Math.Max(0, _dragStartTrackPos + deltaTrack);
+            var newTrack = Math.Max(0, _moveStartTrackPosition + deltaTrack);
 
             var currentTrackTime = XToTrackTime(x);
             // The reorder target comes from the pointer's track time, not the clip's new start, so
@@ -2695,7 +2695,7 @@ public sealed partial class TimelineView : UserControl
         {
             // The clip goes back to its start position before ReorderSegment, so the reorder works
             // from the original arrangement, not the preview position.
-            finalSegment.TrackPosition = _dragStartTrackPos;
+            finalSegment.TrackPosition = _moveStartTrackPosition;
             reordered = _vm.ReorderSegment(finalSegment, pendingReorder.Value);
         }
 
@@ -2704,7 +2704,7 @@ public sealed partial class TimelineView : UserControl
         var pointerChanged = finalSegment is not null && (reordered
             || _draggingVolume && Math.Abs(Audio(finalSegment).Volume - _volumeDragStartValue) > 1e-6
             || _draggingAudio && Math.Abs(Audio(finalSegment).AudioOffset - _audioDragStartOffset) > 1e-6
-            || _draggingSegment && Math.Abs(finalSegment.TrackPosition - _dragStartTrackPos) > 1e-6
+            || _draggingSegment && Math.Abs(finalSegment.TrackPosition - _moveStartTrackPosition) > 1e-6
             || _draggingTrimLeft && (finalSegment.SourceIn != _dragStartSourceIn
                 || Math.Abs(finalSegment.TrackPosition - _dragStartTrackPosition) > 1e-6)
             || _draggingTrimRight && finalSegment.SourceOut != _dragStartSourceOut);
