@@ -260,7 +260,7 @@ public sealed partial class FiltersPanel : UserControl
         int current = 0;
         var targets = NavSections;
         // At the end of content a section whose heading is in the upper half of the viewport counts as reached.
-        bool revealed = EffectsScroller.ScrollableHeight > 0 && offset >= EffectsScroller.ScrollableHeight - 0.5;
+        bool atEnd = EffectsScroller.ScrollableHeight > 0 && offset >= EffectsScroller.ScrollableHeight - 0.5;
         // Later sections override earlier ones, so the last heading within 40 px of the top wins
         // and Crop is the fallback. Example: at the end of content in a 400 px viewport, a Text
         // heading at 150 is below 40 but above 200, so Text is checked.
@@ -269,7 +269,7 @@ public sealed partial class FiltersPanel : UserControl
             // Hidden or unmeasured sections never become current.
             if (targets[section].Visibility != Visibility.Visible || targets[section].ActualHeight <= 0) continue;
             double top = targets[section].TransformToVisual(EffectsScroller).TransformPoint(new Point(0, 0)).Y;
-            if (top <= 40 || (revealed && top < EffectsScroller.ViewportHeight / 2)) current = section;
+            if (top <= 40 || (atEnd && top < EffectsScroller.ViewportHeight / 2)) current = section;
         }
         NavCrop.IsChecked = current == 0;
         NavAdjustments.IsChecked = current == 1;
@@ -429,11 +429,11 @@ public sealed partial class FiltersPanel : UserControl
             double top = group.TransformToVisual(EffectsScroller).TransformPoint(new Point(0, 0)).Y + current;
             // RevealOffset asks for the smallest move; clamping keeps it inside the scroll range
             // just rebuilt.
-            double maximum = Math.Clamp(RevealOffset(top, height, viewport, current), 0, EffectsScroller.ScrollableHeight);
+            double target = Math.Clamp(RevealOffset(top, height, viewport, current), 0, EffectsScroller.ScrollableHeight);
             // Then snaps to the nearest offset that cuts no row at either edge, falling back to
             // the unsnapped value.
-            maximum = WholeRowsOffset(AtomicRows().Select(item => (Top: item.Top + current, item.Height)).ToArray(), viewport, maximum, top, top + height, EffectsScroller.ScrollableHeight);
-            EffectsScroller.ChangeView(null, maximum, null, disableAnimation: true);
+            target = WholeRowsOffset(AtomicRows().Select(item => (Top: item.Top + current, item.Height)).ToArray(), viewport, target, top, top + height, EffectsScroller.ScrollableHeight);
+            EffectsScroller.ChangeView(null, target, null, disableAnimation: true);
             UpdateScrollIndicator();
             }
             finally
@@ -496,9 +496,9 @@ public sealed partial class FiltersPanel : UserControl
             if (!NavSections.Contains(panel) || rows.Count <= start + 1) return;
             // A section's heading stays together with its first row.
             var heading = rows[start];
-            var header = rows[start + 1];
+            var firstRow = rows[start + 1];
             // The merged row runs from the heading's top to the first row's bottom.
-            rows[start] = (heading.Top, header.Top + header.Height - heading.Top, heading.Elements.Concat(header.Elements).ToList());
+            rows[start] = (heading.Top, firstRow.Top + firstRow.Height - heading.Top, heading.Elements.Concat(firstRow.Elements).ToList());
             rows.RemoveAt(start + 1);
         }
         Collect((StackPanel)EffectsScroller.Content);
@@ -527,12 +527,11 @@ public sealed partial class FiltersPanel : UserControl
     /// </summary>
     private static double WholeRowsOffset((double Top, double Height)[] rows, double viewport, double target, double requiredTop, double requiredBottom, double max)
     {
-        double wholeRowFit = rows
+        return rows
             .SelectMany(row => new[] { row.Top, row.Top + row.Height, row.Top - viewport, row.Top + row.Height - viewport })
             .Append(target)
             .Where(offset => offset >= 0 && offset <= max && offset <= requiredTop && requiredBottom <= offset + viewport && rows.All(row => (row.Top >= offset - .5 || row.Top + row.Height <= offset + .5) && (row.Top >= offset + viewport - .5 || row.Top + row.Height <= offset + viewport + .5)))
             .OrderBy(offset => Math.Abs(offset - target)).FirstOrDefault(target);
-        return wholeRowFit;
     }
 
     /// <summary>
