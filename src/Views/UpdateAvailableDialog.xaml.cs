@@ -19,7 +19,7 @@ public sealed partial class UpdateAvailableDialog : HostedDialog
 
         // Give "Not now" the initial focus, both once it has loaded and once
         // the dialog has opened.
-        void OnFocusRootLoaded()
+        void OnNotNowLoaded()
         {
             // Focus reports whether it succeeded, but the result is ignored because the Opened
             // hook tries again.
@@ -31,7 +31,7 @@ public sealed partial class UpdateAvailableDialog : HostedDialog
             _ = NotNowButton.Focus(FocusState.Programmatic);
         }
 
-        NotNowButton.Loaded += (_, _) => OnFocusRootLoaded();
+        NotNowButton.Loaded += (_, _) => OnNotNowLoaded();
         Opened += (_, _) => OnDialogOpened();
 
         // Versions are shown as vMajor.Minor.Build.
