@@ -84,7 +84,7 @@ public sealed partial class TimelineView : UserControl
     /// Clip start at the press of a body move; _dragStartTrackPosition below serves the left-trim
     /// drag instead. A reordered clip is put back here before ReorderSegment runs.
     /// </summary>
-    private double _dragStartTrackPos;
+    private double _moveStartTrackPosition;
     private TimeSpan _dragStartSourceIn;
     private TimeSpan _dragStartSourceOut;
     private double _dragStartTrackPosition;
@@ -234,7 +234,7 @@ public sealed partial class TimelineView : UserControl
     private const string CacheTag = "cache";
     private const double AudioLaneHeight = 30;
     private const double AudioLaneGap = 3;
-    private const double AudioTop = 20 + ClipHeight + AudioLaneGap;   // 116: first audio lane
+    private const double AudioTop = ClipTop + ClipHeight + AudioLaneGap;   // 116: first audio lane
     private const double TransportHeight = 46;
 
     private int LaneCount => _vm?.AudioLaneCount ?? 0;
@@ -986,17 +986,17 @@ public sealed partial class TimelineView : UserControl
             {
                 // Names sit right of the 30 px lane label and are trimmed with an ellipsis to the
                 // 100 px column; the full name is the tooltip.
-                var detail = names[i];
+                var trackName = names[i];
                 var nameLabel = new TextBlock
                 {
-                    Text = detail,
+                    Text = trackName,
                     FontSize = 12,
                     Foreground = Res("TextSecondary"),
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     MaxLines = 1,
                     Width = AudioHeaderWidth - 34
                 };
-                ToolTipService.SetToolTip(nameLabel, detail);
+                ToolTipService.SetToolTip(nameLabel, trackName);
                 // Measured first so its height can center it in the lane.
                 nameLabel.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                 Canvas.SetLeft(nameLabel, 32);
@@ -1104,7 +1104,7 @@ public sealed partial class TimelineView : UserControl
         var tickCount = (int)Math.Ceiling(visibleDuration / minorStep) + 1;
         // Labels only appear at whole-second multiples of the label step rounded up: a 0.5 s label
         // step labels every 1 s, a 5 s step every 5 s.
-        var minLabelPixel = Math.Max(1, Math.Ceiling(labelStep));
+        var labelInterval = Math.Max(1, Math.Ceiling(labelStep));
         var lastLabelRight = double.NegativeInfinity;
         var lastTickX = double.NegativeInfinity;
 
@@ -1146,7 +1146,7 @@ public sealed partial class TimelineView : UserControl
             RulerCanvas.Children.Add(tick);
 
             // A tolerance of at most 1 ms keeps text to ticks that lie on the label grid.
-            if (!IsRulerBoundary(seconds, minLabelPixel, Math.Min(boundaryEpsilon, 0.001)))
+            if (!IsRulerBoundary(seconds, labelInterval, Math.Min(boundaryEpsilon, 0.001)))
                 continue;
 
             var label = new TextBlock
@@ -1159,7 +1159,6 @@ public sealed partial class TimelineView : UserControl
             label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // The character estimate guards against a measured width that comes back too small.
             var labelWidth = Math.Max(label.DesiredSize.Width, label.FontSize * label.Text.Length * 0.55);
-            var minGap = 12d;
             var labelX = x + 4;
             var viewStart = TimelineScroller.HorizontalOffset;
             var viewEnd = viewStart + TimelineScroller.ViewportWidth;
@@ -1181,7 +1180,7 @@ public sealed partial class TimelineView : UserControl
             // A label is added only when it lies wholly inside the viewport, clear of the chip and
             // at least 12 px after the previous one; labels outside the view are not created and
             // appear on a later redraw.
-            if (labelX >= viewStart && labelRight <= viewEnd && !overlapsOffscreen && labelX >= lastLabelRight + minGap)
+            if (labelX >= viewStart && labelRight <= viewEnd && !overlapsOffscreen && labelX >= lastLabelRight + RulerLabelGap)
             {
                 Canvas.SetLeft(label, labelX);
                 Canvas.SetTop(label, 1);
@@ -1370,8 +1369,8 @@ public sealed partial class TimelineView : UserControl
             var source = _vm.GetSource(segment) ?? _vm.Clip;
             var sourceDuration = source.Duration.TotalSeconds;
             var segLeft = TrackTimeToX(segment.TrackPosition);
-            var segConsumed = TrackTimeToX(segment.TrackEnd);
-            var segWidth = segConsumed - segLeft;
+            var segRight = TrackTimeToX(segment.TrackEnd);
+            var segWidth = segRight - segLeft;
             // Clips narrower than a pixel at the current zoom are skipped, their audio lanes
             // included.
             if (segWidth < 1) continue;
@@ -1485,19 +1484,17 @@ public sealed partial class TimelineView : UserControl
                 var sampledCount = selectedThumbs.Count;
                 if (sampledCount > 0)
                 {
-                    var cellWidth = thumbWidth;
                     for (var i = 0; i < sampledCount; i++)
                     {
                         var thumb = selectedThumbs[i];
                         if (thumb?.Image is null) continue;
-                        var imgX = i * cellWidth;
-                        var baseThumbWidth = cellWidth;
+                        var imgX = i * thumbWidth;
                         // Each image is one pixel wider than its cell, so neighboring cells
                         // overlap and leave no hairline gap.
                         var img = new Microsoft.UI.Xaml.Controls.Image
                         {
                             Source = thumb.Image,
-                            Width = baseThumbWidth + 1,
+                            Width = thumbWidth + 1,
                             Height = ThumbHeight,
                             Stretch = Stretch.UniformToFill
                         };
@@ -1606,7 +1603,7 @@ public sealed partial class TimelineView : UserControl
             // has no track for still get a dimmed placeholder.
             if (hostsSource && laneAudio.AudioRemoved) continue;
 
-            var aeX = TrackTimeToX(laneAudio.AudioTrackPosition);
+            var laneX = TrackTimeToX(laneAudio.AudioTrackPosition);
             var laneCanvas = new Canvas
             {
                 Width = segWidth,
@@ -1615,7 +1612,7 @@ public sealed partial class TimelineView : UserControl
                 Tag = DynTag,
                 IsHitTestVisible = false
             };
-            Canvas.SetLeft(laneCanvas, aeX);
+            Canvas.SetLeft(laneCanvas, laneX);
             Canvas.SetTop(laneCanvas, AudioLaneTop(lane));
             Canvas.SetZIndex(laneCanvas, 0);
             TimelineCanvas.Children.Add(laneCanvas);
@@ -1949,7 +1946,7 @@ public sealed partial class TimelineView : UserControl
         if (OffscreenPlayheadButton is null) return;
         // Old visibility, side and text length are recorded so the ruler is redrawn only when the
         // chip's footprint may have changed.
-        var hadButton = OffscreenPlayheadButton.Visibility;
+        var hadVisibility = OffscreenPlayheadButton.Visibility;
         var hadAlignment = OffscreenPlayheadButton.HorizontalAlignment;
         var hadChipTextLength = OffscreenPlayheadTime.Text.Length;
 
@@ -1971,7 +1968,7 @@ public sealed partial class TimelineView : UserControl
             OffscreenPlayheadTime.Text = FormatTimecode(_vm!.CurrentPosition);
         }
 
-        if (redrawRuler && (hadButton != OffscreenPlayheadButton.Visibility
+        if (redrawRuler && (hadVisibility != OffscreenPlayheadButton.Visibility
             || hadAlignment != OffscreenPlayheadButton.HorizontalAlignment
             || hadChipTextLength != OffscreenPlayheadTime.Text.Length))
             DrawRuler();
@@ -2130,7 +2127,7 @@ public sealed partial class TimelineView : UserControl
         // Asks the host for media only on empty ground: always when no clip is loaded, otherwise
         // only below the ruler, off every clip and away from every trim zone. Being X-only, the
         // clip test also rejects the lane area beneath a clip.
-        if (_vm.Clip is not null && (position.Y < 20 || HitTestSegment(position.X) is not null
+        if (_vm.Clip is not null && (position.Y < ClipTop || HitTestSegment(position.X) is not null
             || HitTestTrimHandle(position.X).segment is not null)) return;
 
         e.Handled = true;
@@ -2386,7 +2383,7 @@ public sealed partial class TimelineView : UserControl
             _draggingSegment = true;
             _dragSegment = hit;
             _dragStartMouseX = x;
-            _dragStartTrackPos = hit.TrackPosition;
+            _moveStartTrackPosition = hit.TrackPosition;
 
             // Limits come from the neighbors at the press. In the rank below, clips at equal track
             // positions are ordered by collection index, so each clip has a stable place.
@@ -2494,7 +2491,7 @@ public sealed partial class TimelineView : UserControl
                 ? deltaX / _canvasWidth * EffectiveTrackDuration
                 : 0;
             // The clip cannot move before track time 0.
-            var newTrack = Math.Max(0, _dragStartTrackPos + deltaTrack);
+            var newTrack = Math.Max(0, _moveStartTrackPosition + deltaTrack);
 
             var currentTrackTime = XToTrackTime(x);
             // The reorder target comes from the pointer's track time, not the clip's new start, so
@@ -2535,8 +2532,6 @@ public sealed partial class TimelineView : UserControl
             var deltaSec = EffectiveTrackDuration > 0
                 ? deltaX / _canvasWidth * EffectiveTrackDuration
                 : 0;
-            var newStart = _dragStartSourceIn + TimeSpan.FromSeconds(deltaSec);
-            
             // The new start is worked out in track time from the press position, then snapped and
             // clamped, and SourceIn is derived from the final movement so the picture under the
             // clip's right edge stays put.
@@ -2563,7 +2558,7 @@ public sealed partial class TimelineView : UserControl
             intendedTrackPos = Math.Clamp(intendedTrackPos, minDesiredBoundary, limitRight);
 
             var newTrackDelta = intendedTrackPos - _dragStartTrackPosition;
-            newStart = _dragStartSourceIn + TimeSpan.FromSeconds(newTrackDelta);
+            var newStart = _dragStartSourceIn + TimeSpan.FromSeconds(newTrackDelta);
 
             _dragSegment.SourceIn = newStart;
             _dragSegment.TrackPosition = intendedTrackPos;
@@ -2700,7 +2695,7 @@ public sealed partial class TimelineView : UserControl
         {
             // The clip goes back to its start position before ReorderSegment, so the reorder works
             // from the original arrangement, not the preview position.
-            finalSegment.TrackPosition = _dragStartTrackPos;
+            finalSegment.TrackPosition = _moveStartTrackPosition;
             reordered = _vm.ReorderSegment(finalSegment, pendingReorder.Value);
         }
 
@@ -2709,7 +2704,7 @@ public sealed partial class TimelineView : UserControl
         var pointerChanged = finalSegment is not null && (reordered
             || _draggingVolume && Math.Abs(Audio(finalSegment).Volume - _volumeDragStartValue) > 1e-6
             || _draggingAudio && Math.Abs(Audio(finalSegment).AudioOffset - _audioDragStartOffset) > 1e-6
-            || _draggingSegment && Math.Abs(finalSegment.TrackPosition - _dragStartTrackPos) > 1e-6
+            || _draggingSegment && Math.Abs(finalSegment.TrackPosition - _moveStartTrackPosition) > 1e-6
             || _draggingTrimLeft && (finalSegment.SourceIn != _dragStartSourceIn
                 || Math.Abs(finalSegment.TrackPosition - _dragStartTrackPosition) > 1e-6)
             || _draggingTrimRight && finalSegment.SourceOut != _dragStartSourceOut);
@@ -3155,7 +3150,7 @@ public sealed partial class TimelineView : UserControl
 
         // Scrolling right past the end grows the area past the track end instead of
         // stopping there, capped so the ruler stays usable.
-        const double maxLeadLeadFactor = 3; // max headroom = 3x the track
+        const double maxHeadroomFactor = 3; // max headroom = 3x the track
         const double wheelDownEpsilon = 1;
         // Scrolling right when the next step would reach the end adds one viewport's worth of
         // seconds of headroom, capped at three track durations, and lays out again so the new
@@ -3166,7 +3161,7 @@ public sealed partial class TimelineView : UserControl
             var panSeconds = Math.Max(200, TimelineScroller.ViewportWidth)
                              * EffectiveTrackDuration / Math.Max(_canvasWidth, 1);
             _extraTimelineSeconds = Math.Min(_extraTimelineSeconds + panSeconds,
-                EffectiveTrackDuration * maxLeadLeadFactor);
+                EffectiveTrackDuration * maxHeadroomFactor);
             UpdateCanvasWidth();
             DrawRuler();
             TimelineScroller.UpdateLayout();
