@@ -3156,7 +3156,7 @@ public sealed partial class TimelineView : UserControl
         // seconds of headroom, capped at three track durations, and lays out again so the new
         // ScrollableWidth is used below.
         if (delta < 0 && TimelineScroller.HorizontalOffset
-            >= TimelineScroller.ScrollableWidth - scrollStep * -1 - wheelDownEpsilon)
+            >= TimelineScroller.ScrollableWidth + scrollStep - wheelDownEpsilon)
         {
             var panSeconds = Math.Max(200, TimelineScroller.ViewportWidth)
                              * EffectiveTrackDuration / Math.Max(_canvasWidth, 1);
