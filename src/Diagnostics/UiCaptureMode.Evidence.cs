@@ -116,7 +116,7 @@ internal static partial class UiCaptureMode
     private static ExportFooterColumnEvidence CaptureExportFooterColumn(Grid columns, FrameworkElement root, int column)
     {
         TextBlock Cell(int row) =>
-            ((Panel)columns).Children.OfType<TextBlock>()
+            columns.Children.OfType<TextBlock>()
                 .Single(t => Grid.GetColumn(t) == column && Grid.GetRow(t) == row);
         var label = Cell(0);
         var value = Cell(1);

@@ -46,7 +46,7 @@ internal static partial class UiCaptureMode
         var help = dialog.Descendants().OfType<Button>().Single(b => b.Name == "EncodingHelpButton");
         // The style is compared by reference, so an equal but separate Style object fails just as
         // a different style would.
-        if ((object)timeText.Style != Application.Current.Resources["ValueText"] ||
+        if (timeText.Style != Application.Current.Resources["ValueText"] ||
             !dialog.Descendants().OfType<TextBlock>().Any(t => t.Text == "Duration") ||
             ToolTipService.GetToolTip(help) as string != "About encoding settings")
             throw new InvalidOperationException("Export duration or encoding tooltip changed.");
@@ -242,7 +242,7 @@ internal static partial class UiCaptureMode
                 // resource.
                 var popup = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetOpenPopupsForXamlRoot(root.XamlRoot).SelectMany(p => p.Child.Descendants().Prepend(p.Child)).OfType<Border>()
                     .Single(b => b.Name == "PopupBorder");
-                if ((object)popup.Background != Application.Current.Resources["PanelBg"]) throw new InvalidOperationException("Dropdown surface must use the shared palette brush.");
+                if (popup.Background != Application.Current.Resources["PanelBg"]) throw new InvalidOperationException("Dropdown surface must use the shared palette brush.");
                 await SaveAsync(root, expanded, 1.0);
             }
             else Skipped.Add(new { capture = expanded, reason = "ComboBox declined to open without activation." });

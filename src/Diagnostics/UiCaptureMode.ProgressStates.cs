@@ -81,7 +81,7 @@ internal static partial class UiCaptureMode
         await DialogAsync(root, new MessageDialog("Export failed", ExportViewModel.FormatExportFailure(new DirectoryNotFoundException("Output folder is unavailable.")), true, "Back to export", "Close"), palette + "-23-export-failure");
         var timeline = Descendants(root).OfType<TimelineView>().Single();
         // Keeps the original DataContext binding so the finally block can put it back.
-        var timelineBinding = ((FrameworkElement)timeline).GetBindingExpression(FrameworkElement.DataContextProperty).ParentBinding;
+        var timelineBinding = timeline.GetBindingExpression(FrameworkElement.DataContextProperty).ParentBinding;
         var effectsVisible = vm.Filters.IsVisible;
         var gapPreview = vm.ShowGapPreview;
         var fallback = vm.ShowScrubFallbackFrame;
@@ -91,12 +91,12 @@ internal static partial class UiCaptureMode
         // and volume.
         vm.Filters.IsVisible = false;
         SetFixture(vm, nameof(vm.HasMedia), false);
-        ((FrameworkElement)timeline).DataContext = new TimelineViewModel { IsMuted = vm.Timeline.IsMuted, Volume = vm.Timeline.Volume };
+        timeline.DataContext = new TimelineViewModel { IsMuted = vm.Timeline.IsMuted, Volume = vm.Timeline.Volume };
         vm.ShowGapPreview = vm.ShowScrubFallbackFrame = vm.ShowScrubCache = false;
         try { await DialogAsync(root, new MessageDialog("Nothing to export", "No media loaded. Open a video, then export again.", false), palette + "-26-service-warning"); }
         finally
         {
-            ((FrameworkElement)timeline).SetBinding(FrameworkElement.DataContextProperty, timelineBinding);
+            timeline.SetBinding(FrameworkElement.DataContextProperty, timelineBinding);
             SetFixture(vm, nameof(vm.HasMedia), true);
             vm.Filters.IsVisible = effectsVisible;
             vm.ShowGapPreview = gapPreview;

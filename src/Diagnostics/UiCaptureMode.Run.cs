@@ -210,8 +210,8 @@ internal static partial class UiCaptureMode
                     await SettleAsync(); AssertEffectsNav(root, 1, palette + "-03b");
                     await CaptureEffectsResetAsync(root, true, palette + "-03f-effects-reset");
                     // Finds the saturation editor by its target slider's name. The
-                    // null-conditional cast skips editors without a slider instead of throwing.
-                    var saturation = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().First(n => ((FrameworkElement)n.TargetSlider)?.Name == "SaturationSlider");
+                    // null-conditional access skips editors without a slider instead of throwing.
+                    var saturation = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().First(n => n.TargetSlider?.Name == "SaturationSlider");
                     ((IInvokeProvider)new ButtonAutomationPeer(((Grid)saturation.Content).Children.OfType<Microsoft.UI.Xaml.Controls.Button>().Single()).GetPattern(PatternInterface.Invoke)).Invoke();
                     // The button is pressed through its UI Automation Invoke pattern rather than
                     // pointer input, which fits the window having hit testing turned off.
@@ -251,7 +251,7 @@ internal static partial class UiCaptureMode
                     AssertEffectsRows(root, palette + "-03c-nav-adjustments"); await SaveAsync(root, palette + "-03e-effects-nav-adjustments");
                     panelController.ScrollToSection(2); await SettleAsync();
                     AssertEffectsNav(root, 2, palette + "-03c-nav-text"); AssertEffectsRows(root, palette + "-03c-nav-text");
-                    var textNumbers = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().Where(n => ((FrameworkElement)n.TargetSlider)?.Name is "TextSizeSlider" or "TextXSlider" or "TextYSlider").ToArray();
+                    var textNumbers = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().Where(n => n.TargetSlider?.Name is "TextSizeSlider" or "TextXSlider" or "TextYSlider").ToArray();
                     // Exactly three text editors must exist, and none may show a modified cue
                     // while the text is at its default values.
                     if (textNumbers.Length != 3 || textNumbers.Any(n => n.IsModified)) throw new InvalidOperationException("Default text values show modified cues.");
@@ -283,7 +283,7 @@ internal static partial class UiCaptureMode
                     }
                     // All three text sliders must share one width; a single distinct ActualWidth
                     // is required.
-                    if (textNumbers.Select(n => ((FrameworkElement)n.TargetSlider).ActualWidth).Distinct().Count() != 1) throw new InvalidOperationException("Text slider widths differ.");
+                    if (textNumbers.Select(n => n.TargetSlider.ActualWidth).Distinct().Count() != 1) throw new InvalidOperationException("Text slider widths differ.");
                     File.WriteAllText(Path.Combine(_output, palette + "-text-reset-metrics.json"), JsonSerializer.Serialize(textMetrics));
                     // Restores the starting values. These were shown above to be unmodified, so
                     // every modified cue must disappear after the settle.
@@ -319,7 +319,7 @@ internal static partial class UiCaptureMode
                         throw new InvalidOperationException("Caption gap must be 4px.");
                     }
                     File.WriteAllText(Path.Combine(_output, palette + "-text-spacing.json"), JsonSerializer.Serialize(new { captionGap = textHeaderGap }));
-                    var textHorizontal = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().Single(n => (n.TargetSlider as FrameworkElement)?.Name == "TextXSlider");
+                    var textHorizontal = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().Single(n => n.TargetSlider?.Name == "TextXSlider");
                     ((IInvokeProvider)new ButtonAutomationPeer(((Grid)textHorizontal.Content).Children.OfType<Microsoft.UI.Xaml.Controls.Button>().Single()).GetPattern(PatternInterface.Invoke)).Invoke();
                     await SettleAsync();
                     // As with saturation, "999" must be rejected before the horizontal-position
@@ -347,7 +347,7 @@ internal static partial class UiCaptureMode
                     {
                         number.BeginCaptureEdit();
                         number.Descendants().OfType<TextBox>().Single().Text = "999"; await SettleAsync();
-                        AssertNumericError(number, root, palette + "-" + ((FrameworkElement)number.TargetSlider).Name);
+                        AssertNumericError(number, root, palette + "-" + number.TargetSlider.Name);
                         number.Finish(false); await SettleAsync();
                         if (number.ErrorTarget.Visibility != Visibility.Collapsed) throw new InvalidOperationException("Numeric error did not collapse.");
                     }
@@ -511,8 +511,8 @@ internal static partial class UiCaptureMode
                     foreach (var b in root.Descendants().OfType<Microsoft.UI.Xaml.Controls.Button>().Where(b => b.Flyout is MenuFlyout))
                     {
                         var flyout = b.Flyout; flyout.ShowAt(b, new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Transient });
-                        await SaveAsync(root, palette + "-05-" + ((FrameworkElement)b).Name.Replace("MenuButton", "").Replace("Button", "").ToLowerInvariant());
-                        if (((FrameworkElement)b).Name == "SettingsMenuButton")
+                        await SaveAsync(root, palette + "-05-" + b.Name.Replace("MenuButton", "").Replace("Button", "").ToLowerInvariant());
+                        if (b.Name == "SettingsMenuButton")
                         {
                             var menu = (MenuFlyout)b.Flyout;
                             var preferences = menu.Items.OfType<Microsoft.UI.Xaml.Controls.MenuFlyoutSubItem>().Single(i => i.Text == "Preferences");
@@ -520,7 +520,7 @@ internal static partial class UiCaptureMode
                             // Preferences must hold exactly four, and none may be "Mix audio
                             // tracks".
                             if (menu.Items.OfType<Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>().Any() || preferences.Items.OfType<Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>().Count() != 4
-                                || preferences.Items.OfType<Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>().Any(i => ((Microsoft.UI.Xaml.Controls.MenuFlyoutItem)i).Text == "Mix audio tracks"))
+                                || preferences.Items.OfType<Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>().Any(i => i.Text == "Mix audio tracks"))
                                 throw new InvalidOperationException("Persistent settings must be grouped without duplicate mixing.");
                             // The Preferences submenu is expanded through its automation
                             // ExpandCollapse pattern for one capture, then collapsed again.
@@ -528,7 +528,7 @@ internal static partial class UiCaptureMode
                             var expansion = (Microsoft.UI.Xaml.Automation.Provider.IExpandCollapseProvider)preferencePeer.GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.ExpandCollapse);
                             expansion.Expand(); await SaveAsync(root, palette + "-05-preferences"); expansion.Collapse();
                         }
-                        if (((FrameworkElement)b).Name == "FileMenuButton")
+                        if (b.Name == "FileMenuButton")
                         {
                             // The file menu is closed, the window resized to 1100x700 and the menu
                             // reopened, so its small capture reflects the new size. The base size
