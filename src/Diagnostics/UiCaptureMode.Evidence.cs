@@ -97,8 +97,7 @@ internal static partial class UiCaptureMode
     /// </summary>
     private static double Right(FrameworkElement e, FrameworkElement root)
     {
-        var origin = e.TransformToVisual(root).TransformPoint(new Point());
-        return origin.X + e.ActualWidth;
+        return e.TransformToVisual(root).TransformPoint(new Point()).X + e.ActualWidth;
     }
 
     /// <summary>

@@ -30,8 +30,7 @@ internal static partial class UiCaptureMode
 {
     private static bool IsDialogActionButton(Button b)
     {
-        string name = b.Name;
-        return name == "AffirmativeButton" || name == "NegativeButton";
+        return b.Name == "AffirmativeButton" || b.Name == "NegativeButton";
     }
 
     /// <summary>

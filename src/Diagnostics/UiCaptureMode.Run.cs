@@ -510,7 +510,7 @@ internal static partial class UiCaptureMode
                     // becomes "file".
                     foreach (var b in root.Descendants().OfType<Microsoft.UI.Xaml.Controls.Button>().Where(b => b.Flyout is MenuFlyout))
                     {
-                        var flyout = b.Flyout; flyout.ShowAt(b, new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Transient });
+                        b.Flyout.ShowAt(b, new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Transient });
                         await SaveAsync(root, palette + "-05-" + b.Name.Replace("MenuButton", "").Replace("Button", "").ToLowerInvariant());
                         if (b.Name == "SettingsMenuButton")
                         {
@@ -534,7 +534,7 @@ internal static partial class UiCaptureMode
                             // reopened, so its small capture reflects the new size. The base size
                             // is restored afterwards.
                             AssertEffectsRows(root, palette + "-05-file"); b.Flyout.Hide(); Resize(1100, 700); await SettleAsync();
-                            var smallFlyout = b.Flyout; smallFlyout.ShowAt(b, new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Transient });
+                            b.Flyout.ShowAt(b, new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Transient });
                             await SaveAsync(root, palette + "-05-file-small"); AssertEffectsRows(root, palette + "-05-file-small"); Resize(width, height);
                         }
                         // Each flyout is closed and focus goes back to FocusSink before the next
