@@ -29,7 +29,7 @@ internal static partial class UiCaptureMode
     {
         // Vertical centre in root coordinates: the element's top Y plus half its ActualHeight, so
         // a top of 40 with a height of 32 gives 56.
-        double V(FrameworkElement element) =>
+        double CenterY(FrameworkElement element) =>
             element.TransformToVisual(root).TransformPoint(default).Y + element.ActualHeight / 2d;
 
         dialog.XamlRoot = root.XamlRoot;
@@ -91,8 +91,8 @@ internal static partial class UiCaptureMode
                 var close = buttons.Single(static b => AutomationProperties.GetName(b) == "Close");
                 var title = Descendants(dialog).OfType<TextBlock>().Single(static t => t.Style == Application.Current.Resources["DialogTitleText"]);
                 // Allows 1 pixel of difference, so centres of 24.0 and 24.8 pass.
-                if (Math.Abs(V(title) - V(close)) > 1d) throw new InvalidOperationException("Dialog title and close must share a vertical center.");
-                File.WriteAllText(Path.Combine(_output, $"{name}-header-centers.json"), JsonSerializer.Serialize(new { title = V(title), close = V(close), closeHeight = close.ActualHeight }));
+                if (Math.Abs(CenterY(title) - CenterY(close)) > 1d) throw new InvalidOperationException("Dialog title and close must share a vertical center.");
+                File.WriteAllText(Path.Combine(_output, $"{name}-header-centers.json"), JsonSerializer.Serialize(new { title = CenterY(title), close = CenterY(close), closeHeight = close.ActualHeight }));
                 var glyph = (FontIcon)close.Content;
                 var normal = ((SolidColorBrush)glyph.Foreground).Color;
                 // Each state is applied without transitions and captured, and the glyph colour

@@ -65,9 +65,9 @@ internal static partial class UiCaptureMode
                     throw new InvalidOperationException("Quality captions must span the slider.");
                 // In CRF mode the direction check reads CrfQualitySlider rather than the slider
                 // whose captions were measured. In CBR mode it reads the bitrate slider itself.
-                var loosest = rate == Models.BitrateMode.Crf
+                var directionSlider = rate == Models.BitrateMode.Crf
                     ? dialog.Descendants().OfType<Slider>().Single(s => s.Name == "CrfQualitySlider") : control;
-                if (loosest.IsDirectionReversed) throw new InvalidOperationException("Quality must increase toward the right.");
+                if (directionSlider.IsDirectionReversed) throw new InvalidOperationException("Quality must increase toward the right.");
                 File.WriteAllText(Path.Combine(_output, $"{name}-{rate}-caption-ends.json"),
                     JsonSerializer.Serialize(new { leftDelta = left, rightDelta = right, sliderWidth = control.ActualWidth }));
                 // The NumericValue is matched by the name of its TargetSlider, so exactly one must

@@ -57,8 +57,8 @@ internal static partial class UiCaptureMode
         var names = new[] { "White", "Black", "Yellow", "Red", "Cyan" };
         if (colors.Length != names.Length || colors.Where((b, i) => b.AccessKey != names[i] || Microsoft.UI.Xaml.Automation.AutomationProperties.GetItemStatus(b) != (i == 0 ? "Selected" : "")).Any())
             throw new InvalidOperationException("Color swatch names or selected status are incorrect.");
-        foreach (var rate in new[] { 1.25, 1.5 })
-            await SaveAsync(root, $"{palette}-04-export-render-{rate * 100:0}", rate);
+        foreach (var scale in new[] { 1.25, 1.5 })
+            await SaveAsync(root, $"{palette}-04-export-render-{scale * 100:0}", scale);
         dialog.Descendants().OfType<TextBox>().Single(t => t.Name == "ExportNameInput").Focus(FocusState.Keyboard);
         await SettleAsync();
         await SaveAsync(root, palette + "-04-export-name-focused", 1.0);

@@ -133,14 +133,14 @@ internal static partial class UiCaptureMode
         {
             // The last Grid in the advanced panel holds the audio row, and its single TextBlock
             // gives the third Y position.
-            var crf = advanced.Children.OfType<Grid>().Last();
+            var audioRow = advanced.Children.OfType<Grid>().Last();
             var format = summary.Children.OfType<TextBlock>()
                 .First(t => t.Text == "Format").TransformToVisual(root)
                 .TransformPoint(default).Y;
             var quality = summary.Children.OfType<TextBlock>()
                 .First(t => t.Text == "Quality").TransformToVisual(root)
                 .TransformPoint(default).Y;
-            var audio = crf.Children.OfType<TextBlock>().Single()
+            var audio = audioRow.Children.OfType<TextBlock>().Single()
                 .TransformToVisual(root).TransformPoint(default).Y;
             // Each step must be 38 px within 0.1 px; Format at Y 100 requires Quality at 138 and
             // audio at 176.

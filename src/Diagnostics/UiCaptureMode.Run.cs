@@ -160,15 +160,15 @@ internal static partial class UiCaptureMode
                         await NewProgressStatesAsync(root, vm, new UploadProgressViewModel(uploads, UploadHost.Catbox), palette);
                         continue;
                     }
-                    (int V, int H)[] viewports = [(width, height), (960, 600), (1100, 700)];
+                    (int W, int H)[] viewports = [(width, height), (960, 600), (1100, 700)];
                     foreach (var viewport in viewports)
                     {
-                        Resize(viewport.V, viewport.H);
+                        Resize(viewport.W, viewport.H);
                         double[] volumes = [0, .75, 1];
                         foreach (var volume in volumes)
                         {
                             vm.Timeline.Volume = volume;
-                            await SaveAsync(root, $"{palette}-r63-volume-{viewport.V}-{volume * 100:0}");
+                            await SaveAsync(root, $"{palette}-r63-volume-{viewport.W}-{volume * 100:0}");
                         }
                     }
                     // Puts back the silent volume and the requested size before the editor-state
@@ -414,9 +414,9 @@ internal static partial class UiCaptureMode
                     AssertEffectsRows(root, palette + "-03d-color-small");
                     // Skips the first button of the color group, which took focus above, and
                     // forces the second through its visual states, ending at Normal.
-                    var original = colorPanel.Descendants().OfType<Microsoft.UI.Xaml.Controls.Button>().Skip(1).First();
+                    var swatch = colorPanel.Descendants().OfType<Microsoft.UI.Xaml.Controls.Button>().Skip(1).First();
                     foreach (var state in new[] { "PointerOver", "Pressed", "Normal" })
-                    { if (!VisualStateManager.GoToState(original, state, false)) throw new InvalidOperationException("Swatch state missing: " + state); await SettleAsync(); await SaveAsync(root, palette + "-03d-swatch-" + state); }
+                    { if (!VisualStateManager.GoToState(swatch, state, false)) throw new InvalidOperationException("Swatch state missing: " + state); await SettleAsync(); await SaveAsync(root, palette + "-03d-swatch-" + state); }
                     Resize(width, height);
                     vm.Export.Settings.EmbedUpload = false;
                     // Embedding upload off and CRF mode set the state the first export dialog

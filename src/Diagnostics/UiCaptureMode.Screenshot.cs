@@ -119,8 +119,8 @@ internal static partial class UiCaptureMode
             {
                 var x = Canvas.GetLeft(label);
                 var renderedWidth = label.Text.Length * label.FontSize * 0.55;
-                var checkedOut = x < headLeft + 9 && x + renderedWidth > headLeft - 9;
-                if (label.Opacity != (checkedOut ? 0 : 1))
+                var overlapsHead = x < headLeft + 9 && x + renderedWidth > headLeft - 9;
+                if (label.Opacity != (overlapsHead ? 0 : 1))
                     throw new InvalidOperationException("Ruler labels must clear the full head plus four pixels.");
             }
             // == and != bind left to right, so the first clause requires the bar to be visible
@@ -232,12 +232,12 @@ internal static partial class UiCaptureMode
         // renderResolution is pixels per layout unit, for example 1500/1000 = 1.5. It scales popup
         // origins into bitmap coordinates.
         var renderResolution = (width / root.ActualWidth, height / root.ActualHeight);
-        var boundaries = VisualTreeHelper.GetOpenPopupsForXamlRoot(root.XamlRoot);
+        var popups = VisualTreeHelper.GetOpenPopupsForXamlRoot(root.XamlRoot);
         // Popups are rendered and composited from the last enumeration index to the first, and
         // each record keeps its index.
-        for (var layer = boundaries.Count - 1; layer >= 0; layer--)
+        for (var layer = popups.Count - 1; layer >= 0; layer--)
         {
-            var popup = boundaries[layer];
+            var popup = popups[layer];
             // Closed popups, popups whose child is not a FrameworkElement, and zero-width popups
             // are skipped.
             if (!popup.IsOpen || popup.Child is not FrameworkElement content || content.ActualWidth <= 0)
