@@ -183,7 +183,7 @@ internal static partial class UiCaptureMode
         }
     }
 
-    private static async Task NewEditorStatesAsync(FrameworkElement root, ViewModels.MainViewModel vm, MainWindow window,
+    private static async Task CaptureEditorStatesAsync(FrameworkElement root, ViewModels.MainViewModel vm, MainWindow window,
         string palette, Action<int, int> resize, int width, int height)
     {
         // Each tuple is volume, mute flag and expected icon key; volume 0 expects the mute icon

@@ -1,7 +1,7 @@
 /*
  * Runs scripted dialog and progress scenarios against the live window when the app is started with
  * --ui-capture. Each capture is named by a palette prefix plus a numbered scenario, and JSON
- * results go into the _output folder. NewProgressStatesAsync drives the sequence in order:
+ * results go into the _output folder. CaptureProgressStatesAsync drives the sequence in order:
  * feedback, export and service dialogs, then the message-dialog contract checks, then upload
  * states built up on one shared UploadProgressViewModel. Each fixture change stays in place, so
  * later scenarios depend on earlier ones. The first broken rule throws InvalidOperationException
@@ -74,7 +74,7 @@ internal static partial class UiCaptureMode
             throw new InvalidOperationException("Ruler labels overlap viewport edges or playhead chip.");
         File.WriteAllText(Path.Combine(_output, name + "-ruler.json"), System.Text.Json.JsonSerializer.Serialize(new { left, right, chipLeft, chipWidth = chip.ActualWidth, labels }));
     }
-    private static async Task NewProgressStatesAsync(FrameworkElement root, MainViewModel vm, UploadProgressViewModel progress, string palette)
+    private static async Task CaptureProgressStatesAsync(FrameworkElement root, MainViewModel vm, UploadProgressViewModel progress, string palette)
     {
         await DialogAsync(root, new FeedbackDialog(vm.Feedback), palette + "-06a-feedback-complete");
         vm.Feedback.Reset();

@@ -149,7 +149,7 @@ internal static partial class UiCaptureMode
                     // The GoToState result is not checked here.
                     snap.IsChecked = wasChecked; VisualStateManager.GoToState(snap, wasChecked == true ? "Checked" : "Normal", false);
                     // --round9-only runs a short path per palette: a signed-out small export
-                    // dialog and the new progress states. The continue then skips the rest of the
+                    // dialog and the progress states. The continue then skips the rest of the
                     // script, and the next palette signs in again.
                     if (Array.IndexOf(Environment.GetCommandLineArgs(), "--round9-only") >= 0)
                     {
@@ -157,7 +157,7 @@ internal static partial class UiCaptureMode
                         account.ApplyAccountForCapture(false); Resize(1100, 700);
                         await DialogAsync(root, new ExportDialog(vm.Export), palette + "-04a-export-small");
                         account.ApplyAccountForCapture(true); Resize(width, height);
-                        await NewProgressStatesAsync(root, vm, new UploadProgressViewModel(uploads, UploadHost.Catbox), palette);
+                        await CaptureProgressStatesAsync(root, vm, new UploadProgressViewModel(uploads, UploadHost.Catbox), palette);
                         continue;
                     }
                     (int W, int H)[] viewports = [(width, height), (960, 600), (1100, 700)];
@@ -174,7 +174,7 @@ internal static partial class UiCaptureMode
                     // Puts back the silent volume and the requested size before the editor-state
                     // helper, which also receives Resize and the base size.
                     vm.Timeline.Volume = 0; Resize(width, height);
-                    await NewEditorStatesAsync(root, vm, window, palette, Resize, width, height);
+                    await CaptureEditorStatesAsync(root, vm, window, palette, Resize, width, height);
                     Resize(1100, 700);
                     await SaveAsync(root, palette + "-02-editor-small");
                     Resize(width, height);
@@ -580,10 +580,10 @@ internal static partial class UiCaptureMode
                     SetFixture(vm.Export, "IsExporting", false);
                     var upload = new UploadProgressViewModel(uploads, UploadHost.Catbox);
                     // A fresh upload view model with fixture values at 42 is used both for the
-                    // upload dialog and for the new progress-state captures.
+                    // upload dialog and for the progress-state captures.
                     SetFixture(upload, "Stage", UploadStage.Uploading); SetFixture(upload, "ProgressPercent", 42d); SetFixture(upload, "StatusMessage", "Uploading capture fixture");
                     await DialogAsync(root, new UploadProgressDialog(upload), palette + "-11-upload-progress");
-                    await NewProgressStatesAsync(root, vm, upload, palette);
+                    await CaptureProgressStatesAsync(root, vm, upload, palette);
                     // Signing out must disable Effects entirely: not signed in, not Pro, filters
                     // disabled and hidden, effects unavailable, while the button label stays
                     // "Effects".
