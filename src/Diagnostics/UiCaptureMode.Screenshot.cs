@@ -92,10 +92,10 @@ internal static partial class UiCaptureMode
             var scroller = (ScrollViewer)timeline.FindName("TimelineScroller");
             var bar = (ScrollBar)timeline.FindName("TimelineScrollBar");
             var canvas = (Canvas)timeline.FindName("TimelineCanvas");
-            // These positions are taken relative to the timeline, not the root; verticalShelf is
-            // the bar's top edge and lowerContent is the bottom edge of the clip canvas.
-            var verticalShelf = bar.TransformToVisual(timeline).TransformPoint(new()).Y;
-            var lowerContent = canvas.TransformToVisual(timeline).TransformPoint(new()).Y + canvas.ActualHeight;
+            // These positions are taken relative to the timeline, not the root; barTop is the
+            // bar's top edge and clipBottom is the bottom edge of the clip canvas.
+            var barTop = bar.TransformToVisual(timeline).TransformPoint(new()).Y;
+            var clipBottom = canvas.TransformToVisual(timeline).TransformPoint(new()).Y + canvas.ActualHeight;
             var barLeft = bar.TransformToVisual(timeline).TransformPoint(new()).X;
             var scrollerLeft = scroller.TransformToVisual(timeline).TransformPoint(new()).X;
             if (bar.Visibility == Visibility.Visible && Math.Abs(barLeft - scrollerLeft) > 0.5)
@@ -129,10 +129,10 @@ internal static partial class UiCaptureMode
             if (bar.Visibility == Visibility.Visible != (scroller.ScrollableWidth > 0.5) ||
                 Math.Abs(bar.Value - scroller.HorizontalOffset) > 0.5 ||
                 Math.Abs(bar.Maximum - scroller.ScrollableWidth) > 0.5 ||
-                bar.Visibility == Visibility.Visible && verticalShelf < lowerContent - 0.5)
+                bar.Visibility == Visibility.Visible && barTop < clipBottom - 0.5)
             {
                 throw new InvalidOperationException(
-                    $"Timeline scrollbar {name}: {bar.Visibility}, offset {bar.Value}/{scroller.HorizontalOffset}, max {bar.Maximum}/{scroller.ScrollableWidth}, top {verticalShelf}, clip bottom {lowerContent}.");
+                    $"Timeline scrollbar {name}: {bar.Visibility}, offset {bar.Value}/{scroller.HorizontalOffset}, max {bar.Maximum}/{scroller.ScrollableWidth}, top {barTop}, clip bottom {clipBottom}.");
             }
             File.WriteAllText(Path.Combine(_output, $"{name}-scrollbar.json"),
                 System.Text.Json.JsonSerializer.Serialize(new
@@ -141,8 +141,8 @@ internal static partial class UiCaptureMode
                     bar.Value,
                     bar.Maximum,
                     bar.ViewportSize,
-                    barTop = verticalShelf,
-                    clipBottom = lowerContent,
+                    barTop,
+                    clipBottom,
                     barLeft,
                     laneLeft = scrollerLeft,
                     hiddenLabels = rulerCanvas.Children.OfType<TextBlock>().Count(t => t.Opacity == 0),
