@@ -1,7 +1,7 @@
 /*
  * Runs scripted dialog and progress scenarios against the live window when the app is started with
  * --ui-capture. Each capture is named by a palette prefix plus a numbered scenario, and JSON
- * results go into the _output folder. NewProgressStatesAsync drives the sequence in order:
+ * results go into the _output folder. CaptureProgressStatesAsync drives the sequence in order:
  * feedback, export and service dialogs, then the message-dialog contract checks, then upload
  * states built up on one shared UploadProgressViewModel. Each fixture change stays in place, so
  * later scenarios depend on earlier ones. The first broken rule throws InvalidOperationException
@@ -74,14 +74,14 @@ internal static partial class UiCaptureMode
             throw new InvalidOperationException("Ruler labels overlap viewport edges or playhead chip.");
         File.WriteAllText(Path.Combine(_output, name + "-ruler.json"), System.Text.Json.JsonSerializer.Serialize(new { left, right, chipLeft, chipWidth = chip.ActualWidth, labels }));
     }
-    private static async Task NewProgressStatesAsync(FrameworkElement root, MainViewModel vm, UploadProgressViewModel progress, string palette)
+    private static async Task CaptureProgressStatesAsync(FrameworkElement root, MainViewModel vm, UploadProgressViewModel progress, string palette)
     {
         await DialogAsync(root, new FeedbackDialog(vm.Feedback), palette + "-06a-feedback-complete");
         vm.Feedback.Reset();
         await DialogAsync(root, new MessageDialog("Export failed", ExportViewModel.FormatExportFailure(new DirectoryNotFoundException("Output folder is unavailable.")), true, "Back to export", "Close"), palette + "-23-export-failure");
         var timeline = Descendants(root).OfType<TimelineView>().Single();
         // Keeps the original DataContext binding so the finally block can put it back.
-        var timelineBinding = ((FrameworkElement)timeline).GetBindingExpression(FrameworkElement.DataContextProperty).ParentBinding;
+        var timelineBinding = timeline.GetBindingExpression(FrameworkElement.DataContextProperty).ParentBinding;
         var effectsVisible = vm.Filters.IsVisible;
         var gapPreview = vm.ShowGapPreview;
         var fallback = vm.ShowScrubFallbackFrame;
@@ -91,12 +91,12 @@ internal static partial class UiCaptureMode
         // and volume.
         vm.Filters.IsVisible = false;
         SetFixture(vm, nameof(vm.HasMedia), false);
-        ((FrameworkElement)timeline).DataContext = new TimelineViewModel { IsMuted = vm.Timeline.IsMuted, Volume = vm.Timeline.Volume };
+        timeline.DataContext = new TimelineViewModel { IsMuted = vm.Timeline.IsMuted, Volume = vm.Timeline.Volume };
         vm.ShowGapPreview = vm.ShowScrubFallbackFrame = vm.ShowScrubCache = false;
         try { await DialogAsync(root, new MessageDialog("Nothing to export", "No media loaded. Open a video, then export again.", false), palette + "-26-service-warning"); }
         finally
         {
-            ((FrameworkElement)timeline).SetBinding(FrameworkElement.DataContextProperty, timelineBinding);
+            timeline.SetBinding(FrameworkElement.DataContextProperty, timelineBinding);
             SetFixture(vm, nameof(vm.HasMedia), true);
             vm.Filters.IsVisible = effectsVisible;
             vm.ShowGapPreview = gapPreview;

@@ -97,8 +97,7 @@ internal static partial class UiCaptureMode
     /// </summary>
     private static double Right(FrameworkElement e, FrameworkElement root)
     {
-        var origin = e.TransformToVisual(root).TransformPoint(new Point());
-        return origin.X + e.ActualWidth;
+        return e.TransformToVisual(root).TransformPoint(new Point()).X + e.ActualWidth;
     }
 
     /// <summary>
@@ -116,7 +115,7 @@ internal static partial class UiCaptureMode
     private static ExportFooterColumnEvidence CaptureExportFooterColumn(Grid columns, FrameworkElement root, int column)
     {
         TextBlock Cell(int row) =>
-            ((Panel)columns).Children.OfType<TextBlock>()
+            columns.Children.OfType<TextBlock>()
                 .Single(t => Grid.GetColumn(t) == column && Grid.GetRow(t) == row);
         var label = Cell(0);
         var value = Cell(1);

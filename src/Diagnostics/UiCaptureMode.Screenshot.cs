@@ -92,10 +92,10 @@ internal static partial class UiCaptureMode
             var scroller = (ScrollViewer)timeline.FindName("TimelineScroller");
             var bar = (ScrollBar)timeline.FindName("TimelineScrollBar");
             var canvas = (Canvas)timeline.FindName("TimelineCanvas");
-            // These positions are taken relative to the timeline, not the root; verticalShelf is
-            // the bar's top edge and lowerContent is the bottom edge of the clip canvas.
-            var verticalShelf = bar.TransformToVisual(timeline).TransformPoint(new()).Y;
-            var lowerContent = canvas.TransformToVisual(timeline).TransformPoint(new()).Y + canvas.ActualHeight;
+            // These positions are taken relative to the timeline, not the root; barTop is the
+            // bar's top edge and clipBottom is the bottom edge of the clip canvas.
+            var barTop = bar.TransformToVisual(timeline).TransformPoint(new()).Y;
+            var clipBottom = canvas.TransformToVisual(timeline).TransformPoint(new()).Y + canvas.ActualHeight;
             var barLeft = bar.TransformToVisual(timeline).TransformPoint(new()).X;
             var scrollerLeft = scroller.TransformToVisual(timeline).TransformPoint(new()).X;
             if (bar.Visibility == Visibility.Visible && Math.Abs(barLeft - scrollerLeft) > 0.5)
@@ -119,8 +119,8 @@ internal static partial class UiCaptureMode
             {
                 var x = Canvas.GetLeft(label);
                 var renderedWidth = label.Text.Length * label.FontSize * 0.55;
-                var checkedOut = x < headLeft + 9 && x + renderedWidth > headLeft - 9;
-                if (label.Opacity != (checkedOut ? 0 : 1))
+                var overlapsHead = x < headLeft + 9 && x + renderedWidth > headLeft - 9;
+                if (label.Opacity != (overlapsHead ? 0 : 1))
                     throw new InvalidOperationException("Ruler labels must clear the full head plus four pixels.");
             }
             // == and != bind left to right, so the first clause requires the bar to be visible
@@ -129,10 +129,10 @@ internal static partial class UiCaptureMode
             if (bar.Visibility == Visibility.Visible != (scroller.ScrollableWidth > 0.5) ||
                 Math.Abs(bar.Value - scroller.HorizontalOffset) > 0.5 ||
                 Math.Abs(bar.Maximum - scroller.ScrollableWidth) > 0.5 ||
-                bar.Visibility == Visibility.Visible && verticalShelf < lowerContent - 0.5)
+                bar.Visibility == Visibility.Visible && barTop < clipBottom - 0.5)
             {
                 throw new InvalidOperationException(
-                    $"Timeline scrollbar {name}: {bar.Visibility}, offset {bar.Value}/{scroller.HorizontalOffset}, max {bar.Maximum}/{scroller.ScrollableWidth}, top {verticalShelf}, clip bottom {lowerContent}.");
+                    $"Timeline scrollbar {name}: {bar.Visibility}, offset {bar.Value}/{scroller.HorizontalOffset}, max {bar.Maximum}/{scroller.ScrollableWidth}, top {barTop}, clip bottom {clipBottom}.");
             }
             File.WriteAllText(Path.Combine(_output, $"{name}-scrollbar.json"),
                 System.Text.Json.JsonSerializer.Serialize(new
@@ -141,8 +141,8 @@ internal static partial class UiCaptureMode
                     bar.Value,
                     bar.Maximum,
                     bar.ViewportSize,
-                    barTop = verticalShelf,
-                    clipBottom = lowerContent,
+                    barTop,
+                    clipBottom,
                     barLeft,
                     laneLeft = scrollerLeft,
                     hiddenLabels = rulerCanvas.Children.OfType<TextBlock>().Count(t => t.Opacity == 0),
@@ -232,12 +232,12 @@ internal static partial class UiCaptureMode
         // renderResolution is pixels per layout unit, for example 1500/1000 = 1.5. It scales popup
         // origins into bitmap coordinates.
         var renderResolution = (width / root.ActualWidth, height / root.ActualHeight);
-        var boundaries = VisualTreeHelper.GetOpenPopupsForXamlRoot(root.XamlRoot);
+        var popups = VisualTreeHelper.GetOpenPopupsForXamlRoot(root.XamlRoot);
         // Popups are rendered and composited from the last enumeration index to the first, and
         // each record keeps its index.
-        for (var layer = boundaries.Count - 1; layer >= 0; layer--)
+        for (var layer = popups.Count - 1; layer >= 0; layer--)
         {
-            var popup = boundaries[layer];
+            var popup = popups[layer];
             // Closed popups, popups whose child is not a FrameworkElement, and zero-width popups
             // are skipped.
             if (!popup.IsOpen || popup.Child is not FrameworkElement content || content.ActualWidth <= 0)

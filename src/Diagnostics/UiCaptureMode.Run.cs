@@ -149,7 +149,7 @@ internal static partial class UiCaptureMode
                     // The GoToState result is not checked here.
                     snap.IsChecked = wasChecked; VisualStateManager.GoToState(snap, wasChecked == true ? "Checked" : "Normal", false);
                     // --round9-only runs a short path per palette: a signed-out small export
-                    // dialog and the new progress states. The continue then skips the rest of the
+                    // dialog and the progress states. The continue then skips the rest of the
                     // script, and the next palette signs in again.
                     if (Array.IndexOf(Environment.GetCommandLineArgs(), "--round9-only") >= 0)
                     {
@@ -157,24 +157,24 @@ internal static partial class UiCaptureMode
                         account.ApplyAccountForCapture(false); Resize(1100, 700);
                         await DialogAsync(root, new ExportDialog(vm.Export), palette + "-04a-export-small");
                         account.ApplyAccountForCapture(true); Resize(width, height);
-                        await NewProgressStatesAsync(root, vm, new UploadProgressViewModel(uploads, UploadHost.Catbox), palette);
+                        await CaptureProgressStatesAsync(root, vm, new UploadProgressViewModel(uploads, UploadHost.Catbox), palette);
                         continue;
                     }
-                    (int V, int H)[] viewports = [(width, height), (960, 600), (1100, 700)];
+                    (int W, int H)[] viewports = [(width, height), (960, 600), (1100, 700)];
                     foreach (var viewport in viewports)
                     {
-                        Resize(viewport.V, viewport.H);
+                        Resize(viewport.W, viewport.H);
                         double[] volumes = [0, .75, 1];
                         foreach (var volume in volumes)
                         {
                             vm.Timeline.Volume = volume;
-                            await SaveAsync(root, $"{palette}-r63-volume-{viewport.V}-{volume * 100:0}");
+                            await SaveAsync(root, $"{palette}-r63-volume-{viewport.W}-{volume * 100:0}");
                         }
                     }
                     // Puts back the silent volume and the requested size before the editor-state
                     // helper, which also receives Resize and the base size.
                     vm.Timeline.Volume = 0; Resize(width, height);
-                    await NewEditorStatesAsync(root, vm, window, palette, Resize, width, height);
+                    await CaptureEditorStatesAsync(root, vm, window, palette, Resize, width, height);
                     Resize(1100, 700);
                     await SaveAsync(root, palette + "-02-editor-small");
                     Resize(width, height);
@@ -210,8 +210,8 @@ internal static partial class UiCaptureMode
                     await SettleAsync(); AssertEffectsNav(root, 1, palette + "-03b");
                     await CaptureEffectsResetAsync(root, true, palette + "-03f-effects-reset");
                     // Finds the saturation editor by its target slider's name. The
-                    // null-conditional cast skips editors without a slider instead of throwing.
-                    var saturation = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().First(n => ((FrameworkElement)n.TargetSlider)?.Name == "SaturationSlider");
+                    // null-conditional access skips editors without a slider instead of throwing.
+                    var saturation = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().First(n => n.TargetSlider?.Name == "SaturationSlider");
                     ((IInvokeProvider)new ButtonAutomationPeer(((Grid)saturation.Content).Children.OfType<Microsoft.UI.Xaml.Controls.Button>().Single()).GetPattern(PatternInterface.Invoke)).Invoke();
                     // The button is pressed through its UI Automation Invoke pattern rather than
                     // pointer input, which fits the window having hit testing turned off.
@@ -251,7 +251,7 @@ internal static partial class UiCaptureMode
                     AssertEffectsRows(root, palette + "-03c-nav-adjustments"); await SaveAsync(root, palette + "-03e-effects-nav-adjustments");
                     panelController.ScrollToSection(2); await SettleAsync();
                     AssertEffectsNav(root, 2, palette + "-03c-nav-text"); AssertEffectsRows(root, palette + "-03c-nav-text");
-                    var textNumbers = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().Where(n => ((FrameworkElement)n.TargetSlider)?.Name is "TextSizeSlider" or "TextXSlider" or "TextYSlider").ToArray();
+                    var textNumbers = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().Where(n => n.TargetSlider?.Name is "TextSizeSlider" or "TextXSlider" or "TextYSlider").ToArray();
                     // Exactly three text editors must exist, and none may show a modified cue
                     // while the text is at its default values.
                     if (textNumbers.Length != 3 || textNumbers.Any(n => n.IsModified)) throw new InvalidOperationException("Default text values show modified cues.");
@@ -283,7 +283,7 @@ internal static partial class UiCaptureMode
                     }
                     // All three text sliders must share one width; a single distinct ActualWidth
                     // is required.
-                    if (textNumbers.Select(n => ((FrameworkElement)n.TargetSlider).ActualWidth).Distinct().Count() != 1) throw new InvalidOperationException("Text slider widths differ.");
+                    if (textNumbers.Select(n => n.TargetSlider.ActualWidth).Distinct().Count() != 1) throw new InvalidOperationException("Text slider widths differ.");
                     File.WriteAllText(Path.Combine(_output, palette + "-text-reset-metrics.json"), JsonSerializer.Serialize(textMetrics));
                     // Restores the starting values. These were shown above to be unmodified, so
                     // every modified cue must disappear after the settle.
@@ -319,7 +319,7 @@ internal static partial class UiCaptureMode
                         throw new InvalidOperationException("Caption gap must be 4px.");
                     }
                     File.WriteAllText(Path.Combine(_output, palette + "-text-spacing.json"), JsonSerializer.Serialize(new { captionGap = textHeaderGap }));
-                    var textHorizontal = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().Single(n => (n.TargetSlider as FrameworkElement)?.Name == "TextXSlider");
+                    var textHorizontal = root.Descendants().OfType<MeltaVik.Controls.NumericValue>().Single(n => n.TargetSlider?.Name == "TextXSlider");
                     ((IInvokeProvider)new ButtonAutomationPeer(((Grid)textHorizontal.Content).Children.OfType<Microsoft.UI.Xaml.Controls.Button>().Single()).GetPattern(PatternInterface.Invoke)).Invoke();
                     await SettleAsync();
                     // As with saturation, "999" must be rejected before the horizontal-position
@@ -347,7 +347,7 @@ internal static partial class UiCaptureMode
                     {
                         number.BeginCaptureEdit();
                         number.Descendants().OfType<TextBox>().Single().Text = "999"; await SettleAsync();
-                        AssertNumericError(number, root, palette + "-" + ((FrameworkElement)number.TargetSlider).Name);
+                        AssertNumericError(number, root, palette + "-" + number.TargetSlider.Name);
                         number.Finish(false); await SettleAsync();
                         if (number.ErrorTarget.Visibility != Visibility.Collapsed) throw new InvalidOperationException("Numeric error did not collapse.");
                     }
@@ -414,9 +414,9 @@ internal static partial class UiCaptureMode
                     AssertEffectsRows(root, palette + "-03d-color-small");
                     // Skips the first button of the color group, which took focus above, and
                     // forces the second through its visual states, ending at Normal.
-                    var original = colorPanel.Descendants().OfType<Microsoft.UI.Xaml.Controls.Button>().Skip(1).First();
+                    var swatch = colorPanel.Descendants().OfType<Microsoft.UI.Xaml.Controls.Button>().Skip(1).First();
                     foreach (var state in new[] { "PointerOver", "Pressed", "Normal" })
-                    { if (!VisualStateManager.GoToState(original, state, false)) throw new InvalidOperationException("Swatch state missing: " + state); await SettleAsync(); await SaveAsync(root, palette + "-03d-swatch-" + state); }
+                    { if (!VisualStateManager.GoToState(swatch, state, false)) throw new InvalidOperationException("Swatch state missing: " + state); await SettleAsync(); await SaveAsync(root, palette + "-03d-swatch-" + state); }
                     Resize(width, height);
                     vm.Export.Settings.EmbedUpload = false;
                     // Embedding upload off and CRF mode set the state the first export dialog
@@ -510,9 +510,9 @@ internal static partial class UiCaptureMode
                     // becomes "file".
                     foreach (var b in root.Descendants().OfType<Microsoft.UI.Xaml.Controls.Button>().Where(b => b.Flyout is MenuFlyout))
                     {
-                        var flyout = b.Flyout; flyout.ShowAt(b, new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Transient });
-                        await SaveAsync(root, palette + "-05-" + ((FrameworkElement)b).Name.Replace("MenuButton", "").Replace("Button", "").ToLowerInvariant());
-                        if (((FrameworkElement)b).Name == "SettingsMenuButton")
+                        b.Flyout.ShowAt(b, new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Transient });
+                        await SaveAsync(root, palette + "-05-" + b.Name.Replace("MenuButton", "").Replace("Button", "").ToLowerInvariant());
+                        if (b.Name == "SettingsMenuButton")
                         {
                             var menu = (MenuFlyout)b.Flyout;
                             var preferences = menu.Items.OfType<Microsoft.UI.Xaml.Controls.MenuFlyoutSubItem>().Single(i => i.Text == "Preferences");
@@ -520,7 +520,7 @@ internal static partial class UiCaptureMode
                             // Preferences must hold exactly four, and none may be "Mix audio
                             // tracks".
                             if (menu.Items.OfType<Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>().Any() || preferences.Items.OfType<Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>().Count() != 4
-                                || preferences.Items.OfType<Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>().Any(i => ((Microsoft.UI.Xaml.Controls.MenuFlyoutItem)i).Text == "Mix audio tracks"))
+                                || preferences.Items.OfType<Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>().Any(i => i.Text == "Mix audio tracks"))
                                 throw new InvalidOperationException("Persistent settings must be grouped without duplicate mixing.");
                             // The Preferences submenu is expanded through its automation
                             // ExpandCollapse pattern for one capture, then collapsed again.
@@ -528,13 +528,13 @@ internal static partial class UiCaptureMode
                             var expansion = (Microsoft.UI.Xaml.Automation.Provider.IExpandCollapseProvider)preferencePeer.GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.ExpandCollapse);
                             expansion.Expand(); await SaveAsync(root, palette + "-05-preferences"); expansion.Collapse();
                         }
-                        if (((FrameworkElement)b).Name == "FileMenuButton")
+                        if (b.Name == "FileMenuButton")
                         {
                             // The file menu is closed, the window resized to 1100x700 and the menu
                             // reopened, so its small capture reflects the new size. The base size
                             // is restored afterwards.
                             AssertEffectsRows(root, palette + "-05-file"); b.Flyout.Hide(); Resize(1100, 700); await SettleAsync();
-                            var smallFlyout = b.Flyout; smallFlyout.ShowAt(b, new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Transient });
+                            b.Flyout.ShowAt(b, new Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { ShowMode = Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowMode.Transient });
                             await SaveAsync(root, palette + "-05-file-small"); AssertEffectsRows(root, palette + "-05-file-small"); Resize(width, height);
                         }
                         // Each flyout is closed and focus goes back to FocusSink before the next
@@ -580,10 +580,10 @@ internal static partial class UiCaptureMode
                     SetFixture(vm.Export, "IsExporting", false);
                     var upload = new UploadProgressViewModel(uploads, UploadHost.Catbox);
                     // A fresh upload view model with fixture values at 42 is used both for the
-                    // upload dialog and for the new progress-state captures.
+                    // upload dialog and for the progress-state captures.
                     SetFixture(upload, "Stage", UploadStage.Uploading); SetFixture(upload, "ProgressPercent", 42d); SetFixture(upload, "StatusMessage", "Uploading capture fixture");
                     await DialogAsync(root, new UploadProgressDialog(upload), palette + "-11-upload-progress");
-                    await NewProgressStatesAsync(root, vm, upload, palette);
+                    await CaptureProgressStatesAsync(root, vm, upload, palette);
                     // Signing out must disable Effects entirely: not signed in, not Pro, filters
                     // disabled and hidden, effects unavailable, while the button label stays
                     // "Effects".
