@@ -4,7 +4,7 @@
  * Otherwise it hands its dialog to ShowDialogAsync, which holds a single-slot gate while it runs
  * the PrepareToShowAsync hook and shows the dialog inside a DialogCoordinator scope. Confirmation
  * answers are read from the dialog's own flags after it closes. Message and confirm dialogs take
- * the app palette through Theme (DialogService.2.cs).
+ * the app palette through Theme (DialogService.Theme.cs).
  */
 using MeltaVik.Views;
 using Microsoft.UI.Xaml;

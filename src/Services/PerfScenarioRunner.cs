@@ -220,7 +220,7 @@ namespace MeltaVik.Services
                 segment.SourceIn = TimeSpan.FromSeconds(10);
                 segment.SourceOut = TimeSpan.FromSeconds(40);
 
-                vm.Export.Settings.VideoCodec = "Match Source (Remux)";
+                vm.Export.Settings.VideoCodec = FFmpegService.RemuxCodec;
                 vm.Export.Settings.Container = "mp4";
                 vm.Export.Settings.DiscordOptimized = false;
                 vm.Export.Settings.SizeTarget = false;
@@ -230,7 +230,7 @@ namespace MeltaVik.Services
                 // Swaps only the remux codec for libx264; any other configured codec is kept.
                 // Brightness is then set to 0.1; it applies only where the account's plan enables
                 // the effects, as the scenario grants nothing.
-                if (vm.Export.Settings.VideoCodec == "Match Source (Remux)")
+                if (vm.Export.Settings.VideoCodec == FFmpegService.RemuxCodec)
                     vm.Export.Settings.VideoCodec = "libx264";
 
                 vm.Filters.Preset.Brightness = 0.1;

@@ -29,7 +29,7 @@ namespace MeltaVik.Services
             };
             foreach (var ext in VideoExtensions) picker.FileTypeFilter.Add(ext);
             Initialize(picker);
-            using var dialog = DialogCoordinator.BeginScope();
+            using var scope = DialogCoordinator.BeginScope();
             var file = await picker.PickSingleFileAsync();
             return file?.Path;
         }
@@ -44,7 +44,7 @@ namespace MeltaVik.Services
             // The wildcard filter sets no file-type restriction for the folder picker.
             picker.FileTypeFilter.Add("*");
             Initialize(picker);
-            using var dialog = DialogCoordinator.BeginScope();
+            using var scope = DialogCoordinator.BeginScope();
             var folder = await picker.PickSingleFolderAsync();
             return folder?.Path;
         }
