@@ -255,12 +255,12 @@ public sealed class NumericValue : UserControl
     private void Refresh()
     {
         if (TargetSlider == null) return;
-        ((TextBlock)((Border)_readout.Content).Child).Foreground = (Brush)Application.Current.Resources[IsModified ? "AccentText" : "TextPrimary"];
         var readoutText = (TextBlock)((Border)_readout.Content).Child;
-        double range = TargetSlider.Value * DisplayScale;
+        readoutText.Foreground = (Brush)Application.Current.Resources[IsModified ? "AccentText" : "TextPrimary"];
+        double shown = TargetSlider.Value * DisplayScale;
         // With scale 1 and a step below 1, "F2" shows 0.5 as "0.50"; otherwise "0.#" shows 3.14 as
         // "3.1". The "%" is added only when the scale is exactly 100.
-        readoutText.Text = range.ToString(DisplayScale == 1 && TargetSlider.StepFrequency < 1 ? "F2" : "0.#", CultureInfo.CurrentCulture) + (DisplayScale == 100 ? "%" : "");
+        readoutText.Text = shown.ToString(DisplayScale == 1 && TargetSlider.StepFrequency < 1 ? "F2" : "0.#", CultureInfo.CurrentCulture) + (DisplayScale == 100 ? "%" : "");
         // The readout and the entry take their accessible names from the slider's name.
         string name = AutomationProperties.GetName(TargetSlider);
         AutomationProperties.SetName(_readout, "Edit " + name);
