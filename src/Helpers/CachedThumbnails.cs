@@ -36,10 +36,10 @@ public static class CachedThumbnails
         // need 1200 bytes.
         int rowSize = dstW * 3 + 3 & ~3;
         byte[] bmp = new byte[checked(54 + rowSize * dstH)];
-        using (var h = new System.IO.BinaryWriter(new System.IO.MemoryStream(bmp)))
-        { h.Write((ushort)0x4D42); h.Write(bmp.Length); h.Write(0); h.Write(54);
-          h.Write(40); h.Write(dstW); h.Write(dstH); h.Write((ushort)1); h.Write((ushort)24);
-          h.Write(0); h.Write(rowSize * dstH); h.Write(0); h.Write(0); h.Write(0); h.Write(0); }
+        using (var header = new System.IO.BinaryWriter(new System.IO.MemoryStream(bmp)))
+        { header.Write((ushort)0x4D42); header.Write(bmp.Length); header.Write(0); header.Write(54);
+          header.Write(40); header.Write(dstW); header.Write(dstH); header.Write((ushort)1); header.Write((ushort)24);
+          header.Write(0); header.Write(rowSize * dstH); header.Write(0); header.Write(0); header.Write(0); header.Write(0); }
         double scaleX = (double)srcW / dstW, scaleY = (double)height / dstH;
         for (int y = 0; y < dstH; y++)
         for (int x = 0; x < dstW; x++)
