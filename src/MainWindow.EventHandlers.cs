@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
         return context.xPhys >= left && context.xPhys < right && context.yPhys >= top && context.yPhys < bottom;
     }
 
-    private static void CollectPreviewInteriorRect(FrameworkElement? element, ref TitleBarPassthroughContext context)
+    private static void CollectPassthroughRect(FrameworkElement? element, ref TitleBarPassthroughContext context)
     {
         if (element == null || element.ActualWidth <= 0 || element.ActualHeight <= 0) return;
         var origin = element.TransformToVisual(null)
