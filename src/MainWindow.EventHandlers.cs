@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window
 
         _postShellStartupStarted = true;
         // Wire the dialog helper to the live XamlRoot.
-        DialogService.XamlRoot = ((UIElement)RootLayout).XamlRoot;
+        DialogService.XamlRoot = RootLayout.XamlRoot;
         DialogService.PrepareToShowAsync = PrepareForServiceDialogAsync;
         // Wire modal progress into the MainWindow.
         _vm.Export.ShowUploadProgress = ShowUploadProgressAsync;
@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void SpaceAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args)
     {
-        var focused = FocusManager.GetFocusedElement(((UIElement)RootLayout).XamlRoot);
+        var focused = FocusManager.GetFocusedElement(RootLayout.XamlRoot);
         if (focused is Microsoft.UI.Xaml.Controls.TextBox) return;
         // Handled is set only after the TextBox check, so a space typed into a TextBox still
         // reaches the input.

@@ -457,8 +457,7 @@ public sealed partial class MainWindow : Window
             BeginPlaybackResumeGrace();
             if (resumePlayback)
             {
-                ClipSegment segment = _vm.Timeline.MapTrackToSource(_vm.Timeline.CurrentPosition).Segment;
-                _playbackSegment = segment;
+                _playbackSegment = _vm.Timeline.MapTrackToSource(_vm.Timeline.CurrentPosition).Segment;
                 _positionTimer.Start();
             }
             else

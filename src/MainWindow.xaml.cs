@@ -54,12 +54,9 @@ public sealed partial class MainWindow : Window
 
     public MainWindow(MainViewModel vm, SettingsService settingsService, FFmpegService ffmpeg)
     {
-        string previewMixRoot = AppPaths.LocalAppFolder;
-        string previewMixFolder = "preview-mixes";
-        Guid previewMixSessionId = Guid.NewGuid();
         // Each window gets its own session folder, for example LocalAppFolder\preview-mixes\
         // followed by the Guid's 32 hex digits with no hyphens.
-        _previewMixFolder = Path.Combine(previewMixRoot, previewMixFolder, previewMixSessionId.ToString("N"));
+        _previewMixFolder = Path.Combine(AppPaths.LocalAppFolder, "preview-mixes", Guid.NewGuid().ToString("N"));
         _previewMixes = new(StringComparer.Ordinal);
         // Starting from a completed task means anything awaiting the mix task before the first mix
         // is queued continues at once.
@@ -404,7 +401,7 @@ public sealed partial class MainWindow : Window
         _contentIslandWndProc = OnContentIslandWindowMessage;
         // Subclass id 1 must match the id passed to RemoveWindowSubclass; the delegate field keeps
         // the callback alive.
-        if (SetWindowSubclass(contentIsland, _contentIslandWndProc, (nuint)1, 0))
+        if (SetWindowSubclass(contentIsland, _contentIslandWndProc, 1, 0))
         {
             _contentIslandHwnd = contentIsland;
             return;
@@ -415,7 +412,7 @@ public sealed partial class MainWindow : Window
     private void RemoveContentIslandResizeHitTest()
     {
         if (_contentIslandHwnd != 0 && _contentIslandWndProc is not null && IsWindow(_contentIslandHwnd))
-            RemoveWindowSubclass(_contentIslandHwnd, _contentIslandWndProc, (nuint)1);
+            RemoveWindowSubclass(_contentIslandHwnd, _contentIslandWndProc, 1);
         _contentIslandHwnd = 0;
         _contentIslandWndProc = null;
     }
