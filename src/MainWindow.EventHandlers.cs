@@ -4,7 +4,7 @@
  * timers share the scrub fields. The seek timer applies the latest scrub target, the end timer
  * leaves scrub mode, and the overlay-hide timer waits until a settled native frame is shown before
  * revealing it. Two static helpers turn an element's layout bounds into physical window pixels,
- * one for cursor hit tests and one for collecting interior rectangles.
+ * one for cursor hit tests and one for collecting passthrough rectangles.
  */
 using System;
 using System.Collections.Concurrent;
