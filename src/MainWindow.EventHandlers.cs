@@ -4,7 +4,7 @@
  * timers share the scrub fields. The seek timer applies the latest scrub target, the end timer
  * leaves scrub mode, and the overlay-hide timer waits until a settled native frame is shown before
  * revealing it. Two static helpers turn an element's layout bounds into physical window pixels,
- * one for cursor hit tests and one for collecting interior rectangles.
+ * one for cursor hit tests and one for collecting passthrough rectangles.
  */
 using System;
 using System.Collections.Concurrent;
@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window
 
         _postShellStartupStarted = true;
         // Wire the dialog helper to the live XamlRoot.
-        DialogService.XamlRoot = ((UIElement)RootLayout).XamlRoot;
+        DialogService.XamlRoot = RootLayout.XamlRoot;
         DialogService.PrepareToShowAsync = PrepareForServiceDialogAsync;
         // Wire modal progress into the MainWindow.
         _vm.Export.ShowUploadProgress = ShowUploadProgressAsync;
@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void SpaceAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args)
     {
-        var focused = FocusManager.GetFocusedElement(((UIElement)RootLayout).XamlRoot);
+        var focused = FocusManager.GetFocusedElement(RootLayout.XamlRoot);
         if (focused is Microsoft.UI.Xaml.Controls.TextBox) return;
         // Handled is set only after the TextBox check, so a space typed into a TextBox still
         // reaches the input.
@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
         return context.xPhys >= left && context.xPhys < right && context.yPhys >= top && context.yPhys < bottom;
     }
 
-    private static void CollectPreviewInteriorRect(FrameworkElement? element, ref TitleBarPassthroughContext context)
+    private static void CollectPassthroughRect(FrameworkElement? element, ref TitleBarPassthroughContext context)
     {
         if (element == null || element.ActualWidth <= 0 || element.ActualHeight <= 0) return;
         var origin = element.TransformToVisual(null)
