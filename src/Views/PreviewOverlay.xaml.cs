@@ -25,8 +25,8 @@ using Windows.UI;
 namespace MeltaVik.Views;
 
 /// <summary>
-/// Interactive editing haritasi. Disi karartilmis cerceve, icerikteki kirpma alani
-/// ve metin yerlesimi VM'deki normalize koordinatlara yazilir.
+/// Interactive editing map. The dimmed frame outside, the crop area within the content and
+/// the text placement are written to the VM's normalized coordinates.
 /// </summary>
 public sealed partial class PreviewOverlay : UserControl
 {
@@ -45,7 +45,7 @@ public sealed partial class PreviewOverlay : UserControl
     private Rect _cropRect;
     private Rect _textRect;
 
-    // 0..7 crop kenar/kose, 8 tasima, 9 metin tasima.
+    // 0..7 crop edge/corner, 8 crop move, 9 text move.
     private int _dragHandle = -1;
     /// <summary>
     /// Snapshot taken at press: the pointer position, the crop fractions and the caption X/Y. Each
