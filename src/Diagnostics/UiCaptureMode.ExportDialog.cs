@@ -97,7 +97,7 @@ internal static partial class UiCaptureMode
                 new() { SourceIn = TimeSpan.FromSeconds(3), SourceOut = TimeSpan.FromSeconds(8) },
                 new() { SourceIn = TimeSpan.FromSeconds(10), SourceOut = TimeSpan.FromSeconds(17) }
             };
-            vm.Export.GetExportContext = () => (context.Duration, context.Position, context.Project, context.InputPath, context.Suggested, trimmed, context.Item7);
+            vm.Export.GetExportContext = () => (context.Duration, context.Position, context.Project, context.InputPath, context.OutputFileName, trimmed, context.Item7);
             vm.Export.UpdateEstimatedSize();
             // The two segments are 3–8 s, which is 5 s, and 10–17 s, which is 7 s, so the output
             // must read 0:12 rather than a figure based on the source duration.

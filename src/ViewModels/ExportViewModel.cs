@@ -15,7 +15,7 @@ using MeltaVik.Core;
 using MeltaVik.Models;
 using MeltaVik.Services;
 using ExportContext = (System.TimeSpan Duration, System.TimeSpan Position, MeltaVik.Models.ClipProject? Project,
-    string? InputPath, string Suggested,
+    string? InputPath, string OutputFileName,
     System.Collections.Generic.IReadOnlyList<MeltaVik.Models.ClipSegment> Segments,
     System.Func<MeltaVik.Models.ClipSegment, MeltaVik.Models.ClipProject?> SourceOf);
 
@@ -112,7 +112,7 @@ public sealed class ExportViewModel : ObservableObject
     /// </summary>
     public string OutputFileName
     {
-        get => GetExportContext?.Invoke().Suggested ?? string.Empty;
+        get => GetExportContext?.Invoke().OutputFileName ?? string.Empty;
         set
         {
             SetOutputFileName?.Invoke(value);
